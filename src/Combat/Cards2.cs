@@ -536,7 +536,7 @@ namespace GungeonRounds.Combat
             {
                 var end = Relics2.ClearLine(o, dir, 6f);
                 FlareFx(o, end);
-                Relics2.SendFromCards(Relics2.Ev.Flare, f, 0, 0, o, end);
+                Relics2.SendFromCards(Relics2.Ev.Flare, f, 0, 0, o, end, 0f);
                 Zones.Add(f, Zones.Kind.Fire, end, 1.5f, 4f, false, true);
             }
             if (b.Has("sticky_grenade"))
@@ -568,7 +568,7 @@ namespace GungeonRounds.Combat
             if (b.Has("grapple"))
             {
                 var to = Relics2.ClearLine(o, dir, 8f);
-                Relics2.SendFromCards(Relics2.Ev.Grapple, f, 0, 0, o, to);
+                Relics2.SendFromCards(Relics2.Ev.Grapple, f, 0, 0, o, to, 0f);
                 RopeFx(o, to);
                 // The owner is moved in six steps 0.03s apart, reaching the end after 0.18s.
                 for (int i = 1; i <= 6; i++)

@@ -197,7 +197,7 @@ namespace GungeonRounds.Combat
 
             _b[i] = a; _b[j] = b;
             Clashes++;
-            Particles.Burst(at, Color.Lerp(a.F.Color, b.F.Color, 0.5f) * 0.5f + new Color(0.5f, 0.45f, 0.3f, 0.5f), 5, 4f, 0.22f);
+            Particles.Burst(at, Color.Lerp(a.F.Color, b.F.Color, 0.5f) * 0.5f + new Color(0.5f, 0.45f, 0.3f, 0.5f), 5, 4f, 0.22f, 0.1f);
             Knot.OnClash(a.F, b.F, at);
         }
 
@@ -311,7 +311,7 @@ namespace GungeonRounds.Combat
                     _rays[i] = a; _rays[j] = b;
 
                     if (UnityEngine.Random.value < 0.6f)
-                        Particles.Burst(at, Color.Lerp(a.F.Color, b.F.Color, 0.5f) * 0.5f + new Color(0.5f, 0.45f, 0.3f, 0.5f), 3, 5f, 0.2f);
+                        Particles.Burst(at, Color.Lerp(a.F.Color, b.F.Color, 0.5f) * 0.5f + new Color(0.5f, 0.45f, 0.3f, 0.5f), 3, 5f, 0.2f, 0.1f);
                     if (!Knot.Active) Contact(a.F, b.F, at, now);
                 }
         }

@@ -277,7 +277,7 @@ namespace GungeonRounds.Combat
 
             // Melee-style direct hits share one 0.12 s window. Projectile, relic and shock hits
             // bypass it, so rapid shots all land.
-            if (direct && kind != HitKind.Projectile && kind != HitKind.Relic && kind != HitKind.Shock)
+            if (direct && kind != HitKind.PlayerBullet && kind != HitKind.Relic && kind != HitKind.Shock)
             {
                 if (now < f.HitIframeUntil) return HitResult.Ignored;
                 f.HitIframeUntil = now + 0.12f;
@@ -296,7 +296,7 @@ namespace GungeonRounds.Combat
             if (f.HasRelic("iron_skin") && kind != HitKind.Fall) dmg *= Relics.Value("iron_skin", 0.85f);
             if (kind != HitKind.Fall) dmg *= GunBuild.For(f).Armor;
             if (direct && now < f.ExposedUntil) dmg *= f.ExposedMult;
-            if ((kind == HitKind.Projectile || kind == HitKind.EnemyBullet) && f.HasRelic("prism_skin"))
+            if ((kind == HitKind.PlayerBullet || kind == HitKind.EnemyBullet) && f.HasRelic("prism_skin"))
             {
                 // PrismHits counts every projectile or enemy bullet hit, including the one that
                 // gets blocked. Every Nth is refracted, with N the rounded relic value but at
@@ -364,7 +364,7 @@ namespace GungeonRounds.Combat
                 // slot 2. At 15.5 s nobody is credited.
                 if (killer < 0 && now - f.LastAttackTime <= 5f) killer = f.LastAttacker;
                 Plugin.Log.LogInfo($"[kill] {f.Name}: {kind} {dmg:0} from {(attacker < 0 ? "the arena" : MatchState.BySlot(attacker)?.Name)}");
-                Respawn.Die(f, killer, fell: kind == HitKind.Fall);
+                Respawn.Die(f, killer, fall: kind == HitKind.Fall);
             }
             return HitResult.Applied;
         }
@@ -402,7 +402,7 @@ namespace GungeonRounds.Combat
                 // Unlike Apply, there is no late-hit kill credit: only the given attacker is
                 // credited.
                 Plugin.Log.LogInfo($"[kill] {f.Name}: beam lock {dmg:0} from {(attacker < 0 ? "the knot" : MatchState.BySlot(attacker)?.Name)}");
-                Respawn.Die(f, attacker, fell: false);
+                Respawn.Die(f, attacker, fall: false);
             }
         }
 
@@ -518,7 +518,7 @@ namespace GungeonRounds.Combat
             if (g.RollNova > 0)
             {
                 BulletFx.Nova(f, g.RollNova);
-                Sync.SendFx(f.Slot, GungeonRounds.Buffs.Fx.RollNova);
+                Sync.SendFx(f.Slot, GungeonRounds.Combat.Buffs.Fx.RollNova);
             }
         }
 
@@ -643,7 +643,7 @@ namespace GungeonRounds.Combat
                 // 999 is the damage amount sent to watchers. On this peer, Hp was set to 0
                 // directly.
                 Sync.SendHit(f.Slot, killer, 999f, HitKind.Fall);   // every watcher plays the fall too
-                Respawn.Die(f, killer, fell: true);
+                Respawn.Die(f, killer, fall: true);
                 return false;                                       // skip the game's own fall
             }
         }
@@ -664,7 +664,7 @@ namespace GungeonRounds.Combat
                     // fighter's own Hp is separate.
                     __instance.healthHaver.FullHeal();
                     // Uses LastAttacker with no 5 s limit, unlike Apply.
-                    if (f.IsMine && !f.Dead) Respawn.Die(f, f.LastAttacker);
+                    if (f.IsMine && !f.Dead) Respawn.Die(f, f.LastAttacker, false);
                 }
                 catch (Exception e) { Plugin.Log.LogError("[die] " + e); }
                 return false;   // the game's own death sequence never runs

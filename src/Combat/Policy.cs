@@ -5,7 +5,7 @@ namespace GungeonRounds.Combat
     /// </summary>
     public enum BuffKind : byte { Speed, FireRate }
 
-    public enum HitKind : byte { PlayerBullet, EnemyBullet, Contact, Explosion, Roll, Fall, Burn, Toxin, Shock, Relic }
+    public enum HitKind : byte { PlayerBullet, EnemyBullet, Contact, Explosion, Roll, Fall, Burn, Toxin, Shock, Relic, StatusDamage }
 
     public enum HitResult : byte { Applied, Ignored, Blocked }
 }

@@ -138,7 +138,7 @@ namespace GungeonRounds.Combat
             if (dmg <= 0f) { if (burn + chill + shock + toxin > 0f) Status.Add(v, attacker, burn, chill, shock, toxin); return; }
             if (v.HasRelic("giants_belt")) push *= 0.3f;
             HitKind kind = (flags & 4) != 0 ? HitKind.Explosion : (flags & 2) != 0 ? HitKind.Relic : HitKind.PlayerBullet;
-            if (FighterHealth.Apply(v, dmg, attacker, kind) == FighterHealth.Result.Hit)
+            if (FighterHealth.Apply(v, dmg, attacker, kind) == HitResult.Applied)
             {
                 Fighter att = MatchState.BySlot(attacker);
                 // Thorns reflect bullet hits back at the attacker.
@@ -179,7 +179,7 @@ namespace GungeonRounds.Combat
         // ---------------- damage dealt ----------------
 
         /// <summary>The one path for relic damage to an enemy: authority applies directly; a client asks.</summary>
-        public static void DamageEnemy(AIActor e, Fighter attacker, float dmg, bool crit)
+        public static void DamageEnemy(AIActor e, Fighter attacker, float dmg, bool crit = false)
         {
             if (e == null || !e || attacker == null || e.healthHaver == null || !e.healthHaver.IsAlive || ProcDepth >= 4) return;
             if (NetSession.IsAuthority)

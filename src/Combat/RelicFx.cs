@@ -353,7 +353,7 @@ namespace GungeonRounds.Combat
                             * Relics.Value("third_arm", 0.6f);
                         BulletFx.Echo(f, null, spawn,
                             angle + UnityEngine.Random.Range(-4f, 4f), dmg,
-                            proto.baseData.speed, proto.baseData.range, proto.baseData.force, proto: proto);
+                            proto.baseData.speed, proto.baseData.range, proto.baseData.force, prefabOverride: proto);
                     }
                 }
             }

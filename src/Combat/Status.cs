@@ -83,7 +83,7 @@ namespace GungeonRounds.Combat
                 if (f.IsLocalHuman && f.Pc.CurrentInputState == PlayerInputState.AllInput) f.Pc.CurrentInputState = PlayerInputState.NoMovement;
                 Particles.Burst(f.Center, new Color(0.75f, 0.95f, 1f), 14, 4f, 0.5f, 0.14f, Particles.Shape.Star, default, 360f, 0f, 2f, true, -1.5f);
             }
-            UI.Hud.WorldText(f.Center + new Vector2(0f, 1.3f), "FROZEN", new Color(0.7f, 0.92f, 1f));
+            UI.Hud.WorldText(f.Center + new Vector2(0f, 1.3f), "FROZEN", new Color(0.7f, 0.92f, 1f), 0.9f);
             if (f.IsLocalHuman) UI.Hud.Toast("Frozen in place: you can still shoot. BLANK to break free!");
         }
         /// <summary>
@@ -167,7 +167,7 @@ namespace GungeonRounds.Combat
                     // Toxin deals 4.5% per second, so 100 toxin gives 4.5/s. It drains only after
                     // 3s without new toxin, and then at 8/s.
                     float dmg = f.Toxin * 0.045f * dt;
-                    Tick(f, dmg, f.ToxinSlot, HitKind.Plague, ref f.ToxinAcc);
+                    Tick(f, dmg, f.ToxinSlot, HitKind.Toxin, ref f.ToxinAcc);
                     if (now - f.LastToxinAt > 3f) f.Toxin = Mathf.Max(0f, f.Toxin - 8f * dt);
                 }
                 if (f.Chill > 0f && now - f.LastChillAt > 1.5f) f.Chill = Mathf.Max(0f, f.Chill - 25f * dt);

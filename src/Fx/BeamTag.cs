@@ -81,7 +81,7 @@ namespace GungeonRounds.Fx
         /// </summary>
         static bool RivalsOpen => !MatchState.IsBossStage && MatchState.Phase == Phase.Round && !MatchState.DuelCountdown;
 
-        readonly List<Vector2> _path = new List<Vector2>(12), _cum = new List<float>(12);
+        readonly List<Vector2> _path = new List<Vector2>(12); readonly List<float> _cum = new List<float>(12);
 
         static readonly Color Gold = new Color(1f, 0.85f, 0.3f), Steam = new Color(0.9f, 0.92f, 1f, 0.7f);
         float _hpClock;
@@ -243,7 +243,7 @@ namespace GungeonRounds.Fx
             // worth.
             if (B.CritEvery > 0 && _ticks % B.CritEvery == 0)
             {
-                Particles.Burst(pos, new Color(1f, 0.85f, 0.25f), 5, 4f, 0.25f, TickS, Particles.Shape.Star, z: 2f);
+                Particles.Burst(pos, new Color(1f, 0.85f, 0.25f), 5, 4f, 0.25f, TickS, Particles.Shape.Star, zOffset: 2f);
                 if (mine) PvpHits.DamageEnemy(e, F, dmg * (B.CritMult - 1f), true);
             }
             // Cadence is doubled. Example: ExplodeEvery 3 fires every 6th tick, i.e. every 0.6 s.
@@ -328,7 +328,7 @@ namespace GungeonRounds.Fx
             if (B.FirstShot > 0f)
             {
                 _igniteUntil = now + IgnitionS;
-                Particles.Burst(Beam.Origin, Gold, 14, 6f, BeadShare, 0.12f, Particles.Shape.Star, Beam.Direction, 70f, z: 2f);
+                Particles.Burst(Beam.Origin, Gold, 14, 6f, BeadShare, 0.12f, Particles.Shape.Star, Beam.Direction, 70f, zOffset: 2f);
             }
             // The pause since our last beam ended is the whole point - the vent only lands on the first
             // beam after a rest.
@@ -360,7 +360,7 @@ namespace GungeonRounds.Fx
             // Example: Dps 20, LastShot 1, full 1 and ExplodePower 1 give max(8, 20) = 20.
             float boom = Mathf.Max(8f, Dps * 0.5f * (1f + B.LastShot) * full) * B.ExplodePower;
             Blast(end, F.IsMine, boom, 2.5f * Mathf.Sqrt(B.ExplodePower) * (0.6f + 0.4f * full));
-            Particles.Burst(end, Gold, 16, 6f, 0.4f, 0.12f, Particles.Shape.Star, z: 2f);
+            Particles.Burst(end, Gold, 16, 6f, 0.4f, 0.12f, Particles.Shape.Star, zOffset: 2f);
         }
 
         void LateUpdate()
@@ -462,7 +462,7 @@ namespace GungeonRounds.Fx
             if (B.CritEvery > 0 && _pvpTicks % B.CritEvery == 0) loss *= B.CritMult;
             bool procStun = B.StunEvery > 0 && _pvpTicks % (B.StunEvery * 2) == 0;
             PvpHits.Direct(F, v, loss, Beam.Direction.normalized * 2f,
-                true, HitKind.Beam, _pvpTicks % 3 != 0 && !procStun, procStun);
+                true, HitKind.Relic, _pvpTicks % 3 != 0 && !procStun, procStun);
             Cards2.BloodFeed(F, B);
             if (B.Chain > 0 && _pvpTicks % 3 == 0) PvpHits.Chain(F, vc, v, null, loss / 3f * 3f * B.ChainMult, B.Chain);
             if (B.ExplodeEvery > 0 && _pvpTicks % (B.ExplodeEvery * 2) == 0)

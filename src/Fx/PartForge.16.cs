@@ -167,6 +167,9 @@ namespace GungeonRounds.Fx
         {
             public uint C;
             public string G;
+            public string Main, Backstrap;
+            public int F, H, Collar;
+            public bool Magfit;
             /// <summary>
             /// G joins the three strings with no separator.
             /// </summary>
@@ -352,6 +355,7 @@ namespace GungeonRounds.Fx
         public enum Anchor : int
         {
             Default = 0,
+            None = Default,
             FrontTip = 1,
             AfterBarrel = 2,
             FrontTop = 3,
@@ -368,6 +372,7 @@ namespace GungeonRounds.Fx
             StockSide = 14,
             AroundFront = 15,
             FrontCenter = 16,
+            BulbCenter = FrontCenter,   // on the bulb when one was cast, as FrontCenter is
             Orbit = 17,
             BulbUnder = 18,
             BelowParallel = 19,
@@ -379,6 +384,7 @@ namespace GungeonRounds.Fx
         {
             Classic = 0, Frontier, Military, SciFi, Music, Arcane, Organic,
             Bone, Fire, Ice, Junk, Toy, Royal, Heavy, Void,
+            None = Classic, Default = Classic,
         }
     }
 }

@@ -13,7 +13,7 @@ namespace GungeonRounds.Fx
             var g = k.Cv;
             // arm runs from 5 with one gene to 13 with five or more. The lower wing stops one step
             // shorter.
-            int n = k.N, arm = 5 + 2 * Math.Min(n - 1, 4), body = k.Body;
+            int n = k.N, arm = 5 + 2 * Math.Min(n - 1, 4); uint body = k.Body;
             uint edge = k.St.Accent != 0 ? k.St.Accent : 0xFFF4F0E8;
             int back = k.Back, ivert, cvert;
             // Without a span at back, the wings root four rows either side of the centre.

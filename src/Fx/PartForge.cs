@@ -37,7 +37,7 @@ namespace GungeonRounds.Fx
             { "bone",     new SigT { Main = "copper",  Backstrap = null,     F = 0, H = 2, Collar = 0, Magfit = true } },
             { "ice",      new SigT { Main = "steel",   Backstrap = null,     F = 2, H = 1, Collar = 1, Magfit = false } },
         };
-        static readonly string[] SpareGlyphs = { "W" };
+        static readonly string[] SpareGlyphs = { "#.#" + ".#." + "#.#", ".#." + "###" + ".#.", "###" + "#.#" + "###", "#.#" + "###" + "#.#", "##." + ".##" + "..#", ".#." + "#.#" + ".#.", "###" + ".#." + ".#.", "#.." + "###" + "..#" };
         static readonly KeyValuePair<Theme, string[]>[] Keywords = new KeyValuePair<Theme, string[]>[]
         {
             new KeyValuePair<Theme, string[]>(Theme.Fire, new[] { "fire", "flame", "incendiary", "ignite", "embers", "burn" }),

@@ -10,7 +10,7 @@ namespace GungeonRounds.Fx
     /// </summary>
     public sealed class Particles : MonoBehaviour
     {
-        public enum Shape : byte { Dot, Block, Spark, Ember, Note, Star, Puff, Custom }
+        public enum Shape : byte { Dot, Block, Spark, Ember, Note, Star, Puff, Custom, Ring, Slash, TextFragment }
 
         private struct P
         {
@@ -24,7 +24,7 @@ namespace GungeonRounds.Fx
         }
 
         private static Particles _inst;
-        private static readonly Sprite[] _shapeSprites = new Sprite[8];
+        private static readonly Sprite[] _shapeSprites = new Sprite[11];
         private readonly List<P> _live = new List<P>();
         private readonly List<P> _frame = new List<P>();
         private readonly List<SpriteRenderer> _pool = new List<SpriteRenderer>();
@@ -180,6 +180,18 @@ namespace GungeonRounds.Fx
                     new[] { "..#..", "..#..", "#####", "..#..", "..#.." },
                     PixelArt.Pal('#', Color.white), new Vector2(0.5f, 0.5f), 20f);
             case Shape.Puff: return PixelArt.Dot(10, 0.2f);
+            case Shape.Ring:
+                return PixelArt.Sprite("p_ring",
+                    new[] { ".###.", "#...#", "#...#", "#...#", ".###." },
+                    PixelArt.Pal('#', Color.white), new Vector2(0.5f, 0.5f), 20f);
+            case Shape.Slash:
+                return PixelArt.Sprite("p_slash",
+                    new[] { "....#", "...#.", "..#..", ".#...", "#...." },
+                    PixelArt.Pal('#', Color.white), new Vector2(0.5f, 0.5f), 20f);
+            case Shape.TextFragment:
+                return PixelArt.Sprite("p_text",
+                    new[] { "#.##", "#..#", "##.#" },
+                    PixelArt.Pal('#', Color.white), new Vector2(0.5f, 0.5f), 20f);
             // This also covers Custom when a particle has no sprite of its own.
             default: return PixelArt.Block(4);
             }

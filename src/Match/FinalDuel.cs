@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using Dungeonator;
 using GungeonRounds.Arena;
 using GungeonRounds.Combat;
 using GungeonRounds.Fighters;

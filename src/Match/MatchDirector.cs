@@ -61,6 +61,7 @@ namespace GungeonRounds.Match
             MatchState.Settings = settings;
             MatchState.Active = true;
             Synergies.Reset();
+            Ascensions.Reset();
             GunBuild.InvalidateAll();
 
             var roster = NetSession.Instance.Roster();
@@ -273,6 +274,7 @@ namespace GungeonRounds.Match
             Relics2.Clear();
             BlackHoles.Clear();
             FighterHealth.ClearStage();
+            NanGuard.Clear();
             FighterManager.DespawnExtras();
 
             foreach (var f in MatchState.Fighters)
@@ -684,6 +686,7 @@ namespace GungeonRounds.Match
             Particles.Clear();
             Status.ClearEnemies();
             Synergies.Reset();
+            Ascensions.Reset();
             GunBuild.InvalidateAll();
             BossPatterns.End();
             BossScore.Unhook();

@@ -308,7 +308,7 @@ namespace GungeonRounds.Match
             if (me == null || _decided != Choice.None)
                 return;
             _votes[me.Slot] = c;
-            Net.Sync.SendVote(me.Slot, c);
+            Net.Sync.SendVote(me.Slot, c, false);
         }
 
         /// <summary>

@@ -63,6 +63,18 @@ namespace GungeonRounds.Net
 
         public static void Init()
         {
+            // The trigger is a flat JSON object in the data folder, named after the slug. Without
+            // it, nothing runs.
+            string trigger = Path.Combine(Plugin.DataDir, Slug + ".json");
+            if (!File.Exists(trigger)) return;
+            string json = File.ReadAllText(trigger);
+            _checks = Str(json, "checks") ?? Path.Combine(Plugin.DataDir, Slug + ".checks.txt");
+            _state = Str(json, "state") ?? Path.Combine(Plugin.DataDir, Slug + ".state.json");
+            _seed = Int(json, "seed");
+            _run = Int(json, "run");
+            File.WriteAllText(_checks, "");
+            Active = true;
+            Plugin.Log.LogInfo($"[test] scenario run {_run}, seed {_seed}: checks in {_checks}");
         }
 
         // ---- light json reading: the file is one flat object we wrote ourselves --

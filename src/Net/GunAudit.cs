@@ -201,7 +201,7 @@ namespace GungeonRounds.Net
                 // If the look lookup fails, look stays "?" and the gun is not flagged.
                 GunStyles.Look L = GunStyles.For(id);
                 look = L.St.Theme + (L.HasPixels ? "" : " (sprite unreadable)");
-                if (L.St.Theme == Theme.Classic || !L.HasPixels) _plain.Add(string.Format("#{0} {1}: {2}", id, name, look));
+                if (L.St.Theme == PartForge.Theme.Classic || !L.HasPixels) _plain.Add(string.Format("#{0} {1}: {2}", id, name, look));
             }
             catch { }
             tier = tier + ", " + look;

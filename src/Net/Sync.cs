@@ -92,7 +92,14 @@ namespace GungeonRounds.Net
         /// </summary>
         public static void SendShopOpen(int stage) { if (On) S.Send(new MsgShopOpen { Stage = stage, Until = 25f }); }
         public static void SendBossResult(bool cleared, int top) { if (On) S.Send(new MsgBossResult { Cleared = cleared, Top = (byte)(top < 0 ? 255 : top), Damage = BossStage.PackDamage() }); }
-        public static void SendBossDamage(int slot, float dmg) { }
+        public static void SendBossDamage(int slot, float dmg)
+        {
+            if (!On || NetSession.IsHost) return;
+            // One entry in PackDamage's form: a count byte, then the slot and its damage.
+            var mem = new MemoryStream(); var b = new BinaryWriter(mem);
+            b.Write((byte)1); b.Write((byte)slot); b.Write(dmg);
+            S.Send(new MsgBossDamage { Damage = mem.ToArray() });
+        }
         public static void SendBossScore(Fighter f) { if (On && !NetSession.IsHost && f != null) S.Send(new MsgBossScore { Slot = (byte)f.Slot, Data = BossScore.PackOwner(f) }); }
         public static void SendMatchEnd(int winner, string awards) { if (On) S.Send(new MsgMatchEnd { Winner = (byte)(winner < 0 ? 255 : winner), Scores = Scores(), Awards = awards ?? "" }); }
 
@@ -591,8 +598,16 @@ namespace GungeonRounds.Net
                 }
                 case 40:
                 {
-                    if (NetSession.IsHost) break;
-                    var b = (MsgBossDamage)m; BossStage.UnpackDamage(b.Damage);
+                    var b = (MsgBossDamage)m;
+                    if (NetSession.IsHost)
+                    {
+                        // A client's forwarded hits go into the host's tally.
+                        var r = new PacketReader(b.Damage);
+                        int n = r.Count(r.ReadByte(), 5, 32, "boss damage");
+                        for (int i = 0; i < n; i++) { int slot = r.ReadByte(); BossStage.AddDamage(slot, r.ReadSingle()); }
+                        break;
+                    }
+                    BossStage.UnpackDamage(b.Damage);
                     BossIntroWatchdog.HostFighting();
                     break;
                 }

@@ -61,7 +61,7 @@ namespace GungeonRounds.Shop
 
         // A count through the curve: at least 1 when raw is positive, never above raw rounded up.
         public static int Count(float raw, float baseKnee)
-        { return raw <= 0f ? 0f : Mathf.Clamp(Mathf.RoundToInt(Curve(raw, baseKnee)), 1,
+        { return raw <= 0f ? 0 : Mathf.Clamp(Mathf.RoundToInt(Curve(raw, baseKnee)), 1,
             Mathf.Max(1, Mathf.CeilToInt(raw))); }
 
         // Bonus for copies past the first.

@@ -185,7 +185,7 @@ namespace GungeonRounds.Shop
         }
 
         // the host applies the action at once, a joiner sends it to the host
-        public static void Act(Fighter f, ShopAct act, int index)
+        public static void Act(Fighter f, ShopAct act, int index = 0)
         {
             if (f == null) return;
             if (NetSession.IsAuthority) Apply(f, act, index);
@@ -393,10 +393,10 @@ namespace GungeonRounds.Shop
             if (r.ReadBoolean())
             {
                 var o = new ShopOffer();
-                { int n = r.Count(r.ReadByte(), min:1, max:16, "shop cards");
+                { int n = r.Count(r.ReadByte(), minBytesEach:1, max:16, "shop cards");
                     // Entries past the local array are still read, which keeps the stream aligned.
                     for (int i = 0; i < n; i++) { var id = r.ReadString(); if (i < o.Cards.Length) o.Cards[i] = id.Length == 0 ? null : id; }}
-                { int n = r.Count(r.ReadByte(), min:4, max:16, "shop guns");
+                { int n = r.Count(r.ReadByte(), minBytesEach:4, max:16, "shop guns");
                     for (int i = 0; i < n; i++) { var id = r.ReadInt32(); if (i < o.Guns.Length) o.Guns[i] = id; }}
                 o.CardRerolls = r.ReadByte(); o.GunRerolls = r.ReadByte();
                 o.Tabbed = r.ReadSByte();
@@ -425,19 +425,19 @@ namespace GungeonRounds.Shop
         }
         public static void UnpackOwned(Fighter f, byte[] b)
         {
-            var r = new Net.PacketReader(b); r.Count(b != null ? b.Length : 0, min: 1, max: 8192, what: "owned");
+            var r = new Net.PacketReader(b); r.Count(b != null ? b.Length : 0, minBytesEach: 1, max: 8192, what: "owned");
             // Unpacking replaces owned state outright rather than merging it.
             f.Cards.Clear();
-            { int n = r.Count(r.ReadByte(), min:5, max:255, "owned cards"); for (int i = 0; i < n; i++) { var id = r.ReadString(); f.Cards[id] = r.ReadInt32(); }}
+            { int n = r.Count(r.ReadByte(), minBytesEach:5, max:255, "owned cards"); for (int i = 0; i < n; i++) { var id = r.ReadString(); f.Cards[id] = r.ReadInt32(); }}
             f.Guns.Clear();
-            { int n = r.Count(r.ReadByte(), min:4, max:255, "owned guns"); for (int i = 0; i < n; i++) f.Guns.Add(r.ReadInt32()); }
+            { int n = r.Count(r.ReadByte(), minBytesEach:4, max:255, "owned guns"); for (int i = 0; i < n; i++) f.Guns.Add(r.ReadInt32()); }
             f.RoundWins = r.ReadInt32(); f.TotalKills = r.ReadInt32();
             f.Keys = r.ReadByte(); f.FreeCards = r.ReadByte();
             f.Relics.Clear();
-            { int n = r.Count(r.ReadByte(), min:1, max:255, "owned relics"); for (int i = 0; i < n; i++) f.Relics.Add(r.ReadString()); }
+            { int n = r.Count(r.ReadByte(), minBytesEach:1, max:255, "owned relics"); for (int i = 0; i < n; i++) f.Relics.Add(r.ReadString()); }
             var tab = r.ReadString(); f.TabCard = tab.Length == 0 ? null : tab;
             f.TabGun = r.ReadInt32();
-            { int n = r.Count(r.ReadByte(), min:1, max:8, "relic choice"); if (n == 0) f.RelicChoice = null;
+            { int n = r.Count(r.ReadByte(), minBytesEach:1, max:8, "relic choice"); if (n == 0) f.RelicChoice = null;
                 else { f.RelicChoice = new string[n]; for (int i = 0; i < n; i++) { var id = r.ReadString(); f.RelicChoice[i] = id.Length == 0 ? null : id; } } }
             f.Bank = r.ReadInt32();
         }

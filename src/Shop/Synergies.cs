@@ -3,7 +3,6 @@ using GungeonRounds.Data;
 using GungeonRounds.Fighters;
 using GungeonRounds.Fx;
 using GungeonRounds.UI;
-using GungeonRounds.Vfx;
 using UnityEngine;
 
 namespace GungeonRounds.Shop

@@ -1,0 +1,378 @@
+// Stand-in for the host game's Dungeonator namespace (dungeon, cells, rooms, flow builder).
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace Dungeonator
+{
+    public enum CellType { WALL, FLOOR, PIT }
+
+    [Flags]
+    public enum CellTypes { WALL = 1, FLOOR = 2, PIT = 4 }
+
+    /// <summary>A floor: its cell grid and rooms, built by GameManager from a flow.</summary>
+    public class Dungeon : MonoBehaviour
+    {
+        public DungeonData data;
+        public SemioticDungeonGenSettings PatternSettings;
+        public GameObject sharedSettingsPrefabObject;
+        public DungeonSharedSettings sharedSettingsPrefab = new DungeonSharedSettings();
+        public string DungeonFloorName = "";
+        public tk2dTileMap MainTilemap;
+
+        private TK2DDungeonAssembler assembler = new TK2DDungeonAssembler();
+        private tk2dTileMap m_tilemap;
+
+        public void RebuildTilemap(tk2dTileMap targetTilemap)
+        {
+        }
+
+        /// <summary>Builds this floor's grid from the flow: one rectangular room of floor cells per
+        /// node, laid out left to right in flow order (children above their parent's row), each joined to
+        /// its parent by a corridor of floor cells.</summary>
+        internal void BuildFromFlow(DungeonFlow flow)
+        {
+            var nodes = flow != null ? flow.AllNodes : new List<DungeonFlowNode>();
+            var order = new List<DungeonFlowNode>();
+            if (flow != null && flow.FirstNode != null) Walk(flow, flow.FirstNode, order);
+            foreach (var n in nodes) if (!order.Contains(n)) order.Add(n);
+            if (order.Count == 0) order.Add(null);
+
+            const int gap = 6, margin = 4;
+            var sizes = new List<IntVector2>();
+            foreach (var n in order)
+                sizes.Add(n != null && n.roomCategory == PrototypeDungeonRoom.RoomCategory.BOSS ? new IntVector2(26, 22) : new IntVector2(16, 14));
+            int width = margin;
+            int height = 0;
+            foreach (var s in sizes) { width += s.x + gap; height = Math.Max(height, s.y); }
+            width += margin;
+            height += 2 * margin;
+
+            data = new DungeonData(width, height);
+            m_tilemap = MainTilemap = new GameObject("Tilemap").AddComponent<tk2dTileMap>();
+            m_tilemap.transform.parent = transform;
+            m_tilemap.width = width;
+            m_tilemap.height = height;
+
+            int x = margin;
+            RoomHandler prev = null;
+            var byNode = new Dictionary<DungeonFlowNode, RoomHandler>();
+            for (int i = 0; i < order.Count; i++)
+            {
+                var n = order[i];
+                var size = sizes[i];
+                var area = new CellArea(new IntVector2(x, margin), size);
+                area.prototypeRoom = n != null ? n.overrideExactRoom : null;
+                area.PrototypeRoomCategory = n != null ? n.roomCategory : PrototypeDungeonRoom.RoomCategory.NORMAL;
+                area.PrototypeRoomName = n != null && n.overrideExactRoom ? n.overrideExactRoom.name : (n != null ? n.guidAsString : "room") + "_" + i;
+                var room = new RoomHandler(area);
+                room.hierarchyParent = new GameObject("Room " + area.PrototypeRoomName).transform;
+                room.hierarchyParent.parent = transform;
+                data.rooms.Add(room);
+                for (int cx = 0; cx < size.x; cx++)
+                    for (int cy = 0; cy < size.y; cy++)
+                    {
+                        bool edge = cx == 0 || cy == 0 || cx == size.x - 1 || cy == size.y - 1;
+                        var c = data.cellData[x + cx][margin + cy];
+                        c.type = edge ? CellType.WALL : CellType.FLOOR;
+                        c.parentRoom = room;
+                        c.parentArea = area;
+                        if (!edge) room.Cells.Add(c.position);
+                    }
+                if (n != null) byNode[n] = room;
+                RoomHandler parent = null;
+                if (n != null && !string.IsNullOrEmpty(n.parentNodeGuid))
+                {
+                    var pn = flow.GetNodeFromGuid(n.parentNodeGuid);
+                    if (pn != null) byNode.TryGetValue(pn, out parent);
+                }
+                if (parent == null) parent = prev;
+                if (parent != null) Connect(parent, room);
+                prev = room;
+                x += size.x + gap;
+            }
+            // The loop links of the flow get a corridor of their own.
+            foreach (var n in order)
+            {
+                if (n == null || string.IsNullOrEmpty(n.loopTargetNodeGuid)) continue;
+                var t = flow.GetNodeFromGuid(n.loopTargetNodeGuid);
+                RoomHandler a, b;
+                if (t != null && byNode.TryGetValue(n, out a) && byNode.TryGetValue(t, out b)) Connect(a, b);
+            }
+        }
+
+        private static void Walk(DungeonFlow flow, DungeonFlowNode n, List<DungeonFlowNode> order)
+        {
+            if (order.Contains(n)) return;
+            order.Add(n);
+            foreach (var c in flow.GetNodeChildrenToBuild(n)) Walk(flow, c, order);
+        }
+
+        /// <summary>A corridor three cells wide: straight across for neighbours in the row, otherwise
+        /// down out of the first room, along the margin below all rooms, and up into the second.</summary>
+        private void Connect(RoomHandler a, RoomHandler b)
+        {
+            var ca = a.GetCenterCell();
+            var cb = b.GetCenterCell();
+            int ia = data.rooms.IndexOf(a), ib = data.rooms.IndexOf(b);
+            if (Math.Abs(ia - ib) == 1)
+            {
+                int y = Math.Min(ca.y, cb.y);
+                for (int xx = Math.Min(ca.x, cb.x); xx <= Math.Max(ca.x, cb.x); xx++)
+                    for (int dy = -1; dy <= 1; dy++)
+                        Open(xx, y + dy, Math.Abs(xx - ca.x) < Math.Abs(xx - cb.x) ? a : b);
+            }
+            else
+            {
+                const int low = 2;
+                for (int yy = low; yy <= ca.y; yy++)
+                    for (int dx = -1; dx <= 1; dx++) Open(ca.x + dx, yy, a);
+                for (int yy = low; yy <= cb.y; yy++)
+                    for (int dx = -1; dx <= 1; dx++) Open(cb.x + dx, yy, b);
+                for (int xx = Math.Min(ca.x, cb.x); xx <= Math.Max(ca.x, cb.x); xx++)
+                    for (int dy = -1; dy <= 1; dy++)
+                        Open(xx, low + dy, Math.Abs(xx - ca.x) < Math.Abs(xx - cb.x) ? a : b);
+            }
+            a.connectedRooms.Add(b);
+            b.connectedRooms.Add(a);
+        }
+
+        private void Open(int x, int y, RoomHandler owner)
+        {
+            if (!data.CheckInBounds(x, y)) return;
+            var c = data.cellData[x][y];
+            if (c.type == CellType.FLOOR) return;
+            c.type = CellType.FLOOR;
+            if (c.parentRoom == null) { c.parentRoom = owner; c.parentArea = owner.area; }
+            if (!c.parentRoom.Cells.Contains(c.position)) c.parentRoom.Cells.Add(c.position);
+        }
+    }
+
+    public class DungeonData
+    {
+        public CellData[][] cellData;
+        public List<RoomHandler> rooms = new List<RoomHandler>();
+
+        public DungeonData(int width, int height)
+        {
+            cellData = new CellData[width][];
+            for (int x = 0; x < width; x++)
+            {
+                cellData[x] = new CellData[height];
+                for (int y = 0; y < height; y++) cellData[x][y] = new CellData(x, y);
+            }
+        }
+
+        public int Width { get { return cellData.Length; } }
+        public int Height { get { return cellData.Length > 0 ? cellData[0].Length : 0; } }
+
+        public CellData this[IntVector2 key]
+        {
+            get { return CheckInBounds(key) ? cellData[key.x][key.y] : null; }
+        }
+
+        public CellData this[int x, int y]
+        {
+            get { return CheckInBounds(x, y) ? cellData[x][y] : null; }
+        }
+
+        public bool CheckInBounds(int x, int y) { return x >= 0 && y >= 0 && x < Width && y < Height; }
+        public bool CheckInBounds(IntVector2 p) { return CheckInBounds(p.x, p.y); }
+        public bool CheckInBounds(IntVector2 p, int thresh) { return p.x >= thresh && p.y >= thresh && p.x < Width - thresh && p.y < Height - thresh; }
+    }
+
+    public class CellData
+    {
+        public IntVector2 position;
+        public CellType type = CellType.WALL;
+        public RoomHandler parentRoom;
+        public CellArea parentArea;
+        public bool isOccupied;
+        public bool isSecretRoomCell;
+        public bool fallingPrevented;
+        public bool hasBeenGenerated;
+        public bool HasCachedPhysicsTile;
+        public PhysicsTile CachedPhysicsTile;
+
+        public CellData(int x, int y)
+        {
+            position = new IntVector2(x, y);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public PrototypeRoomPitEntry.PitBorderType GetPitBorderType(TileIndexGrid grid) { return PrototypeRoomPitEntry.PitBorderType.FLAT; }
+    }
+
+    /// <summary>The tile a cell gives the physics; the stand-in only keeps the reference.</summary>
+    public class PhysicsTile
+    {
+    }
+
+    public class CellArea
+    {
+        public IntVector2 basePosition;
+        public IntVector2 dimensions;
+        public bool IsProceduralRoom;
+        public PrototypeDungeonRoom prototypeRoom;
+        public string PrototypeRoomName = "";
+        public PrototypeDungeonRoom.RoomCategory PrototypeRoomCategory;
+
+        public CellArea(IntVector2 pos, IntVector2 dim)
+        {
+            basePosition = pos;
+            dimensions = dim;
+        }
+
+        public Vector2 Center { get { return new Vector2(basePosition.x + dimensions.x / 2f, basePosition.y + dimensions.y / 2f); } }
+    }
+
+    public class RoomHandler
+    {
+        public enum VisibilityStatus { OBSCURED, VISITED, CURRENT, REOBSCURED }
+        public enum ActiveEnemyType { All, RoomClear }
+
+        public CellArea area;
+        public List<IntVector2> Cells = new List<IntVector2>();
+        public List<RoomHandler> connectedRooms = new List<RoomHandler>();
+        public VisibilityStatus visibility = VisibilityStatus.OBSCURED;
+        public bool RevealedOnMap;
+        public bool ForcedActiveState;
+        public Transform hierarchyParent;
+        public tk2dTileMap OverrideTilemap;
+
+        private VisibilityStatus m_overrideVisibility = VisibilityStatus.OBSCURED;
+        private readonly List<IPlayerInteractable> m_interactables = new List<IPlayerInteractable>();
+        private readonly List<AIActor> m_activeEnemies = new List<AIActor>();
+
+        public RoomHandler(CellArea area)
+        {
+            this.area = area;
+        }
+
+        public VisibilityStatus OverrideVisibility
+        {
+            get { return m_overrideVisibility; }
+            set { m_overrideVisibility = value; visibility = value; }
+        }
+
+        public string GetRoomName() { return area != null ? area.PrototypeRoomName : null; }
+
+        public IntVector2 GetCenterCell()
+        {
+            return new IntVector2(area.basePosition.x + area.dimensions.x / 2, area.basePosition.y + area.dimensions.y / 2);
+        }
+
+        public bool ContainsPosition(IntVector2 p)
+        {
+            return p.x >= area.basePosition.x && p.y >= area.basePosition.y
+                && p.x < area.basePosition.x + area.dimensions.x && p.y < area.basePosition.y + area.dimensions.y;
+        }
+
+        /// <summary>Living enemies spawned into this room.</summary>
+        public List<AIActor> GetActiveEnemies(ActiveEnemyType type)
+        {
+            m_activeEnemies.RemoveAll(a => a == null);
+            return new List<AIActor>(m_activeEnemies);
+        }
+
+        public void RegisterEnemy(AIActor enemy)
+        {
+            if (enemy != null && !m_activeEnemies.Contains(enemy)) m_activeEnemies.Add(enemy);
+        }
+
+        public void DeregisterEnemy(AIActor enemy)
+        {
+            m_activeEnemies.Remove(enemy);
+        }
+
+        public void ClearReinforcementLayers() { }
+
+        public bool IsRegistered(IPlayerInteractable ixable) { return m_interactables.Contains(ixable); }
+        public void RegisterInteractable(IPlayerInteractable ixable) { if (!m_interactables.Contains(ixable)) m_interactables.Add(ixable); }
+        public void DeregisterInteractable(IPlayerInteractable ixable) { m_interactables.Remove(ixable); }
+
+        public void SetRoomActive(bool active) { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnBecameVisible(PlayerController p)
+        {
+            visibility = VisibilityStatus.CURRENT;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnBecameInvisible(PlayerController p)
+        {
+            visibility = VisibilityStatus.VISITED;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void PlayerEnter(PlayerController p)
+        {
+            OnBecameVisible(p);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SealRoom()
+        {
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void HandleRoomClearReward()
+        {
+        }
+    }
+
+    /// <summary>The flow builder; the stand-in's GameManager calls it while a flow is built.</summary>
+    public class LoopFlowBuilder
+    {
+        public DungeonFlow flow;
+
+        public LoopFlowBuilder(DungeonFlow flow)
+        {
+            this.flow = flow;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void AttachPregeneratedInjectionData()
+        {
+        }
+
+        /// <summary>Runs the generation steps the mod hooks (injections, prerequisites).</summary>
+        public void Build()
+        {
+            AttachPregeneratedInjectionData();
+            if (flow == null) return;
+            foreach (var n in flow.AllNodes)
+                if (n.overrideExactRoom != null && n.overrideExactRoom.prerequisites != null)
+                    foreach (var p in n.overrideExactRoom.prerequisites) p.CheckConditionsFulfilled();
+        }
+    }
+}
+
+public static class DungeonExtensions
+{
+    /// <summary>The room whose cell holds this position, or null.</summary>
+    public static Dungeonator.RoomHandler GetAbsoluteRoom(this Vector3 position)
+    {
+        return ((Vector2)position).GetAbsoluteRoom();
+    }
+
+    public static Dungeonator.RoomHandler GetAbsoluteRoom(this Vector2 position)
+    {
+        if (!GameManager.HasInstance || GameManager.Instance.Dungeon == null || GameManager.Instance.Dungeon.data == null) return null;
+        var c = GameManager.Instance.Dungeon.data[position.ToIntVector2()];
+        return c != null ? c.parentRoom : null;
+    }
+}
+
+namespace Pathfinding
+{
+    /// <summary>The enemies' path finder; the stand-in only takes the dirty flags.</summary>
+    public class Pathfinder : MonoBehaviour
+    {
+        public static Pathfinder Instance;
+
+        public void FlagRoomAsDirty(Dungeonator.RoomHandler room) { }
+    }
+}

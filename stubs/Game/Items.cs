@@ -1,0 +1,316 @@
+// Stand-in for the host game's items: pickups, guns and the gun inventory, player stats, the pickup database.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public enum GunClass { NONE, PISTOL, SHOTGUN, FULLAUTO, RIFLE, BEAM, POISON, FIRE, ICE, CHARM, EXPLOSIVE, SILLY, SHITTY, CHARGE }
+
+/// <summary>Something a player can pick up; every pickup has an id in the database.</summary>
+public class PickupObject : BraveBehaviour
+{
+    public enum ItemQuality { EXCLUDED = -100, SPECIAL = -50, COMMON = 0, D = 1, C = 2, B = 3, A = 4, S = 5 }
+
+    public int PickupObjectId = -1;
+    public ItemQuality quality = ItemQuality.D;
+    public string itemName = "";
+    public bool CanBeDropped = true;
+    public bool CanBeSold = true;
+
+    public string DisplayName { get { return string.IsNullOrEmpty(itemName) ? name : itemName; } }
+    public string EncounterNameOrDisplayName { get { return DisplayName; } }
+
+    public virtual void Pickup(PlayerController player)
+    {
+    }
+}
+
+public class PassiveItem : PickupObject
+{
+    public StatModifier[] passiveStatModifiers = new StatModifier[0];
+}
+
+public class PlayerItem : PickupObject
+{
+}
+
+/// <summary>An active item that places an object (a decoy, a turret).</summary>
+public class SpawnObjectPlayerItem : PlayerItem
+{
+    public GameObject objectToSpawn;
+}
+
+/// <summary>A decoy that enemies shoot at instead of the player.</summary>
+public class Decoy : BraveBehaviour
+{
+    public float DeathExplosionTimer = -1f;
+}
+
+/// <summary>A passive item that bats bullets back.</summary>
+public class PassiveReflectItem : PassiveItem
+{
+    /// <summary>Turns a projectile around for a new owner, sped up and scaled.</summary>
+    public static void ReflectBullet(Projectile p, bool retargetReflectedBullet, GameActor newOwner, float minReflectedBulletSpeed, float scaleModifier = 1f, float damageModifier = 1f, float spread = 0f)
+    {
+        if (p == null) return;
+        p.Reflect(newOwner);
+        p.Direction = -p.Direction;
+        if (spread != 0f) p.Direction = BraveMathCollege.DegreesToVector(p.Direction.ToAngle() + UnityEngine.Random.Range(-spread, spread), 1f);
+        p.baseData.speed = Mathf.Max(p.baseData.speed, minReflectedBulletSpeed);
+        p.baseData.damage *= damageModifier;
+        p.UpdateSpeed();
+        p.ResetDistance();
+        if (scaleModifier != 1f) p.RuntimeUpdateScale(scaleModifier);
+    }
+}
+
+/// <summary>Money on the floor: a player who walks over it takes it.</summary>
+public class CurrencyPickup : PickupObject
+{
+    public int currencyValue = 1;
+    public bool IsMetaCurrency;
+    public bool PreventPickup;
+
+    private void Update()
+    {
+        if (PreventPickup || !GameManager.HasInstance) return;
+        Vector2 at = transform.position;
+        foreach (var p in GameManager.Instance.AllPlayers)
+        {
+            if (!p || (p.CenterPosition - at).sqrMagnitude > 1f) continue;
+            Pickup(p);
+            return;
+        }
+    }
+
+    public override void Pickup(PlayerController player)
+    {
+        if (player.carriedConsumables != null) player.carriedConsumables.Currency += currencyValue;
+        Destroy(gameObject);
+    }
+}
+
+/// <summary>A key on the floor.</summary>
+public class KeyBulletPickup : PickupObject
+{
+    public bool IsRatKey;
+
+    private void Update()
+    {
+        if (!GameManager.HasInstance) return;
+        Vector2 at = transform.position;
+        foreach (var p in GameManager.Instance.AllPlayers)
+        {
+            if (!p || (p.CenterPosition - at).sqrMagnitude > 1f) continue;
+            Pickup(p);
+            return;
+        }
+    }
+
+    public override void Pickup(PlayerController player)
+    {
+        if (player.carriedConsumables != null) player.carriedConsumables.KeyBullets++;
+        Destroy(gameObject);
+    }
+}
+
+/// <summary>Pulls a pickup toward the nearest player; the stand-in leaves it where it is.</summary>
+public class PickupMover : BraveBehaviour
+{
+    public float acceleration = 10f;
+    public float maxSpeed = 15f;
+}
+
+/// <summary>An object that may be cleaned up when too many are around.</summary>
+public class EphemeralObject : BraveBehaviour
+{
+    public enum EphemeralPriority { Critical, Important, Middling, Minor, Ephemeral }
+
+    public EphemeralPriority Priority = EphemeralPriority.Middling;
+}
+
+/// <summary>Loose debris: flies out when triggered and slows to a stop.</summary>
+public class DebrisObject : EphemeralObject
+{
+    public bool shouldUseSRBMotion;
+    public float angularVelocity;
+    public bool canRotate = true;
+    public bool PreventFallingInPits;
+    public bool IsPickupObject;
+
+    private Vector2 m_velocity;
+    private bool m_triggered;
+
+    private void Start()
+    {
+        StaticReferenceManager.AllDebris.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        StaticReferenceManager.AllDebris.Remove(this);
+    }
+
+    public void Trigger(Vector3 startingForce, float startingHeight, float angularVelocityModifier = 1f)
+    {
+        m_velocity = startingForce;
+        m_triggered = true;
+    }
+
+    private void Update()
+    {
+        if (!m_triggered) return;
+        float dt = BraveTime.DeltaTime;
+        transform.position += (Vector3)(m_velocity * dt);
+        m_velocity = Vector2.MoveTowards(m_velocity, Vector2.zero, 6f * dt);
+        if (m_velocity == Vector2.zero) m_triggered = false;
+    }
+}
+
+/// <summary>Loot effects; the stand-in shows none.</summary>
+public static class LootEngine
+{
+    public static void DoDefaultItemPoof(Vector2 worldPosition, bool isSynergyPoof = false, bool isLargePoof = false)
+    {
+    }
+
+    public static void DoDefaultPurplePoof(Vector2 worldPosition, bool ignoreTimeScale = false)
+    {
+    }
+
+    public static DebrisObject SpawnItem(GameObject item, Vector3 spawnPosition, Vector2 spawnDirection, float force, bool invalidUntilGrounded = true, bool doDefaultItemPoof = false, bool disablePostprocessing = false)
+    {
+        var go = (GameObject)UnityEngine.Object.Instantiate(item, spawnPosition, Quaternion.identity);
+        var d = go.GetComponent<DebrisObject>() ?? go.AddComponent<DebrisObject>();
+        d.Trigger(spawnDirection.normalized * force, 0.5f, 1f);
+        return d;
+    }
+}
+
+/// <summary>Something a player can use by walking up to it.</summary>
+public interface IPlayerInteractable
+{
+    float GetDistanceToPoint(Vector2 point);
+    void Interact(PlayerController interactor);
+}
+
+/// <summary>A chest: spawned in a room, opened with a key.</summary>
+public class Chest : BraveBehaviour, IPlayerInteractable
+{
+    public string openAnimName = "open";
+    public bool pickedUp;
+    public bool IsLocked = true;
+    public bool IsOpen;
+    public bool IsMimic;
+    public PickupObject.ItemQuality ChestQuality = PickupObject.ItemQuality.D;
+
+    private Dungeonator.RoomHandler m_room;
+    private bool m_onMinimap;
+
+    private void Start()
+    {
+        if (!StaticReferenceManager.AllChests.Contains(this)) StaticReferenceManager.AllChests.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        StaticReferenceManager.AllChests.Remove(this);
+    }
+
+    /// <summary>Places a copy of the chest prefab on the cell and registers it with the room.</summary>
+    public static Chest Spawn(Chest chestPrefab, IntVector2 basePosition, Dungeonator.RoomHandler room, bool ignoreWeightChecks = false)
+    {
+        if (chestPrefab == null) return null;
+        var go = (GameObject)UnityEngine.Object.Instantiate(chestPrefab.gameObject, basePosition.ToCenterVector2(), Quaternion.identity);
+        go.SetActive(true);
+        var c = go.GetComponent<Chest>();
+        c.m_room = room;
+        if (room != null) room.RegisterInteractable(c);
+        if (!StaticReferenceManager.AllChests.Contains(c)) StaticReferenceManager.AllChests.Add(c);
+        return c;
+    }
+
+    public float GetDistanceToPoint(Vector2 point)
+    {
+        return Vector2.Distance(point, transform.position);
+    }
+
+    /// <summary>A player opens the chest: a key is spent unless unlocked.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Interact(PlayerController player)
+    {
+        if (IsOpen || pickedUp) return;
+        if (IsLocked)
+        {
+            if (player == null || player.carriedConsumables == null || player.carriedConsumables.KeyBullets <= 0) return;
+            player.carriedConsumables.KeyBullets--;
+            IsLocked = false;
+        }
+        Open(player);
+    }
+
+    private void Open(PlayerController player)
+    {
+        IsOpen = true;
+        var anim = spriteAnimator;
+        if (anim && !string.IsNullOrEmpty(openAnimName)) anim.Play(openAnimName);
+        if (m_room != null) m_room.DeregisterInteractable(this);
+        DeregisterChestOnMinimap();
+    }
+
+    public void ForceUnlock()
+    {
+        IsLocked = false;
+    }
+
+    public void ForceOpen(PlayerController player)
+    {
+        IsLocked = false;
+        Open(player);
+    }
+
+    public void RegisterChestOnMinimap(Dungeonator.RoomHandler r)
+    {
+        m_room = r;
+        m_onMinimap = true;
+    }
+
+    public void DeregisterChestOnMinimap()
+    {
+        m_onMinimap = false;
+    }
+}
+
+/// <summary>The chest prefabs by quality.</summary>
+public class RewardManager
+{
+    public Chest D_Chest;
+    public Chest C_Chest;
+    public Chest B_Chest;
+    public Chest A_Chest;
+    public Chest S_Chest;
+}
+
+/// <summary>Every pickup by id; the stand-in serves a gun for any id asked for.</summary>
+public class PickupObjectDatabase
+{
+    private static PickupObjectDatabase m_instance;
+
+    public List<PickupObject> Objects = new List<PickupObject>();
+
+    public static PickupObjectDatabase Instance
+    {
+        get { if (m_instance == null) m_instance = new PickupObjectDatabase(); return m_instance; }
+    }
+
+    public static PickupObject GetById(int id)
+    {
+        if (id < 0 || id > 100000) return null;
+        var db = Instance;
+        while (db.Objects.Count <= id) db.Objects.Add(null);
+        if (!db.Objects[id]) db.Objects[id] = ActorPrefabs.MakeGun(id);
+        return db.Objects[id];
+    }
+
+    public static Gun GetRandomGun() { return GetById(UnityEngine.Random.Range(1, 200)) as Gun; }
+}
