@@ -24,6 +24,7 @@ public class BraveBehaviour : MonoBehaviour
     public Projectile projectile { get { return GetComponent<Projectile>(); } }
     public MajorBreakable majorBreakable { get { return GetComponent<MajorBreakable>(); } }
     public DebrisObject debris { get { return GetComponent<DebrisObject>(); } }
+    public Renderer renderer { get { return GetComponent<Renderer>(); } }
 
     /// <summary>Stand-in only: a body's world centre, from its rigidbody or its transform.</summary>
     internal Vector2 BodyCenter
@@ -111,6 +112,8 @@ public class GameActor : BraveBehaviour
     public bool IsStealthed { get { return m_isStealthed.Value; } }
     public bool IsFalling { get { return m_isFalling; } }
     public float FreezeAmount;
+    public bool IsFrozen { get { return FreezeAmount >= 100f; } }
+    public virtual Gun CurrentGun { get { return null; } }
 
     /// <summary>Copies of a prefab get states of their own.</summary>
     protected virtual void Awake()
@@ -173,6 +176,7 @@ public class GameActor : BraveBehaviour
     public virtual void Update()
     {
         float dt = BraveTime.DeltaTime;
+        if (SuppressEffectUpdatesFor(this)) { HandlePitChecks(); return; }
         for (int i = m_activeEffects.Count - 1; i >= 0; i--)
         {
             var e = m_activeEffects[i];
@@ -185,6 +189,12 @@ public class GameActor : BraveBehaviour
         }
         if (FreezeAmount > 0f) FreezeAmount = Mathf.Max(0f, FreezeAmount - 10f * dt);
         HandlePitChecks();
+    }
+
+    private static bool SuppressEffectUpdatesFor(GameActor a)
+    {
+        var p = a as PlayerController;
+        return p != null && p.SuppressEffectUpdates;
     }
 
     /// <summary>A walking body over a pit cell falls.</summary>
@@ -357,7 +367,12 @@ public class PlayerController : GameActor
     }
     private PlayerInputState m_inputState = PlayerInputState.AllInput;
 
-    public Gun CurrentGun { get { return inventory != null ? inventory.CurrentGun : null; } }
+    public override Gun CurrentGun { get { return inventory != null ? inventory.CurrentGun : null; } }
+    public Vector2 knockbackComponent;
+    public Vector2 immutableKnockbackComponent;
+    public bool SuppressEffectUpdates;
+    public bool IsInputOverridden { get { return m_disableInput.Value; } }
+    public bool AcceptingAnyInput { get { return CurrentInputState != PlayerInputState.NoInput; } }
     public bool IsDodgeRolling { get { return m_rollElapsed >= 0f; } }
     public bool IsFiring { get { return m_isFiring; } }
     public bool IsGhost;
@@ -421,7 +436,8 @@ public class PlayerController : GameActor
             vel = (CurrentInputState == PlayerInputState.NoMovement || CurrentInputState == PlayerInputState.NoInput) ? Vector2.zero : move * speed;
         }
         var kb = knockbackDoer;
-        if (kb) vel += kb.TickVelocity(dt);
+        knockbackComponent = kb ? kb.TickVelocity(dt) : Vector2.zero;
+        vel += knockbackComponent + immutableKnockbackComponent;
         vel += ImpartedVelocity;
         ImpartedVelocity = Vector2.zero;
         var rb = specRigidbody;
@@ -638,7 +654,10 @@ public class PlayerController : GameActor
     public float CurrentGunAngle { get { return m_currentGunAngle; } }
 }
 
-/// <summary>One button of a player's controls; the host's input script presses and releases it.</summary>
+/// <summary>
+/// One button of a player's controls. The host presses it between frames with SetPressed(true/false)
+/// (held) or Tap() (one frame); it counts as pressed from the next frame.
+/// </summary>
 public class PlayerAction
 {
     public readonly string Name;
@@ -651,7 +670,7 @@ public class PlayerAction
         Name = name;
     }
 
-    public bool IsPressed { get { return m_down && (!m_tap || m_downFrame == Time.frameCount); } }
+    public bool IsPressed { get { return m_down && Time.frameCount >= m_downFrame && (!m_tap || m_downFrame == Time.frameCount); } }
     public bool WasPressed { get { return m_down && m_downFrame == Time.frameCount; } }
     public bool WasReleased { get { return false; } }
     public bool State { get { return IsPressed; } }
@@ -659,17 +678,17 @@ public class PlayerAction
     /// <summary>Stand-in only: holds the button down (true) or lets it go (false).</summary>
     public void SetPressed(bool down)
     {
-        if (down && !m_down) m_downFrame = Time.frameCount;
+        if (down && !m_down) m_downFrame = Time.frameCount + 1;
         m_down = down;
         m_tap = false;
     }
 
-    /// <summary>Stand-in only: presses the button for this frame alone.</summary>
+    /// <summary>Stand-in only: presses the button for the next frame alone.</summary>
     public void Tap()
     {
         m_down = true;
         m_tap = true;
-        m_downFrame = Time.frameCount;
+        m_downFrame = Time.frameCount + 1;
     }
 }
 
@@ -690,7 +709,12 @@ public class GungeonActions
     public PlayerAction GunDownAction = new PlayerAction("Gun Down");
 }
 
-/// <summary>A player's input: the host's script sets the move vector, the aim point and the actions.</summary>
+/// <summary>
+/// A player's input. The host sets it between frames: MoveVector (each axis -1..1), AimPoint (a world
+/// point), and the ActiveActions buttons (ShootAction held for fire, DodgeRollAction, ReloadAction,
+/// BlankAction, InteractAction, DropItemAction for the taunt, MapAction, PauseAction tapped).
+/// PlayerController.HandlePlayerInput reads it each frame.
+/// </summary>
 public class BraveInput
 {
     private static readonly Dictionary<int, BraveInput> s_instances = new Dictionary<int, BraveInput>();

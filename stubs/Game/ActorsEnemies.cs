@@ -461,6 +461,14 @@ public class InfinilichDeathController : BraveBehaviour
     }
 }
 
+/// <summary>Spawns enemies when its enemy dies; the stand-in spawns none.</summary>
+public class SpawnEnemyOnDeath : BraveBehaviour
+{
+    public float chanceToSpawn = 1f;
+    public float guaranteedSpawnGenerations;
+    public List<string> enemyGuidsToSpawn = new List<string>();
+}
+
 public class SuperReaperController : BraveBehaviour
 {
     public static bool PreventShooting;
@@ -486,16 +494,20 @@ public class EnemyDatabase
 public static class StaticReferenceManager
 {
     public static List<AIActor> AllEnemies = new List<AIActor>();
-    public static List<Projectile> AllProjectiles = new List<Projectile>();
+    private static readonly List<Projectile> s_projectiles = new List<Projectile>();
+    public static readonly System.Collections.ObjectModel.ReadOnlyCollection<Projectile> AllProjectiles = s_projectiles.AsReadOnly();
     public static List<Chest> AllChests = new List<Chest>();
     public static List<DeadlyDeadlyGoopManager> AllGoops = new List<DeadlyDeadlyGoopManager>();
     public static List<DebrisObject> AllDebris = new List<DebrisObject>();
     public static List<MajorBreakable> AllMajorBreakables = new List<MajorBreakable>();
 
+    internal static void AddProjectile(Projectile p) { if (!s_projectiles.Contains(p)) s_projectiles.Add(p); }
+    internal static void RemoveProjectile(Projectile p) { s_projectiles.Remove(p); }
+
     public static void ClearStaticPerLevelData()
     {
         AllEnemies.Clear();
-        AllProjectiles.Clear();
+        s_projectiles.Clear();
         AllChests.Clear();
         AllGoops.Clear();
         AllDebris.Clear();

@@ -180,13 +180,13 @@ public class Projectile : BraveBehaviour
     private void Start()
     {
         m_started = true;
-        if (!StaticReferenceManager.AllProjectiles.Contains(this)) StaticReferenceManager.AllProjectiles.Add(this);
+        StaticReferenceManager.AddProjectile(this);
         if (m_currentSpeed <= 0f) m_currentSpeed = baseData.speed;
     }
 
     private void OnDestroy()
     {
-        StaticReferenceManager.AllProjectiles.Remove(this);
+        StaticReferenceManager.RemoveProjectile(this);
     }
 
     /// <summary>Gives the projectile an owner after it was made.</summary>
@@ -339,7 +339,7 @@ public class Projectile : BraveBehaviour
         if (em != null && em.doExplosion && em.explosionData != null)
             Exploder.Explode(transform.position, em.explosionData, Vector2.zero, null, false, CoreDamageTypes.None, false);
         if (OnDestruction != null) OnDestruction(this);
-        StaticReferenceManager.AllProjectiles.Remove(this);
+        StaticReferenceManager.RemoveProjectile(this);
         Destroy(gameObject);
     }
 
@@ -348,7 +348,7 @@ public class Projectile : BraveBehaviour
         if (m_destroyed) return;
         m_destroyed = true;
         if (OnDestruction != null) OnDestruction(this);
-        StaticReferenceManager.AllProjectiles.Remove(this);
+        StaticReferenceManager.RemoveProjectile(this);
         Destroy(gameObject);
     }
 

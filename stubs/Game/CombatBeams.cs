@@ -53,6 +53,8 @@ public class BasicBeamController : BeamController
     public float homingRadius;
     public float homingAngularVelocity;
     public float beamGrowSpeed = 40f;
+    public float ProjectileScale = 1f;
+    public float IgnoreTilesDistance = -1f;
     public bool IsReflected;
 
     private BeamState m_state = BeamState.Firing;
@@ -177,7 +179,7 @@ public class SilencerInstance : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void DestroyBulletsInRange(Vector2 centerPoint, float radius, bool destroysEnemyBullets, bool destroysPlayerBullets, PlayerController user = null, bool reflectsBullets = false, float? previousRadius = null, bool useCallback = false, Action<Projectile, float> callback = null)
     {
-        foreach (var p in StaticReferenceManager.AllProjectiles.ToArray())
+        foreach (var p in new List<Projectile>(StaticReferenceManager.AllProjectiles))
         {
             if (!p) continue;
             bool playerShot = p.Owner is PlayerController;

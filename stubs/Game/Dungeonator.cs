@@ -16,7 +16,6 @@ namespace Dungeonator
     {
         public DungeonData data;
         public SemioticDungeonGenSettings PatternSettings;
-        public GameObject sharedSettingsPrefabObject;
         public DungeonSharedSettings sharedSettingsPrefab = new DungeonSharedSettings();
         public string DungeonFloorName = "";
         public tk2dTileMap MainTilemap;
@@ -28,9 +27,9 @@ namespace Dungeonator
         {
         }
 
-        /// <summary>Builds this floor's grid from the flow: one rectangular room of floor cells per
-        /// node, laid out left to right in flow order (children above their parent's row), each joined to
-        /// its parent by a corridor of floor cells.</summary>
+        /// <summary>Builds this floor's grid from the flow: one walled rectangular room of floor cells
+        /// per node, in a row from left to right in depth-first flow order (a boss room is bigger), each
+        /// joined to its parent and to its loop target by a corridor of floor cells.</summary>
         internal void BuildFromFlow(DungeonFlow flow)
         {
             var nodes = flow != null ? flow.AllNodes : new List<DungeonFlowNode>();
@@ -134,8 +133,6 @@ namespace Dungeonator
                     for (int dy = -1; dy <= 1; dy++)
                         Open(xx, low + dy, Math.Abs(xx - ca.x) < Math.Abs(xx - cb.x) ? a : b);
             }
-            a.connectedRooms.Add(b);
-            b.connectedRooms.Add(a);
         }
 
         private void Open(int x, int y, RoomHandler owner)
@@ -223,8 +220,6 @@ namespace Dungeonator
             basePosition = pos;
             dimensions = dim;
         }
-
-        public Vector2 Center { get { return new Vector2(basePosition.x + dimensions.x / 2f, basePosition.y + dimensions.y / 2f); } }
     }
 
     public class RoomHandler
@@ -234,7 +229,6 @@ namespace Dungeonator
 
         public CellArea area;
         public List<IntVector2> Cells = new List<IntVector2>();
-        public List<RoomHandler> connectedRooms = new List<RoomHandler>();
         public VisibilityStatus visibility = VisibilityStatus.OBSCURED;
         public bool RevealedOnMap;
         public bool ForcedActiveState;

@@ -13,7 +13,7 @@ public class GameManager : MonoBehaviour
     public enum GameType { SINGLE_PLAYER, COOP_2_PLAYER }
     public enum GameMode { NORMAL, SHORTCUT, BOSSRUSH, SUPERBOSSRUSH }
 
-    public const string TitleScene = "tt_foyer";
+    private const string TitleScene = "tt_foyer";
 
     private static GameManager mr_manager;
     private static GameOptions m_options;
@@ -58,7 +58,6 @@ public class GameManager : MonoBehaviour
     public PlayerController[] AllPlayers { get { return m_players; } }
     public bool IsLoadingLevel { get { return m_loadingLevel; } }
     public bool IsPaused { get { return m_paused; } }
-    public int CurrentRunSeed { get { return m_currentRunSeed; } }
 
     /// <summary>
     /// The host start calls this once: it creates GameManager.Instance and opens the title scene.
@@ -84,11 +83,6 @@ public class GameManager : MonoBehaviour
         mr_manager.OpenTitle();
     }
 
-    private void Awake()
-    {
-        if (mr_manager == null) mr_manager = this;
-    }
-
     private void OpenTitle()
     {
         EngineLoop.SetScene(TitleScene);
@@ -112,7 +106,6 @@ public class GameManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnApplicationFocus(bool focusStatus)
     {
-        if (!focusStatus && !IsLoadingLevel && PrimaryPlayer != null && !PreventPausing) Pause();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -121,12 +114,6 @@ public class GameManager : MonoBehaviour
         if (m_paused) return;
         m_paused = true;
         BraveTime.SetTimeScaleMultiplier(0f, gameObject);
-    }
-
-    public void Unpause()
-    {
-        if (m_preventUnpausing) return;
-        ForceUnpause();
     }
 
     public void ForceUnpause()
@@ -460,13 +447,7 @@ public static class AkSoundEngine
         return AKRESULT.AK_Success;
     }
 
-    public static AKRESULT SetRTPCValue(string in_pszRtpcName, float in_value)
-    {
-        return AKRESULT.AK_Success;
-    }
-
     public static void StopAll(GameObject in_gameObjectID) { }
-    public static void StopAll() { }
 }
 
 /// <summary>Game assets by path; the actor side registers its prefabs here.</summary>
@@ -540,14 +521,18 @@ public class DeadlyDeadlyGoopManager : MonoBehaviour
 
 public class ExplosionData
 {
+    public bool doDamage = true;
     public float damage;
+    public float damageRadius;
     public float damageToPlayer;
     public bool preventPlayerForce;
     public List<SpeculativeRigidbody> ignoreList = new List<SpeculativeRigidbody>();
 
     public void CopyFrom(ExplosionData source)
     {
+        doDamage = source.doDamage;
         damage = source.damage;
+        damageRadius = source.damageRadius;
         damageToPlayer = source.damageToPlayer;
         preventPlayerForce = source.preventPlayerForce;
         ignoreList = new List<SpeculativeRigidbody>(source.ignoreList);

@@ -10,7 +10,6 @@ public class tk2dBaseSprite : MonoBehaviour
 
     public SpriteMaterialOverrideMode OverrideMaterialMode;
     public float HeightOffGround;
-    public bool IsPerpendicular = true;
 
     private tk2dSpriteCollectionData collection;
     private int _spriteId;
@@ -79,11 +78,6 @@ public class tk2dBaseSprite : MonoBehaviour
         _spriteId = newSpriteId;
     }
 
-    public void SetSprite(int newSpriteId)
-    {
-        _spriteId = newSpriteId;
-    }
-
     public void ForceUpdateMaterial()
     {
         var def = CurrentSprite;
@@ -127,13 +121,6 @@ public class tk2dSprite : tk2dBaseSprite
 public class tk2dSpriteCollectionData : MonoBehaviour
 {
     public tk2dSpriteDefinition[] spriteDefinitions = new tk2dSpriteDefinition[0];
-
-    public int GetSpriteIdByName(string name)
-    {
-        for (int i = 0; i < spriteDefinitions.Length; i++)
-            if (spriteDefinitions[i] != null && spriteDefinitions[i].name == name) return i;
-        return -1;
-    }
 
     private static tk2dSpriteCollectionData s_blank;
 
@@ -273,14 +260,6 @@ public static class tk2dUtil
     public static GameObject CreateGameObject(string name) { return new GameObject(name); }
     public static T AddComponent<T>(GameObject go) where T : Component { return go.AddComponent<T>(); }
     public static Mesh CreateMesh() { return new Mesh(); }
-}
-
-/// <summary>Builds a chunk's mesh from its tile ids; the stand-in builds none.</summary>
-public static class ChunkBuilder
-{
-    public static void Build(tk2dTileMap tileMap, tk2dRuntime.TileMap.SpriteChunk chunk, bool useColor, bool skipPrefabs, int xOffset, int yOffset, tk2dRuntime.TileMap.LayerInfo layerData)
-    {
-    }
 }
 
 namespace tk2dRuntime.TileMap

@@ -11,7 +11,6 @@ public class dfControl : MonoBehaviour
 {
     public bool IsVisible = true;
     public Rect ScreenRect;
-    public string Text = "";
 
     public Rect GetScreenRect() { return ScreenRect; }
 }
@@ -49,7 +48,6 @@ public class GameUIRoot : MonoBehaviour
     }
 
     public void ShowCoreUI(string reason = "") { }
-    public void HideCoreUI(string reason = "") { }
     public void ToggleUICamera(bool value) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

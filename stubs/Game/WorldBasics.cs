@@ -14,22 +14,14 @@ public struct IntVector2 : IEquatable<IntVector2>
     }
 
     public static IntVector2 Zero { get { return new IntVector2(0, 0); } }
-    public static IntVector2 One { get { return new IntVector2(1, 1); } }
-    public static IntVector2 Up { get { return new IntVector2(0, 1); } }
-    public static IntVector2 Right { get { return new IntVector2(1, 0); } }
-    public static IntVector2 Down { get { return new IntVector2(0, -1); } }
-    public static IntVector2 Left { get { return new IntVector2(-1, 0); } }
 
     public int sqrMagnitude { get { return x * x + y * y; } }
 
     public Vector2 ToVector2() { return new Vector2(x, y); }
     public Vector2 ToCenterVector2() { return new Vector2(x + 0.5f, y + 0.5f); }
-    public Vector3 ToVector3() { return new Vector3(x, y, 0f); }
-    public Vector3 ToCenterVector3(float z) { return new Vector3(x + 0.5f, y + 0.5f, z); }
 
     public static IntVector2 operator +(IntVector2 a, IntVector2 b) { return new IntVector2(a.x + b.x, a.y + b.y); }
     public static IntVector2 operator -(IntVector2 a, IntVector2 b) { return new IntVector2(a.x - b.x, a.y - b.y); }
-    public static IntVector2 operator *(IntVector2 a, int s) { return new IntVector2(a.x * s, a.y * s); }
     public static bool operator ==(IntVector2 a, IntVector2 b) { return a.x == b.x && a.y == b.y; }
     public static bool operator !=(IntVector2 a, IntVector2 b) { return !(a == b); }
 
@@ -60,6 +52,14 @@ public static class Vector2Extensions
     }
 
     public static Vector3 ToVector3ZUp(this Vector2 v, float z = 0f)
+    {
+        return new Vector3(v.x, v.y, z);
+    }
+}
+
+public static class Vector3Extensions
+{
+    public static Vector3 WithZ(this Vector3 v, float z)
     {
         return new Vector3(v.x, v.y, z);
     }

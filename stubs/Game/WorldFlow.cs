@@ -190,8 +190,8 @@ public class SemioticDungeonGenSettings
 
 public class DungeonSharedSettings
 {
-    public ExplosionData DefaultExplosionData = new ExplosionData();
-    public ExplosionData DefaultSmallExplosionData = new ExplosionData();
+    public ExplosionData DefaultExplosionData = new ExplosionData { damage = 25f, damageRadius = 3.5f, damageToPlayer = 0.5f };
+    public ExplosionData DefaultSmallExplosionData = new ExplosionData { damage = 10f, damageRadius = 2f, damageToPlayer = 0.5f };
 
     /// <summary>One casing prefab (registered as "Casing" with BraveResources) per unit of money.</summary>
     public List<GameObject> GetCurrencyToDrop(int amountToDrop, bool isMetaCurrency = false, bool randomAmounts = false)

@@ -23,6 +23,9 @@ public static class Program
         string gameDir = Environment.GetEnvironmentVariable("GR_GAME_DIR");
         if (!string.IsNullOrEmpty(gameDir))
         {
+            // Made absolute first, so the loader's paths still find it from inside.
+            gameDir = Path.GetFullPath(gameDir);
+            Environment.SetEnvironmentVariable("GR_GAME_DIR", gameDir);
             Directory.CreateDirectory(gameDir);
             Directory.SetCurrentDirectory(gameDir);
         }
