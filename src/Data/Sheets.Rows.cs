@@ -289,8 +289,8 @@ namespace GungeonRounds.Data
             Bots = new BotsRow[]
             {
                 new BotsRow { Id = "easy", Name = "Greenhorn", AimErrorDeg = 14f, ReactionS = 0.6f, RollOnThreatChance = 0.15f, PreferredRange = 7f, StrafeChangeS = 1.4f, TargetFighterBias = 0.4f, ShopStyle = "random", QuickReloadChance = 0.1f, BuysPerShop = 1 },
-                new BotsRow { Id = "normal", Name = "Hired Gun", AimErrorDeg = 8f, ReactionS = 0.35f, RollOnThreatChance = 0.35f, PreferredRange = 6.5f, StrafeChangeS = 1f, TargetFighterBias = 0.6f, ShopStyle = "balanced", QuickReloadChance = 0.3f, BuysPerShop = 2 },
-                new BotsRow { Id = "hard", Name = "Desperado", AimErrorDeg = 3f, ReactionS = 0.18f, RollOnThreatChance = 0.6f, PreferredRange = 6f, StrafeChangeS = 0.7f, TargetFighterBias = 0.75f, ShopStyle = "greedy", QuickReloadChance = 0.6f, BuysPerShop = 3 },
+                new BotsRow { Id = "normal", Name = "Hired Gun", AimErrorDeg = 8f, ReactionS = 0.35f, RollOnThreatChance = 0.35f, PreferredRange = 6.5f, StrafeChangeS = 1f, TargetFighterBias = 0.6f, ShopStyle = "cheap", QuickReloadChance = 0.3f, BuysPerShop = 2 },
+                new BotsRow { Id = "hard", Name = "Desperado", AimErrorDeg = 3f, ReactionS = 0.18f, RollOnThreatChance = 0.6f, PreferredRange = 6f, StrafeChangeS = 0.7f, TargetFighterBias = 0.75f, ShopStyle = "best", QuickReloadChance = 0.6f, BuysPerShop = 3 },
             };
 
             Systems = new SystemsRow[0];

@@ -319,7 +319,7 @@ namespace GungeonRounds.Fighters
 
         public static bool HatHidden(Fighter f)
         {
-            return f.HasRelic("crown") || f.HasRelic("horns");
+            return f.HasRelic("crown") || f.HasRelic("devil_horns");
         }
 
         public static Sprite FaceSprite(int face, string look, bool noHat = false)

@@ -67,6 +67,52 @@ public static class ActorPrefabs
         return s;
     }
 
+    private static tk2dSpriteCollectionData s_bullets;
+
+    /// <summary>A round bullet picture (a disc with a dark rim), from the stand-in's own bullet collection.</summary>
+    private static tk2dSprite AddBulletSprite(GameObject go, bool enemy)
+    {
+        if (!s_bullets)
+        {
+            var cgo = new GameObject("BulletSpriteCollection");
+            cgo.transform.SetParent(Holder.transform, false);
+            s_bullets = cgo.AddComponent<tk2dSpriteCollectionData>();
+            s_bullets.spriteDefinitions = new[]
+            {
+                Disc("bullet", new Color32(255, 220, 90, 255)),
+                Disc("enemy_bullet", new Color32(240, 90, 70, 255)),
+            };
+        }
+        return tk2dBaseSprite.AddComponent<tk2dSprite>(go, s_bullets, enemy ? 1 : 0);
+    }
+
+    private static tk2dSpriteDefinition Disc(string name, Color32 fill)
+    {
+        const int n = 8;
+        var tex = new Texture2D(n, n);
+        tex.name = name;
+        tex.filterMode = FilterMode.Point;
+        var px = new Color32[n * n];
+        var rim = new Color32(40, 30, 20, 255);
+        for (int y = 0; y < n; y++)
+            for (int x = 0; x < n; x++)
+            {
+                float dx = x + 0.5f - n / 2f, dy = y + 0.5f - n / 2f, d = Mathf.Sqrt(dx * dx + dy * dy);
+                px[y * n + x] = d > n / 2f ? new Color32(0, 0, 0, 0) : d > n / 2f - 1.2f ? rim : fill;
+            }
+        tex.SetPixels32(px);
+        tex.Apply();
+        var def = tk2dSpriteDefinition.Blank(name);
+        def.material = new Material(def.material);
+        def.material.mainTexture = tex;
+        float h = n / 32f;
+        def.position0 = new Vector3(-h, -h, 0f);
+        def.position1 = new Vector3(h, -h, 0f);
+        def.position2 = new Vector3(-h, h, 0f);
+        def.position3 = new Vector3(h, h, 0f);
+        return def;
+    }
+
     private static SpeculativeRigidbody AddBody(GameObject go, int pixels, CollisionLayer layer)
     {
         var rb = go.AddComponent<SpeculativeRigidbody>();
@@ -127,16 +173,16 @@ public static class ActorPrefabs
         get
         {
             if (s_enemyBullet) return s_enemyBullet;
-            s_enemyBullet = MakeBullet("EnemyBullet", 0.5f, 9f, 60f, new Color(1f, 0.4f, 0.3f));
+            s_enemyBullet = MakeBullet("EnemyBullet", 0.5f, 9f, 60f, true);
             s_enemyBullet.collidesWithEnemies = false;
             return s_enemyBullet;
         }
     }
 
-    private static Projectile MakeBullet(string name, float damage, float speed, float range, Color color)
+    private static Projectile MakeBullet(string name, float damage, float speed, float range, bool enemy)
     {
         var go = New(name);
-        AddSprite(go, color);
+        AddBulletSprite(go, enemy);
         var rb = AddBody(go, 6, CollisionLayer.Projectile);
         rb.CollideWithOthers = false;
         var p = go.AddComponent<Projectile>();
@@ -172,7 +218,7 @@ public static class ActorPrefabs
         g.gunSwitchGroup = "gun_" + id;
 
         float damage = 4f + h % 9;
-        var bullet = MakeBullet("Bullet_" + id, damage, 16f + h % 13, 30f, new Color(1f, 0.9f, 0.4f));
+        var bullet = MakeBullet("Bullet_" + id, damage, 16f + h % 13, 30f, false);
         if (kind == 3) { bullet.AppliesPoison = true; bullet.healthEffect = new GameActorHealthEffect { effectIdentifier = "poison", DamagePerSecondToEnemies = 3f, duration = 4f }; }
         if (kind == 4) { bullet.AppliesFire = true; bullet.fireEffect = new GameActorFireEffect { effectIdentifier = "fire", DamagePerSecondToEnemies = 5f, duration = 3f }; }
         if (kind == 8) { bullet.AppliesFreeze = true; bullet.freezeEffect = new GameActorFreezeEffect { effectIdentifier = "freeze", FreezeAmount = 10f, duration = 3f }; }
