@@ -140,6 +140,7 @@ namespace GungeonRounds
 
         public static void QuakeStop()
         {
+            if (!_quake) return;
             _quake = false;
             if (_quakeSrc != null) Play("Stop_ENV_QuakeLoop", _quakeSrc);
         }

@@ -48,43 +48,45 @@ public class OverridableBool
     }
 
     private readonly bool m_baseValue;
-    private readonly List<Override> m_overrides = new List<Override>();
+    private IList m_overrides = new List<Override>();
 
     public OverridableBool(bool defaultValue)
     {
         m_baseValue = defaultValue;
     }
 
+    private List<Override> Overrides { get { return (List<Override>)m_overrides; } }
+
     public bool Value
     {
         get
         {
-            m_overrides.RemoveAll(o => o.until > 0f && Time.time >= o.until);
-            foreach (var o in m_overrides) if (o.value != m_baseValue) return o.value;
+            Overrides.RemoveAll(o => o.until > 0f && Time.time >= o.until);
+            foreach (var o in Overrides) if (o.value != m_baseValue) return o.value;
             return m_baseValue;
         }
     }
 
     public bool HasOverride(string key)
     {
-        foreach (var o in m_overrides) if (o.key == key) return true;
+        foreach (var o in Overrides) if (o.key == key) return true;
         return false;
     }
 
     public void SetOverride(string key, bool value, float? duration = null)
     {
-        m_overrides.RemoveAll(o => o.key == key);
-        m_overrides.Add(new Override { key = key, value = value, until = duration.HasValue ? Time.time + duration.Value : 0f });
+        Overrides.RemoveAll(o => o.key == key);
+        Overrides.Add(new Override { key = key, value = value, until = duration.HasValue ? Time.time + duration.Value : 0f });
     }
 
     public void RemoveOverride(string key)
     {
-        m_overrides.RemoveAll(o => o.key == key);
+        Overrides.RemoveAll(o => o.key == key);
     }
 
     public void ClearOverrides()
     {
-        m_overrides.Clear();
+        Overrides.Clear();
     }
 }
 
@@ -483,10 +485,25 @@ public class PlayerController : GameActor
                 if (actions.ReloadAction.WasPressed) gun.Reload();
             }
             if (actions.BlankAction.WasPressed && Blanks > 0) DoConsumableBlank();
+            if (actions.InteractAction.WasPressed) InteractWithNearest();
         }
         if (state != PlayerInputState.OnlyMovement && actions.DodgeRollAction.WasPressed && !IsDodgeRolling)
             ForceStartDodgeRoll(move.sqrMagnitude > 0.01f ? move : m_lastNonzeroCommandedDirection);
         return move;
+    }
+
+    /// <summary>Uses the nearest chest within reach.</summary>
+    private void InteractWithNearest()
+    {
+        IPlayerInteractable best = null;
+        float bd = 2f;
+        foreach (var c in StaticReferenceManager.AllChests)
+        {
+            if (!c) continue;
+            float d = c.GetDistanceToPoint(CenterPosition);
+            if (d < bd) { bd = d; best = c; }
+        }
+        if (best != null) best.Interact(this);
     }
 
     private void StopFiring()

@@ -139,6 +139,14 @@ public class AIActor : GameActor
         p.SendInDirection(dir, true, true);
     }
 
+    /// <summary>An enemy that walks over a pit falls to its death.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected override void Fall()
+    {
+        m_isFalling = true;
+        ForceDeath(Vector2.zero, false);
+    }
+
     /// <summary>Dies: leaves the live lists and is removed.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ForceDeath(Vector2 finalDamageDirection, bool allowCorpse = true)

@@ -146,7 +146,7 @@ public static class ActorPrefabs
         go.AddComponent<tk2dSpriteAnimator>();
         AddBody(go, boss ? 40 : 14, CollisionLayer.EnemyCollider);
         var hh = go.AddComponent<HealthHaver>();
-        hh.maximumHealth = boss ? 600f : 15f + h % 4 * 5f;
+        hh.maximumHealth = boss ? 1500f : 15f + h % 4 * 5f;
         hh.IsBoss = boss;
         var kb = go.AddComponent<KnockbackDoer>();
         kb.weight = boss ? 200f : 30f;

@@ -9,13 +9,15 @@ using UnityEngine;
 public static class Program
 {
     /// <summary>
-    /// host.exe [--mod PATH] [game arguments...] &lt; script. The game folder is GR_GAME_DIR when
-    /// set, else the working directory. The script gives one command a line; frames run at 60 per
-    /// second of game time, only while the script waits.
+    /// host.exe [--mod PATH] [--realtime] [game arguments...] &lt; script. The game folder is
+    /// GR_GAME_DIR when set, else the working directory. The script gives one command a line;
+    /// frames run at 60 per second of game time, only while the script waits, and with --realtime
+    /// no faster than 60 per real second, as the real host runs (two copies then keep pace).
     /// </summary>
     public static int Main(string[] args)
     {
         string mod = null;
+        if (Array.IndexOf(args, "--realtime") >= 0) s_pace = System.Diagnostics.Stopwatch.StartNew();
         for (int i = 0; i < args.Length - 1; i++)
             if (args[i] == "--mod") mod = Path.GetFullPath(args[i + 1]);
         if (mod == null) mod = FindMod();
@@ -72,8 +74,18 @@ public static class Program
         return next;
     }
 
+    static System.Diagnostics.Stopwatch s_pace;
+    static double s_paced;
+
     static void Frame()
     {
+        if (s_pace != null)
+        {
+            // The next frame is due 1/60 s after the last one; a copy that fell behind starts afresh.
+            s_paced = Math.Max(s_paced + 1000.0 / 60, s_pace.ElapsedMilliseconds - 100);
+            double ahead = s_paced - s_pace.ElapsedMilliseconds;
+            if (ahead >= 1) System.Threading.Thread.Sleep((int)ahead);
+        }
         if (SteamManager.Initialized) SteamAPI.RunCallbacks();
         EngineLoop.RunFrame();
     }

@@ -1,0 +1,139 @@
+using System.Linq;
+using GungeonRounds.Combat;
+using GungeonRounds.Fighters;
+using GungeonRounds.Match;
+using GungeonRounds.Shop;
+using UnityEngine;
+using Xunit;
+
+namespace GungeonRounds.Tests
+{
+    /// <summary>Jobs 5-10: a solo match from PLAY VS AI through rounds, shop, boss, match end and the endless loop.</summary>
+    [Collection("Game")]
+    public class JobMatchTests
+    {
+        /// <summary>Job 5: PLAY VS AI builds stage 1 from a chamber; four fighters with bodies count down.</summary>
+        [Fact]
+        public void SoloMatch_PlayVsAi_BuildsStageAndCountsDown()
+        {
+            Game.ToTitle();
+            Play.StartSolo();
+            Assert.Equal(1, MatchState.Stage);
+            Assert.Equal(4, MatchState.Fighters.Count);                 // you and the default three bots
+            Assert.All(MatchState.Fighters, f => Assert.True(f.HasBody));
+            Assert.Equal(FighterKind.Local, Play.Me.Kind);
+            Assert.False(GameManager.Instance.Dungeon == null);
+            Play.ToFight();
+            Assert.Equal(Phase.Round, MatchState.Phase);
+            Game.ToTitle();
+        }
+
+        /// <summary>Job 6: bots fight (PvP hits land), then the round ends with a winner who scores it.</summary>
+        [Fact]
+        public void Round_BotsFight_AndTheRoundHasAWinner()
+        {
+            Game.ToTitle();
+            Play.StartSolo();
+            Play.ToFight();
+            int hits = FighterHealth.PvpHitCount;
+            Assert.True(Game.Until(() => FighterHealth.PvpHitCount > hits, 3600), "no PvP hit in a minute of round");
+            Game.DevTools = true;
+            Game.Key(KeyCode.F9);                                        // the dev tools' end-the-round key
+            Assert.Equal(Phase.RoundEnd, MatchState.Phase);
+            var winner = MatchState.BySlot(MatchState.LastRoundWinner);
+            Assert.NotNull(winner);
+            Assert.True(winner.RoundWins >= 1);
+            Game.ToTitle();
+        }
+
+        /// <summary>Job 7: the shop opens with offers; a bought card costs money and joins the fighter; bots shop.</summary>
+        [Fact]
+        public void Shop_BuyCard_SpendsMoneyAndBotsShop()
+        {
+            Game.ToTitle();
+            Play.StartSolo();
+            Play.ToFight();
+            Game.DevTools = true;
+            Game.Key(KeyCode.F9);
+            Play.Reach(Phase.Shop, 600);
+            var me = Play.Me;
+            var offer = ShopLogic.Offers[me.Slot];
+            int i = System.Array.FindIndex(offer.Cards, id => id != null && PowerCurve.PriceFor(me, CardEffects.Card(id)) <= me.Money);
+            Assert.True(i >= 0, "nothing affordable on offer");
+            string card = offer.Cards[i];
+            int price = PowerCurve.PriceFor(me, CardEffects.Card(card)), money = me.Money;
+            ShopLogic.Act(me, ShopAct.BuyCard, i);
+            Assert.Equal(money - price, me.Money);
+            Assert.Equal(1, me.CardCount(card));
+            Assert.Contains(MatchState.Fighters, f => f.Kind == FighterKind.Bot && f.Spent > 0);
+            ShopLogic.Act(me, ShopAct.Ready);
+            Play.Reach(Phase.Countdown, 600);                            // every fighter ready: on to stage 2
+            Assert.Equal(2, MatchState.Stage);
+            Game.ToTitle();
+        }
+
+        /// <summary>Job 8: stage 3 is a boss stage; the boss is found and scaled, and its fall is a cleared boss result.</summary>
+        [Fact]
+        public void BossStage_Stage3_FindsTheBossAndClearsIt()
+        {
+            Game.ToTitle();
+            Play.StartSolo();
+            Play.ToFight();
+            Play.SkipToBossRound();
+            Play.ThroughShop();
+            Assert.Equal(3, MatchState.Stage);
+            Assert.True(MatchState.IsBossStage);
+            Assert.Equal(Phase.Boss, MatchState.Phase);
+            int mark = Game.Log.Mark;
+            Assert.True(Game.Until(() => BossStage.Started, 300), "BossStage never found the boss");
+            Assert.NotNull(BossStage.Boss);
+            Assert.True(Game.Log.Has("[boss] found", mark));
+            Play.KillBoss();
+            Assert.True(MatchState.BossCleared);
+            Game.ToTitle();
+        }
+
+        /// <summary>Job 9: after the last chamber's boss the match ends with awards; the vote for the lobby goes back to the title.</summary>
+        [Fact]
+        public void MatchEnd_AwardsThenVoteForLobby()
+        {
+            Game.ToTitle();
+            Play.StartSolo();
+            Play.ToFight();
+            Play.SkipToBossRound();
+            Play.ThroughShop();
+            MatchState.ChamberIndex = MatchState.SortedChambers.Count - 1;   // as if the run had reached the last chamber
+            Play.KillBoss();
+            Play.Reach(Phase.MatchEnd, 600);
+            Assert.True(MatchState.MatchWinner >= 0);
+            Assert.NotEmpty(Awards.Current);
+            Assert.True(Victory.On);
+            Assert.True(Game.Until(() => Victory.CinematicDone, 900));
+            int mark = Game.Log.Mark;
+            Victory.Cast(Victory.Choice.Lobby);
+            Assert.True(Game.Until(() => !MatchState.Active && Game.OnTitle, 600), "the lobby vote never went back to the title");
+            Assert.True(Game.Log.Has("[victory] vote decided: Lobby", mark));
+        }
+
+        /// <summary>Job 10: in endless mode the last chamber's boss leads back to chamber 0 with the loop counter up.</summary>
+        [Fact]
+        public void Endless_AfterTheLastChamber_LoopsWithHarderEnemies()
+        {
+            Game.ToTitle();
+            MatchState.Settings.Mode = MatchMode.Endless;
+            Play.StartSolo();
+            Play.ToFight();
+            float hp0 = MatchState.EnemyHpMult;
+            Play.SkipToBossRound();
+            Play.ThroughShop();
+            MatchState.ChamberIndex = MatchState.SortedChambers.Count - 1;
+            Play.KillBoss();
+            Play.ThroughShop();                                          // the boss end opens the shop; then stage 4
+            Assert.Equal(4, MatchState.Stage);
+            Assert.Equal(0, MatchState.ChamberIndex);
+            Assert.Equal(1, MatchState.Loop);
+            Assert.True(MatchState.EnemyHpMult > hp0);
+            Game.ToTitle();
+        }
+    }
+}
