@@ -3,7 +3,7 @@ using UnityEngine;
 namespace GungeonRounds.Fighters
 {
     /// <summary>The building blocks of a player face: named parts as pixel grids (32x32,
-    /// key-coloured rows), composed by <see cref="FaceComposer"/> over the chosen head. Rows are at most
+    /// key-coloured rows), composed by <see cref="FaceArt"/> over the chosen head. Rows are at most
     /// 32 chars; '.' skips a pixel.</summary>
     internal static class FaceParts
     {

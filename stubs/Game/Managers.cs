@@ -101,6 +101,9 @@ public class GameManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void InvariantUpdate(float realDeltaTime)
     {
+        // The pause input pauses and unpauses.
+        if (!PreventPausing && BraveInput.GetInstanceForPlayer(0).ActiveActions.PauseAction.WasPressed)
+        { if (m_paused) { if (!m_preventUnpausing) ForceUnpause(); } else Pause(); }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
