@@ -32,7 +32,7 @@ namespace GungeonRounds
             int patched = 0, failed = 0;
             var seen = new List<Assembly>();
             foreach (var a in new[] { typeof(PlayerController).Assembly, typeof(dfControl).Assembly, typeof(Plugin).Assembly })
-                seen.Add(a);
+                if (!seen.Contains(a)) seen.Add(a);
             foreach (var asm in seen)
             {
                 Type[] types;

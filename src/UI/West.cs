@@ -247,7 +247,7 @@ namespace GungeonRounds.UI
         /// ignored: y is always the top of the glyph rows, and marks reach 3 px above it. Lowercase
         /// input is upper-cased by Split.
         /// </summary>
-        public static void Text(float x, float y, string text, float px, Color hi, Color mid, Color lo, TextAnchor align = TextAnchor.UpperCenter, float alpha = 1f, Color? outline = null, float clipMinX = float.MinValue, float clipMaxX = float.MaxValue)
+        public static void Text(float x, float y, string text, float px, Color hi, Color mid, Color lo, TextAnchor align = TextAnchor.UpperLeft, float alpha = 1f, Color? outline = null, float clipMinX = float.MinValue, float clipMaxX = float.MaxValue)
         {
             if (string.IsNullOrEmpty(text) || Event.current == null || Event.current.type != EventType.Repaint) return;
             BuildFont();
@@ -606,13 +606,19 @@ namespace GungeonRounds.UI
         /// <summary>
         /// Each run adds its width plus the 1 px that Body steps after every run, and the last of
         /// those is dropped. BodyMeasure already drops one trailing px, so splitting plain text at
-        /// a tag leaves its width unchanged.
+        /// a tag leaves its width unchanged. A bold run adds the 1 px more that Body advances
+        /// after each of its glyphs.
         /// </summary>
         private static float SegsWidth(string text, float px)
         {
             float sum = 0f;
             foreach (var seg in _segs)
-                sum += BodyMeasure(text, seg.Start, seg.Len, px) + px + (seg.B ? px : 0f);
+            {
+                sum += BodyMeasure(text, seg.Start, seg.Len, px) + px;
+                if (seg.B)
+                    for (int i = seg.Start; i < seg.Start + seg.Len; i++)
+                        if (text[i] != ' ' && BodyGlyph(text[i], out _, out _)) sum += px;
+            }
             return Mathf.Max(0f, sum - px);
         }
 

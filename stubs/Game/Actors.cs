@@ -178,7 +178,6 @@ public class GameActor : BraveBehaviour
     public virtual void Update()
     {
         float dt = BraveTime.DeltaTime;
-        if (SuppressEffectUpdatesFor(this)) { HandlePitChecks(); return; }
         for (int i = m_activeEffects.Count - 1; i >= 0; i--)
         {
             var e = m_activeEffects[i];
@@ -191,12 +190,6 @@ public class GameActor : BraveBehaviour
         }
         if (FreezeAmount > 0f) FreezeAmount = Mathf.Max(0f, FreezeAmount - 10f * dt);
         HandlePitChecks();
-    }
-
-    private static bool SuppressEffectUpdatesFor(GameActor a)
-    {
-        var p = a as PlayerController;
-        return p != null && p.SuppressEffectUpdates;
     }
 
     /// <summary>A walking body over a pit cell falls.</summary>

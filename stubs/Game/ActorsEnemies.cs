@@ -37,7 +37,6 @@ public class AIActor : GameActor
     private float m_shotTimer = 2f;
     private float m_contactTimer;
     private RoomHandler m_parentRoom;
-    private bool m_renderersOn = true;
     private bool m_dead;
 
     public RoomHandler ParentRoom { get { return m_parentRoom; } set { m_parentRoom = value; } }
@@ -170,7 +169,6 @@ public class AIActor : GameActor
 
     public void ToggleRenderers(bool value)
     {
-        m_renderersOn = value;
         var s = sprite;
         if (s) s.renderer.enabled = value;
     }

@@ -217,7 +217,7 @@ public static class ActorPrefabs
         g.barrelOffset = barrel.transform;
         g.gunSwitchGroup = "gun_" + id;
 
-        float damage = 4f + h % 9;
+        float damage = 3f + h % 6;
         var bullet = MakeBullet("Bullet_" + id, damage, 16f + h % 13, 30f, false);
         if (kind == 3) { bullet.AppliesPoison = true; bullet.healthEffect = new GameActorHealthEffect { effectIdentifier = "poison", DamagePerSecondToEnemies = 3f, duration = 4f }; }
         if (kind == 4) { bullet.AppliesFire = true; bullet.fireEffect = new GameActorFireEffect { effectIdentifier = "fire", DamagePerSecondToEnemies = 5f, duration = 3f }; }
@@ -241,7 +241,7 @@ public static class ActorPrefabs
             {
                 shootStyle = style,
                 numberOfShotsInClip = style == ProjectileModule.ShootStyle.Beam ? 100 : 6 + h % 5 * 6,
-                cooldownTime = style == ProjectileModule.ShootStyle.Automatic ? 0.08f + h % 4 * 0.05f : 0.25f + h % 3 * 0.1f,
+                cooldownTime = style == ProjectileModule.ShootStyle.Automatic ? 0.12f + h % 4 * 0.06f : 0.25f + h % 3 * 0.1f,
                 angleVariance = modules > 1 ? 6f : 3f,
                 angleFromAim = modules > 1 ? (i - 1) * 10f : 0f,
                 ammoCost = i == 0 ? 1 : 0,

@@ -137,7 +137,6 @@ public class Projectile : BraveBehaviour
     private float m_distanceElapsed;
     private bool m_destroyed;
     private bool m_started;
-    private Color? m_tint;
     private int m_tintPriority = -1;
     private HashSet<SpeculativeRigidbody> m_hitAlready = new HashSet<SpeculativeRigidbody>();
 
@@ -356,7 +355,6 @@ public class Projectile : BraveBehaviour
     {
         if (priority < m_tintPriority) return;
         m_tintPriority = priority;
-        m_tint = targetTintColor;
         ChangeTintColorShader(lerpTime, targetTintColor);
     }
 

@@ -111,14 +111,14 @@ public class SpeculativeRigidbody : BraveBehaviour
         foreach (var c in PixelColliders)
         {
             if (c == null) continue;
-            var k = (PixelCollider)MemberwiseCloneOf(c);
+            var k = CopyOf(c);
             k.m_body = this;
             list.Add(k);
         }
         PixelColliders = list;
     }
 
-    private static object MemberwiseCloneOf(PixelCollider c)
+    private static PixelCollider CopyOf(PixelCollider c)
     {
         return new PixelCollider
         {
@@ -231,6 +231,7 @@ public class PhysicsEngine : MonoBehaviour
     }
 
     /// <summary>Casts a ray against the walls; bodies are not hit by the stand-in's rays.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RaycastWithIgnores(Position origin, Vector2 direction, float dist, out RaycastResult result, bool collideWithTiles = true, bool collideWithRigidbodies = true, int rayMask = int.MaxValue, CollisionLayer? sourceLayer = null, bool collideWithTriggers = false, Func<SpeculativeRigidbody, bool> rigidbodyExcluder = null, ICollection<SpeculativeRigidbody> ignoreList = null)
     {
         result = null;

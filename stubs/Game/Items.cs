@@ -205,7 +205,6 @@ public class Chest : BraveBehaviour, IPlayerInteractable
     public PickupObject.ItemQuality ChestQuality = PickupObject.ItemQuality.D;
 
     private Dungeonator.RoomHandler m_room;
-    private bool m_onMinimap;
 
     private void Start()
     {
@@ -272,12 +271,10 @@ public class Chest : BraveBehaviour, IPlayerInteractable
     public void RegisterChestOnMinimap(Dungeonator.RoomHandler r)
     {
         m_room = r;
-        m_onMinimap = true;
     }
 
     public void DeregisterChestOnMinimap()
     {
-        m_onMinimap = false;
     }
 }
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using GungeonRounds.Combat;
 using GungeonRounds.Data;
 using GungeonRounds.Fighters;
@@ -77,9 +78,9 @@ namespace GungeonRounds.Tests
         }
 
         [Theory]
-        [InlineData(200, 55)]   // stops at BuysPerShop though 40 more is affordable
-        [InlineData(100, 15)]   // stops when nothing else is affordable
-        public void UnitBotShopsPriciestFirstWithinMoneyAndBuysPerShop(int money, int left)
+        [InlineData(200, 55, "mirror_chamber,big_iron")]   // stops at BuysPerShop though 40 more is affordable
+        [InlineData(50, 10, "drill_bit")]                  // the priciest it can pay for, then nothing it can
+        public void UnitBotShopsPriciestFirstWithinMoneyAndBuysPerShop(int money, int left, string bought)
         {
             UnitSolo.Shop();
             var bot = UnitSolo.Bot;
@@ -96,9 +97,7 @@ namespace GungeonRounds.Tests
             BotBrain.Shop(bot);
 
             Assert.Equal(left, bot.Money);
-            Assert.Equal(1, bot.CardCount("mirror_chamber"));
-            Assert.Equal(money >= 145 ? 1 : 0, bot.CardCount("big_iron"));
-            Assert.Equal(0, bot.CardCount("drill_bit"));
+            Assert.Equal(bought.Split(',').OrderBy(x => x), bot.Cards.Where(kv => kv.Value > 0).Select(kv => kv.Key).OrderBy(x => x));
         }
     }
 }

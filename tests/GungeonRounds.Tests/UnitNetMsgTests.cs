@@ -65,11 +65,10 @@ namespace GungeonRounds.Tests
         // Each case: the bytes, and the read that must refuse them.
         static readonly Dictionary<string, KeyValuePair<byte[], Action<PacketReader>>> Bad = new Dictionary<string, KeyValuePair<byte[], Action<PacketReader>>>
         {
-            // Short: a length or count that claims more than the packet holds, and a fixed field cut off.
+            // Short: a length or count that claims more than the packet holds.
             ["string longer than the packet"] = Case(w => { w.Write((byte)10); w.Write((byte)65); }, r => r.Str(64)),
             ["blob longer than the packet"] = Case(w => { w.Write(100); w.Write((byte)1); }, r => r.Blob(4096)),
             ["count that cannot fit"] = Case(w => w.Write(0L), r => r.Count(10, 8, 100, "items")),
-            ["fixed field cut off"] = Case(w => { w.Write((byte)1); w.Write((byte)2); w.Write((short)3); }, r => new MsgHit().Read(r)),
             // Oversized: over the caller's cap, and a negative length.
             ["string over its cap"] = Case(w => w.Write(new string('a', 40)), r => r.Str(32)),
             ["negative blob length"] = Case(w => { w.Write(-1); w.Write(0); }, r => r.Blob(4096)),

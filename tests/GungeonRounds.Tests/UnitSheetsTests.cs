@@ -1,5 +1,11 @@
+using System.Collections.Generic;
+using System.Linq;
 using GungeonRounds.Arena;
 using GungeonRounds.Combat;
+using GungeonRounds.Data;
+using GungeonRounds.Fighters;
+using GungeonRounds.Match;
+using GungeonRounds.Shop;
 using Xunit;
 
 namespace GungeonRounds.Tests
@@ -34,16 +40,6 @@ namespace GungeonRounds.Tests
             Assert.Equal(expected, second ? Relics.Value2(id, fallback) : Relics.Value(id, fallback));
         }
     }
-}
-
-namespace GungeonRounds.Tests
-{
-    using System.Collections.Generic;
-    using System.Linq;
-    using GungeonRounds.Data;
-    using GungeonRounds.Fighters;
-    using GungeonRounds.Match;
-    using GungeonRounds.Shop;
 
     // Issue 6, the readers that go through the match's state.
     [Collection("Game")]
