@@ -21,6 +21,7 @@ namespace GungeonRounds.Fighters
         const float FireRange = 18f;
         const float ThreatRange = 4f;       // bullets closer than this can be rolled away from
         const float TombRange = 20f;
+        const float ChestRange = 12f;       // how far a bot with a key walks for a chest
 
         readonly Fighter _f;
         readonly BotsRow _row;
@@ -83,6 +84,12 @@ namespace GungeonRounds.Fighters
             {
                 Vector2 c = Crumble.FinalCenter - me;
                 if (c.magnitude > Crumble.CircleRadiusAt(MatchState.Clock) - 1.5f) move = c;
+            }
+            else if (f.Keys > 0 && Chests.NearestOpenable(me, ChestRange, out int chest, out Vector2 box))
+            {
+                // A chest close by is worth the walk; within reach the host opens it.
+                move = box - me;
+                if (Net.NetSession.IsAuthority && Chests.Near(chest, f, 0f)) Chests.HostClaim(chest, f);
             }
 
             // The crumble's cells keep their last state after it stops, so they count only while it runs.

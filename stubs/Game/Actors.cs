@@ -13,7 +13,6 @@ public class BraveBehaviour : MonoBehaviour
     public HealthHaver healthHaver { get { return GetComponent<HealthHaver>(); } }
     public AIActor aiActor { get { return GetComponent<AIActor>(); } }
     public GameActor gameActor { get { return GetComponent<GameActor>(); } }
-    public PlayerController playerController { get { return GetComponent<PlayerController>(); } }
     public tk2dBaseSprite sprite { get { return GetComponent<tk2dBaseSprite>(); } }
     public tk2dSpriteAnimator spriteAnimator { get { return GetComponent<tk2dSpriteAnimator>(); } }
     public KnockbackDoer knockbackDoer { get { return GetComponent<KnockbackDoer>(); } }
@@ -22,7 +21,6 @@ public class BraveBehaviour : MonoBehaviour
     public BehaviorSpeculator behaviorSpeculator { get { return GetComponent<BehaviorSpeculator>(); } }
     public AIBulletBank bulletBank { get { return GetComponent<AIBulletBank>(); } }
     public Projectile projectile { get { return GetComponent<Projectile>(); } }
-    public MajorBreakable majorBreakable { get { return GetComponent<MajorBreakable>(); } }
     public DebrisObject debris { get { return GetComponent<DebrisObject>(); } }
     public Renderer renderer { get { return GetComponent<Renderer>(); } }
 
@@ -147,8 +145,6 @@ public class GameActor : BraveBehaviour
         m_overrideColors.Remove(source);
     }
 
-    public bool HasOverrideColor() { return m_overrideColors.Count > 0; }
-
     public void ApplyEffect(GameActorEffect effect, float sourcePartialAmount = 1f, Projectile sourceProjectile = null)
     {
         if (effect == null || ImmuneToAllEffects) return;
@@ -157,20 +153,6 @@ public class GameActor : BraveBehaviour
         else m_activeEffectTimes[i] = effect.duration;
         var freeze = effect as GameActorFreezeEffect;
         if (freeze != null) FreezeAmount = Mathf.Min(100f, FreezeAmount + freeze.FreezeAmount * sourcePartialAmount);
-    }
-
-    public void RemoveEffect(GameActorEffect effect)
-    {
-        int i = m_activeEffects.IndexOf(effect);
-        if (i < 0) return;
-        m_activeEffects.RemoveAt(i);
-        m_activeEffectTimes.RemoveAt(i);
-    }
-
-    public GameActorEffect GetEffect(string effectIdentifier)
-    {
-        foreach (var e in m_activeEffects) if (e.effectIdentifier == effectIdentifier) return e;
-        return null;
     }
 
     /// <summary>Effects tick down and fire effects burn.</summary>
@@ -215,10 +197,6 @@ public class GameActor : BraveBehaviour
 public class KnockbackDoer : BraveBehaviour
 {
     public float weight = 10f;
-    public float deathMultiplier = 5f;
-    public bool knockbackWhileReflecting;
-    public bool shouldBounce = true;
-    public float collisionDecay = 0.5f;
 
     private List<ActiveKnockbackData> m_activeKnockbacks = new List<ActiveKnockbackData>();
     private OverridableBool m_isImmobile = new OverridableBool(false);
@@ -238,7 +216,7 @@ public class KnockbackDoer : BraveBehaviour
 
     public ActiveKnockbackData ApplyKnockback(Vector2 direction, float force, bool immutable = false)
     {
-        return ApplyKnockback(direction, force, 0.5f, immutable);
+        return ApplyKnockback(direction, force, 0.35f, immutable);
     }
 
     public ActiveKnockbackData ApplyKnockback(Vector2 direction, float force, float time, bool immutable = false)
@@ -247,16 +225,6 @@ public class KnockbackDoer : BraveBehaviour
         var k = new ActiveKnockbackData(direction.normalized * (force / Mathf.Max(1f, weight)) * 10f, time, immutable);
         m_activeKnockbacks.Add(k);
         return k;
-    }
-
-    public ActiveKnockbackData ApplySourcedKnockback(Vector2 direction, float force, GameObject source, bool immutable = false)
-    {
-        return ApplyKnockback(direction, force, immutable);
-    }
-
-    public void TerminateKnockback(ActiveKnockbackData data)
-    {
-        m_activeKnockbacks.Remove(data);
     }
 
     /// <summary>Stand-in only: the velocity all running knockbacks add this frame.</summary>
@@ -280,9 +248,6 @@ public class ActiveKnockbackData
 {
     public Vector2 knockback;
     public Vector2 initialKnockback;
-    public float curveTime;
-    public AnimationCurve curveFalloff;
-    public GameObject sourceObject;
     public bool immutable;
     public float elapsedTime;
     public float knockbackTime;
@@ -301,8 +266,6 @@ public class PlayerConsumables
 {
     public int Currency;
     public int KeyBullets;
-    public int ResourcefulRatNotes;
-    public bool InfiniteKeys;
 }
 
 /// <summary>The player's body: walks by its input, aims, fires its gun, dodge-rolls, falls into pits.</summary>
@@ -321,11 +284,8 @@ public class PlayerController : GameActor
     public PlayerConsumables carriedConsumables;
     public Vector2? forceAimPoint;
     public Vector2 unadjustedAimPoint;
-    public Transform gunAttachPoint;
-    public Transform primaryHand;
     public bool IsPrimaryPlayer { get { return GameManager.HasInstance && GameManager.Instance.PrimaryPlayer == this; } }
     public int Blanks = 2;
-    public int maxActiveItemsHeld = 2;
     public float rollTime = 0.6f;
     public float rollDistance = 6f;
 
@@ -333,7 +293,6 @@ public class PlayerController : GameActor
     public event Action<BeamController> PostProcessBeam;
     public event Action<Projectile> OnDodgedProjectile;
     public event Action<PlayerController> OnRollStarted;
-    public event Action<PlayerController, Gun> OnReloadedGun;
     public event Action<PlayerController> OnUsedBlank;
     public event Action<PlayerController> OnRealPlayerDeath;
 
@@ -375,7 +334,6 @@ public class PlayerController : GameActor
     public RoomHandler CurrentRoom { get { return m_currentRoom; } }
     public Vector2 NonZeroLastCommandedDirection { get { return m_lastNonzeroCommandedDirection; } }
     public Vector2 LastCommandedDirection;
-    public bool HasActiveItem(int id) { return false; }
     public override Vector2 CenterPosition { get { return BodyCenter; } }
     public bool IsVisible { get { return m_renderersVisible; } }
 
@@ -618,11 +576,6 @@ public class PlayerController : GameActor
         m_disableInput.RemoveOverride(reason);
     }
 
-    public void ClearAllInputOverrides()
-    {
-        m_disableInput.ClearOverrides();
-    }
-
     public void ToggleGunRenderers(bool value, string reason = "")
     {
         m_gunRenderers.SetOverride(reason, !value);
@@ -649,19 +602,6 @@ public class PlayerController : GameActor
     {
     }
 
-    public void ForceStopDodgeRoll()
-    {
-        ClearDodgeRollState();
-    }
-
-    public void ResetToFactorySettings(bool includeFullHeal = false, bool useFinalFightGuns = false, bool forceAllItems = false)
-    {
-        var hh = healthHaver;
-        if (includeFullHeal && hh) hh.FullHeal();
-    }
-
-    public Vector2 ForcedAimPoint { get { return forceAimPoint ?? unadjustedAimPoint; } }
-    public float CurrentGunAngle { get { return m_currentGunAngle; } }
 }
 
 /// <summary>
@@ -682,7 +622,6 @@ public class PlayerAction
 
     public bool IsPressed { get { return m_down && Time.frameCount >= m_downFrame && (!m_tap || m_downFrame == Time.frameCount); } }
     public bool WasPressed { get { return m_down && m_downFrame == Time.frameCount; } }
-    public bool WasReleased { get { return false; } }
     public bool State { get { return IsPressed; } }
 
     /// <summary>Stand-in only: holds the button down (true) or lets it go (false).</summary>
@@ -710,13 +649,9 @@ public class GungeonActions
     public PlayerAction ReloadAction = new PlayerAction("Reload");
     public PlayerAction BlankAction = new PlayerAction("Blank");
     public PlayerAction InteractAction = new PlayerAction("Interact");
-    public PlayerAction UseItemAction = new PlayerAction("Use Item");
     public PlayerAction DropItemAction = new PlayerAction("Drop Item");
-    public PlayerAction DropGunAction = new PlayerAction("Drop Gun");
     public PlayerAction MapAction = new PlayerAction("Map");
     public PlayerAction PauseAction = new PlayerAction("Pause");
-    public PlayerAction GunUpAction = new PlayerAction("Gun Up");
-    public PlayerAction GunDownAction = new PlayerAction("Gun Down");
 }
 
 /// <summary>
@@ -750,7 +685,5 @@ public class BraveInput
     }
 
     public static BraveInput PrimaryPlayerInstance { get { return GetInstanceForPlayer(0); } }
-    public static BraveInput SecondaryPlayerInstance { get { return GetInstanceForPlayer(1); } }
 
-    public bool IsKeyboardAndMouse(bool includeSecondaryKeyboard = false) { return true; }
 }

@@ -173,7 +173,6 @@ public class AIActor : GameActor
         if (s) s.renderer.enabled = value;
     }
 
-    public bool IsNormalEnemy { get { return !IsHarmlessEnemy && CompanionOwner == null; } }
 }
 
 /// <summary>An enemy's brain: its behaviours and the player it targets.</summary>
@@ -207,10 +206,6 @@ public class BehaviorSpeculator : BraveBehaviour
         m_stunUntil = Mathf.Max(m_stunUntil, Time.time + duration);
     }
 
-    public void EndStun()
-    {
-        m_stunUntil = 0f;
-    }
 }
 
 /// <summary>One behaviour of an enemy's brain.</summary>
@@ -337,10 +332,6 @@ public class AIAnimator : BraveBehaviour
         m_playStart = Time.time;
     }
 
-    public void PlayUntilFinished(string name, bool suppressHitStates = false, string overrideHitState = null, float warpClipDuration = -1f, bool skipChildAnimators = false)
-    {
-        PlayUntilCancelled(name);
-    }
 }
 
 /// <summary>A boss's intro: locks the players for a moment, then hands the fight over.</summary>
@@ -353,8 +344,6 @@ public class GenericIntroDoer : BraveBehaviour
     private bool m_hasTriggered;
     private Tribool m_singleFrameSkipDelay = Tribool.Unready;
     private float m_elapsed;
-
-    public bool IsIntroPlaying { get { return m_isRunning; } }
 
     /// <summary>Triggers when a player walks into the boss's room.</summary>
     private void Update()
@@ -472,7 +461,6 @@ public class SpawnEnemyOnDeath : BraveBehaviour
 {
     public float chanceToSpawn = 1f;
     public float guaranteedSpawnGenerations;
-    public List<string> enemyGuidsToSpawn = new List<string>();
 }
 
 public class SuperReaperController : BraveBehaviour

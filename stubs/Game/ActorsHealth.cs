@@ -15,7 +15,6 @@ public class HealthHaver : BraveBehaviour
     public bool persistsOnDeath;
     public bool PreventAllDamage;
     public bool IsSubboss;
-    public bool ForceSetCurrentHealthOnStart;
     public float invulnerabilityPeriod;
 
     private float currentHealth = -1f;
@@ -65,13 +64,6 @@ public class HealthHaver : BraveBehaviour
     public void FullHeal()
     {
         currentHealth = maximumHealth;
-        RaiseHealthChanged();
-    }
-
-    public void ApplyHealing(float healing)
-    {
-        if (m_dead) return;
-        currentHealth = Mathf.Min(maximumHealth, GetCurrentHealth() + healing);
         RaiseHealthChanged();
     }
 

@@ -39,39 +39,23 @@ public class GameActorEffect
 {
     public string effectIdentifier = "effect";
     public float duration = 3f;
-    public bool AffectsPlayers = true;
-    public bool AffectsEnemies = true;
 }
 
 [Serializable]
 public class GameActorHealthEffect : GameActorEffect
 {
     public float DamagePerSecondToEnemies = 10f;
-    public bool ignitesGoops;
 }
 
 [Serializable]
 public class GameActorFireEffect : GameActorHealthEffect
 {
-    public bool IsGreenFire;
 }
 
 [Serializable]
 public class GameActorFreezeEffect : GameActorEffect
 {
     public float FreezeAmount = 10f;
-    public float UnfreezeDamagePercent = 0.33f;
-}
-
-[Serializable]
-public class GameActorCharmEffect : GameActorEffect
-{
-}
-
-[Serializable]
-public class GameActorSpeedEffect : GameActorEffect
-{
-    public float SpeedMultiplier = 0.5f;
 }
 
 /// <summary>A projectile's impact effects; the stand-in shows none.</summary>
@@ -98,23 +82,17 @@ public class Projectile : BraveBehaviour
     public SpeculativeRigidbody Shooter;
     public bool collidesWithPlayer = true;
     public bool collidesWithEnemies = true;
-    public bool collidesWithProjectiles;
     public bool shouldRotate = true;
     public bool pierceMinorBreakables;
     public CoreDamageTypes damageTypes;
     public bool AppliesPoison;
-    public float PoisonApplyChance = 1f;
     public GameActorHealthEffect healthEffect;
     public bool AppliesFire;
-    public float FireApplyChance = 1f;
     public GameActorFireEffect fireEffect;
     public bool AppliesFreeze;
-    public float FreezeApplyChance = 1f;
     public GameActorFreezeEffect freezeEffect;
     public bool AppliesCharm;
-    public GameActorCharmEffect charmEffect;
     public bool AppliesSpeedModifier;
-    public GameActorSpeedEffect speedEffect;
     public bool AppliesStun;
     public bool AppliesBleed;
     public ProjectileImpactVFXPool hitEffects = new ProjectileImpactVFXPool();
@@ -152,10 +130,8 @@ public class Projectile : BraveBehaviour
     public string OwnerName { get { return m_ownerName; } }
     public float Speed { get { return m_currentSpeed; } set { m_currentSpeed = value; } }
     public bool IsBulletScript { get { return false; } }
-    public bool IsReflectedBySword;
     public float ModifiedDamage { get { return baseData.damage; } }
     public float LocalDeltaTime { get { return BraveTime.DeltaTime; } }
-    public Vector2 LastVelocity { get { var rb = specRigidbody; return rb ? rb.Velocity : Direction * m_currentSpeed; } }
 
     private static string NameOf(GameActor a)
     {
@@ -379,13 +355,11 @@ public class PierceProjModifier : BraveBehaviour
 {
     public int penetration = 1;
     public bool penetratesBreakables;
-    public bool preventPenetrationOfActors;
 }
 
 public class BounceProjModifier : BraveBehaviour
 {
     public int numberOfBounces = 1;
-    public float chanceToDieOnBounce;
     public event Action OnBounce;
 
     internal void RaiseBounce()
@@ -432,7 +406,6 @@ public class ExplosiveModifier : BraveBehaviour
     public bool doExplosion = true;
     public ExplosionData explosionData = new ExplosionData();
     public bool doDistortionWave;
-    public bool IgnoreQueues;
 }
 
 /// <summary>How one barrel of a gun fires: its projectiles, clip, cooldown and style.</summary>
@@ -492,10 +465,6 @@ public class ProjectileModule
         return best;
     }
 
-    public float GetEstimatedShotsPerSecond(float reloadTime)
-    {
-        return cooldownTime > 0f ? 1f / cooldownTime : 10f;
-    }
 }
 
 /// <summary>All the modules a gun fires at once.</summary>

@@ -37,7 +37,6 @@ public class BasicBeamController : BeamController
         public Vector2 Velocity;
         public int SubtileNum;
         public float HomingRadius;
-        public float HomingAngularVelocity;
 
         public BeamBone(float posX, float rotationAngle, int subtileNum)
         {
@@ -145,7 +144,6 @@ public class BlackHoleDoer : BraveBehaviour
 {
     public float damageRadius = 0.5f;
     public float radius = 15f;
-    public float gravitationalForce = 10f;
     public float damageToEnemiesPerSecond = 30f;
     public float coreDuration = 5f;
     public PlayerController SpawningPlayer;

@@ -4,12 +4,6 @@ namespace Brave.BulletScript
     /// <summary>A scripted bullet pattern's bullet; the stand-in fires none.</summary>
     public class Bullet
     {
-        public string BankName;
-    }
-
-    /// <summary>A scripted bullet pattern.</summary>
-    public abstract class Script : Bullet
-    {
     }
 }
 

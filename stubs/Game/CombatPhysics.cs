@@ -52,7 +52,6 @@ public class RaycastResult
     public Vector2 Normal;
     public float Distance;
     public SpeculativeRigidbody SpeculativeRigidbody;
-    public PixelCollider OtherPixelCollider;
 
     public static void Pool(ref RaycastResult result)
     {
@@ -89,8 +88,6 @@ public class SpeculativeRigidbody : BraveBehaviour
     public bool CollideWithOthers = true;
     public Vector2 Velocity;
     public List<PixelCollider> PixelColliders = new List<PixelCollider>();
-    public bool CapVelocity;
-    public Vector2 MaxVelocity;
 
     private int m_ignoreMask;
 
@@ -152,18 +149,6 @@ public class SpeculativeRigidbody : BraveBehaviour
         m_ignoreMask |= mask;
     }
 
-    public void RemoveCollisionLayerIgnoreOverride(int mask)
-    {
-        m_ignoreMask &= ~mask;
-    }
-
-    public void RegisterGhostCollisionException(SpeculativeRigidbody specRigidbody)
-    {
-    }
-
-    public void RegisterSpecificCollisionException(SpeculativeRigidbody specRigidbody)
-    {
-    }
 }
 
 /// <summary>Moves every body each frame, then lets projectiles hit.</summary>
@@ -250,10 +235,6 @@ public class PhysicsEngine : MonoBehaviour
         return false;
     }
 
-    public bool Raycast(Vector2 unitOrigin, Vector2 direction, float dist, out RaycastResult result, bool collideWithTiles = true, bool collideWithRigidbodies = true, int rayMask = int.MaxValue, CollisionLayer? sourceLayer = null, bool collideWithTriggers = false, Func<SpeculativeRigidbody, bool> rigidbodyExcluder = null, SpeculativeRigidbody ignoreRigidbody = null)
-    {
-        return RaycastWithIgnores(new Position(unitOrigin), direction, dist, out result, collideWithTiles, collideWithRigidbodies, rayMask, sourceLayer, collideWithTriggers, rigidbodyExcluder, null);
-    }
 }
 
 /// <summary>The game's maths helpers.</summary>
@@ -263,17 +244,6 @@ public static class BraveMathCollege
     {
         float r = angle * Mathf.Deg2Rad;
         return new Vector2(Mathf.Cos(r) * magnitude, Mathf.Sin(r) * magnitude);
-    }
-
-    public static float Atan2Degrees(Vector2 v)
-    {
-        return Mathf.Atan2(v.y, v.x) * Mathf.Rad2Deg;
-    }
-
-    public static float ClampAngle360(float a)
-    {
-        a %= 360f;
-        return a < 0f ? a + 360f : a;
     }
 
     /// <summary>Distance from a point to a rectangle (0 inside).</summary>

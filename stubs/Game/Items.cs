@@ -14,8 +14,6 @@ public class PickupObject : BraveBehaviour
     public int PickupObjectId = -1;
     public ItemQuality quality = ItemQuality.D;
     public string itemName = "";
-    public bool CanBeDropped = true;
-    public bool CanBeSold = true;
 
     public string DisplayName { get { return string.IsNullOrEmpty(itemName) ? name : itemName; } }
     public string EncounterNameOrDisplayName { get { return DisplayName; } }
@@ -43,7 +41,6 @@ public class SpawnObjectPlayerItem : PlayerItem
 /// <summary>A decoy that enemies shoot at instead of the player.</summary>
 public class Decoy : BraveBehaviour
 {
-    public float DeathExplosionTimer = -1f;
 }
 
 /// <summary>A passive item that bats bullets back.</summary>
@@ -68,7 +65,6 @@ public class PassiveReflectItem : PassiveItem
 public class CurrencyPickup : PickupObject
 {
     public int currencyValue = 1;
-    public bool IsMetaCurrency;
     public bool PreventPickup;
 
     private void Update()
@@ -93,7 +89,6 @@ public class CurrencyPickup : PickupObject
 /// <summary>A key on the floor.</summary>
 public class KeyBulletPickup : PickupObject
 {
-    public bool IsRatKey;
 
     private void Update()
     {
@@ -117,8 +112,6 @@ public class KeyBulletPickup : PickupObject
 /// <summary>Pulls a pickup toward the nearest player; the stand-in leaves it where it is.</summary>
 public class PickupMover : BraveBehaviour
 {
-    public float acceleration = 10f;
-    public float maxSpeed = 15f;
 }
 
 /// <summary>An object that may be cleaned up when too many are around.</summary>
@@ -136,7 +129,6 @@ public class DebrisObject : EphemeralObject
     public float angularVelocity;
     public bool canRotate = true;
     public bool PreventFallingInPits;
-    public bool IsPickupObject;
 
     private Vector2 m_velocity;
     private bool m_triggered;
@@ -178,13 +170,6 @@ public static class LootEngine
     {
     }
 
-    public static DebrisObject SpawnItem(GameObject item, Vector3 spawnPosition, Vector2 spawnDirection, float force, bool invalidUntilGrounded = true, bool doDefaultItemPoof = false, bool disablePostprocessing = false)
-    {
-        var go = (GameObject)UnityEngine.Object.Instantiate(item, spawnPosition, Quaternion.identity);
-        var d = go.GetComponent<DebrisObject>() ?? go.AddComponent<DebrisObject>();
-        d.Trigger(spawnDirection.normalized * force, 0.5f, 1f);
-        return d;
-    }
 }
 
 /// <summary>Something a player can use by walking up to it.</summary>
@@ -201,7 +186,6 @@ public class Chest : BraveBehaviour, IPlayerInteractable
     public bool pickedUp;
     public bool IsLocked = true;
     public bool IsOpen;
-    public bool IsMimic;
     public PickupObject.ItemQuality ChestQuality = PickupObject.ItemQuality.D;
 
     private Dungeonator.RoomHandler m_room;
@@ -262,12 +246,6 @@ public class Chest : BraveBehaviour, IPlayerInteractable
         IsLocked = false;
     }
 
-    public void ForceOpen(PlayerController player)
-    {
-        IsLocked = false;
-        Open(player);
-    }
-
     public void RegisterChestOnMinimap(Dungeonator.RoomHandler r)
     {
         m_room = r;
@@ -309,5 +287,4 @@ public class PickupObjectDatabase
         return db.Objects[id];
     }
 
-    public static Gun GetRandomGun() { return GetById(UnityEngine.Random.Range(1, 200)) as Gun; }
 }

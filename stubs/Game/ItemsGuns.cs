@@ -15,8 +15,6 @@ public class ModuleShootData
     public bool chargeFired;
     public ProjectileModule.ChargeProjectile lastChargeProjectile;
     public BeamController beam;
-    public int beamKnockbackID;
-    public float alternateAngleSign = 1f;
 }
 
 /// <summary>A gun: fires its volley on Attack/ContinueAttack, with clip, cooldown and reload.</summary>
@@ -58,7 +56,6 @@ public class Gun : PickupObject
     public float CurrentAngle { get { return m_gunAngle; } }
     public bool IsReloading { get { return m_isReloading; } }
     public bool IsFiring { get { return m_isCurrentlyFiring; } }
-    public bool IsCharging { get { var d = Data(DefaultModule); return m_isCurrentlyFiring && d != null && d.chargeTime > 0f; } }
     public int AdjustedMaxAmmo { get { return maxAmmo; } }
     public float AdjustedReloadTime
     {
@@ -404,7 +401,6 @@ public class GunInventory
 
     public List<Gun> AllGuns { get { return m_guns; } }
     public Gun CurrentGun { get { return m_currentGun; } }
-    public int GunCountModified { get { return m_guns.Count; } }
     public bool GunLocked;
 
     /// <summary>Adds a copy of the gun; it is taken out when asked or when nothing else is.</summary>
@@ -532,14 +528,6 @@ public class PlayerStats
     {
         int i = (int)stat;
         return i >= 0 && i < StatValues.Count ? StatValues[i] : 1f;
-    }
-
-    public float GetBaseStatValue(StatType stat) { return BaseStatValues[(int)stat]; }
-
-    public void SetBaseStatValue(StatType stat, float value, PlayerController owner)
-    {
-        BaseStatValues[(int)stat] = value;
-        RecalculateStats(owner, false, false);
     }
 
     public void RecalculateStats(PlayerController owner, bool force = false, bool recursive = false)
