@@ -85,9 +85,9 @@ namespace GungeonRounds.Fighters
                 Vector2 c = Crumble.FinalCenter - me;
                 if (c.magnitude > Crumble.CircleRadiusAt(MatchState.Clock) - 1.5f) move = c;
             }
-            else if (f.Keys > 0 && Chests.NearestOpenable(me, ChestRange, out int chest, out Vector2 box))
+            else if (f.Keys > 0 && (_rival == null || dist > _row.PreferredRange) && Chests.NearestOpenable(me, ChestRange, out int chest, out Vector2 box))
             {
-                // A chest close by is worth the walk; within reach the host opens it.
+                // A chest close by is worth the walk unless a rival is too close; within reach the host opens it.
                 move = box - me;
                 if (Net.NetSession.IsAuthority && Chests.Near(chest, f, 0f)) Chests.HostClaim(chest, f);
             }

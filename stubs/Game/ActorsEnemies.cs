@@ -152,10 +152,12 @@ public class AIActor : GameActor
     {
         if (m_dead) return;
         m_dead = true;
-        StaticReferenceManager.AllEnemies.Remove(this);
         if (m_parentRoom != null) m_parentRoom.DeregisterEnemy(this);
         var hh = healthHaver;
+        // A destroyed enemy leaves AllEnemies in OnDestroy, at the end of the frame, so a loop over
+        // the list that kills one can go on.
         if (hh == null || !hh.persistsOnDeath) Destroy(gameObject);
+        else StaticReferenceManager.AllEnemies.Remove(this);
     }
 
     /// <summary>Removed at once, with no death.</summary>

@@ -256,6 +256,7 @@ public static class ActorPrefabs
             volley.projectiles.Add(m);
         }
         g.rawVolley = volley;
+        g.ResetVolley();
         return g;
     }
 

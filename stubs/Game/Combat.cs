@@ -199,7 +199,7 @@ public class Projectile : BraveBehaviour
     /// <summary>Stand-in only: hits the first other body within reach, or dies on a wall.</summary>
     internal void CheckHits()
     {
-        if (m_destroyed || !m_started) return;
+        if (m_destroyed || !m_started || GetComponent<BeamController>() != null) return;
         Vector2 at = BodyCenter;
         var owner = m_owner;
         bool ownerIsPlayer = owner is PlayerController;

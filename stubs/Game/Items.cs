@@ -1,4 +1,4 @@
-// Stand-in for the host game's items: pickups, guns and the gun inventory, player stats, the pickup database.
+// Stand-in for the host game's items: pickups, casings and keys, debris, chests, the pickup database.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -101,21 +101,31 @@ public class Gun : PickupObject
         ResetVolley();
     }
 
-    /// <summary>Stand-in only: the working volley back to a copy of the raw one.</summary>
-    internal void ResetVolley()
+    /// <summary>
+    /// Stand-in only: the working volley back to a copy of the raw one, changed by the given
+    /// modifiers; each module keeps the runtime data (clip, cooldown, beam) of the module that
+    /// had its place.
+    /// </summary>
+    internal void ResetVolley(Action<ProjectileVolleyData> modify = null)
     {
+        var oldModules = new List<ProjectileModule>(Modules);
+        var old = m_moduleData;
         if (rawVolley != null)
         {
             m_volley = new ProjectileVolleyData();
             m_volley.InitializeFrom(rawVolley);
+            if (modify != null) modify(m_volley);
         }
         else m_volley = null;
-        var old = m_moduleData;
         m_moduleData = new Dictionary<ProjectileModule, ModuleShootData>();
-        ModuleShootData keep = null;
-        foreach (var kv in old) { if (kv.Value.beam) kv.Value.beam.CeaseAttack(); if (keep == null) keep = kv.Value; }
-        var dm = DefaultModule;
-        if (dm != null && keep != null) m_moduleData[dm] = new ModuleShootData { numberShotsFired = keep.numberShotsFired, needsReload = keep.needsReload };
+        var now = new List<ProjectileModule>(Modules);
+        for (int i = 0; i < oldModules.Count; i++)
+        {
+            ModuleShootData d;
+            if (!old.TryGetValue(oldModules[i], out d)) continue;
+            if (i < now.Count) m_moduleData[now[i]] = d;
+            else if (d.beam) d.beam.CeaseAttack();
+        }
     }
 
     /// <summary>Stand-in only: who holds the gun.</summary>
@@ -199,6 +209,13 @@ public class Gun : PickupObject
                 foreach (var m in Modules) { var d = Data(m); d.chargeTime += BraveTime.DeltaTime; }
                 return true;
             case ProjectileModule.ShootStyle.Beam:
+                foreach (var m in Modules) BeginBeam(m);
+                return true;
+            case ProjectileModule.ShootStyle.Burst:
+                if (m_burstLeft > 0 || Data(dm).onCooldown) return false;
+                if (ClipShotsRemaining <= 0) { Reload(); return false; }
+                m_burstLeft = Mathf.Max(1, dm.burstShotCount);
+                FireBurstShot(overrideProjectileData, null);
                 return true;
             default:
                 return false;
@@ -559,10 +576,6 @@ public class PlayerStats
         for (int i = 0; i < StatValues.Count; i++) StatValues[i] = (BaseStatValues[i] + add[i]) * mul[i];
         if (owner == null || owner.inventory == null) return;
         foreach (var g in owner.inventory.AllGuns)
-        {
-            if (!g) continue;
-            g.ResetVolley();
-            if (g.Volley != null && AdditionalVolleyModifiers != null) AdditionalVolleyModifiers(g.Volley);
-        }
+            if (g) g.ResetVolley(AdditionalVolleyModifiers);
     }
 }
