@@ -28,8 +28,9 @@ namespace Dungeonator
         }
 
         /// <summary>Builds this floor's grid from the flow: one walled rectangular room of floor cells
-        /// per node, in a row from left to right in depth-first flow order (a boss room is bigger), each
-        /// joined to its parent and to its loop target by a corridor of floor cells.</summary>
+        /// per node, centred in the slots of a grid of ceil(sqrt(n)) columns, filled in depth-first flow
+        /// order row by row going up, each row turning back the way the last one came (a boss room is
+        /// bigger), each joined to its parent and to its loop target by a corridor of floor cells.</summary>
         internal void BuildFromFlow(DungeonFlow flow)
         {
             var nodes = flow != null ? flow.AllNodes : new List<DungeonFlowNode>();
@@ -42,11 +43,26 @@ namespace Dungeonator
             var sizes = new List<IntVector2>();
             foreach (var n in order)
                 sizes.Add(n != null && n.roomCategory == PrototypeDungeonRoom.RoomCategory.BOSS ? new IntVector2(26, 22) : new IntVector2(16, 14));
+            int cols = (int)Math.Ceiling(Math.Sqrt(order.Count));
+            int rows = (order.Count + cols - 1) / cols;
+            var slots = new List<IntVector2>();
+            var colW = new int[cols];
+            var rowH = new int[rows];
+            for (int i = 0; i < order.Count; i++)
+            {
+                int r = i / cols, c = r % 2 == 0 ? i % cols : cols - 1 - i % cols;
+                slots.Add(new IntVector2(c, r));
+                colW[c] = Math.Max(colW[c], sizes[i].x);
+                rowH[r] = Math.Max(rowH[r], sizes[i].y);
+            }
+            var colX = new int[cols];
+            var rowY = new int[rows];
             int width = margin;
-            int height = 0;
-            foreach (var s in sizes) { width += s.x + gap; height = Math.Max(height, s.y); }
-            width += margin;
-            height += 2 * margin;
+            for (int c = 0; c < cols; c++) { colX[c] = width; width += colW[c] + gap; }
+            width += margin - gap;
+            int height = margin;
+            for (int r = 0; r < rows; r++) { rowY[r] = height; height += rowH[r] + gap; }
+            height += margin - gap;
 
             data = new DungeonData(width, height);
             m_tilemap = MainTilemap = new GameObject("Tilemap").AddComponent<tk2dTileMap>();
@@ -54,14 +70,15 @@ namespace Dungeonator
             m_tilemap.width = width;
             m_tilemap.height = height;
 
-            int x = margin;
             RoomHandler prev = null;
             var byNode = new Dictionary<DungeonFlowNode, RoomHandler>();
             for (int i = 0; i < order.Count; i++)
             {
                 var n = order[i];
                 var size = sizes[i];
-                var area = new CellArea(new IntVector2(x, margin), size);
+                int x = colX[slots[i].x] + (colW[slots[i].x] - size.x) / 2;
+                int y = rowY[slots[i].y] + (rowH[slots[i].y] - size.y) / 2;
+                var area = new CellArea(new IntVector2(x, y), size);
                 area.prototypeRoom = n != null ? n.overrideExactRoom : null;
                 area.PrototypeRoomCategory = n != null ? n.roomCategory : PrototypeDungeonRoom.RoomCategory.NORMAL;
                 area.PrototypeRoomName = n != null && n.overrideExactRoom ? n.overrideExactRoom.name : (n != null ? n.guidAsString : "room") + "_" + i;
@@ -73,7 +90,7 @@ namespace Dungeonator
                     for (int cy = 0; cy < size.y; cy++)
                     {
                         bool edge = cx == 0 || cy == 0 || cx == size.x - 1 || cy == size.y - 1;
-                        var c = data.cellData[x + cx][margin + cy];
+                        var c = data.cellData[x + cx][y + cy];
                         c.type = edge ? CellType.WALL : CellType.FLOOR;
                         c.parentRoom = room;
                         c.parentArea = area;
@@ -89,7 +106,6 @@ namespace Dungeonator
                 if (parent == null) parent = prev;
                 if (parent != null) Connect(parent, room);
                 prev = room;
-                x += size.x + gap;
             }
             // The loop links of the flow get a corridor of their own.
             foreach (var n in order)
@@ -108,31 +124,24 @@ namespace Dungeonator
             foreach (var c in flow.GetNodeChildrenToBuild(n)) Walk(flow, c, order);
         }
 
-        /// <summary>A corridor three cells wide: straight across for neighbours in the row, otherwise
-        /// down out of the first room, along the margin below all rooms, and up into the second.</summary>
+        /// <summary>A corridor three cells wide along the grid lines through the rooms' centres: across
+        /// on the first room's row, then up or down on the second room's column (straight for neighbours
+        /// in the grid). Each cell goes to the room whose centre is nearer.</summary>
         private void Connect(RoomHandler a, RoomHandler b)
         {
             var ca = a.GetCenterCell();
             var cb = b.GetCenterCell();
-            int ia = data.rooms.IndexOf(a), ib = data.rooms.IndexOf(b);
-            if (Math.Abs(ia - ib) == 1)
-            {
-                int y = Math.Min(ca.y, cb.y);
-                for (int xx = Math.Min(ca.x, cb.x); xx <= Math.Max(ca.x, cb.x); xx++)
-                    for (int dy = -1; dy <= 1; dy++)
-                        Open(xx, y + dy, Math.Abs(xx - ca.x) < Math.Abs(xx - cb.x) ? a : b);
-            }
-            else
-            {
-                const int low = 2;
-                for (int yy = low; yy <= ca.y; yy++)
-                    for (int dx = -1; dx <= 1; dx++) Open(ca.x + dx, yy, a);
-                for (int yy = low; yy <= cb.y; yy++)
-                    for (int dx = -1; dx <= 1; dx++) Open(cb.x + dx, yy, b);
-                for (int xx = Math.Min(ca.x, cb.x); xx <= Math.Max(ca.x, cb.x); xx++)
-                    for (int dy = -1; dy <= 1; dy++)
-                        Open(xx, low + dy, Math.Abs(xx - ca.x) < Math.Abs(xx - cb.x) ? a : b);
-            }
+            for (int xx = Math.Min(ca.x, cb.x) - 1; xx <= Math.Max(ca.x, cb.x) + 1; xx++)
+                for (int dy = -1; dy <= 1; dy++) Open(xx, ca.y + dy, Nearer(xx, ca.y + dy, a, b));
+            for (int yy = Math.Min(ca.y, cb.y); yy <= Math.Max(ca.y, cb.y); yy++)
+                for (int dx = -1; dx <= 1; dx++) Open(cb.x + dx, yy, Nearer(cb.x + dx, yy, a, b));
+        }
+
+        private static RoomHandler Nearer(int x, int y, RoomHandler a, RoomHandler b)
+        {
+            var ca = a.GetCenterCell();
+            var cb = b.GetCenterCell();
+            return (x - ca.x) * (x - ca.x) + (y - ca.y) * (y - ca.y) < (x - cb.x) * (x - cb.x) + (y - cb.y) * (y - cb.y) ? a : b;
         }
 
         private void Open(int x, int y, RoomHandler owner)
