@@ -61,8 +61,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; internal set; } = 1280;
-        public static int height { get; internal set; } = 720;
+        public static int width { get; internal set; } = 1920;
+        public static int height { get; internal set; } = 1080;
         public static bool fullScreen { get; set; }
         public static float dpi => 96f;
         public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };

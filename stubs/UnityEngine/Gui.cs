@@ -1,4 +1,4 @@
-// Stand-in for the engine's immediate-mode GUI: GUI, GUIStyle, GUIContent, GUIUtility, GUISkin, Event, drawing into a 1280x720 screen buffer.
+// Stand-in for the engine's immediate-mode GUI: GUI, GUIStyle, GUIContent, GUIUtility, GUISkin, Event, drawing into a 1920x1080 screen buffer.
 using System;
 using System.Collections.Generic;
 
@@ -214,7 +214,7 @@ namespace UnityEngine
     public static class GUI
     {
         // The screen buffer, top row first, drawn during Repaint.
-        static Color32[] s_screen = new Color32[1280 * 720];
+        static Color32[] s_screen = new Color32[1920 * 1080];
         static GUISkin s_skin;
         static readonly List<Rect> s_groups = new List<Rect>();   // screen-space group rects (untransformed)
 

@@ -122,7 +122,7 @@ namespace GungeonRounds.Tests
             return done();
         }
 
-        /// <summary>A click at GUI coordinates (1280x720, top-left origin), then <paramref name="frames"/> frames (the click lands in the first).</summary>
+        /// <summary>A click at GUI coordinates (1920x1080, top-left origin), then <paramref name="frames"/> frames (the click lands in the first).</summary>
         public static void Click(float x, float y, int frames = 2)
         {
             EngineLoop.Click(x, y);
@@ -173,7 +173,7 @@ namespace GungeonRounds.Tests
             Frames(2);
         }
 
-        /// <summary>The screen buffer of the last frame's Repaint (1280x720 RGBA, bottom row first).</summary>
+        /// <summary>The screen buffer of the last frame's Repaint (1920x1080 RGBA, bottom row first).</summary>
         public static Color32[] Screen
         {
             get
@@ -203,8 +203,8 @@ namespace GungeonRounds.Tests
     /// </summary>
     public static class Play
     {
-        /// <summary>PLAY VS AI on the title's saloon page (its rect: 194, 246 at 1280x720).</summary>
-        public const float PlayX = 194, PlayY = 246;
+        /// <summary>PLAY VS AI on the title's saloon page (its rect: 290, 330 at 1920x1080).</summary>
+        public const float PlayX = 290, PlayY = 330;
 
         public static Fighter Me => MatchState.Local;
 

@@ -9,10 +9,10 @@ namespace GungeonRounds.Tests
     [Collection("Game")]
     public class JobLobbyTests
     {
-        // Button centres on the 1280x720 title, as LobbyScreen lays them out (see a `shot` of it).
-        const float EndlessX = 1158, ModeY = 310, BotsPlusX = 1200, BotsY = 467;
-        const float DesperadoX = 1183, GritY = 545, PandoraX = 1158, GunsY = 623;
-        const float FaceMakerX = 194, FaceMakerY = 441;
+        // Button centres on the 1920x1080 title, as LobbyScreen lays them out (see a `shot` of it).
+        const float EndlessX = 1728, ModeY = 408, BotsPlusX = 1785, BotsY = 615;
+        const float DesperadoX = 1760, GritY = 715, PandoraX = 1725, GunsY = 813;
+        const float FaceMakerX = 290, FaceMakerY = 588;
 
         /// <summary>Job 2: the house-rule buttons and the colour pick change the match settings.</summary>
         [Fact]
@@ -24,7 +24,7 @@ namespace GungeonRounds.Tests
             Game.Click(BotsPlusX, BotsY);
             Game.Click(DesperadoX, GritY);
             Game.Click(PandoraX, GunsY);
-            Game.Click(545, 634);   // the fourth colour of the palette row
+            Game.Click(835, 845);   // the fourth colour of the palette row
             var set = MatchState.Settings;
             Assert.Equal(MatchMode.Endless, set.Mode);
             Assert.Equal(4, set.Bots);
@@ -44,14 +44,14 @@ namespace GungeonRounds.Tests
             Assert.True(UI.FaceMaker.Open);
             int n0 = FaceBook.Slots.Count;
             string before = File.ReadAllText(file);
-            Game.Click(280, 494);                    // RANDOMISE
+            Game.Click(481, 718);                    // RANDOMISE
             Assert.NotEqual(before, File.ReadAllText(file));
-            Game.Click(820, 571);                    // COPY: a second face, worn
+            Game.Click(1200, 815);                    // COPY: a second face, worn
             Assert.Equal(n0 + 1, File.ReadAllLines(file).Length - 1);
             Assert.Contains("selected=" + n0, File.ReadAllLines(file)[0]);
-            Game.Click(820, 607);                    // DELETE the worn copy
+            Game.Click(1200, 866);                    // DELETE the worn copy
             Assert.Equal(n0, File.ReadAllLines(file).Length - 1);
-            Game.Click(992, 590);                    // DONE
+            Game.Click(1430, 840);                    // DONE
             Assert.False(UI.FaceMaker.Open);
         }
 
@@ -62,8 +62,8 @@ namespace GungeonRounds.Tests
             Game.ToTitle();
             float music = GameManager.Options.MusicVolume;
             int shake = Plugin.ScreenShake.Value;
-            Game.Click(318, 604);                    // MUSIC +
-            Game.Click(318, 679);                    // SHAKE +
+            Game.Click(453, 791);                    // MUSIC +
+            Game.Click(453, 891);                    // SHAKE +
             Assert.Equal(music + 10f, GameManager.Options.MusicVolume);
             Assert.Equal(shake + 10, Plugin.ScreenShake.Value);
             string cfg = File.ReadAllText(Path.Combine(Game.Dir, "BepInEx", "config", Plugin.Guid + ".cfg"));

@@ -54,7 +54,7 @@ namespace GungeonRounds.Tests
         public void OnlineSteam_HostAPosse_OpensALobby()
         {
             Game.ToTitle();
-            Game.Click(194, 318);                                        // HOST A POSSE
+            Game.Click(290, 425);                                        // HOST A POSSE
             Assert.True(Game.Until(() => NetSession.IsHost, 300), "no lobby: " + NetSession.Instance.Status);
             var steam = Assert.IsType<SteamTransport>(NetSession.Instance.Transport);
             Assert.Equal(steam.Lobby.m_SteamID.ToString(), NetSession.Instance.Address);
