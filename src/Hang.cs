@@ -54,7 +54,7 @@ namespace GungeonRounds
             int stallFrame = -1;
             double nextReport = 0;
             string where = "";
-            bool background = false;
+            bool background = false, inMatch = false;
             for (; ; )
             {
                 try
@@ -80,6 +80,8 @@ namespace GungeonRounds
                             // the background is never reported while it lasts; only one Info line
                             // is written when it ends.
                             background = !Focused;
+                            // Whether a match ran is kept from the start too, so its end reads the same.
+                            inMatch = InMatch;
                         }
                         if (!background && gap >= nextReport)
                         {
@@ -99,7 +101,7 @@ namespace GungeonRounds
                     {
                         if (background)
                             FileLog.Raw("Info", "[hang] back after " + seen.ToString("0.0") + "s with the window in the background (the game sleeps there)");
-                        else if (InMatch)
+                        else if (inMatch)
                             FileLog.Raw("Warning", "[hang] the game came back after about " + seen.ToString("0.0") + "s (it was in: " + where + ")");
                         else
                             FileLog.Raw("Info", "[hang] a " + seen.ToString("0.0") + "s frame outside a match (it was in: " + where + ")");

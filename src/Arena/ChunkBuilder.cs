@@ -17,7 +17,7 @@ namespace GungeonRounds.Arena
         public static void Build(tk2dTileMap map, SpriteChunk ch, bool useColor, bool skipPrefabs,
             int baseX, int baseY, LayerInfo info)
         {
-            ChunkMeshBuilder.BuildForChunk(map, ch, useColor, skipPrefabs, baseX, baseY, info);
+            RenderMeshBuilder.BuildForChunk(map, ch, useColor, skipPrefabs, baseX, baseY, info);
         }
     }
 }

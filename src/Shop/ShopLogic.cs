@@ -19,7 +19,7 @@ namespace GungeonRounds.Shop
         public readonly string[] Cards = new string[5];
         public readonly int[] Guns = new int[3];
         public int CardRerolls, GunRerolls;
-        // where the Q tab put something, -1 if nothing was tabbed this round
+        // where the Q tab put something, -1 if nothing is on the tab
         public int Tabbed = -1;
         /// <summary>
         /// Rises 10 per card reroll: 15, 25, 35 after two rerolls.
@@ -259,17 +259,17 @@ namespace GungeonRounds.Shop
                         var row = CardEffects.Card(f.TabCard);
                         bool free = f.FreeCards > 0;
                         if (row != null && (free || Wallet.TrySpend(f, PowerCurve.PriceFor(f, row), Wallet.Reason.Purchase)))
-                        { if (free) f.FreeCards--; f.Cards[row.Id] = f.CardCount(row.Id) + 1; f.TabCard = null; ok = true; CardEffects.Apply(f); }
+                        { if (free) f.FreeCards--; f.Cards[row.Id] = f.CardCount(row.Id) + 1; f.TabCard = null; o.Tabbed = -1; ok = true; CardEffects.Apply(f); }
                     }
                     else if (f.TabGun >= 0)
                     {
                         var row = GunShop.Row(f.TabGun);
                         if (row != null && Wallet.TrySpend(f, GunShop.PriceFor(f, row), Wallet.Reason.Purchase))
-                        { GunShop.AddOwned(f, row.PickupId); f.TabGun = -1; ok = true; GunShop.ApplyLoadout(f); }
+                        { GunShop.AddOwned(f, row.PickupId); f.TabGun = -1; o.Tabbed = -1; ok = true; GunShop.ApplyLoadout(f); }
                     }
                     break;
                 case ShopAct.TrashTab:
-                    if (f.TabCard != null || f.TabGun >= 0) { f.TabCard = null; f.TabGun = -1; ok = true; }
+                    if (f.TabCard != null || f.TabGun >= 0) { f.TabCard = null; f.TabGun = -1; o.Tabbed = -1; ok = true; }
                     break;
                 case ShopAct.PickRelic:
                     ok = Match.BossScore.HostPick(f, index);

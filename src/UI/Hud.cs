@@ -601,7 +601,13 @@ namespace GungeonRounds.UI
                     : b.RoundWins.CompareTo(a.RoundWins);
             });
 
-            float w = Mathf.Max(100f * small, map.width);
+            // Wide enough for each row's name and points, two spaces apart, and the wins column:
+            // the name starts 16 small pixels in, and the points end 22 small pixels plus the
+            // wins column short of the right edge.
+            float need = 0f;
+            foreach (Fighter f in order)
+                need = Mathf.Max(need, West.Measure(f.Name.Length > 11 ? f.Name.Substring(0, 10) + "." : f.Name, small) + West.Measure(f.RoundScore + " pts", small));
+            float w = Mathf.Max(Mathf.Max(100f * small, map.width), need + West.Measure("888", small) + (46f * small));
             float right = map.width > 0 ? map.xMax : Screen.width - (18f * s);
             float top = Mathf.Round(map.height > 0 ? map.yMax + (6f * s) : 18f * s);
             var rect = new Rect(Mathf.Round(right - w), top, w,

@@ -350,5 +350,15 @@ namespace tk2dRuntime.TileMap
     {
         public static int CurrentCellXOffset;
         public static int CurrentCellYOffset;
+
+        /// <summary>Builds one chunk's mesh from its tile ids. The stand-in draws no tiles: it empties
+        /// the mesh and moves the chunk's object to its base cell.</summary>
+        public static void BuildForChunk(tk2dTileMap tileMap, SpriteChunk chunk, bool useColor, bool skipPrefabs,
+            int baseX, int baseY, LayerInfo layerData)
+        {
+            if (chunk.mesh != null) chunk.mesh.Clear();
+            if (chunk.gameObject == null) return;
+            chunk.gameObject.transform.localPosition = new Vector3(tileMap.data.tileSize.x * baseX, tileMap.data.tileSize.y * baseY, 0f);
+        }
     }
 }

@@ -71,7 +71,7 @@ namespace GungeonRounds.Tests
             _built.Clear();
             try
             {
-                h.Patch(AccessTools.Method(typeof(ChunkMeshBuilder), nameof(ChunkMeshBuilder.BuildForChunk)),
+                h.Patch(AccessTools.Method(typeof(RenderMeshBuilder), nameof(RenderMeshBuilder.BuildForChunk)),
                     postfix: new HarmonyMethod(typeof(UnitArtTests).GetMethod(nameof(BuiltSpy), Any)));
                 Assert.True(Game.Until(() => _built.Count > 0, 3000), "no chunk remeshed; fallen " + Crumble.Fallen);
                 var room = _built[0].roomReference;
