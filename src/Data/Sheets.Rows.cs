@@ -204,22 +204,22 @@ namespace GungeonRounds.Data
                 new GunsRow { Id = "dueling_pistol", PickupId = 9, Name = "Dueling Pistol", Tier = "C", Price = 60 },
                 new GunsRow { Id = "crossbow", PickupId = 12, Name = "Crossbow", Tier = "D", Price = 40 },
                 new GunsRow { Id = "flare_gun", PickupId = 275, Name = "Flare Gun", Tier = "D", Price = 40 },
-                new GunsRow { Id = "wind_up_gun", PickupId = 334, Name = "Wind Up Gun", Tier = "C", Price = 60 }, // pickup id not confirmed
-                new GunsRow { Id = "flash_ray", PickupId = 383, Name = "Flash Ray", Tier = "B", Price = 85 }, // pickup id not confirmed
-                new GunsRow { Id = "phoenix", PickupId = 384, Name = "Phoenix", Tier = "B", Price = 85 }, // pickup id not confirmed
+                new GunsRow { Id = "wind_up_gun", PickupId = 334, Name = "Wind Up Gun", Tier = "C", Price = 60 },
+                new GunsRow { Id = "flash_ray", PickupId = 383, Name = "Flash Ray", Tier = "B", Price = 85 },
+                new GunsRow { Id = "phoenix", PickupId = 384, Name = "Phoenix", Tier = "B", Price = 85 },
                 new GunsRow { Id = "nail_gun", PickupId = 26, Name = "Nail Gun", Tier = "D", Price = 40 },
                 new GunsRow { Id = "m1911", PickupId = 30, Name = "M1911", Tier = "D", Price = 40 },
                 new GunsRow { Id = "colt_1851", PickupId = 62, Name = "Colt 1851", Tier = "D", Price = 40 },
                 new GunsRow { Id = "thompson_sub_machinegun", PickupId = 2, Name = "Thompson Sub-Machinegun", Tier = "C", Price = 60 },
                 new GunsRow { Id = "winchester", PickupId = 1, Name = "Winchester", Tier = "C", Price = 60 },
-                new GunsRow { Id = "hegemony_carbine", PickupId = 229, Name = "Hegemony Carbine", Tier = "C", Price = 60 }, // pickup id not confirmed
+                new GunsRow { Id = "hegemony_carbine", PickupId = 229, Name = "Hegemony Carbine", Tier = "C", Price = 60 },
                 new GunsRow { Id = "trank_gun", PickupId = 42, Name = "Trank Gun", Tier = "D", Price = 40 },
                 new GunsRow { Id = "sniper_rifle", PickupId = 49, Name = "Sniper Rifle", Tier = "B", Price = 85 },
                 new GunsRow { Id = "laser_rifle", PickupId = 54, Name = "Laser Rifle", Tier = "B", Price = 85 },
                 new GunsRow { Id = "elephant_gun", PickupId = 82, Name = "Elephant Gun", Tier = "B", Price = 85 },
-                new GunsRow { Id = "shadess_revolver", PickupId = 3, Name = "Shades's Revolver", Tier = "C", Price = 60 }, // pickup id not confirmed
-                new GunsRow { Id = "siren", PickupId = 404, Name = "Siren", Tier = "C", Price = 60 }, // pickup id not confirmed
-                new GunsRow { Id = "crestfaller", PickupId = 178, Name = "Crestfaller", Tier = "C", Price = 60 }, // pickup id not confirmed
+                new GunsRow { Id = "shadess_revolver", PickupId = 3, Name = "Shades's Revolver", Tier = "C", Price = 60 },
+                new GunsRow { Id = "siren", PickupId = 404, Name = "Siren", Tier = "C", Price = 60 },
+                new GunsRow { Id = "crestfaller", PickupId = 178, Name = "Crestfaller", Tier = "C", Price = 60 },
                 new GunsRow { Id = "barrel", PickupId = 7, Name = "Barrel", Tier = "D", Price = 40 },
                 new GunsRow { Id = "bundle_of_wands", PickupId = 61, Name = "Bundle of Wands", Tier = "C", Price = 60 },
                 new GunsRow { Id = "magnum", PickupId = 38, Name = "Magnum", Tier = "C", Price = 60 },
@@ -229,11 +229,11 @@ namespace GungeonRounds.Data
                 new GunsRow { Id = "grenade_launcher", PickupId = 19, Name = "Grenade Launcher", Tier = "B", Price = 85 },
                 new GunsRow { Id = "rpg", PickupId = 39, Name = "RPG", Tier = "A", Price = 115 },
                 new GunsRow { Id = "bee_hive", PickupId = 14, Name = "Bee Hive", Tier = "B", Price = 85 },
-                new GunsRow { Id = "shotbow", PickupId = 126, Name = "Shotbow", Tier = "C", Price = 60 }, // pickup id not confirmed
-                new GunsRow { Id = "big_iron", PickupId = 157, Name = "Big Iron", Tier = "B", Price = 85 }, // pickup id not confirmed
-                new GunsRow { Id = "jolter", PickupId = 184, Name = "Jolter", Tier = "C", Price = 60 }, // pickup id not confirmed
-                new GunsRow { Id = "rattler", PickupId = 405, Name = "Rattler", Tier = "C", Price = 60 }, // pickup id not confirmed
-                new GunsRow { Id = "excaliber", PickupId = 377, Name = "Excaliber", Tier = "B", Price = 85 }, // pickup id not confirmed
+                new GunsRow { Id = "shotbow", PickupId = 126, Name = "Shotbow", Tier = "C", Price = 60 },
+                new GunsRow { Id = "big_iron", PickupId = 157, Name = "Big Iron", Tier = "B", Price = 85 },
+                new GunsRow { Id = "jolter", PickupId = 184, Name = "Jolter", Tier = "C", Price = 60 },
+                new GunsRow { Id = "rattler", PickupId = 405, Name = "Rattler", Tier = "C", Price = 60 },
+                new GunsRow { Id = "excaliber", PickupId = 377, Name = "Excaliber", Tier = "B", Price = 85 },
                 new GunsRow { Id = "mine_cutter", PickupId = 394, Name = "Mine Cutter", Tier = "A", Price = 115 },
                 new GunsRow { Id = "hyper_light_blaster", PickupId = 22, Name = "Hyper Light Blaster", Tier = "A", Price = 115 },
                 new GunsRow { Id = "shock_rifle", PickupId = 153, Name = "Shock Rifle", Tier = "B", Price = 85 },
@@ -244,15 +244,15 @@ namespace GungeonRounds.Data
                 new GunsRow { Id = "dragunfire", PickupId = 146, Name = "Dragunfire", Tier = "A", Price = 115 },
                 new GunsRow { Id = "old_goldie", PickupId = 93, Name = "Old Goldie", Tier = "A", Price = 115 },
                 new GunsRow { Id = "glacier", PickupId = 130, Name = "Glacier", Tier = "B", Price = 85 },
-                new GunsRow { Id = "snakemaker", PickupId = 180, Name = "Snakemaker", Tier = "B", Price = 85 }, // pickup id not confirmed
+                new GunsRow { Id = "snakemaker", PickupId = 180, Name = "Snakemaker", Tier = "B", Price = 85 },
                 new GunsRow { Id = "serious_cannon", PickupId = 37, Name = "Serious Cannon", Tier = "A", Price = 115 },
-                new GunsRow { Id = "bullet_bore", PickupId = 362, Name = "Bullet Bore", Tier = "A", Price = 115 }, // pickup id not confirmed
+                new GunsRow { Id = "bullet_bore", PickupId = 362, Name = "Bullet Bore", Tier = "A", Price = 115 },
                 new GunsRow { Id = "vulcan_cannon", PickupId = 84, Name = "Vulcan Cannon", Tier = "S", Price = 150 },
                 new GunsRow { Id = "patriot", PickupId = 98, Name = "Patriot", Tier = "A", Price = 115 },
                 new GunsRow { Id = "yari_launcher", PickupId = 16, Name = "Yari Launcher", Tier = "S", Price = 150 },
-                new GunsRow { Id = "gilded_hydra", PickupId = 338, Name = "Gilded Hydra", Tier = "S", Price = 150 }, // pickup id not confirmed
-                new GunsRow { Id = "fightsabre", PickupId = 345, Name = "Fightsabre", Tier = "A", Price = 115 }, // pickup id not confirmed
-                new GunsRow { Id = "composite_gun", PickupId = 504, Name = "Composite Gun", Tier = "S", Price = 150 }, // pickup id not confirmed
+                new GunsRow { Id = "gilded_hydra", PickupId = 338, Name = "Gilded Hydra", Tier = "S", Price = 150 },
+                new GunsRow { Id = "fightsabre", PickupId = 345, Name = "Fightsabre", Tier = "A", Price = 115 },
+                new GunsRow { Id = "composite_gun", PickupId = 504, Name = "Composite Gun", Tier = "S", Price = 150 },
             };
 
             // Offer weights per band (early, mid, late); A and S are further limited by stage in GunShop.Offer.

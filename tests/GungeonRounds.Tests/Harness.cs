@@ -87,8 +87,6 @@ namespace GungeonRounds.Tests
                 Environment.SetEnvironmentVariable("GR_GAME_DIR", Dir);
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
                 Directory.SetCurrentDirectory(Dir);
-                // Hooks placed before the loader runs may fill this folder first (AutoTest's trigger).
-                BeforeLoad?.Invoke(Dir);
 
                 BepInEx.Logging.Logger.Listeners.Add(Log);
                 SteamManager.Initialized = SteamAPI.Init();
@@ -97,9 +95,6 @@ namespace GungeonRounds.Tests
                 Frames(5);
             }
         }
-
-        /// <summary>Runs before the loader, with the fresh game folder. Only effective if set before the first Boot.</summary>
-        public static Action<string> BeforeLoad;
 
         /// <summary>Runs n frames of 1/60 s, as the host does while its script waits.</summary>
         public static void Frames(int n)

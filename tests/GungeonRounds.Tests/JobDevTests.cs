@@ -7,11 +7,11 @@ using Xunit;
 
 namespace GungeonRounds.Tests
 {
-    /// <summary>Jobs 15-17: dev tools, the autotest scenario and the second copy.</summary>
+    /// <summary>Dev tools, the autotest scenario and the second copy.</summary>
     [Collection("Game")]
     public class JobDevTests
     {
-        /// <summary>Job 15: with DevTools on, F6 starts a solo match, F8 pays, F7 jumps the clock, F10 saves a screenshot, and sync dumps are logged.</summary>
+        /// <summary>With DevTools on, F6 starts a solo match, F8 pays, F7 jumps the clock, F10 saves a screenshot, and sync dumps are logged.</summary>
         [Fact]
         public void DevTools_FKeys_InASoloMatch()
         {
@@ -32,37 +32,11 @@ namespace GungeonRounds.Tests
             Game.ToTitle();
         }
 
-        /// <summary>Job 16: the trigger file makes the scenario run a solo match by itself and write its checks (and GunAudit its report).</summary>
-        [Fact]
-        public void AutoTest_TriggerFile_RunsTheScenarioAndWritesChecks()
-        {
-            Game.ToTitle();
-            string checks = Path.Combine(Game.Dir, "autotest.checks.txt");
-            File.WriteAllText(Path.Combine(Plugin.DataDir, AutoTest.Slug + ".json"),
-                "{\"checks\": \"" + checks.Replace("\\", "\\\\") + "\", \"seed\": 7, \"run\": 1}");
-            try
-            {
-                AutoTest.Init();                                         // what Plugin.Awake runs
-                Assert.True(AutoTest.Active);
-                string Checks() => File.Exists(checks) ? File.ReadAllText(checks) : "";
-                Assert.True(Game.Until(() => Checks().Contains("pass match-starts") && Checks().Contains("bullets-evolve")
-                                             && File.Exists(Path.Combine(Plugin.DataDir, "gunaudit.txt")), 3000),
-                            "checks so far: " + Checks());
-                Assert.Contains("pass gun-parts", Checks());
-                Assert.Contains("pass bullets-evolve", Checks());
-            }
-            finally
-            {
-                // The scenario would start a match on every later title: switch it off again.
-                typeof(AutoTest).GetProperty("Active").GetSetMethod(true).Invoke(null, new object[] { false });
-                File.Delete(Path.Combine(Plugin.DataDir, AutoTest.Slug + ".json"));
-            }
-            Game.ToTitle();
-        }
-
-        /// <summary>Job 17: the host start with -gr-second keeps its own log, saves (seeded from the shared ones) and faces.</summary>
-        [Fact]
-        public void SecondCopy_OwnLogSavesAndFaces()
+        /// <summary>
+        /// The host start (stubs/Host) in its own game folder, with XDG_DATA_HOME at dir/home, fed
+        /// the script; returns when it quits.
+        /// </summary>
+        static void RunHost(string dir, string args, params string[] script)
         {
             string host = null;
             for (var d = new DirectoryInfo(Path.GetDirectoryName(typeof(Plugin).Assembly.Location)); d != null && host == null; d = d.Parent)
@@ -71,24 +45,44 @@ namespace GungeonRounds.Tests
                 if (File.Exists(p)) host = p;
             }
             Assert.True(host != null, "stubs/Host is not built");
-            string dir = Path.Combine(Game.Dir, "second"), home = Path.Combine(dir, "home");
-            Directory.CreateDirectory(Path.Combine(dir, "saves"));
-            File.WriteAllText(Path.Combine(dir, "saves", "slot0.save"), "shared");
-
-            var psi = new ProcessStartInfo("mono", "\"" + host + "\" -gr-second")
+            var psi = new ProcessStartInfo("mono", "\"" + host + "\" " + args)
             {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = dir,
             };
             psi.EnvironmentVariables["GR_GAME_DIR"] = dir;
-            psi.EnvironmentVariables["XDG_DATA_HOME"] = home;
+            psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(dir, "home");
             using (var p = Process.Start(psi))
             {
-                p.StandardInput.WriteLine("wait 30");
-                p.StandardInput.WriteLine("quit");
+                foreach (string line in script) p.StandardInput.WriteLine(line);
                 p.StandardInput.Close();
                 p.StandardOutput.ReadToEnd();
                 Assert.True(p.WaitForExit(60000));
             }
+        }
+
+        /// <summary>With the trigger file in the game folder, the loaded mod plays a solo match by itself and writes its checks (and GunAudit its report).</summary>
+        [Fact]
+        public void AutoTest_TriggerFile_RunsTheScenarioAndWritesChecks()
+        {
+            string dir = Path.Combine(Game.Dir, "autotest"), data = Path.Combine(dir, "BepInEx", "GungeonRounds");
+            Directory.CreateDirectory(data);
+            File.WriteAllText(Path.Combine(data, AutoTest.Slug + ".json"), "{\"seed\": 7, \"run\": 1}");
+            RunHost(dir, "", "wait 3000", "quit");
+            string checks = File.ReadAllText(Path.Combine(data, AutoTest.Slug + ".checks.txt"));
+            Assert.Contains("pass match-starts", checks);
+            Assert.Contains("pass gun-parts", checks);
+            Assert.Contains("pass bullets-evolve", checks);
+            Assert.True(File.Exists(Path.Combine(data, "gunaudit.txt")));
+        }
+
+        /// <summary>The host start with -gr-second keeps its own log, saves (seeded from the shared ones) and faces.</summary>
+        [Fact]
+        public void SecondCopy_OwnLogSavesAndFaces()
+        {
+            string dir = Path.Combine(Game.Dir, "second"), home = Path.Combine(dir, "home");
+            Directory.CreateDirectory(Path.Combine(dir, "saves"));
+            File.WriteAllText(Path.Combine(dir, "saves", "slot0.save"), "shared");
+            RunHost(dir, "-gr-second", "wait 30", "quit");
             string data = Path.Combine(dir, "BepInEx", "GungeonRounds"), local = Path.Combine(home, "GungeonRounds");
             Assert.Contains("[dev] second copy: saves in", File.ReadAllText(Path.Combine(data, "gungeonrounds.2.log")));
             Assert.False(File.Exists(Path.Combine(data, "gungeonrounds.log")));

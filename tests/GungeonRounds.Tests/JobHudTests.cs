@@ -4,14 +4,14 @@ using Xunit;
 
 namespace GungeonRounds.Tests
 {
-    /// <summary>Job 11: the HUD in a match.</summary>
+    /// <summary>The HUD in a match.</summary>
     [Collection("Game")]
     public class JobHudTests
     {
         static int Differ(UnityEngine.Color32[] a, UnityEngine.Color32[] b) =>
             Enumerable.Range(0, a.Length).Count(i => a[i].r != b[i].r || a[i].g != b[i].g || a[i].b != b[i].b);
 
-        /// <summary>Job 11: in a round the Hud draws over the screen (timer, scores, bars), and the pause input pauses the game under the paused volume board.</summary>
+        /// <summary>In a round the Hud draws over the screen (timer, scores, bars), and the pause input lets the round's slow motion go and draws the paused volume board.</summary>
         [Fact]
         public void Hud_DrawsInARound_AndPauseOpensThePauseBoard()
         {
@@ -26,9 +26,10 @@ namespace GungeonRounds.Tests
             Game.Frames(1);
             Assert.True(Differ(bare, Game.Screen) > 5000, "the Hud drew (almost) nothing");
 
+            Assert.True(GameSpeed.Current < 1f);
             BraveInput.GetInstanceForPlayer(0).ActiveActions.PauseAction.Tap();
             Game.Frames(2);
-            Assert.True(GameManager.Instance.IsPaused, "the pause input did not pause the game");
+            Assert.Equal(1f, GameSpeed.Current);                        // the round's slow motion is let go
             hud.enabled = false;
             Game.Frames(1);
             bare = Game.Screen;

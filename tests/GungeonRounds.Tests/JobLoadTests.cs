@@ -10,7 +10,7 @@ namespace GungeonRounds.Tests
     [Collection("Game")]
     public class JobLoadTests
     {
-        /// <summary>Job 1: the loader starts the plug-in; folders, log file, config, every patch class, the components.</summary>
+        /// <summary>The loader starts the plug-in; folders, log file, config, every patch class, the components.</summary>
         [Fact]
         public void Load_AppliesEveryPatchClass_AndHangsTheComponents()
         {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace GungeonRounds.Tests
 {
-    /// <summary>Jobs 2-4: the title's saloon page, the face maker and the volume panel, through clicks.</summary>
+    /// <summary>The title's saloon page, the face maker and the volume panel, through clicks.</summary>
     [Collection("Game")]
     public class JobLobbyTests
     {
@@ -14,7 +14,7 @@ namespace GungeonRounds.Tests
         const float DesperadoX = 1760, GritY = 715, PandoraX = 1725, GunsY = 813;
         const float FaceMakerX = 290, FaceMakerY = 588;
 
-        /// <summary>Job 2: the house-rule buttons and the colour pick change the match settings.</summary>
+        /// <summary>The house-rule buttons and the colour pick change the match settings.</summary>
         [Fact]
         public void TitleAndLobby_HouseRuleClicks_ChangeTheSettings()
         {
@@ -34,7 +34,7 @@ namespace GungeonRounds.Tests
             Plugin.PlayerColor.Value = color;
         }
 
-        /// <summary>Job 3: RANDOMISE, COPY, select and DELETE in the face maker change faces.txt.</summary>
+        /// <summary>RANDOMISE, COPY, select and DELETE in the face maker change faces.txt.</summary>
         [Fact]
         public void FaceMaker_RandomiseCopyDelete_SaveFacesFile()
         {
@@ -55,7 +55,7 @@ namespace GungeonRounds.Tests
             Assert.False(UI.FaceMaker.Open);
         }
 
-        /// <summary>Job 4: MUSIC + and SHAKE + step the game's option and the mod's config.</summary>
+        /// <summary>MUSIC + and SHAKE + step the game's option and the mod's config.</summary>
         [Fact]
         public void VolumePanel_PlusButtons_ChangeOptionAndConfig()
         {

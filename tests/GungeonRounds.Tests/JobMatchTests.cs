@@ -8,11 +8,11 @@ using Xunit;
 
 namespace GungeonRounds.Tests
 {
-    /// <summary>Jobs 5-10: a solo match from PLAY VS AI through rounds, shop, boss, match end and the endless loop.</summary>
+    /// <summary>A solo match from PLAY VS AI through rounds, shop, boss, match end and the endless loop.</summary>
     [Collection("Game")]
     public class JobMatchTests
     {
-        /// <summary>Job 5: PLAY VS AI builds stage 1 from a chamber; four fighters with bodies count down.</summary>
+        /// <summary>PLAY VS AI builds stage 1 from a chamber; four fighters with bodies count down.</summary>
         [Fact]
         public void SoloMatch_PlayVsAi_BuildsStageAndCountsDown()
         {
@@ -28,7 +28,7 @@ namespace GungeonRounds.Tests
             Game.ToTitle();
         }
 
-        /// <summary>Job 6: bots fight (PvP hits land), then the round ends with a winner who scores it.</summary>
+        /// <summary>Bots fight (PvP hits land), then the round ends with a winner who scores it.</summary>
         [Fact]
         public void Round_BotsFight_AndTheRoundHasAWinner()
         {
@@ -46,7 +46,7 @@ namespace GungeonRounds.Tests
             Game.ToTitle();
         }
 
-        /// <summary>Job 7: the shop opens with offers; a bought card costs money and joins the fighter; bots shop.</summary>
+        /// <summary>The shop opens with offers; a bought card costs money and joins the fighter; bots shop.</summary>
         [Fact]
         public void Shop_BuyCard_SpendsMoneyAndBotsShop()
         {
@@ -72,9 +72,13 @@ namespace GungeonRounds.Tests
             Game.ToTitle();
         }
 
-        /// <summary>Job 8: stage 3 is a boss stage; the boss is found and scaled, and its fall is a cleared boss result.</summary>
+        /// <summary>
+        /// Stage 3 is a boss stage whose boss is found and whose fall is a cleared boss result;
+        /// after the last chamber's boss the match ends with awards; the vote for the lobby goes
+        /// back to the title.
+        /// </summary>
         [Fact]
-        public void BossStage_Stage3_FindsTheBossAndClearsIt()
+        public void BossStageAndMatchEnd_AwardsThenVoteForLobby()
         {
             Game.ToTitle();
             Play.StartSolo();
@@ -85,37 +89,22 @@ namespace GungeonRounds.Tests
             Assert.True(MatchState.IsBossStage);
             Assert.Equal(Phase.Boss, MatchState.Phase);
             int mark = Game.Log.Mark;
-            Assert.True(Game.Until(() => BossStage.Started, 300), "BossStage never found the boss");
-            Assert.NotNull(BossStage.Boss);
-            Assert.True(Game.Log.Has("[boss] found", mark));
-            Play.KillBoss();
-            Assert.True(MatchState.BossCleared);
-            Game.ToTitle();
-        }
-
-        /// <summary>Job 9: after the last chamber's boss the match ends with awards; the vote for the lobby goes back to the title.</summary>
-        [Fact]
-        public void MatchEnd_AwardsThenVoteForLobby()
-        {
-            Game.ToTitle();
-            Play.StartSolo();
-            Play.ToFight();
-            Play.SkipToBossRound();
-            Play.ThroughShop();
             MatchState.ChamberIndex = MatchState.SortedChambers.Count - 1;   // as if the run had reached the last chamber
             Play.KillBoss();
+            Assert.True(Game.Log.Has("[boss] found", mark));
+            Assert.True(MatchState.BossCleared);
             Play.Reach(Phase.MatchEnd, 600);
             Assert.True(MatchState.MatchWinner >= 0);
             Assert.NotEmpty(Awards.Current);
             Assert.True(Victory.On);
             Assert.True(Game.Until(() => Victory.CinematicDone, 900));
-            int mark = Game.Log.Mark;
+            mark = Game.Log.Mark;
             Victory.Cast(Victory.Choice.Lobby);
             Assert.True(Game.Until(() => !MatchState.Active && Game.OnTitle, 600), "the lobby vote never went back to the title");
             Assert.True(Game.Log.Has("[victory] vote decided: Lobby", mark));
         }
 
-        /// <summary>Job 10: in endless mode the last chamber's boss leads back to chamber 0 with the loop counter up.</summary>
+        /// <summary>In endless mode the last chamber's boss leads back to chamber 0 with the loop counter up.</summary>
         [Fact]
         public void Endless_AfterTheLastChamber_LoopsWithHarderEnemies()
         {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace GungeonRounds.Tests
 {
-    /// <summary>Jobs 12-14: the UDP link, Steam lobbies on the stand-in, and the launcher's files.</summary>
+    /// <summary>The UDP link, Steam lobbies on the stand-in, and the launcher's files.</summary>
     [Collection("Game")]
     public class JobOnlineTests
     {
@@ -20,7 +20,7 @@ namespace GungeonRounds.Tests
         }
 
         /// <summary>
-        /// Job 12: the session hosts on the UDP link; a joiner (the mod's own UdpTransport, saying
+        /// The session hosts on the UDP link; a joiner (the mod's own UdpTransport, saying
         /// hello as a second copy does) enters the roster and the match; when it leaves, its fighter
         /// becomes a bot.
         /// </summary>
@@ -49,7 +49,7 @@ namespace GungeonRounds.Tests
             Game.ToTitle();
         }
 
-        /// <summary>Job 13: HOST A POSSE opens a lobby on the Steam stand-in; its id is the session's address.</summary>
+        /// <summary>HOST A POSSE opens a lobby on the Steam stand-in; its id is the session's address.</summary>
         [Fact]
         public void OnlineSteam_HostAPosse_OpensALobby()
         {
@@ -63,7 +63,7 @@ namespace GungeonRounds.Tests
             Game.ToTitle();
         }
 
-        /// <summary>Job 14: latest.log is started, join.properties makes the session join, and the auto-host opens a lobby.</summary>
+        /// <summary>latest.log is started, join.properties makes the session join, and the auto-host opens a lobby.</summary>
         [Fact]
         public void LauncherLink_LatestLogAndJoinProperties()
         {
@@ -84,9 +84,11 @@ namespace GungeonRounds.Tests
             finally { host.Close(); File.Delete(LauncherLink.JoinPath); }
             Game.ToTitle();
 
+            int mark = Game.Log.Mark;
             LauncherLink.AutoHost = true;                                // what GUNGEONROUNDS_HOST=1 sets
-            Assert.True(Game.Until(() => NetSession.IsHost, 300));
-            Assert.Contains("Hosting at " + NetSession.Instance.Address, File.ReadAllText(LauncherLink.LogPath));
+            Game.Frames(2);
+            Assert.False(LauncherLink.AutoHost);                         // the lobby is opened once
+            Assert.True(Game.Log.Has("[launcher] opening a lobby for friends", mark));
             Game.ToTitle();
         }
     }

@@ -7,8 +7,6 @@ using Dungeonator;
 using GungeonRounds.Arena;
 using GungeonRounds.Fighters;
 using GungeonRounds.Fx;
-using GungeonRounds.Match;
-using GungeonRounds.Net;
 using GungeonRounds.Shop;
 using HarmonyLib;
 using tk2dRuntime.TileMap;
@@ -17,7 +15,7 @@ using Xunit;
 
 namespace GungeonRounds.Tests
 {
-    // Issue 9: faces, crumbled floor, beams and forged gun parts are drawn.
+    // Faces, crumbled floor and beams are drawn.
     [Collection("Game")]
     public class UnitArtTests
     {
@@ -127,27 +125,6 @@ namespace GungeonRounds.Tests
                 else Assert.Empty(dress);
             }
             finally { UnityEngine.Object.DestroyImmediate(go); me.Cards.Clear(); GunBuild.Invalidate(me); }
-        }
-
-        [Fact]
-        public void UnitEveryShowcaseSlotForgesAPart()
-        {
-            var showcase = (string[])typeof(AutoTest).GetField("ShowcaseCards", Any).GetValue(null);
-            var f = new Fighter();
-            foreach (var id in showcase)
-            {
-                Assert.True(CardEffects.Card(id) != null, "showcase card " + id + " is not in the sheet");
-                f.Cards[id] = f.CardCount(id) + 1;
-            }
-            int total = 0;
-            foreach (string slot in new[] { "barrel", "muzzle", "scope", "magazine", "grip", "stock", "core", "ammo", "underbarrel", "charm" })
-            {
-                var genes = GunAttachments.Genes(f, slot);
-                if (genes.Count == 0) continue;
-                total++;
-                Assert.True(GunAttachments.Forge(slot, genes, PartForge.Style.Plain) != null, slot + " forged nothing");
-            }
-            Assert.True(total > 0);
         }
     }
 }

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace GungeonRounds.Tests
 {
-    // Issue 7: the bot's mind, on real bodies in a solo round.
+    // The bot's mind, on real bodies in a solo round.
     [Collection("Game")]
     public class UnitBotBrainTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace GungeonRounds.Tests
 {
-    // Issue 3: every message survives the wire, and the reader refuses what no writer makes.
+    // Every message survives the wire, and the reader refuses what no writer makes.
     public class UnitNetMsgTests
     {
         static object Fill(Type t, int k)

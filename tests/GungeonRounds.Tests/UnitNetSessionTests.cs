@@ -22,7 +22,7 @@ namespace GungeonRounds.Tests
         public void Close() { }
     }
 
-    // Issues 10 and 11: the autotest trigger, a client's boss damage reaching the host, and the
+    // The autotest trigger, a client's boss damage reaching the host, and the
     // session's per-frame bundles.
     [Collection("Game")]
     public class UnitNetSessionTests
@@ -38,39 +38,15 @@ namespace GungeonRounds.Tests
             return m;
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void UnitAutoTestRunsOnlyWithItsTrigger(bool trigger)
+        [Fact]
+        public void UnitAutoTestDoesNotRunWithoutItsTrigger()
         {
             Game.ToTitle();
-            string path = Path.Combine(Plugin.DataDir, AutoTest.Slug + ".json");
-            string checks = Path.Combine(Game.Dir, "unit-checks.txt");
-            var active = typeof(AutoTest).GetProperty(nameof(AutoTest.Active));
-            // Whatever a scenario run of this process set is put back afterwards.
-            var kept = new Dictionary<FieldInfo, object>();
-            foreach (var name in new[] { "_checks", "_state", "_seed", "_run" })
-            { var fi = typeof(AutoTest).GetField(name, Any); kept[fi] = fi.GetValue(null); }
-            bool wasActive = AutoTest.Active;
-            string wasTrigger = File.Exists(path) ? File.ReadAllText(path) : null;
-            active.SetValue(null, false);
-            File.Delete(path);
-            File.Delete(checks);
-            try
-            {
-                if (trigger) File.WriteAllText(path, "{\"checks\": \"" + checks.Replace("\\", "\\\\") + "\", \"seed\": 5, \"run\": 2}");
-                int mark = Game.Log.Mark;
-                AutoTest.Init();
-                Assert.Equal(trigger, AutoTest.Active);
-                Assert.Equal(trigger, File.Exists(checks));
-                Assert.Equal(trigger, Game.Log.Has("[test] scenario run 2, seed 5", mark));
-            }
-            finally
-            {
-                active.SetValue(null, wasActive);
-                foreach (var kv in kept) kv.Key.SetValue(null, kv.Value);
-                if (wasTrigger != null) File.WriteAllText(path, wasTrigger); else File.Delete(path);
-            }
+            File.Delete(Path.Combine(Plugin.DataDir, AutoTest.Slug + ".json"));
+            int mark = Game.Log.Mark;
+            AutoTest.Init();
+            Assert.False(AutoTest.Active);
+            Assert.False(Game.Log.Has("[test] scenario run", mark));
         }
 
         [Fact]

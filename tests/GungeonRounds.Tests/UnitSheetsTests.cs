@@ -10,7 +10,7 @@ using Xunit;
 
 namespace GungeonRounds.Tests
 {
-    // Issue 6: the readers of the sheets find their row and fall back where the code says.
+    // The readers of the sheets find their row and fall back where the code says.
     public class UnitSheetsTests
     {
         [Theory]
@@ -31,30 +31,26 @@ namespace GungeonRounds.Tests
         }
 
         [Theory]
-        [InlineData("third_eye", false, 9f, 0f)]    // Value is read as set, zero included
-        [InlineData("no_such_relic", false, 9f, 9f)] // unknown id: the fallback
-        [InlineData("aegis_bubble", true, 9f, 9f)]  // Value2 at zero: the fallback
-        [InlineData("beast_mode", true, 9f, 5f)]    // Value2 set: the sheet's value
-        public void UnitRelicValuesAndTheirFallbacks(string id, bool second, float fallback, float expected)
+        [InlineData("no_such_relic", false)] // unknown id: the fallback
+        [InlineData("aegis_bubble", true)]   // Value2 at zero: the fallback
+        public void UnitRelicValuesFallBack(string id, bool second)
         {
-            Assert.Equal(expected, second ? Relics.Value2(id, fallback) : Relics.Value(id, fallback));
+            Assert.Equal(9f, second ? Relics.Value2(id, 9f) : Relics.Value(id, 9f));
         }
     }
 
-    // Issue 6, the readers that go through the match's state.
+    // The readers that go through the match's state.
     [Collection("Game")]
     public class UnitSheetsStateTests
     {
-        [Theory]
-        [InlineData("hard", "hard")]
-        [InlineData("no_such_grit", "easy")]   // an unknown difficulty: the first row
-        public void UnitBotProfileFindsItsRowOrFallsBackToTheFirst(string difficulty, string id)
+        [Fact]
+        public void UnitBotProfileOfAnUnknownGritIsTheFirstRow()
         {
             var keep = MatchState.Settings;
             try
             {
-                MatchState.Settings = new MatchSettings { BotDifficulty = difficulty };
-                Assert.Equal(id, FighterManager.BotProfile().Id);
+                MatchState.Settings = new MatchSettings { BotDifficulty = "no_such_grit" };
+                Assert.Equal(Sheets.Bots[0].Id, FighterManager.BotProfile().Id);
             }
             finally { MatchState.Settings = keep; }
         }

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace GungeonRounds.Tests
 {
-    // Issue 11: the two transports carry packets between a host and a client on this machine.
+    // The two transports carry packets between a host and a client on this machine.
     [Collection("Game")]
     public class UnitTransportTests
     {
