@@ -54,7 +54,7 @@ namespace GungeonRounds.Combat
         /// The pool must be non-empty, or the bounds stay at int.MaxValue and int.MinValue. The box
         /// is padded one cell on each side: x from 10 to 14 gives _min.x 9 and _w 7.
         /// </summary>
-        static void Build(Dungeon d, List<IntVector2> pool, float clock)
+        internal static void Build(Dungeon d, List<IntVector2> pool, float clock)
         {
             int x0 = int.MaxValue, y0 = int.MaxValue, x1 = int.MinValue, y1 = int.MinValue;
             foreach (IntVector2 c in pool)
@@ -79,7 +79,7 @@ namespace GungeonRounds.Combat
             }
         }
 
-        static int IndexOf(IntVector2 c)
+        internal static int IndexOf(IntVector2 c)
         {
             int x = c.x - _min.x, y = c.y - _min.y;
             if (x < 0 || y < 0 || x >= _w || y >= _h) return -1;
@@ -90,7 +90,7 @@ namespace GungeonRounds.Combat
         /// Searches out to 4 cells and stops at the first radius with a hit. Returns -1 if there is
         /// none, which makes DistancesFrom return all Unreached.
         /// </summary>
-        static int NearestCell(Vector2 p)
+        internal static int NearestCell(Vector2 p)
         {
             IntVector2 c = p.ToIntVector2();
             int i = IndexOf(c);

@@ -22,14 +22,17 @@ namespace GungeonRounds.Fighters
         const float ThreatRange = 4f;       // bullets closer than this can be rolled away from
         const float TombRange = 20f;
         const float ChestRange = 12f;       // how far a bot with a key walks for a chest
+        const float ViaS = 0.5f;            // how long a way around a wall is kept
+        const float OutOfSight = 1e6f;      // added to the squared distance of a target behind a wall
+        const float RollReach = 6f;         // about how far a roll carries
 
         readonly Fighter _f;
         readonly BotsRow _row;
         Fighter _rival;
         AIActor _mob;
-        float _retargetAt, _seenAt, _errAt, _err, _strafeAt, _threatAt, _safeAt;
+        float _retargetAt, _seenAt, _errAt, _err, _strafeAt, _threatAt, _safeAt, _viaAt;
         int _strafe = 1;
-        Vector2 _aim, _safe;
+        Vector2 _aim, _safe, _via;
 
         public BotBrain(Fighter f, BotsRow row)
         {
@@ -57,7 +60,9 @@ namespace GungeonRounds.Fighters
                 AIActor mob = NearestMob(me);
                 Fighter wasRival = _rival;
                 AIActor wasMob = _mob;
-                bool takeRival = rival != null && (mob == null || UnityEngine.Random.value < _row.TargetFighterBias);
+                // A target in sight comes first; between two alike the bias picks.
+                bool rivalSeen = rival != null && Clear(me, rival.Center), mobSeen = mob != null && Clear(me, mob.CenterPosition);
+                bool takeRival = rival != null && (mob == null || (rivalSeen == mobSeen ? UnityEngine.Random.value < _row.TargetFighterBias : rivalSeen));
                 _rival = takeRival ? rival : null;
                 _mob = takeRival ? null : mob;
                 // A new target has to be noticed before it is aimed at.
@@ -67,11 +72,17 @@ namespace GungeonRounds.Fighters
             Vector2 at = _rival != null ? _rival.Center : _mob != null ? _mob.CenterPosition : me;
             Vector2 to = at - me;
             float dist = to.magnitude;
+            bool seen = has && Clear(me, at);
 
-            // Keep the preferred range, sidestepping one way or the other.
+            // Keep the preferred range, sidestepping one way or the other; a target out of sight is walked to around the walls.
             Vector2 move = Vector2.zero;
             if (now >= _strafeAt) { _strafeAt = now + _row.StrafeChangeS; _strafe = UnityEngine.Random.value < 0.5f ? -1 : 1; }
-            if (has && dist > 0.01f)
+            if (has && !seen)
+            {
+                if (now >= _viaAt || (_via - me).sqrMagnitude < 0.25f) { _viaAt = now + ViaS; _via = Via(me, at); }
+                move = (_via - me).normalized;
+            }
+            else if (has && dist > 0.01f)
             {
                 Vector2 dir = to / dist;
                 move = dir * Mathf.Clamp(dist - _row.PreferredRange, -1f, 1f) + new Vector2(-dir.y, dir.x) * (_strafe * 0.6f);
@@ -101,7 +112,8 @@ namespace GungeonRounds.Fighters
                     _safeAt = now + 2f;
                     if (!Respawn.FindSafeSpot(f, out _safe)) _safe = Crumble.FinalCenter;
                 }
-                move = _safe - me;
+                move = Steer(me, _safe - me);
+                if (move == Vector2.zero) move = _safe - me;
             }
             else if (Crumble.Running) move = Steer(me, move);
 
@@ -117,7 +129,7 @@ namespace GungeonRounds.Fighters
 
             f.Cmd.Move = move;
             f.Cmd.Aim = _aim;
-            f.Cmd.Fire = ready && dist <= FireRange && Clear(me, at);
+            f.Cmd.Fire = ready && dist <= FireRange && seen;
 
             Gun gun = f.Pc.CurrentGun;
             if (gun != null)
@@ -137,8 +149,10 @@ namespace GungeonRounds.Fighters
                     if (f.Frozen || f.Hp < f.MaxHp * 0.35f) BlankDash.Try(f);
                     else if (UnityEngine.Random.value < _row.RollOnThreatChance)
                     {
-                        f.Cmd.Roll = true;
-                        f.Cmd.RollDir = new Vector2(-vel.y, vel.x).normalized * _strafe;
+                        // Only to a side the roll does not carry over warned or fallen floor.
+                        Vector2 side = new Vector2(-vel.y, vel.x).normalized * _strafe;
+                        if (!SafeRoll(me, side)) side = -side;
+                        if (SafeRoll(me, side)) { f.Cmd.Roll = true; f.Cmd.RollDir = side; }
                     }
                 }
             }
@@ -151,7 +165,7 @@ namespace GungeonRounds.Fighters
             foreach (Fighter o in MatchState.Fighters)
             {
                 if (o == _f || !o.CanFight) continue;
-                float d = (o.Center - me).sqrMagnitude;
+                float d = (o.Center - me).sqrMagnitude + (Clear(me, o.Center) ? 0f : OutOfSight);
                 if (d < bd) { bd = d; best = o; }
             }
             return best;
@@ -170,7 +184,7 @@ namespace GungeonRounds.Fighters
         static void Consider(AIActor a, Vector2 me, ref AIActor best, ref float bd)
         {
             if (!a || !a.healthHaver || !a.healthHaver.IsAlive) return;
-            float d = (a.CenterPosition - me).sqrMagnitude;
+            float d = (a.CenterPosition - me).sqrMagnitude + (Clear(me, a.CenterPosition) ? 0f : OutOfSight);
             if (d < bd) { bd = d; best = a; }
         }
 
@@ -207,6 +221,43 @@ namespace GungeonRounds.Fighters
                 if (!Crumble.IsWarnedOrFallen((me + d * 1.2f).ToIntVector2())) return d * m;
             }
             return Vector2.zero;
+        }
+
+        /// <summary>No warned or fallen cell along a roll from `me` that way.</summary>
+        static bool SafeRoll(Vector2 me, Vector2 dir)
+        {
+            for (float s = 0.5f; s <= RollReach; s += 0.5f)
+                if (Crumble.IsWarnedOrFallen((me + dir * s).ToIntVector2())) return false;
+            return true;
+        }
+
+        /// <summary>
+        /// The farthest cell still in sight along the shortest walk over the floor's cells to `at`
+        /// (RespawnPath's walking distances), or `at` itself when there is no such walk.
+        /// </summary>
+        static Vector2 Via(Vector2 me, Vector2 at)
+        {
+            Dungeon d = GameManager.Instance.Dungeon;
+            if (d == null || ArenaBuilder.FloorCells.Count == 0) return at;
+            RespawnPath.Build(d, ArenaBuilder.FloorCells, MatchState.Clock);
+            float[] dist = RespawnPath.DistancesFrom(RespawnPath.NearestCell(at));
+            IntVector2 c = me.ToIntVector2();
+            Vector2 via = at;
+            for (int i = RespawnPath.IndexOf(c), steps = 0; i >= 0; steps++)
+            {
+                // Step to the neighbour with the shortest walk left, while it stays in sight.
+                int next = -1; IntVector2 nc = c;
+                for (int dx = -1; dx <= 1; dx++)
+                    for (int dy = -1; dy <= 1; dy++)
+                    {
+                        IntVector2 n = new IntVector2(c.x + dx, c.y + dy);
+                        int j = RespawnPath.IndexOf(n);
+                        if (j >= 0 && dist[j] < dist[next < 0 ? i : next]) { next = j; nc = n; }
+                    }
+                if (next < 0 || (steps > 0 && !Clear(me, nc.ToCenterVector2()))) break;
+                i = next; c = nc; via = c.ToCenterVector2();
+            }
+            return via;
         }
 
         /// <summary>No wall cell between the two points.</summary>

@@ -77,6 +77,17 @@ namespace GungeonRounds.Tests
             Assert.True(Vector2.Dot(bot.Cmd.Move.normalized, toRival) < -0.5f, "move " + bot.Cmd.Move + " toward the rival at 2 tiles");
         }
 
+        [Fact]
+        public void UnitBotWithARivalBehindAWallWalksAroundIt()
+        {
+            var bot = Face(10f);
+            bot.Keys = 0;                                   // no walk for a chest
+            // Two rooms one above the other: the wall between them (y 17-24) is open only at x 55-57.
+            Respawn.Place(bot, new Vector2(49.5f, 15.5f));
+            Respawn.Place(UnitSolo.Me, new Vector2(49.5f, 26.5f));
+            Assert.True(Game.Until(() => bot.Center.y > 17.5f, 80), "stuck at " + bot.Center);   // a straight walk and sidestep takes 90+ frames, if ever
+        }
+
         [Theory]
         [InlineData(200, 55, "mirror_chamber,big_iron")]   // stops at BuysPerShop though 40 more is affordable
         [InlineData(50, 10, "drill_bit")]                  // the priciest it can pay for, then nothing it can
