@@ -288,6 +288,8 @@ public class PlayerController : GameActor
     public int Blanks = 2;
     public float rollTime = 0.6f;
     public float rollDistance = 6f;
+    /// <summary>Stand-in only: the part of the roll's time, from its start, on invulnerable frames.</summary>
+    public float rollInvulnerablePart = 0.5f;
 
     public event Action<Projectile, float> PostProcessProjectile;
     public event Action<BeamController> PostProcessBeam;
@@ -328,6 +330,11 @@ public class PlayerController : GameActor
     public bool IsInputOverridden { get { return m_disableInput.Value; } }
     public bool AcceptingAnyInput { get { return CurrentInputState != PlayerInputState.NoInput; } }
     public bool IsDodgeRolling { get { return m_rollElapsed >= 0f; } }
+    /// <summary>Stand-in only: the roll is in its invulnerable first part.</summary>
+    internal bool OnInvulnerableRollFrame
+    {
+        get { return IsDodgeRolling && m_rollElapsed < rollInvulnerablePart * rollTime / Mathf.Max(0.1f, stats.GetStatValue(PlayerStats.StatType.DodgeRollSpeedMultiplier)); }
+    }
     public bool IsFiring { get { return m_isFiring; } }
     public bool IsGhost;
     public bool IsInCombat { [MethodImpl(MethodImplOptions.NoInlining)] get { return m_currentRoom != null && m_currentRoom.GetActiveEnemies(RoomHandler.ActiveEnemyType.All).Count > 0; } }
@@ -443,14 +450,14 @@ public class PlayerController : GameActor
         return move;
     }
 
-    /// <summary>Uses the nearest chest within reach.</summary>
+    /// <summary>Uses the nearest chest within reach that is still to be opened.</summary>
     private void InteractWithNearest()
     {
         IPlayerInteractable best = null;
         float bd = 2f;
         foreach (var c in StaticReferenceManager.AllChests)
         {
-            if (!c) continue;
+            if (!c || c.IsOpen || c.pickedUp) continue;
             float d = c.GetDistanceToPoint(CenterPosition);
             if (d < bd) { bd = d; best = c; }
         }

@@ -68,6 +68,7 @@ public class GameManager : MonoBehaviour
         var go = new GameObject("_GameManager");
         DontDestroyOnLoad(go);
         mr_manager = go.AddComponent<GameManager>();
+        m_options = GameOptions.Load();
         ActorPrefabs.RegisterAll();
         mr_manager.RewardManager = ActorPrefabs.Rewards;
         var cam = new GameObject("Main Camera");
@@ -245,8 +246,30 @@ public class GameOptions
     public bool SuperSmoothCamera;
     public int CurrentCursorIndex;
 
+    /// <summary>Stand-in only: the options file in the game folder (the working directory).</summary>
+    private static string FilePath { get { return Path.Combine(Directory.GetCurrentDirectory(), "options.txt"); } }
+
+    /// <summary>Writes the options held, one "Name=value" a line.</summary>
     public static void Save()
     {
+        var lines = new List<string>();
+        foreach (var f in typeof(GameOptions).GetFields())
+            lines.Add(f.Name + "=" + Convert.ToString(f.GetValue(GameManager.Options), System.Globalization.CultureInfo.InvariantCulture));
+        File.WriteAllLines(FilePath, lines.ToArray());
+    }
+
+    /// <summary>Stand-in only: the options saved in the game folder, or the defaults when there are none.</summary>
+    internal static GameOptions Load()
+    {
+        var o = new GameOptions();
+        if (!File.Exists(FilePath)) return o;
+        foreach (var line in File.ReadAllLines(FilePath))
+        {
+            int eq = line.IndexOf('=');
+            var f = eq > 0 ? typeof(GameOptions).GetField(line.Substring(0, eq)) : null;
+            if (f != null) f.SetValue(o, Convert.ChangeType(line.Substring(eq + 1), f.FieldType, System.Globalization.CultureInfo.InvariantCulture));
+        }
+        return o;
     }
 }
 

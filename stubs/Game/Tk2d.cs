@@ -76,6 +76,7 @@ public class tk2dBaseSprite : MonoBehaviour
     {
         collection = newCollection;
         _spriteId = newSpriteId;
+        ForceUpdateMaterial();
     }
 
     public void ForceUpdateMaterial()
@@ -209,7 +210,12 @@ public class tk2dSpriteAnimator : MonoBehaviour
     public void Play(tk2dSpriteAnimationClip clip) { }
     public void Play(string name) { }
     public void Stop() { }
-    public bool QueryInvulnerabilityFrame() { return false; }
+    /// <summary>True on the invulnerable frames of a player's roll (see PlayerController.OnInvulnerableRollFrame).</summary>
+    public bool QueryInvulnerabilityFrame()
+    {
+        var player = GetComponent<PlayerController>();
+        return player != null && player.OnInvulnerableRollFrame;
+    }
 }
 
 public class TileIndexGrid : ScriptableObject

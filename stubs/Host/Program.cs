@@ -114,6 +114,7 @@ public static class Program
             case "roll": act.DodgeRollAction.Tap(); break;
             case "reload": act.ReloadAction.Tap(); break;
             case "blank": act.BlankAction.Tap(); break;
+            case "interact": act.InteractAction.Tap(); break;
             case "taunt": act.DropItemAction.Tap(); break;
             case "map": act.MapAction.Tap(); break;
             case "pause": act.PauseAction.Tap(); break;

@@ -501,7 +501,12 @@ namespace UnityEngine
                     if (enabled && Inside(position)) { GUIUtility.keyboardControl = id; e.Use(); }
                     break;
                 case EventType.KeyDown:
-                    if (enabled && GUIUtility.keyboardControl == id && e.character != '\0' && !char.IsControl(e.character))
+                    if (enabled && GUIUtility.keyboardControl == id && e.keyCode == KeyCode.Backspace)
+                    {
+                        if (text.Length > 0) { text = text.Substring(0, text.Length - 1); changed = true; }
+                        e.Use();
+                    }
+                    else if (enabled && GUIUtility.keyboardControl == id && e.character != '\0' && !char.IsControl(e.character))
                     {
                         if (maxLength < 0 || text.Length < maxLength) { text += e.character; changed = true; }
                         e.Use();

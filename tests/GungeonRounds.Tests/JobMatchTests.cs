@@ -1,4 +1,5 @@
 using System.Linq;
+using GungeonRounds.Arena;
 using GungeonRounds.Combat;
 using GungeonRounds.Fighters;
 using GungeonRounds.Match;
@@ -43,6 +44,24 @@ namespace GungeonRounds.Tests
             var winner = MatchState.BySlot(MatchState.LastRoundWinner);
             Assert.NotNull(winner);
             Assert.True(winner.RoundWins >= 1);
+            Game.ToTitle();
+        }
+
+        /// <summary>Job 6: a player holding a key at a chest presses interact; the chest opens through the mod's key check.</summary>
+        [Fact]
+        public void Chest_InteractWithAKey_OpensIt()
+        {
+            Game.ToTitle();
+            Play.StartSolo();
+            Play.ToFight();
+            Assert.True(Game.Until(() => Chests.OpenChestPositions().Count > 0, 120), "no chest placed");
+            var me = Play.Me;
+            int keys = me.Keys, opened = me.ChestsOpened;
+            me.Pc.WarpToPoint(Chests.OpenChestPositions()[0]);
+            BraveInput.GetInstanceForPlayer(0).ActiveActions.InteractAction.Tap();
+            Game.Frames(2);
+            Assert.Equal(opened + 1, me.ChestsOpened);
+            Assert.Equal(keys - 1, me.Keys);
             Game.ToTitle();
         }
 
