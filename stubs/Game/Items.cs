@@ -266,10 +266,32 @@ public class RewardManager
     public Chest S_Chest;
 }
 
-/// <summary>Every pickup by id; the stand-in serves a gun for any id asked for.</summary>
+/// <summary>
+/// Every pickup by id (Objects[id]), the whole catalogue from the start: the guns the mod's data
+/// names, a few dozen more, entries the shop's rules leave out, and a few items that are not guns.
+/// </summary>
 public class PickupObjectDatabase
 {
     private static PickupObjectDatabase m_instance;
+
+    /// <summary>The pickup ids the mod's data rows name.</summary>
+    private static readonly int[] s_namedIds =
+    {
+        89, 51, 43, 56, 9, 12, 275, 334, 383, 384, 26, 30, 62, 2, 1, 229, 42, 49, 54, 82, 3, 404, 178, 7, 61, 38, 15, 32,
+        59, 19, 39, 14, 126, 157, 184, 405, 377, 394, 22, 153, 35, 149, 13, 96, 146, 93, 130, 180, 37, 362, 84, 98, 16, 338, 345, 504
+    };
+
+    /// <summary>
+    /// More guns, of qualities D, C, B, A, S in turn. Their bullets follow from the id (ActorPrefabs.MakeGun):
+    /// 27 and 63 poison, 4, 28, 40, 52 and 64 burn, 8, 20 and 44 freeze.
+    /// </summary>
+    private static readonly int[] s_moreIds = { 4, 5, 6, 8, 10, 11, 17, 18, 20, 21, 23, 24, 25, 27, 28, 29, 40, 44, 52, 53, 60, 63, 64, 87 };
+    private static readonly string[] s_moreNames =
+    {
+        "Cinder Pipe", "Tin Whistle", "Pebble Sling", "Frost Bell", "Copper Kettle", "Marsh Lamp", "Thistle Carbine", "Gutter Cannon",
+        "Sleet Horn", "Owl Caller", "Lantern Rifle", "Salt Shaker", "Mule Kick", "Bog Sprayer", "Kiln Mouth", "Gravel Hose",
+        "Ember Flute", "Hail Lance", "Tallow Torch", "Copperhead", "Rust Popper", "Tar Spitter", "Ash Bellows", "Hornet Nest"
+    };
 
     public List<PickupObject> Objects = new List<PickupObject>();
 
@@ -278,13 +300,55 @@ public class PickupObjectDatabase
         get { if (m_instance == null) m_instance = new PickupObjectDatabase(); return m_instance; }
     }
 
+    private PickupObjectDatabase()
+    {
+        foreach (int id in s_namedIds) Put(ActorPrefabs.MakeGun(id));
+        for (int i = 0; i < s_moreIds.Length; i++) Put(Named(s_moreIds[i], s_moreNames[i], (PickupObject.ItemQuality)(1 + i % 5)));
+        // Left out of the shop's pool: qualities outside D to S, an internal name, a refused name, a repeated name.
+        Put(Named(201, "Bench Prototype", PickupObject.ItemQuality.EXCLUDED));
+        Put(Named(202, "Keepsake Blaster", PickupObject.ItemQuality.SPECIAL));
+        Put(Named(203, "#UNUSED_GUN_B", PickupObject.ItemQuality.C));
+        Put(Named(204, "Camera", PickupObject.ItemQuality.B));
+        Put(Named(205, "Rust Popper", PickupObject.ItemQuality.D));
+        // Not guns.
+        Put(Item<PassiveItem>(301, "Lucky Thimble"));
+        Put(Item<PlayerItem>(302, "Pocket Flask"));
+        var decoy = Item<SpawnObjectPlayerItem>(303, "Cardboard Double");
+        decoy.objectToSpawn = new GameObject("CardboardDouble");
+        decoy.objectToSpawn.transform.SetParent(decoy.transform, false);
+        decoy.objectToSpawn.AddComponent<Decoy>();
+        Put(decoy);
+    }
+
+    private static Gun Named(int id, string name, PickupObject.ItemQuality quality)
+    {
+        var g = ActorPrefabs.MakeGun(id);
+        g.itemName = name;
+        g.quality = quality;
+        return g;
+    }
+
+    private static T Item<T>(int id, string name) where T : PickupObject
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(go);
+        var item = go.AddComponent<T>();
+        item.PickupObjectId = id;
+        item.itemName = name;
+        return item;
+    }
+
+    private void Put(PickupObject o)
+    {
+        while (Objects.Count <= o.PickupObjectId) Objects.Add(null);
+        Objects[o.PickupObjectId] = o;
+    }
+
     public static PickupObject GetById(int id)
     {
-        if (id < 0 || id > 100000) return null;
-        var db = Instance;
-        while (db.Objects.Count <= id) db.Objects.Add(null);
-        if (!db.Objects[id]) db.Objects[id] = ActorPrefabs.MakeGun(id);
-        return db.Objects[id];
+        var objs = Instance.Objects;
+        return id >= 0 && id < objs.Count ? objs[id] : null;
     }
 
 }

@@ -46,7 +46,7 @@ namespace GungeonRounds.Tests
                 Assert.True(AutoTest.Active);
                 string Checks() => File.Exists(checks) ? File.ReadAllText(checks) : "";
                 Assert.True(Game.Until(() => Checks().Contains("pass match-starts") && Checks().Contains("bullets-evolve")
-                                             && File.Exists(Path.Combine(Plugin.DataDir, "gunaudit.txt")), 3000),
+                                             && File.Exists(Path.Combine(Plugin.DataDir, "gunaudit.txt")), 6000),
                             "checks so far: " + Checks());
                 Assert.Contains("pass gun-parts", Checks());
                 Assert.Contains("pass bullets-evolve", Checks());

@@ -1,5 +1,6 @@
 using System.Linq;
 using GungeonRounds.Combat;
+using GungeonRounds.Data;
 using GungeonRounds.Fighters;
 using GungeonRounds.Match;
 using GungeonRounds.Shop;
@@ -69,6 +70,19 @@ namespace GungeonRounds.Tests
             ShopLogic.Act(me, ShopAct.Ready);
             Play.Reach(Phase.Countdown, 600);                            // every fighter ready: on to stage 2
             Assert.Equal(2, MatchState.Stage);
+            Game.ToTitle();
+        }
+
+        /// <summary>Job 7: PANDORA'S BOX adds the item database's guns to the shop's pool; BALANCED plays the sheet's alone.</summary>
+        [Fact]
+        public void Shop_PandorasBox_PoolHoldsMoreThanTheSheet()
+        {
+            Game.ToTitle();
+            MatchState.Settings.Pandora = true;
+            Play.StartSolo();
+            Assert.True(GunPool.InPlay.Count > Sheets.Guns.Length, GunPool.InPlay.Count + " guns in Pandora's pool");
+            MatchState.Settings.Pandora = false;
+            Assert.Equal(Sheets.Guns.Length, GunPool.InPlay.Count);
             Game.ToTitle();
         }
 
