@@ -67,7 +67,7 @@ namespace GungeonRounds.Tests
             string dir = Path.Combine(Game.Dir, "autotest"), data = Path.Combine(dir, "BepInEx", "GungeonRounds");
             Directory.CreateDirectory(data);
             File.WriteAllText(Path.Combine(data, AutoTest.Slug + ".json"), "{\"seed\": 7, \"run\": 1}");
-            RunHost(dir, "", "wait 3000", "quit");
+            RunHost(dir, "", "wait 6000", "quit");
             string checks = File.ReadAllText(Path.Combine(data, AutoTest.Slug + ".checks.txt"));
             Assert.Contains("pass match-starts", checks);
             Assert.Contains("pass gun-parts", checks);

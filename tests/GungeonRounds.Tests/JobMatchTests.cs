@@ -1,6 +1,7 @@
 using System.Linq;
 using GungeonRounds.Arena;
 using GungeonRounds.Combat;
+using GungeonRounds.Data;
 using GungeonRounds.Fighters;
 using GungeonRounds.Match;
 using GungeonRounds.Shop;
@@ -88,6 +89,19 @@ namespace GungeonRounds.Tests
             ShopLogic.Act(me, ShopAct.Ready);
             Play.Reach(Phase.Countdown, 600);                            // every fighter ready: on to stage 2
             Assert.Equal(2, MatchState.Stage);
+            Game.ToTitle();
+        }
+
+        /// <summary>PANDORA'S BOX adds the item database's guns to the shop's pool; BALANCED plays the sheet's alone.</summary>
+        [Fact]
+        public void Shop_PandorasBox_PoolHoldsMoreThanTheSheet()
+        {
+            Game.ToTitle();
+            MatchState.Settings.Pandora = true;
+            Play.StartSolo();
+            Assert.True(GunPool.InPlay.Count > Sheets.Guns.Length, GunPool.InPlay.Count + " guns in Pandora's pool");
+            MatchState.Settings.Pandora = false;
+            Assert.Equal(Sheets.Guns.Length, GunPool.InPlay.Count);
             Game.ToTitle();
         }
 
