@@ -342,7 +342,6 @@ public class PlayerController : GameActor
     public Vector2 NonZeroLastCommandedDirection { get { return m_lastNonzeroCommandedDirection; } }
     public Vector2 LastCommandedDirection;
     public override Vector2 CenterPosition { get { return BodyCenter; } }
-    public bool IsVisible { get { return m_renderersVisible; } }
 
     protected override void Awake()
     {
@@ -629,7 +628,6 @@ public class PlayerAction
 
     public bool IsPressed { get { return m_down && Time.frameCount >= m_downFrame && (!m_tap || m_downFrame == Time.frameCount); } }
     public bool WasPressed { get { return m_down && m_downFrame == Time.frameCount; } }
-    public bool State { get { return IsPressed; } }
 
     /// <summary>Stand-in only: holds the button down (true) or lets it go (false).</summary>
     public void SetPressed(bool down)

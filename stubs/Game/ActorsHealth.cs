@@ -121,11 +121,4 @@ public class HealthHaver : BraveBehaviour
         m_dead = true;
         if (!persistsOnDeath && this) Destroy(gameObject);
     }
-
-    /// <summary>Stand-in only: a player's body back to full life after a death.</summary>
-    internal void Revive()
-    {
-        m_dead = false;
-        currentHealth = maximumHealth;
-    }
 }

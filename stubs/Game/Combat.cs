@@ -62,7 +62,6 @@ public class GameActorFreezeEffect : GameActorEffect
 [Serializable]
 public class ProjectileImpactVFXPool
 {
-    public bool suppressMidairDeathVfx;
 
     public void HandleEnemyImpact(Vector3 position, float rotation, Transform enemyTransform, Vector2 sourceNormal, Vector2 sourceVelocity, bool playProjectileDeathVfx, bool suppressMidairDeathVfx = false)
     {
@@ -72,7 +71,6 @@ public class ProjectileImpactVFXPool
 /// <summary>Moves a projectile in its own way instead of straight ahead.</summary>
 public abstract class ProjectileMotionModule
 {
-    public abstract void Move(Projectile source, Transform projectileTransform, tk2dBaseSprite projectileSprite, SpeculativeRigidbody specRigidbody, ref float m_timeElapsed, ref Vector2 m_currentDirection, bool Inverted, bool shouldRotate);
 }
 
 /// <summary>A bullet: flies along its direction at baseData.speed, dies past its range, hurts the first other body it touches.</summary>
@@ -100,7 +98,6 @@ public class Projectile : BraveBehaviour
     public bool ManualControl;
     public ProjectileMotionModule OverrideMotionModule;
     public Vector2 Direction = Vector2.right;
-    public float angularVelocity;
 
     /// <summary>Changes the velocity each frame; the last delegate's answer is used.</summary>
     public Func<Vector2, Vector2> ModifyVelocity;

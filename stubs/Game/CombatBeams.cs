@@ -17,8 +17,6 @@ public abstract class BeamController : BraveBehaviour
 
     public abstract float ApproximateDistance { get; }
     public virtual bool IsReflectedBeam { get { return false; } }
-
-    public abstract void LateUpdatePosition(Vector3 origin);
     public abstract void CeaseAttack();
     public abstract void DestroyBeam();
 }
@@ -36,7 +34,6 @@ public class BasicBeamController : BeamController
         public Vector2 Position;
         public Vector2 Velocity;
         public int SubtileNum;
-        public float HomingRadius;
 
         public BeamBone(float posX, float rotationAngle, int subtileNum)
         {
@@ -123,11 +120,6 @@ public class BasicBeamController : BeamController
         numIndices = Mathf.Max(0, m_bones.Count - 1) * 6;
     }
 
-    public override void LateUpdatePosition(Vector3 origin)
-    {
-        Origin = origin;
-    }
-
     public override void CeaseAttack()
     {
         m_state = BeamState.Dissipating;
@@ -143,7 +135,6 @@ public class BasicBeamController : BeamController
 public class BlackHoleDoer : BraveBehaviour
 {
     public float damageRadius = 0.5f;
-    public float radius = 15f;
     public float damageToEnemiesPerSecond = 30f;
     public float coreDuration = 5f;
     public PlayerController SpawningPlayer;

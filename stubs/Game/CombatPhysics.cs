@@ -15,12 +15,6 @@ public static class CollisionMask
 {
     public static int LayerToMask(CollisionLayer layer) { return 1 << (int)layer; }
     public static int LayerToMask(CollisionLayer layer1, CollisionLayer layer2) { return LayerToMask(layer1) | LayerToMask(layer2); }
-    public static int LayerToMask(params CollisionLayer[] layers)
-    {
-        int m = 0;
-        foreach (var l in layers) m |= LayerToMask(l);
-        return m;
-    }
 }
 
 /// <summary>A position in whole pixels plus a remainder.</summary>
@@ -28,19 +22,6 @@ public struct Position
 {
     public IntVector2 m_position;
     public Vector2 m_remainder;
-
-    public Position(Vector2 unitPosition)
-    {
-        Vector2 px = unitPosition * 16f;
-        m_position = new IntVector2(Mathf.FloorToInt(px.x), Mathf.FloorToInt(px.y));
-        m_remainder = (px - m_position.ToVector2()) / 16f;
-    }
-
-    public Position(IntVector2 pixelPosition)
-    {
-        m_position = pixelPosition;
-        m_remainder = Vector2.zero;
-    }
 
     public Vector2 UnitPosition { get { return m_position.ToVector2() / 16f + m_remainder; } }
 }
@@ -51,12 +32,6 @@ public class RaycastResult
     public Vector2 Contact;
     public Vector2 Normal;
     public float Distance;
-    public SpeculativeRigidbody SpeculativeRigidbody;
-
-    public static void Pool(ref RaycastResult result)
-    {
-        result = null;
-    }
 }
 
 /// <summary>A box of a body, in pixels.</summary>
@@ -76,7 +51,6 @@ public class PixelCollider
     public Vector2 UnitDimensions { get { return new Vector2(ManualWidth / 16f, ManualHeight / 16f); } }
     public Vector2 UnitBottomLeft { get { return m_body ? m_body.UnitBottomLeft : Vector2.zero; } }
     public Vector2 UnitTopRight { get { return UnitBottomLeft + UnitDimensions; } }
-    public Vector2 UnitCenter { get { return UnitBottomLeft + UnitDimensions * 0.5f; } }
 }
 
 /// <summary>A body the physics moves by its Velocity; walls stop walkers, projectiles die on them.</summary>
@@ -98,8 +72,6 @@ public class SpeculativeRigidbody : BraveBehaviour
     public Vector2 UnitDimensions { get { var c = PrimaryPixelCollider; return c != null ? c.UnitDimensions : new Vector2(0.75f, 0.75f); } }
     public Vector2 UnitCenter { get { return (Vector2)transform.position; } }
     public Vector2 UnitBottomLeft { get { return UnitCenter - UnitDimensions * 0.5f; } }
-    public Vector2 UnitTopRight { get { return UnitCenter + UnitDimensions * 0.5f; } }
-    public Position Position { get { return new Position(UnitBottomLeft); } }
     internal float Radius { get { var d = UnitDimensions; return Mathf.Max(d.x, d.y) * 0.5f; } }
 
     private void Awake()
@@ -155,9 +127,6 @@ public class SpeculativeRigidbody : BraveBehaviour
 public class PhysicsEngine : MonoBehaviour
 {
     private static PhysicsEngine m_instance;
-
-    public static PhysicsEngine Instance { get { return m_instance; } }
-    public static bool HasInstance { get { return m_instance != null; } }
 
     internal static void EnsureInstance()
     {

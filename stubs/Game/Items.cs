@@ -175,7 +175,6 @@ public static class LootEngine
 /// <summary>Something a player can use by walking up to it.</summary>
 public interface IPlayerInteractable
 {
-    float GetDistanceToPoint(Vector2 point);
     void Interact(PlayerController interactor);
 }
 

@@ -19,11 +19,7 @@ public struct IntVector2 : IEquatable<IntVector2>
 
     public Vector2 ToVector2() { return new Vector2(x, y); }
     public Vector2 ToCenterVector2() { return new Vector2(x + 0.5f, y + 0.5f); }
-
-    public static IntVector2 operator +(IntVector2 a, IntVector2 b) { return new IntVector2(a.x + b.x, a.y + b.y); }
     public static IntVector2 operator -(IntVector2 a, IntVector2 b) { return new IntVector2(a.x - b.x, a.y - b.y); }
-    public static bool operator ==(IntVector2 a, IntVector2 b) { return a.x == b.x && a.y == b.y; }
-    public static bool operator !=(IntVector2 a, IntVector2 b) { return !(a == b); }
 
     public bool Equals(IntVector2 other) { return x == other.x && y == other.y; }
     public override bool Equals(object obj) { return obj is IntVector2 && Equals((IntVector2)obj); }

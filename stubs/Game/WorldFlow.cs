@@ -114,12 +114,6 @@ public static class FlowDatabase
                 if (fl.name == name) return fl;
         return null;
     }
-
-    /// <summary>Stand-in only: lets a flow be found by its name.</summary>
-    public static void Register(DungeonFlow flow)
-    {
-        m_flows[flow.name] = flow;
-    }
 }
 
 /// <summary>Dungeon prefabs by name. Any name gives a prefab with one flow (entrance, two normal rooms,

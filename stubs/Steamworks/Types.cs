@@ -86,6 +86,5 @@ namespace Steamworks
     public struct GameLobbyJoinRequested_t
     {
         public CSteamID m_steamIDLobby;
-        public CSteamID m_steamIDFriend;
     }
 }

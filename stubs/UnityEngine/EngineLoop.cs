@@ -124,9 +124,6 @@ namespace UnityEngine
         // Invoke / InvokeRepeating
         sealed class Pending { public MonoBehaviour Mb; public string Name; public float At, Repeat; }
         static readonly List<Pending> s_invokes = new List<Pending>();
-        internal static void AddInvoke(MonoBehaviour mb, string name, float delay, float repeat) => s_invokes.Add(new Pending { Mb = mb, Name = name, At = Time.time + delay, Repeat = repeat });
-        internal static void CancelInvoke(MonoBehaviour mb, string name) => s_invokes.RemoveAll(p => p.Mb == mb && (name == null || p.Name == name));
-        internal static bool IsInvoking(MonoBehaviour mb, string name) => s_invokes.Exists(p => p.Mb == mb && p.Name == name);
         static void RunInvokes()
         {
             foreach (Pending p in s_invokes.ToArray())
@@ -191,7 +188,6 @@ namespace UnityEngine
             QuitRequested = true;
             if (!s_inFrame && !s_quitSent) SendQuit();
         }
-        internal static void RequestQuit() { QuitRequested = true; }
         static void SendQuit()
         {
             s_quitSent = true;

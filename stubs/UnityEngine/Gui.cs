@@ -5,7 +5,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, DragUpdated = 9, DragPerform = 10, Ignore = 11, Used = 12, ValidateCommand = 13, ExecuteCommand = 14, DragExited = 15, ContextClick = 16 }
-    [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
     public enum TextClipping { Overflow, Clip }
@@ -24,21 +23,10 @@ namespace UnityEngine
         public int button { get; set; }
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
-        public EventModifiers modifiers { get; set; }
         public int clickCount { get; set; }
         public string commandName { get; set; } = "";
-        public bool shift => (modifiers & EventModifiers.Shift) != 0;
-        public bool control => (modifiers & EventModifiers.Control) != 0;
-        public bool alt => (modifiers & EventModifiers.Alt) != 0;
-        public bool command => (modifiers & EventModifiers.Command) != 0;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag || type == EventType.ContextClick;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isScrollWheel => type == EventType.ScrollWheel;
         public Event() { }
-        public Event(Event other) { type = rawType = other.type; m_screenPos = other.m_screenPos; delta = other.delta; button = other.button; keyCode = other.keyCode; character = other.character; modifiers = other.modifiers; clickCount = other.clickCount; }
         public void Use() { type = EventType.Used; }
-        public EventType GetTypeForControl(int controlID) => type;
-        public static Event KeyboardEvent(string key) { KeyCode k; Enum.TryParse(key, true, out k); return new Event { type = EventType.KeyDown, keyCode = k }; }
         public override string ToString() => "Event:" + type;
     }
 
@@ -50,11 +38,6 @@ namespace UnityEngine
         public string tooltip { get; set; } = "";
         public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
-        public GUIContent(Texture image) { this.image = image; }
-        public GUIContent(string text, Texture image) { this.text = text ?? ""; this.image = image; }
-        public GUIContent(string text, string tooltip) { this.text = text ?? ""; this.tooltip = tooltip ?? ""; }
-        public GUIContent(string text, Texture image, string tooltip) { this.text = text ?? ""; this.image = image; this.tooltip = tooltip ?? ""; }
-        public GUIContent(GUIContent src) { text = src.text; image = src.image; tooltip = src.tooltip; }
     }
 
     public sealed class GUIStyleState
@@ -72,8 +55,6 @@ namespace UnityEngine
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
         public int horizontal => left + right;
         public int vertical => top + bottom;
-        public Rect Add(Rect r) => new Rect(r.x - left, r.y - top, r.width + horizontal, r.height + vertical);
-        public Rect Remove(Rect r) => new Rect(r.x + left, r.y + top, r.width - horizontal, r.height - vertical);
         internal RectOffset Copy() => new RectOffset(left, right, top, bottom);
         public override string ToString() => "RectOffset (l:" + left + " r:" + right + " t:" + top + " b:" + bottom + ")";
     }
@@ -107,7 +88,6 @@ namespace UnityEngine
         public float fixedHeight { get; set; }
         public bool stretchWidth { get; set; } = true;
         public bool stretchHeight { get; set; }
-        public float lineHeight => Mathf.Round((fontSize > 0 ? fontSize : 13) * 1.15f);
 
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
@@ -121,58 +101,22 @@ namespace UnityEngine
             richText = other.richText; clipping = other.clipping; imagePosition = other.imagePosition; contentOffset = other.contentOffset;
             fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
         }
-        public static implicit operator GUIStyle(string str) => GUI.skin.FindStyle(str) ?? new GUIStyle();
-
-        // Text has no glyphs here; sizes follow a fixed advance of 0.6 em per character.
-        public Vector2 CalcSize(GUIContent content)
-        {
-            int fs = fontSize > 0 ? fontSize : 13;
-            string t = content != null ? content.text ?? "" : "";
-            return new Vector2(Mathf.Ceil(t.Length * fs * 0.6f) + padding.horizontal, lineHeight + padding.vertical);
-        }
-        public float CalcHeight(GUIContent content, float width)
-        {
-            Vector2 s = CalcSize(content);
-            float inner = width - padding.horizontal;
-            int lines = wordWrap && inner > 0 ? Math.Max(1, Mathf.CeilToInt((s.x - padding.horizontal) / inner)) : 1;
-            return lines * lineHeight + padding.vertical;
-        }
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth) { minWidth = maxWidth = CalcSize(content).x; }
         public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
         {
             GUIStyleState st = isActive && active.background != null ? active : isHover && hover.background != null ? hover : normal;
             GUI.DrawBackground(position, st.background, border);
             if (content != null && content.image != null) GUI.DrawTexture(position, content.image, ScaleMode.ScaleToFit);
         }
-        public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) => Draw(position, GUIContent.none, isHover, isActive, on, hasKeyboardFocus);
-        public void Draw(Rect position, GUIContent content, int controlID) => Draw(position, content, false, false, false, false);
         public override string ToString() => "GUIStyle '" + name + "'";
     }
 
     public sealed class GUISkin : ScriptableObject
     {
         static GUIStyle S(string n, TextAnchor a, int pad) => new GUIStyle { name = n, alignment = a, padding = new RectOffset(pad, pad, pad / 2, pad / 2), normal = { textColor = Color.white } };
-        public Font font { get; set; }
         public GUIStyle box { get; set; } = S("box", TextAnchor.UpperCenter, 4);
         public GUIStyle label { get; set; } = S("label", TextAnchor.UpperLeft, 2);
         public GUIStyle button { get; set; } = S("button", TextAnchor.MiddleCenter, 6);
         public GUIStyle textField { get; set; } = S("textfield", TextAnchor.UpperLeft, 3);
-        public GUIStyle textArea { get; set; } = S("textarea", TextAnchor.UpperLeft, 3);
-        public GUIStyle toggle { get; set; } = S("toggle", TextAnchor.UpperLeft, 2);
-        public GUIStyle window { get; set; } = S("window", TextAnchor.UpperCenter, 8);
-        public GUIStyle horizontalSlider { get; set; } = S("horizontalslider", TextAnchor.UpperLeft, 0);
-        public GUIStyle horizontalSliderThumb { get; set; } = S("horizontalsliderthumb", TextAnchor.UpperLeft, 0);
-        public GUIStyle verticalScrollbar { get; set; } = S("verticalscrollbar", TextAnchor.UpperLeft, 0);
-        public GUIStyle scrollView { get; set; } = S("scrollview", TextAnchor.UpperLeft, 0);
-        public GUIStyle[] customStyles { get; set; } = new GUIStyle[0];
-        public GUIStyle FindStyle(string styleName)
-        {
-            foreach (GUIStyle s in new[] { box, label, button, textField, textArea, toggle, window, horizontalSlider, horizontalSliderThumb, verticalScrollbar, scrollView })
-                if (string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
-            foreach (GUIStyle s in customStyles) if (s != null && s.name == styleName) return s;
-            return null;
-        }
-        public GUIStyle GetStyle(string styleName) => FindStyle(styleName) ?? new GUIStyle();
     }
 
     public class ScriptableObject : Object
@@ -186,19 +130,10 @@ namespace UnityEngine
     public static class GUIUtility
     {
         internal static int s_nextId;
-        public static int hotControl { get; set; }
         public static int keyboardControl { get; set; }
         public static string systemCopyBuffer { get; set; } = "";
         public static int GetControlID(FocusType focus) => ++s_nextId;
-        public static int GetControlID(int hint, FocusType focus) => ++s_nextId;
         public static int GetControlID(FocusType focus, Rect position) => ++s_nextId;
-        public static int GetControlID(int hint, FocusType focus, Rect position) => ++s_nextId;
-        public static int GetControlID(GUIContent contents, FocusType focus) => ++s_nextId;
-        public static object GetStateObject(Type t, int controlID) => Activator.CreateInstance(t);
-        public static void ExitGUI() { throw new ExitGUIException(); }
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => GUI.ToScreen(guiPoint);
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => GUI.ToLocal(screenPoint);
-        public static Rect GUIToScreenRect(Rect r) { Vector2 a = GUI.ToScreen(r.min), b = GUI.ToScreen(r.max); return Rect.MinMaxRect(a.x, a.y, b.x, b.y); }
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
         {
             Vector2 p = pivotPoint + GUI.GroupOffset;
@@ -259,13 +194,10 @@ namespace UnityEngine
         }
 
         public static void BeginGroup(Rect position) { Vector2 o = GroupOffset; s_groups.Add(new Rect(position.x + o.x, position.y + o.y, position.width, position.height)); }
-        public static void BeginGroup(Rect position, GUIStyle style) { DrawBackground(position, style.normal.background, style.border); BeginGroup(position); }
-        public static void BeginGroup(Rect position, GUIContent content, GUIStyle style) => BeginGroup(position, style);
         public static void EndGroup() { if (s_groups.Count > 0) s_groups.RemoveAt(s_groups.Count - 1); }
 
         public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill, true, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image, scaleMode, true, 0f);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image, scaleMode, alphaBlend, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect)
         {
             if (image == null || !IsRepaint) return;
@@ -443,26 +375,9 @@ namespace UnityEngine
             style = style ?? GUIStyle.none;
             style.Draw(r, content, hot, hot && Input.GetMouseButton(0), false, false);
         }
-
-        public static void Label(Rect position, string text) => Label(position, new GUIContent(text), skin.label);
-        public static void Label(Rect position, Texture image) => Label(position, new GUIContent(image), skin.label);
-        public static void Label(Rect position, GUIContent content) => Label(position, content, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Label(position, new GUIContent(text), style);
-        public static void Label(Rect position, Texture image, GUIStyle style) => Label(position, new GUIContent(image), style);
         public static void Label(Rect position, GUIContent content, GUIStyle style) => DrawContent(position, content, style, false);
-
-        public static void Box(Rect position, string text) => Box(position, new GUIContent(text), skin.box);
-        public static void Box(Rect position, Texture image) => Box(position, new GUIContent(image), skin.box);
-        public static void Box(Rect position, GUIContent content) => Box(position, content, skin.box);
-        public static void Box(Rect position, string text, GUIStyle style) => Box(position, new GUIContent(text), style);
-        public static void Box(Rect position, Texture image, GUIStyle style) => Box(position, new GUIContent(image), style);
         public static void Box(Rect position, GUIContent content, GUIStyle style) => DrawContent(position, content, style, false);
-
-        public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
-        public static bool Button(Rect position, Texture image) => Button(position, new GUIContent(image), skin.button);
-        public static bool Button(Rect position, GUIContent content) => Button(position, content, skin.button);
-        public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
-        public static bool Button(Rect position, Texture image, GUIStyle style) => Button(position, new GUIContent(image), style);
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
             GUIUtility.GetControlID(FocusType.Passive);
@@ -484,8 +399,6 @@ namespace UnityEngine
             return false;
         }
         public static string TextField(Rect position, string text) => TextField(position, text, -1, skin.textField);
-        public static string TextField(Rect position, string text, int maxLength) => TextField(position, text, maxLength, skin.textField);
-        public static string TextField(Rect position, string text, GUIStyle style) => TextField(position, text, -1, style);
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style)
         {
             int id = GUIUtility.GetControlID(FocusType.Keyboard, position);
