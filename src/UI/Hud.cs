@@ -586,6 +586,10 @@ namespace GungeonRounds.UI
 
         // --- the scoreboard + everything beside it ------------------------------
 
+        // Names over 11 characters become their first 10 plus ".". An 11-character name is
+        // shown whole.
+        private static string ScoreName(Fighter f) => f.Name.Length > 11 ? f.Name.Substring(0, 10) + "." : f.Name;
+
         private static void DrawScores(float s, Rect map)
         {
             float small = West.Small;
@@ -606,7 +610,7 @@ namespace GungeonRounds.UI
             // wins column short of the right edge.
             float need = 0f;
             foreach (Fighter f in order)
-                need = Mathf.Max(need, West.Measure(f.Name.Length > 11 ? f.Name.Substring(0, 10) + "." : f.Name, small) + West.Measure(f.RoundScore + " pts", small));
+                need = Mathf.Max(need, West.Measure(ScoreName(f), small) + West.Measure(f.RoundScore + " pts", small));
             float w = Mathf.Max(Mathf.Max(100f * small, map.width), need + West.Measure("888", small) + (46f * small));
             float right = map.width > 0 ? map.xMax : Screen.width - (18f * s);
             float top = Mathf.Round(map.height > 0 ? map.yMax + (6f * s) : 18f * s);
@@ -623,9 +627,7 @@ namespace GungeonRounds.UI
                 Gfx.Fill(new Rect(x0 - small, y - small, 7f * small,
                     7f * small + (2f * small)), West.Outline);
                 Gfx.Fill(new Rect(x0, y, 5f * small, 7f * small), f.Color);
-                // Names over 11 characters become their first 10 plus ".". An 11-character name is
-                // shown whole.
-                string nm = f.Name.Length > 11 ? f.Name.Substring(0, 10) + "." : f.Name;
+                string nm = ScoreName(f);
                 West.Text(x0 + (8f * small), y, nm, small,
                     f.Eliminated ? new Color(0.6f, 0.58f, 0.55f)
                         : f.IsLocalHuman ? West.GoldHi : West.Cream, TextAnchor.UpperLeft);
