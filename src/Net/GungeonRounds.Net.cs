@@ -368,7 +368,8 @@ namespace GungeonRounds.Net
             }
 
             // Messages are handled before departures from the same poll, so a peer's last messages
-            // still arrive before it is removed.
+            // still arrive before it is removed. A goodbye that took this copy offline ends the
+            // poll's departures too, since the local player is peer 0 as well.
             foreach (var p in _in)
             {
                 if (p.Data == null || p.Data.Length == 0) continue;
@@ -378,7 +379,7 @@ namespace GungeonRounds.Net
                 if (p.Data[0] == BundleCode) Unbundle(p.Peer, p.Data);
                 else Dispatch(p.Peer, p.Data, 0, p.Data.Length);
             }
-            foreach (var p in _left) PeerLeft(p);
+            foreach (var p in _left) if (_t != null) PeerLeft(p);
 
             Sync.Tick(Time.deltaTime);
             NetStats.Tick();

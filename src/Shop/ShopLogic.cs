@@ -19,7 +19,7 @@ namespace GungeonRounds.Shop
         public readonly string[] Cards = new string[5];
         public readonly int[] Guns = new int[3];
         public int CardRerolls, GunRerolls;
-        // where the Q tab put something, -1 if nothing is on the tab
+        // the slot the Q tab took from, -1 if nothing is on the tab or that slot was refilled
         public int Tabbed = -1;
         /// <summary>
         /// Rises 10 per card reroll: 15, 25, 35 after two rerolls.
@@ -231,11 +231,11 @@ namespace GungeonRounds.Shop
                 case ShopAct.RerollCards:
                     // A zero fee skips the wallet entirely.
                     if (CardFee(f, o) == 0 || Wallet.TrySpend(f, CardFee(f, o), Wallet.Reason.Reroll))
-                    { o.CardRerolls++; FillCards(f, o); ok = true; AddTime(f, 11.5f); }
+                    { o.CardRerolls++; FillCards(f, o); if (o.Tabbed < 10) o.Tabbed = -1; ok = true; AddTime(f, 11.5f); }
                     break;
                 case ShopAct.RerollGuns:
                     if (Wallet.TrySpend(f, o.GunRerollFee, Wallet.Reason.Reroll))
-                    { o.GunRerolls++; FillGuns(f, o); ok = true; AddTime(f, 11.5f); }
+                    { o.GunRerolls++; FillGuns(f, o); if (o.Tabbed >= 10) o.Tabbed = -1; ok = true; AddTime(f, 11.5f); }
                     break;
                 case ShopAct.Ready:
                     f.ShopReady = true;
