@@ -41,7 +41,7 @@ namespace GungeonRounds.Combat
             get
             {
                 if (!MatchState.IsBossStage) return 1f;
-                // Recomputed only when the stage number changes. With 4 fighters the base is 1 +
+                // Recomputed once a stage, since ClearStage forgets it. With 4 fighters the base is 1 +
                 // 0.1 × 3 = 1.3, before the toughness and tier factors.
                 if (_bossDmgStage != MatchState.Stage)
                 {
@@ -199,6 +199,7 @@ namespace GungeonRounds.Combat
         {
             _lastHitter.Clear();
             RecentBlasts.Clear();
+            _bossDmgStage = -1;
             Status.ClearEnemies();
             PowerCurve.ClearStage();
         }
