@@ -195,7 +195,7 @@ namespace GungeonRounds.Combat
                 PvpHits.Direct(f, fh, dmg, Vector2.zero, false, HitKind.Relic);
                 PvpHits.SendStatus(f, fh, 0f, 0f, 30f, 0f);
             }
-            else if (ae != null && NetSession.IsAuthority)
+            else if (fh == null && ae != null && NetSession.IsAuthority)
             {
                 PvpHits.DamageEnemy(ae, f, dmg * 1.6f);
                 Status.ShockEnemy(ae, f, 30f);
