@@ -33,6 +33,7 @@ namespace GungeonRounds.Combat
         static readonly List<Bomb> _bombs = new List<Bomb>();
         static readonly Dictionary<AIActor, Fighter> _sirened = new Dictionary<AIActor, Fighter>();
         static readonly List<Vector3> _cracks = new List<Vector3>();
+        static readonly Dictionary<Fighter, int> _raising = new Dictionary<Fighter, int>();
 
         sealed class Later { public float At; public System.Action Do; }
         sealed class Ally { public AIActor A; public Fighter Owner; public float Until; public bool Raised; public int Id; }
@@ -69,7 +70,7 @@ namespace GungeonRounds.Combat
 
         public static void Clear()
         {
-            _later.Clear(); _potions.Clear(); _bombs.Clear(); _cracks.Clear();
+            _later.Clear(); _potions.Clear(); _bombs.Clear(); _cracks.Clear(); _raising.Clear();
             foreach (Decoy d in _decoys) if (d.Lure != null) UnityEngine.Object.Destroy(d.Lure);
             _decoys.Clear();
             foreach (Ally al in _allies) EndAlly(al, true);
@@ -689,13 +690,18 @@ namespace GungeonRounds.Combat
             if (!NetSession.IsAuthority || dead == null || killer == null || !Has(killer, "necro_tome")) return;
             if (IsAlly(dead) || MatchState.IsBossStage) return;
             if (dead.healthHaver && (dead.healthHaver.IsBoss || dead.healthHaver.IsSubboss)) return;
-            int n = 0;
+            int pend;
+            _raising.TryGetValue(killer, out pend);
+            int n = pend;
             foreach (Ally al in _allies) if (al.Owner == killer && al.Raised) n++;
             if (n >= Mathf.RoundToInt(V2("necro_tome", 3f))) return;
             string guid = dead.EnemyGuid; Vector2 at = dead.CenterPosition;
+            _raising[killer] = pend + 1;
             // Spawns a fresh monster of the same kind after 0.6 s at the death spot.
             Do(0.6f, () =>
             {
+                int p;
+                if (_raising.TryGetValue(killer, out p)) _raising[killer] = Mathf.Max(0, p - 1);
                 AIActor a = Waves.SpawnHostGuid(guid, at.ToIntVector2());
                 if (a != null) MakeAlly(a, killer, V("necro_tome", 10f), true);
             });
