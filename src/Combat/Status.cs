@@ -151,7 +151,8 @@ namespace GungeonRounds.Combat
                 {
                     // The sum check makes this clear run only once, not every frame, after a
                     // fighter leaves play.
-                    if (f.Burn + f.Chill + f.Shock + f.Toxin > 0f || f.FrozenUntil > 0f) Clear(f);
+                    if (f.Burn + f.Chill + f.Shock + f.Toxin > 0f || f.FrozenUntil > 0f) { Clear(f); Send(f); }
+                    else if (now >= f.NextStatusSendAt && (f.ViewFlags != 0 || f.ViewBurn + f.ViewChill + f.ViewShock + f.ViewToxin > 0)) Send(f);
                     continue;
                 }
                 if (f.Burn > 0f)
