@@ -85,6 +85,7 @@ namespace GungeonRounds.Fighters
         {
             if (!f.HasBody) return;
             var b = f.Pc.GetComponentInChildren<Blob>();
+            if (b && b.Shadow) UnityEngine.Object.Destroy(b.Shadow.gameObject);
             if (b) UnityEngine.Object.Destroy(b.gameObject);
         }
 
