@@ -129,8 +129,8 @@ namespace GungeonRounds.Fx {
             return new Vector2(_frameBox.xMin + (x - _restBox.xMin) * rx, _frameBox.yMin + (y - _restBox.yMin) * ry);
         }
 
-        // Forged sprites per kit key; the whole cache is released once it grows
-        // past 400 entries while no match is running.
+        // Forged sprites per kit key; entries no kit or panel still shows are
+        // released once the cache grows past 400 entries while no match is running.
         static readonly Dictionary<string, Sprite> _forged = new Dictionary<string, Sprite>();
 
         void Rebuild() {
@@ -213,13 +213,23 @@ namespace GungeonRounds.Fx {
             // The purge runs only outside a match and before the new sprite is stored, so the
             // sprite being built survives it.
             if (_forged.Count > 400 && !GungeonRounds.Match.MatchState.Active) {
-                foreach (Sprite old in _forged.Values) {
+                HashSet<Sprite> keep = new HashSet<Sprite>(_panelForged.Values);
+                foreach (GunAttachments g in _all.Values) {
+                    if (!g) continue;
+                    keep.UnionWith(g._slotSprite.Values);
+                    keep.UnionWith(g._armSprite.Values);
+                }
+                List<string> gone = new List<string>();
+                foreach (KeyValuePair<string, Sprite> kv in _forged) {
+                    Sprite old = kv.Value;
+                    if (old && keep.Contains(old)) continue;
                     if (old) {
                         Destroy(old.texture);
                         Destroy(old);
                     }
+                    gone.Add(kv.Key);
                 }
-                _forged.Clear();
+                foreach (string key in gone) _forged.Remove(key);
             }
             Texture2D tex = PixelArt.NewTex(f.W, f.H);
             Color32[] px = new Color32[f.W * f.H];
