@@ -65,6 +65,7 @@ namespace GungeonRounds.Match
         {
             // Stop first restores any cinematic still running and empties the per-fighter tables
             // and votes.
+            bool hadBoss = _haveBoss;
             Stop();
             On = true;
             _startedAt = Time.realtimeSinceStartup;
@@ -90,7 +91,7 @@ namespace GungeonRounds.Match
                     n++;
                 }
             // With no bodies, the centre falls back to the world origin.
-            _center = _haveBoss ? _lastBoss : (n > 0 ? sum / n : Vector2.zero);
+            _center = hadBoss ? _lastBoss : (n > 0 ? sum / n : Vector2.zero);
             try
             {
                 CameraController cam = GameManager.Instance.MainCameraController;
