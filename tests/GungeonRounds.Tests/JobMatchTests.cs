@@ -123,6 +123,8 @@ namespace GungeonRounds.Tests
             Assert.Equal(Phase.Boss, MatchState.Phase);
             int mark = Game.Log.Mark;
             MatchState.ChamberIndex = MatchState.SortedChambers.Count - 1;   // as if the run had reached the last chamber
+            Assert.True(Game.Until(() => BossStage.Started, 300));
+            Vector2 boss = BossStage.Boss.specRigidbody.UnitCenter;
             Play.KillBoss();
             Assert.True(Game.Log.Has("[boss] found", mark));
             Assert.True(MatchState.BossCleared);
@@ -130,6 +132,7 @@ namespace GungeonRounds.Tests
             Assert.True(MatchState.MatchWinner >= 0);
             Assert.NotEmpty(Awards.Current);
             Assert.True(Victory.On);
+            Assert.True(Vector2.Distance(GameManager.Instance.MainCameraController.OverridePosition, boss) < 1f, "the black hole opened away from the boss");
             Assert.True(Game.Until(() => Victory.CinematicDone, 900));
             mark = Game.Log.Mark;
             Victory.Cast(Victory.Choice.Lobby);
@@ -155,6 +158,19 @@ namespace GungeonRounds.Tests
             Assert.Equal(0, MatchState.ChamberIndex);
             Assert.Equal(1, MatchState.Loop);
             Assert.True(MatchState.EnemyHpMult > hp0);
+            Game.ToTitle();
+        }
+
+        /// <summary>A rematch from the match end starts again on the same bodies, each with one shadow.</summary>
+        [Fact]
+        public void Rematch_StartsAgainWithOneShadowPerBody()
+        {
+            Game.ToTitle();
+            Play.StartSolo();
+            MatchState.Phase = Phase.MatchEnd;
+            MatchDirector.Instance.Rematch("test");
+            Play.Reach(Phase.Countdown, 600);
+            Assert.All(MatchState.Fighters, f => Assert.Single(f.Pc.GetComponentsInChildren<SpriteRenderer>().Where(r => r.name == "GR_BlobShadow")));
             Game.ToTitle();
         }
     }

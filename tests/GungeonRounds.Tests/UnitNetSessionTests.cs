@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using GungeonRounds.Combat;
 using GungeonRounds.Match;
 using GungeonRounds.Net;
 using Xunit;
@@ -122,6 +124,36 @@ namespace GungeonRounds.Tests
                 Assert.Empty(host.Sent);
             }
             finally { Use(null); NetSession.Instance.Leave(); }
+        }
+
+        /// <summary>An owned fighter that dies burning tells its peers that the burn is gone.</summary>
+        [Fact]
+        public void UnitOwnedFighterThatDiesBurningSendsItsStatusCleared()
+        {
+            UnitSolo.Round();
+            var host = new UnitFakeTransport(host: true);
+            Use(host);
+            var s = NetSession.Instance;
+            s.Humans.Add(new NetSession.Human { Peer = 1, Name = "far" });
+            var me = UnitSolo.Me;
+            try
+            {
+                me.Burn = 50f;
+                Status.Tick(0f);
+                me.Dead = true;
+                Status.Tick(0f);
+                s.Flush();
+                var statuses = new List<MsgStatus>();
+                foreach (var kv in host.Sent)
+                {
+                    byte[] d = kv.Value;
+                    if (d[0] != NetSession.BundleCode) { statuses.Add(Decode(d, 0, d.Length) as MsgStatus); continue; }
+                    for (int pos = 1; pos < d.Length; pos += 2 + (d[pos] | d[pos + 1] << 8))
+                        statuses.Add(Decode(d, pos + 2, d[pos] | d[pos + 1] << 8) as MsgStatus);
+                }
+                Assert.Equal(0, statuses.Last(m => m != null && m.Slot == me.Slot).Burn);
+            }
+            finally { me.Dead = false; Use(null); s.Leave(); Game.ToTitle(); }
         }
     }
 }
