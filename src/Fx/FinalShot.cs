@@ -15,8 +15,8 @@ namespace GungeonRounds.Fx
         /// </summary>
         private static float _until = -1f;
 
-        private const float R_Scale = 0.2f;
-        private const float R_Seconds = 1.6f;
+        private const float SlowScale = 0.2f;
+        private const float SlowSeconds = 1.6f;
         private static bool _camera;
 
         public static void OnDeath(Fighter victim, Fighter killer, bool final)
@@ -37,16 +37,16 @@ namespace GungeonRounds.Fx
             Vector2 focus = killer != null && !ReferenceEquals(killer, victim) && killer.HasBody
                 ? Vector2.Lerp(killer.Center, at, 0.6f) : at;
 
-            SlowMo.Start(R_Scale, R_Seconds);
+            SlowMo.Start(SlowScale, SlowSeconds);
             // Ends 1.8 seconds after the start (1.6 + 0.2).
-            _until = Time.realtimeSinceStartup + R_Seconds + R_Scale; // real time: the time scale itself moves
+            _until = Time.realtimeSinceStartup + SlowSeconds + SlowScale; // real time: the time scale itself moves
 
             try
             {
                 var cam = GameManager.HasInstance ? GameManager.Instance.MainCameraController : null;
                 if (cam != null)
                 {
-                    cam.OverrideZoomScale = R_Seconds;
+                    cam.OverrideZoomScale = SlowSeconds;
                     cam.SetManualControl(true, true);
                     cam.OverridePosition = new Vector3(focus.x, focus.y, 0f);
                     // Stop releases the camera only when this code took it.
@@ -57,7 +57,7 @@ namespace GungeonRounds.Fx
             {
                 Plugin.Log.LogWarning("[final shot] camera: " + e.Message);
             }
-            Hud.WorldText(at + new Vector2(0f, 1.2f), "BANG!", West.Red, R_Seconds, 26);
+            Hud.WorldText(at + new Vector2(0f, 1.2f), "BANG!", West.Red, SlowSeconds, 26);
             Sfx.CritHit(null);
             Plugin.Log.LogInfo("[final shot] " + (killer != null ? killer.Name : "-")
                 + " took down " + victim.Name + ": slow motion");
