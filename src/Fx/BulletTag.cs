@@ -310,7 +310,7 @@ namespace GungeonRounds.Fx
             if (_speed0 < 0f) _speed0 = Mathf.Max(0.1f, _p.baseData.speed);
 
             float now = Time.time;
-            var pos = (Vector2)_p.specRigidbody.UnitCenter;
+            var pos = _p.specRigidbody.UnitCenter;
             if (!_p.specRigidbody.CollideWithTileMap)
                 _p.specRigidbody.CollideWithTileMap = true;
 
@@ -391,11 +391,11 @@ namespace GungeonRounds.Fx
             // A near-zero velocity has no usable angle, so it is returned unchanged.
             if (_p == null || F == null || _p.specRigidbody == null || inVel.sqrMagnitude < 0.0001f)
                 return inVel;
-            var here = (Vector2)_p.specRigidbody.UnitCenter;
+            var here = _p.specRigidbody.UnitCenter;
             float t = Time.time - _born;
             // Floored because the satellite pull divides by dt.
             float dt = Mathf.Max(0.001f, _p.LocalDeltaTime);
-            Vector2 home = F.HasBody && F.Pc.specRigidbody ? (Vector2)F.Pc.specRigidbody.UnitCenter : Origin;
+            Vector2 home = F.HasBody && F.Pc.specRigidbody ? F.Pc.specRigidbody.UnitCenter : Origin;
 
             if (Satellite)
             {
@@ -543,7 +543,7 @@ namespace GungeonRounds.Fx
             // Впритул: ближче 4 - бонус, далі 8 - штраф
             if (B.PointBlank > 0f && _p != null && _p.specRigidbody)
             {
-                float d = Vector2.Distance(Origin, (Vector2)_p.specRigidbody.UnitCenter);
+                float d = Vector2.Distance(Origin, _p.specRigidbody.UnitCenter);
                 // Within 4 units of the origin there is a bonus. From 8 units on there is a
                 // penalty floored at ×0.3. Between 4 and 8 nothing changes. PointBlank 0.5 gives
                 // ×1.5 close and ×0.75 far. All multipliers compound.
@@ -552,13 +552,13 @@ namespace GungeonRounds.Fx
             }
             // Снайпер: на дальній дистанції +60%
             if (B.Has("sniper") && _p != null && _p.specRigidbody
-                && Vector2.Distance(Origin, (Vector2)_p.specRigidbody.UnitCenter) >= 10f)
+                && Vector2.Distance(Origin, _p.specRigidbody.UnitCenter) >= 10f)
                 m *= 1.6f;
             // Бонус по цілях зі статусом
             if (B.StatusBonus > 0f && targetHasStatus) m *= 1f + B.StatusBonus;
             // Реліквія hunters_visor: бонус на дальній дистанції
             if (F != null && F.HasRelic("hunters_visor") && _p != null
-                && _p.specRigidbody && Vector2.Distance(Origin, (Vector2)_p.specRigidbody.UnitCenter)
+                && _p.specRigidbody && Vector2.Distance(Origin, _p.specRigidbody.UnitCenter)
                 >= Relics.Value2("hunters_visor", 8f))
                 m *= Relics.Value("hunters_visor", 1.25f);
             return m;
@@ -638,7 +638,7 @@ namespace GungeonRounds.Fx
             if (time - _satBorn >= 4f)
             {
                 var home = F.Pc.specRigidbody.UnitCenter;
-                float outward = (at - (Vector2)home).ToAngle();
+                float outward = (at - home).ToAngle();
                 Orbit.Fling(F, _p, at, outward, _baseDamage * B.OrbitFling);
                 Pop(false);
                 return true;
@@ -665,7 +665,7 @@ namespace GungeonRounds.Fx
         {
             if (Ceasefire.On) return;
             if (p == null || F == null || B == null || B.Split <= 0) return;
-            Vector2 at = p.specRigidbody ? (Vector2)p.specRigidbody.UnitCenter : (Vector2)p.transform.position;
+            Vector2 at = p.specRigidbody ? p.specRigidbody.UnitCenter : (Vector2)p.transform.position;
             Vector2 vel = p.specRigidbody ? p.specRigidbody.Velocity : Vector2.zero;
             // Shards get 40% of the damage captured at Init, ignoring growth. A base of 10 gives
             // 4.
