@@ -242,7 +242,7 @@ namespace GungeonRounds.Fx
             var a = new Art();
             try
             {
-                var th = gun != null ? (PartForge.Theme)GunStyles.For(gun).St.Theme : default(PartForge.Theme);
+                var th = gun != null ? GunStyles.For(gun).St.Theme : default(PartForge.Theme);
                 // Both frames share seed and theme; only Frame differs between them.
                 for (int fr = 0; fr < 2; fr++)
                 {
