@@ -293,9 +293,9 @@ namespace GungeonRounds.Fx
 
         private void LateUpdate()
         {
-            long _p_t0 = Prof.T;
+            long t0 = Prof.T;
             LateUpdateInner();
-            Prof.Add("BulletTag.Late", _p_t0);
+            Prof.Add("BulletTag.Late", t0);
         }
 
         private void LateUpdateInner()

@@ -166,9 +166,9 @@ namespace GungeonRounds.Fx
 
         private void LateUpdate()
         {
-            var __t = Prof.T;
+            var t0 = Prof.T;
             LateUpdateInner();
-            Prof.Add("Cosmetics.Late", __t);
+            Prof.Add("Cosmetics.Late", t0);
         }
 
         /// <summary>
