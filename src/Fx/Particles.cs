@@ -239,8 +239,8 @@ namespace GungeonRounds.Fx
             // Removals can shrink the list below the overwrite cursor, so the cursor is brought
             // back in range.
             if (_evict >= _live.Count) { _evict = 0; }
-            int n3 = _live.Count;
-            total = n3 + _frame.Count;
+            int liveCount = _live.Count;
+            total = liveCount + _frame.Count;
             for (int i = 0; i < _pool.Count; i++)
             {
                 SpriteRenderer sr = _pool[i];
@@ -250,9 +250,9 @@ namespace GungeonRounds.Fx
                     continue;
                 }
                 // Pool slots hold live particles first, then this frame's one-frame particles.
-                P p = i < n3 ? _live[i] : _frame[i - n3];
+                P p = i < liveCount ? _live[i] : _frame[i - liveCount];
                 // One-frame particles never age, so they draw at full alpha and size.
-                float t = i < n3 ? p.Age / p.Life : 0f;
+                float t = i < liveCount ? p.Age / p.Life : 0f;
                 sr.enabled = true;
                 sr.sprite = p.Spr != null ? p.Spr : SpriteFor(p.Shape);
                 Color c = p.Col;
