@@ -566,9 +566,8 @@ namespace GungeonRounds.Fx
 
         private void OnHitEnemy(Projectile p, SpeculativeRigidbody body, bool killed)
         {
-            const string hk = "BulletTag.OnHitEnemy";
             // Set before the guards, so an early return still records this hook.
-            Hang.At = hk;
+            Hang.At = "BulletTag.OnHitEnemy";
             if (F == null || B == null || body == null) return;
             AIActor e = body.aiActor;
             if (e == null) return;

@@ -537,8 +537,7 @@ namespace GungeonRounds.Fx
                     // cooldown.
                     try { pr.DieInAir(false, false, false, false); } catch { }
                     _guonReadyAt[i] = now + rechargeS;
-                    Vector2 col = p;
-                    Particles.Burst(col, i == 0 ? new Color(0.5f, 0.8f, 1f) : new Color(1f, 0.45f, 0.45f), 8, 4f, 0.3f, 0.1f, Particles.Shape.Spark, Vector2.zero, 360f, 0f, 2f, true, -1.5f);
+                    Particles.Burst(p, i == 0 ? new Color(0.5f, 0.8f, 1f) : new Color(1f, 0.45f, 0.45f), 8, 4f, 0.3f, 0.1f, Particles.Shape.Spark, Vector2.zero, 360f, 0f, 2f, true, -1.5f);
                     Sfx.GuonBlock(F.Pc.gameObject);
                     // Each stone pops at most one shot per charge.
                     break;
