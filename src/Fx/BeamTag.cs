@@ -476,7 +476,7 @@ namespace GungeonRounds.Fx
             if (_range0 < 0f) _range0 = P.baseData.range;
             // _range0 is captured on the first call. Example: Accel 1 gives x1.4 after 1 s and
             // x1.8 from 2 s on.
-            P.baseData.range = _range0 * (1f + ReachPerAccel * B.Accel * Mathf.Min(1f, _firing / 2f));
+            P.baseData.range = _range0 * (1f + ReachPerAccel * B.Accel * Mathf.Min(1f, _firing / ReachTimeS));
             // The tip sheds embers back along the beam as it pushes further.
             if (_path.Count >= 2 && UnityEngine.Random.value < 0.7f)
             {
