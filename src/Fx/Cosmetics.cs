@@ -783,7 +783,7 @@ namespace GungeonRounds.Fx
                     Vector2 mid = tip + BraveMathCollege.DegreesToVector(ang, len * 0.5f);
                     r0.transform.position = new Vector3(mid.x, mid.y, z - 0.02f);
                     r0.transform.rotation = Quaternion.Euler(0f, 0f, ang);
-                    r0.transform.localScale = new Vector3(len * 20f, 1f, 1f);
+                    r0.transform.localScale = new Vector3(len * PixelArt.Ppu, 1f, 1f);
                     r0.color = new Color(1f, 0.15f, 0.1f, 0.35f + 0.1f * Mathf.Sin(now * 20f));
                 }
             }

@@ -264,7 +264,7 @@ namespace GungeonRounds.Fx
                 float curSize = p.Size * (p.Shrink ? 1f - t * 0.7f : 1f);
                 // Sprite width is taken at 20 pixels per unit, as Note and Star are built. An
                 // 8-pixel sprite is 0.4 wide, so size 0.2 scales it by 0.5.
-                float tw = sr.sprite.rect.width / 20f;
+                float tw = sr.sprite.rect.width / PixelArt.Ppu;
                 float scale = curSize / Mathf.Max(0.01f, tw);
                 sr.transform.localScale = new Vector3(scale, scale, 1f);
                 // Depth follows y, and Z shifts the particle along depth from there.

@@ -119,7 +119,7 @@ public static class RelicLooks {
                 default:       at = p + new Vector2(s * (0.38f + 0.10f * (hip / 2)), -0.20f - 0.15f * (hip % 2)); hip++; break;   // Hip: belt, two rows
             }
             // Width/20 matches Ppu. Alpha follows the blob, so relics fade with the body.
-            Particles.Frame(at, new Color(1, 1, 1, blob.Alpha), sp.rect.width / 20f,
+            Particles.Frame(at, new Color(1, 1, 1, blob.Alpha), sp.rect.width / PixelArt.Ppu,
                             Particles.Shape.Custom, sp, 0f, z - 0.2f, noFlip);
         }
     }
