@@ -17,7 +17,7 @@ namespace GungeonRounds.Match
     // locked player) is put right here.
     public static class BossReveal
     {
-        private const float R_AfterS = 2.5f;
+        private const float RevealAfterS = 2.5f;
         public static int Woken;
         private static int _blackChecks;
 
@@ -54,7 +54,7 @@ namespace GungeonRounds.Match
         {
             // Nothing runs before 2.5 s of the boss phase, or while Gungeon reports a boss intro
             // in progress.
-            if (!MatchState.Active || MatchState.Phase != Phase.Boss || GameManager.IsBossIntro || MatchState.PhaseTimer < R_AfterS) return;
+            if (!MatchState.Active || MatchState.Phase != Phase.Boss || GameManager.IsBossIntro || MatchState.PhaseTimer < RevealAfterS) return;
             // Checks run once per second of unscaled time, so they keep their pace whatever
             // Time.timeScale is. The "checks" counted by _blackChecks and _shielded are these
             // one-second ticks.

@@ -24,7 +24,7 @@ namespace GungeonRounds.Match
         /// <summary>
         /// The window starts when the cinematic ends, so it closes at T = 52 s.
         /// </summary>
-        private const float R_VoteS = 45f; // the host decides without the stragglers, so a deserter can never hang the run
+        private const float VoteS = 45f; // the host decides without the stragglers, so a deserter can never hang the run
 
         public static bool On { get; private set; }
         /// <summary>
@@ -365,7 +365,7 @@ namespace GungeonRounds.Match
             // With no human voters, or before anyone has voted, the vote stays open indefinitely.
             // Time running out needs at least one vote.
             bool all = voters.Count > 0 && cast >= voters.Count;
-            bool timeUp = T - CinematicS > R_VoteS && cast > 0;
+            bool timeUp = T - CinematicS > VoteS && cast > 0;
             if (!all && !timeUp)
                 return;
             // Only a strictly higher count replaces the leader, so ties go to the earlier choice.
@@ -529,7 +529,7 @@ namespace GungeonRounds.Match
                     cast++;
             // Clamped at 0 so the countdown never shows a negative number while the host has not
             // closed the vote yet.
-            float left = Mathf.Max(0f, R_VoteS - (T - CinematicS));
+            float left = Mathf.Max(0f, VoteS - (T - CinematicS));
             string tally = cast == 0
                 ? "everyone votes - the most votes wins"
                 : cast + "/" + voters.Count + " voted" + (cast < voters.Count ? "  -  closes in " + Mathf.CeilToInt(left) + " s" : "");
