@@ -49,10 +49,10 @@ namespace GungeonRounds.Match
             // Unity counts fixedDeltaTime in scaled time, so scaling it keeps physics steps per
             // real second at base: 0.02 at 0.85 gives 0.017. At time scale 0 the clamp holds the
             // step at 5% of base.
-            float want30 = _baseFixed * Mathf.Clamp(Time.timeScale, 0.05f, 1f);
+            float wantStep = _baseFixed * Mathf.Clamp(Time.timeScale, 0.05f, 1f);
             // Writes only on a real change.
-            if (Mathf.Abs(Time.fixedDeltaTime - want30) > 0.0001f)
-                Time.fixedDeltaTime = want30;
+            if (Mathf.Abs(Time.fixedDeltaTime - wantStep) > 0.0001f)
+                Time.fixedDeltaTime = wantStep;
         }
 
         private static void Smooth(bool on)
