@@ -408,12 +408,12 @@ namespace GungeonRounds.Match
             // punch is 1.5 just as each second begins and decays to 1 by a quarter of the way
             // through.
             float punch = 1f + 0.5f * Mathf.Clamp01((left - Mathf.Floor(left) - 0.75f) / 0.25f);
-            float bell = West.Small;
+            float starPx = West.Small;
             float numSize = West.Big;
             float bar = H * 0.11f;
             Vector2 pos = new Vector2(W / 2f, H - bar - 34f * s);
             // a sheriff's star behind the number, punched at the start of each second
-            Rect star = West.Star(pos, bell, 1f, (punch - 1f) * 40f);
+            Rect star = West.Star(pos, starPx, 1f, (punch - 1f) * 40f);
             float size = numSize;
             // The last two seconds turn red.
             Color fill = n <= 2 ? new Color(0.55f, 0.08f, 0.04f) : new Color(0.27f, 0.13f, 0.05f);
