@@ -359,12 +359,12 @@ namespace GungeonRounds.Match
             if (index >= CashIndex && index - CashIndex < f.RelicChoice.Length)
             {
                 string entry = f.RelicChoice[index - CashIndex];
-                if (entry == null || !entry.StartsWith("g:") || !int.TryParse(entry.Substring(2), out int spun)) return false;
-                int pay = SpoilCash(spun);
+                if (entry == null || !entry.StartsWith("g:") || !int.TryParse(entry.Substring(2), out int pid)) return false;
+                int pay = SpoilCash(pid);
                 // The choice is cleared before paying, so one offer can't be cashed twice.
                 f.RelicChoice = null;
                 Wallet.Earn(f, pay, Wallet.Reason.BossPlace);
-                Plugin.Log.LogInfo($"[spoils] {f.Name} took ${pay} instead of the {Shop.GunShop.Row(spun)?.Name ?? entry}");
+                Plugin.Log.LogInfo($"[spoils] {f.Name} took ${pay} instead of the {Shop.GunShop.Row(pid)?.Name ?? entry}");
                 return true;
             }
             // A null slot, such as a missing relic category, is rejected.
@@ -495,7 +495,7 @@ namespace GungeonRounds.Match
         {
             int n = r.ReadByte();
             // Bounds-gated like everything else in a packet.
-            if (r is PacketReader pc) pc.Count(n, 30, 32, "boss points");
+            if (r is PacketReader pr) pr.Count(n, 30, 32, "boss points");
             for (int i = 0; i < n; i++)
             {
                 // An unknown slot is still read into a throwaway, so the stream stays aligned for
