@@ -347,8 +347,7 @@ namespace GungeonRounds.Fighters
             // k is GUI pixels per texture pixel, so a 96 px rect gives k = 4. The face is 32
             // texture px scaled by k and centred horizontally.
             float k = r.width / Px;
-            Texture2D facetex = faceTex ?? FaceArt.Texture(d, false);
-            GUI.DrawTexture(new Rect(r.center.x - 16 * k, r.center.y - BodyPpu * k, 32 * k, 32 * k), facetex);
+            GUI.DrawTexture(new Rect(r.center.x - 16 * k, r.center.y - BodyPpu * k, 32 * k, 32 * k), faceTex ?? FaceArt.Texture(d, false));
         }
 
         /// <summary>Draws a sprite into a GUI rect.</summary>
