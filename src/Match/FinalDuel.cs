@@ -35,7 +35,7 @@ namespace GungeonRounds.Match
             {
                 // Warning ticks: one a second, and one every half second over the
                 // last three seconds.
-                float left = 120f - clock;
+                float left = MatchState.LastRoomAt - clock;
                 // Offsetting the half-second marks by 100 keeps them apart from the whole-second
                 // marks. At 2.4 s left the mark is 100 + 5 = 105, and at 2.6 s it is 106.
                 int mark = left > 3f ? Mathf.CeilToInt(left) : 100 + Mathf.CeilToInt(left * 2f);

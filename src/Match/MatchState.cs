@@ -100,7 +100,7 @@ namespace GungeonRounds.Match
         public static bool InCombatPhase { get { return Active && (Phase == Phase.Round || Phase == Phase.Boss || Phase == Phase.Countdown); } }
         // Respawns close once the last-room mark is reached.
         public static bool NoRespawnPhase { get { return Phase == Phase.Round && Clock >= LastRoomAt; } }
-        public static float TimeLeft { get { return Mathf.Max(0f, 120f - Clock); } }
+        public static float TimeLeft { get { return Mathf.Max(0f, LastRoomAt - Clock); } }
         // Gamemode clock: the last-room arena, then the duel, then overtime.
         public static float LastRoomAt { get { return 120f; } }
         /// <summary>
@@ -116,7 +116,7 @@ namespace GungeonRounds.Match
         /// <summary>
         /// The ten seconds before the last-room mark, 110s to 120s.
         /// </summary>
-        public static bool DuelWarning { get { return Phase == Phase.Round && Clock >= 110f && Clock < 120f; } }
+        public static bool DuelWarning { get { return Phase == Phase.Round && Clock >= 110f && Clock < LastRoomAt; } }
         /// <summary>
         /// The longest time left among humans still shopping. It is 0 once every human is closed or
         /// only bots remain.
