@@ -75,7 +75,7 @@ public class AIActor : GameActor
     public static AIActor Spawn(AIActor prefabActor, IntVector2 position, RoomHandler source, bool correctForWalls = false, AwakenAnimationType awakenAnimType = AwakenAnimationType.Default, bool autoEngage = true)
     {
         if (prefabActor == null) return null;
-        var go = (GameObject)UnityEngine.Object.Instantiate(prefabActor.gameObject, position.ToCenterVector2(), Quaternion.identity);
+        var go = UnityEngine.Object.Instantiate(prefabActor.gameObject, position.ToCenterVector2(), Quaternion.identity);
         go.SetActive(true);
         var a = go.GetComponent<AIActor>();
         a.m_parentRoom = source;

@@ -203,7 +203,7 @@ public class Chest : BraveBehaviour, IPlayerInteractable
     public static Chest Spawn(Chest chestPrefab, IntVector2 basePosition, Dungeonator.RoomHandler room, bool ignoreWeightChecks = false)
     {
         if (chestPrefab == null) return null;
-        var go = (GameObject)UnityEngine.Object.Instantiate(chestPrefab.gameObject, basePosition.ToCenterVector2(), Quaternion.identity);
+        var go = UnityEngine.Object.Instantiate(chestPrefab.gameObject, basePosition.ToCenterVector2(), Quaternion.identity);
         go.SetActive(true);
         var c = go.GetComponent<Chest>();
         c.m_room = room;

@@ -425,7 +425,7 @@ public class GunInventory
     {
         if (gun == null || m_owner == null) return null;
         foreach (var g in m_guns) if (g && g.PickupObjectId == gun.PickupObjectId && gun.PickupObjectId >= 0) return null;
-        var go = (GameObject)UnityEngine.Object.Instantiate(gun.gameObject, m_owner.transform.position, Quaternion.identity);
+        var go = UnityEngine.Object.Instantiate(gun.gameObject, m_owner.transform.position, Quaternion.identity);
         go.transform.SetParent(m_owner.transform, true);
         var copy = go.GetComponent<Gun>();
         copy.SetOwner(m_owner);

@@ -599,12 +599,12 @@ public class SpawnManager : MonoBehaviour
 {
     public static GameObject SpawnProjectile(GameObject prefab, Vector3 position, Quaternion rotation, bool ignoresPools = true)
     {
-        return (GameObject)Instantiate(prefab, position, rotation);
+        return Instantiate(prefab, position, rotation);
     }
 
     public static GameObject SpawnDebris(GameObject prefab, Vector3 position, Quaternion rotation)
     {
-        return (GameObject)Instantiate(prefab, position, rotation);
+        return Instantiate(prefab, position, rotation);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
