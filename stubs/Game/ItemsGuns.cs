@@ -170,8 +170,7 @@ public class Gun : PickupObject
         var dm = DefaultModule;
         if (dm == null) return AttackResult.Fail;
         if (dm.shootStyle != ProjectileModule.ShootStyle.Beam && ClipShotsRemaining <= 0) { Reload(); return AttackResult.Reload; }
-        var dd = Data(dm);
-        if (dd.onCooldown) return AttackResult.OnCooldown;
+        if (Data(dm).onCooldown) return AttackResult.OnCooldown;
         m_isCurrentlyFiring = true;
         switch (dm.shootStyle)
         {

@@ -89,8 +89,7 @@ public class GameManager : MonoBehaviour
         EngineLoop.SetScene(TitleScene);
         IsFoyer = true;
         Foyer.DoMainMenu = true;
-        var title = new GameObject("MainMenuFoyerController");
-        title.AddComponent<MainMenuFoyerController>();
+        new GameObject("MainMenuFoyerController").AddComponent<MainMenuFoyerController>();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -102,9 +102,9 @@ public class tk2dBaseSprite : MonoBehaviour
         return b;
     }
 
-    public Vector2 WorldBottomLeft { get { var b = GetBounds(); return (Vector2)(transform.position + b.min); } }
-    public Vector2 WorldTopRight { get { var b = GetBounds(); return (Vector2)(transform.position + b.max); } }
-    public Vector2 WorldCenter { get { var b = GetBounds(); return (Vector2)(transform.position + b.center); } }
+    public Vector2 WorldBottomLeft { get { return (Vector2)(transform.position + GetBounds().min); } }
+    public Vector2 WorldTopRight { get { return (Vector2)(transform.position + GetBounds().max); } }
+    public Vector2 WorldCenter { get { return (Vector2)(transform.position + GetBounds().center); } }
 
     public static T AddComponent<T>(GameObject go, tk2dSpriteCollectionData spriteCollection, int spriteId) where T : tk2dBaseSprite
     {
