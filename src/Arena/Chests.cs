@@ -68,40 +68,40 @@ namespace GungeonRounds.Arena
                 if (fall < 35f || fall > 80f) continue;
                 // Both this cell and the one to its right must be open fixed floor.
                 if (!ArenaBuilder.IsOpenFixed(c) || !ArenaBuilder.IsOpenFixed(new IntVector2(c.x + 1, c.y))) continue;
-                float mid = float.MaxValue;
-                foreach (Vector2 s in ArenaBuilder.SpawnPoints) mid = Mathf.Min(mid, (s - c.ToCenterVector2()).magnitude);
+                float nearest = float.MaxValue;
+                foreach (Vector2 s in ArenaBuilder.SpawnPoints) nearest = Mathf.Min(nearest, (s - c.ToCenterVector2()).magnitude);
                 open.Add(c);
-                spawnDist.Add(mid);
+                spawnDist.Add(nearest);
             }
             // keep them as far from the spawns as the floor allows while leaving enough choice
-            var woods = new List<IntVector2>();
+            var candidates = new List<IntVector2>();
             foreach (float minDist in new float[] { 18f, 12f, 7f, 0f })
             {
-                woods.Clear();
-                for (int i = 0; i < open.Count; i++) if (spawnDist[i] >= minDist) woods.Add(open[i]);
+                candidates.Clear();
+                for (int i = 0; i < open.Count; i++) if (spawnDist[i] >= minDist) candidates.Add(open[i]);
                 // The spawn gap narrows from 18 to 0 until at least 18 candidates (count * 6)
                 // pass. The last pass accepts every cell that fits.
-                if (woods.Count >= count * 6) break;
+                if (candidates.Count >= count * 6) break;
             }
-            if (woods.Count == 0)
+            if (candidates.Count == 0)
             {
                 Plugin.Log.LogInfo("[chests] no room for chests on this floor");
                 return;
             }
             // chests keep apart like everything else - everyone gets their shot
             Rng rng = new Rng(seed ^ 0xc4e5);
-            var cells = new List<IntVector2> { rng.Pick(woods) };
+            var cells = new List<IntVector2> { rng.Pick(candidates) };
             while (cells.Count < count)
             {
-                IntVector2 best = woods[0];
+                IntVector2 best = candidates[0];
                 float bd = -1f;
                 // This is farthest-point picking over a stride. With 900 candidates the step is 3,
                 // so about 300 cells are checked per pick.
-                for (int tries = 0; tries < woods.Count; tries += Mathf.Max(1, woods.Count / 300))
+                for (int i = 0; i < candidates.Count; i += Mathf.Max(1, candidates.Count / 300))
                 {
                     float d = float.MaxValue;
-                    foreach (IntVector2 o in cells) d = Mathf.Min(d, (woods[tries] - o).sqrMagnitude);
-                    if (d > bd) { bd = d; best = woods[tries]; }
+                    foreach (IntVector2 o in cells) d = Mathf.Min(d, (candidates[i] - o).sqrMagnitude);
+                    if (d > bd) { bd = d; best = candidates[i]; }
                 }
                 // Squared distance, so 64 means the best cell is under 8 units from a chest.
                 // Placing stops there and fewer than three chests may appear.
@@ -178,10 +178,10 @@ namespace GungeonRounds.Arena
         // isn't one of ours is taken apart and destroyed.
         static void SweepForeign()
         {
-            List<Chest> sigh = StaticReferenceManager.AllChests;
-            if (sigh == null || sigh.Count == 0) return;
+            List<Chest> registry = StaticReferenceManager.AllChests;
+            if (registry == null || registry.Count == 0) return;
             _foreign.Clear();
-            foreach (Chest c in sigh) if (c != null && Find(c) == null) _foreign.Add(c);
+            foreach (Chest c in registry) if (c != null && Find(c) == null) _foreign.Add(c);
             foreach (Chest f in _foreign)
             {
                 try
@@ -197,7 +197,7 @@ namespace GungeonRounds.Arena
                     }
                     // Removal works from the _foreign copy, so taking items out of the live
                     // registry never changes the list being looped over.
-                    sigh.Remove(f);
+                    registry.Remove(f);
                     // Only the first ten removals are logged.
                     if (++ForeignRemoved <= 10) Plugin.Log.LogInfo("[chests] removed one of Gungeon's own chests: " + ((UnityEngine.Object)f).name);
                     UnityEngine.Object.Destroy(((Component)f).gameObject);
