@@ -230,8 +230,8 @@ namespace GungeonRounds.Arena
                 if (_finalCells.Contains(c))
                 {
                     // Final-room cells fall by their distance from the centre.
-                    float faceStart = Vector2.Distance(c.ToCenterVector2(), FinalCenter) + jitter * 0.2f;
-                    _fallAt[ci] = CircleFallTime(faceStart);
+                    float dist = Vector2.Distance(c.ToCenterVector2(), FinalCenter) + jitter * 0.2f;
+                    _fallAt[ci] = CircleFallTime(dist);
                 }
                 else
                 {
@@ -632,9 +632,9 @@ namespace GungeonRounds.Arena
                             fresh = madeChunk = true;
                         }
                         // An existing chunk whose sprite ids did not change needs no remesh.
-                        bool sameDonor = !fresh && !overlay && ch.mesh != null && ch.spriteIds.Length == n;
-                        if (sameDonor) for (int i = 0; i < n; i++) if (_ids[i] != ch.spriteIds[i]) { sameDonor = false; break; }
-                        if (sameDonor) { unchanged++; continue; }
+                        bool sameIds = !fresh && !overlay && ch.mesh != null && ch.spriteIds.Length == n;
+                        if (sameIds) for (int i = 0; i < n; i++) if (_ids[i] != ch.spriteIds[i]) { sameIds = false; break; }
+                        if (sameIds) { unchanged++; continue; }
                         Queue(ch, li, true, fresh, 0, 0);
                         room++;
                     }
