@@ -48,7 +48,7 @@ namespace GungeonRounds.Arena
                 catch (Exception e)
                 {
                     // Only the first few failures are logged.
-                    if (_revealed++ < 5) Plugin.Log.LogWarning($"[visibility] {e.Message}");
+                    if (_revealErrors++ < 5) Plugin.Log.LogWarning($"[visibility] {e.Message}");
                 }
             }
             // The minimap reveal and the log run only when some room changed. A failed minimap
@@ -69,7 +69,7 @@ namespace GungeonRounds.Arena
         /// <summary>
         /// Counts failures for the whole session and is never reset.
         /// </summary>
-        private static int _revealed;
+        private static int _revealErrors;
         private static bool _allowReveal;
         private static int _blockedReveals, _builds, _heldBuilds;
         private static float _lastBuild, _nextReport;
