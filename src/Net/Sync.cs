@@ -397,7 +397,7 @@ namespace GungeonRounds.Net
         {
             var r = new PacketReader(bytes);
             // 13 bytes is the smallest roster entry: id, a one-byte empty guid and x/y.
-            int n = r.Count(r.ReadInt16(), 13, 512, "enemy roster"); float now = r.ReadSingle();
+            int n = r.Count(r.ReadInt16(), 13, 512, "enemy roster"); float hostTime = r.ReadSingle();
             float local = Time.realtimeSinceStartup;
             _roster.Clear();
             for (int i = 0; i < n; i++)
@@ -410,7 +410,7 @@ namespace GungeonRounds.Net
                 // A roster-only track starts as two equal points 0.1 s apart, which gives zero
                 // velocity. FromRoster makes the first enemy-state sample that is not newer reset
                 // the track rather than being ignored.
-                if (!_tracks.TryGetValue(id, out _)) { _tracks[id] = new EnemyTrack { T0 = now - 0.1f, P0 = p, T1 = now, P1 = p, FromRoster = true }; NetStats.RosterNew++; }
+                if (!_tracks.TryGetValue(id, out _)) { _tracks[id] = new EnemyTrack { T0 = hostTime - 0.1f, P0 = p, T1 = hostTime, P1 = p, FromRoster = true }; NetStats.RosterNew++; }
                 // The last sighting only moves forward.
                 if (!_enemySeen.TryGetValue(id, out float s) || s < local) _enemySeen[id] = local;
             }
@@ -935,13 +935,13 @@ namespace GungeonRounds.Net
                 if (mine != null && mine.Color != Plugin.PlayerColor.Value)
                 {
                     int want = Plugin.PlayerColor.Value;
-                    bool mineFree = false;
+                    bool wantTaken = false;
                     var got = S.ResolvedColors();
-                    // A human other than us holding the wanted colour sets mineFree. Then the
+                    // A human other than us holding the wanted colour sets wantTaken. Then the
                     // host's pick is saved to the setting; otherwise our wanted colour is
                     // re-asserted and pushed again.
-                    for (int k = 0; k < S.Humans.Count; k++) if (!S.Humans[k].IsLocal && got[k] == want) mineFree = true;
-                    if (mineFree) Plugin.PlayerColor.Value = mine.Color; // resolve to what the host granted us
+                    for (int k = 0; k < S.Humans.Count; k++) if (!S.Humans[k].IsLocal && got[k] == want) wantTaken = true;
+                    if (wantTaken) Plugin.PlayerColor.Value = mine.Color; // resolve to what the host granted us
                     else { mine.Color = want; S.RequestLookPush(); }
                 }
                 return;
@@ -1016,9 +1016,9 @@ namespace GungeonRounds.Net
             }
             if (!f.HasBody || f.Dead || f.Eliminated) { f.Cmd.Move = Vector2.zero; f.Cmd.Fire = false; return; }
             Vector2 me = f.Center;
-            float age = 0.08f;
+            float delay = 0.08f;
             float ts = Mathf.Max(0.05f, Time.timeScale);
-            if (!f.NetBuf.Sample(Time.realtimeSinceStartup, age, ts, out Vector2 tp, out Vector2 tv))
+            if (!f.NetBuf.Sample(Time.realtimeSinceStartup, delay, ts, out Vector2 tp, out Vector2 tv))
             { tp = me; tv = Vector2.zero; }
             Vector2 gap = tp - me;
             bool rolling = (f.NetBuf.Flags & 2) != 0;
