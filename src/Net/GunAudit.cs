@@ -162,7 +162,7 @@ namespace GungeonRounds.Net
         {
             int shots = f.BulletCounter - _shots0, beams = BeamCount - _beams0;
 
-            int env = 0; string envWhat = null;
+            int helpers = 0; string helperName = null;
             // Iterates a copy because EraseFromExistence removes actors from AllEnemies.
             foreach (AIActor a in new List<AIActor>(StaticReferenceManager.AllEnemies))
             {
@@ -171,7 +171,7 @@ namespace GungeonRounds.Net
                 // is not a live wave enemy.
                 bool owned = a.CompanionOwner == f.Pc || (!Arena.Waves.Live.ContainsKey(a.GetInstanceID()) && a.CompanionOwner != null);
                 if (!owned) continue;
-                env++; envWhat = a.ActorName ?? a.name;
+                helpers++; helperName = a.ActorName ?? a.name;
                 // Erased so the helper cannot act during the next gun's test.
                 try { a.EraseFromExistence(true); } catch { }
             }
@@ -181,7 +181,7 @@ namespace GungeonRounds.Net
             // spawned.
             if (shots == 0 && beams == 0) problems.Add("fired nothing");
             if (_errors > 0) problems.Add(_errors + " error(s): " + _firstError);
-            if (env > 0) problems.Add("spawned " + env + " helper(s) (" + envWhat + ")");
+            if (helpers > 0) problems.Add("spawned " + helpers + " helper(s) (" + helperName + ")");
 
             Next(f, problems.Count == 0 ? null : string.Join("; ", problems.ToArray()), shots, beams);
         }
