@@ -27,7 +27,7 @@ namespace GungeonRounds
             var post = new HarmonyMethod(typeof(AllocProbe).GetMethod(nameof(Post), BindingFlags.Static | BindingFlags.NonPublic));
             // Each name listed here is a method that gets patched on every MonoBehaviour type that
             // declares one.
-            var skip = new[] { "Update", "LateUpdate", "FixedUpdate", "OnGUI", "OnWillRenderObject",
+            var messages = new[] { "Update", "LateUpdate", "FixedUpdate", "OnGUI", "OnWillRenderObject",
                                "OnPreRender", "OnPostRender", "OnRenderImage", "OnPreCull" };
             int patched = 0, failed = 0;
             var seen = new List<Assembly>();
@@ -43,7 +43,7 @@ namespace GungeonRounds
                     // An open generic type has no concrete methods for Harmony to patch.
                     if (t == null || t.IsGenericTypeDefinition || t.ContainsGenericParameters) continue;
                     if (!typeof(UnityEngine.MonoBehaviour).IsAssignableFrom(t)) continue;
-                    foreach (var name in skip)
+                    foreach (var name in messages)
                     {
                         MethodInfo m = null;
                         try
