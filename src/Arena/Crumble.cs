@@ -239,7 +239,7 @@ namespace GungeonRounds.Arena
                     // example, step 5 with jitter 0.6 and maxStep 20 gives 0.28, so the cell takes
                     // the 28% time. Floor cells the BFS never reached get 100%. The clamp keeps
                     // the share above zero.
-                    float pct = steps.TryGetValue(c, out var st) ? (float)(st + jitter) / maxStep : 1f;
+                    float pct = steps.TryGetValue(c, out var st) ? (st + jitter) / maxStep : 1f;
                     _fallAt[ci] = TimeForPct(Mathf.Clamp(pct, 0.001f, 1f) * 100f);
                 }
             }
