@@ -503,15 +503,15 @@ namespace GungeonRounds.Net
         {
             switch (m.Code)
             {
-                case 3: OnRoster((MsgRoster)m); break;
+                case MsgRoster.CODE: OnRoster((MsgRoster)m); break;
 
-                case 4:
+                case MsgStartStage.CODE:
                 {
                     var s = (MsgStartStage)m;
                     if (!NetSession.IsHost && MatchState.Active) MatchDirector.Instance.BeginStage(s.Stage, s.Chamber, s.Seed, s.Boss, s.Rooms);
                     break;
                 }
-                case 5:
+                case MsgStageReady.CODE:
                 {
                     var s = (MsgStageReady)m; if (!NetSession.IsHost) break;
                     // Every remote fighter of that peer is marked loaded.
@@ -519,11 +519,11 @@ namespace GungeonRounds.Net
                     _floorHashes[peer] = s.Hash; CheckFloors();
                     break;
                 }
-                case 6:
+                case MsgRoundGo.CODE:
                     if (!NetSession.IsHost && MatchState.Active) MatchDirector.Instance.BeginCountdown();
                     break;
 
-                case 20:
+                case MsgCrumble.CODE:
                 {
                     var c = (MsgCrumble)m;
                     if (NetSession.IsHost || !MatchState.InRound) break;
@@ -539,17 +539,17 @@ namespace GungeonRounds.Net
                     }
                     break;
                 }
-                case 30:
+                case MsgRoundEnd.CODE:
                 {
                     var e = (MsgRoundEnd)m; if (NetSession.IsHost) break;
                     MatchDirector.Instance.ApplyRoundEnd(e.Winner == 255 ? -1 : e.Winner, e.GoldMask);
                     ApplyScores(e.Scores);
                     break;
                 }
-                case 31: if (!NetSession.IsHost) MatchDirector.Instance.ApplyShopOpen(); break;
+                case MsgShopOpen.CODE: if (!NetSession.IsHost) MatchDirector.Instance.ApplyShopOpen(); break;
 
                 // host authoritative shop
-                case 32:
+                case MsgShopAction.CODE:
                 {
                     if (!NetSession.IsHost) break;
                     var a = (MsgShopAction)m;
@@ -558,7 +558,7 @@ namespace GungeonRounds.Net
                             ShopLogic.Apply(f, (ShopAct)a.Kind, a.Index);
                     break;
                 }
-                case 33:
+                case MsgShopState.CODE:
                 {
                     if (NetSession.IsHost) break;
                     var a = (MsgShopState)m; var f = MatchState.BySlot(a.Slot); if (f == null) break;
@@ -571,7 +571,7 @@ namespace GungeonRounds.Net
                     if (f.HasBody) GunShop.ApplyLoadout(f);
                     break;
                 }
-                case 26:
+                case MsgMoney.CODE:
                 {
                     if (NetSession.IsHost) break;
                     var mm = (MsgMoney)m; var f = MatchState.BySlot(mm.Slot); if (f == null) break;
@@ -581,7 +581,7 @@ namespace GungeonRounds.Net
                 }
 
                 // boss bars
-                case 41:
+                case MsgBossResult.CODE:
                 {
                     if (NetSession.IsHost) break;
                     var r = (MsgBossResult)m; BossStage.UnpackDamage(r.Damage);
@@ -596,7 +596,7 @@ namespace GungeonRounds.Net
                     MatchDirector.Instance.ApplyBossResult(r.Cleared, r.Top == 255 ? -1 : r.Top);
                     break;
                 }
-                case 40:
+                case MsgBossDamage.CODE:
                 {
                     var b = (MsgBossDamage)m;
                     if (NetSession.IsHost)
@@ -611,7 +611,7 @@ namespace GungeonRounds.Net
                     BossIntroWatchdog.HostFighting();
                     break;
                 }
-                case 45:
+                case MsgBossScore.CODE:
                 {
                     if (!NetSession.IsHost) break;              // a PC's own score only
                     var m2 = (MsgBossScore)m;
@@ -620,7 +620,7 @@ namespace GungeonRounds.Net
                     break;
                 }
 
-                case 42:
+                case MsgMatchEnd.CODE:
                 {
                     if (NetSession.IsHost) break;
                     var e = (MsgMatchEnd)m;
@@ -629,27 +629,27 @@ namespace GungeonRounds.Net
                     break;
                 }
                 // ---- money on the ground ----
-                case 27:
+                case MsgMoneyDrop.CODE:
                 { if (NetSession.IsHost) break; var d = (MsgMoneyDrop)m; MoneyDrops.Spawn(d.Id, d.Pos, d.Value); break; }
-                case 28:
+                case MsgMoneyGrab.CODE:
                 { if (!NetSession.IsHost) break; var g = (MsgMoneyGrab)m; var f = MatchState.BySlot(g.Slot);
                   if (f == null || f.Kind != FighterKind.Remote || f.OwnerPeer != peer) break;
                   // A grab is granted only within 3 units of the coin.
                   if (!MoneyDrops.Near(g.Id, f, 3f)) break; MoneyDrops.HostTake(g.Id, f); break; }
-                case 29:
+                case MsgMoneyTaken.CODE:
                 { if (NetSession.IsHost) break; var t = (MsgMoneyTaken)m; MoneyDrops.Taken(t.Id, t.Slot); break; }
 
                 // ---- chests ----
-                case 35:
+                case MsgChestTry.CODE:
                 { if (!NetSession.IsHost) break; var c = (MsgChestTry)m; var f = MatchState.BySlot(c.Slot);
                   if (f == null || f.Kind != FighterKind.Remote || f.OwnerPeer != peer) break;
                   // A chest is claimed only within 3 units.
                   if (!Chests.Near(c.Id, f, 3f)) break; Chests.HostClaim(c.Id, f); break; }
-                case 36:
+                case MsgChestOpen.CODE:
                 { if (NetSession.IsHost) break; var o = (MsgChestOpen)m; Chests.Open(o.Id, o.Slot, o.Relic); break; }
 
                 // ---- relic choices ----
-                case 54:
+                case MsgRelic.CODE:
                 {
                     var r = (MsgRelic)m;
                     // The host accepts and relays only the owner's choice. A PC takes whatever the
@@ -659,7 +659,7 @@ namespace GungeonRounds.Net
                 }
 
                 // ---- the loss arrangement ----
-                case 53:
+                case MsgKnot.CODE:
                 {
                     var k = (MsgKnot)m;
                     if (NetSession.IsHost)
@@ -675,7 +675,7 @@ namespace GungeonRounds.Net
                 }
 
                 // ---- every Victory screen on the line ----
-                case 49:
+                case MsgVote.CODE:
                 {
                     var v = (MsgVote)m;
                     // Choice is a byte; anything above 3 is refused.
@@ -694,7 +694,7 @@ namespace GungeonRounds.Net
                     }
                     break;
                 }
-                case 48:
+                case MsgTaunt.CODE:
                 {
                     var t = (MsgTaunt)m;
                     if (!FromOwner(peer, t.Slot)) break;
@@ -702,7 +702,7 @@ namespace GungeonRounds.Net
                     Taunts.Do(MatchState.BySlot(t.Slot), t.Kind, t.Line);
                     break;
                 }
-                case 37:
+                case MsgFx.CODE:
                 {
                     var x = (MsgFx)m;
                     if (!FromOwner(peer, x.Slot)) break;
@@ -711,7 +711,7 @@ namespace GungeonRounds.Net
                     break;
                 }
 
-                case 38:
+                case MsgShopTime.CODE:
                 {
                     if (NetSession.IsHost) break;
                     var s = (MsgShopTime)m; var f = MatchState.BySlot(s.Slot);
@@ -719,7 +719,7 @@ namespace GungeonRounds.Net
                     f.ShopExtraS = s.Extra;
                     break;
                 }
-                case 10:
+                case MsgFighterState.CODE:
                 {
                     var s = (MsgFighterState)m;
                     if (!FromOwner(peer, s.Slot)) break;
@@ -739,7 +739,7 @@ namespace GungeonRounds.Net
                         SwitchPuppetGun(f, s.Gun);
                     break;
                 }
-                case 15:
+                case MsgRoll.CODE:
                 {
                     var p = (MsgRoll)m; if (!FromOwner(peer, p.Slot)) break;
                     Relay(peer, m, raw);
@@ -748,7 +748,7 @@ namespace GungeonRounds.Net
                     Relics.OnRoll(f);
                     break;
                 }
-                case 11:
+                case MsgFire.CODE:
                 {
                     var p = (MsgFire)m; if (!FromOwner(peer, p.Slot)) break;
                     Relay(peer, m, raw);
@@ -765,7 +765,7 @@ namespace GungeonRounds.Net
                     }
                     break;
                 }
-                case 12:
+                case MsgHit.CODE:
                 {
                     var h = (MsgHit)m; if (!FromOwner(peer, h.Victim)) break;
                     Relay(peer, m, raw);
@@ -783,7 +783,7 @@ namespace GungeonRounds.Net
                     FighterHealth.OnHitApplied(h.Victim, ha, h.Dmg);
                     break;
                 }
-                case 13:
+                case MsgDeath.CODE:
                 {
                     var dth = (MsgDeath)m; if (!FromOwner(peer, dth.Victim)) break;
                     Relay(peer, m, raw);
@@ -794,7 +794,7 @@ namespace GungeonRounds.Net
                     Respawn.ApplyDeath(f, dth.Killer == 255 ? -1 : dth.Killer, dth.Fall, dth.Out);
                     break;
                 }
-                case 14:
+                case MsgRespawn.CODE:
                 {
                     var r = (MsgRespawn)m; if (!FromOwner(peer, r.Slot)) break;
                     Relay(peer, m, raw);
@@ -803,7 +803,7 @@ namespace GungeonRounds.Net
                 }
 
                 // ---- enemies ----
-                case 21:
+                case MsgEnemySpawn.CODE:
                 {
                     if (NetSession.IsHost) break;
                     var e = (MsgEnemySpawn)m;
@@ -813,19 +813,19 @@ namespace GungeonRounds.Net
                     SpawnPuppet(e.Id, Waves.RowByGuid(e.Guid), e.Guid, e.Pos);
                     break;
                 }
-                case 22:
+                case MsgEnemyState.CODE:
                     if (NetSession.IsHost) break;
                     OnEnemyStates(((MsgEnemyState)m).States);
                     break;
-                case 47:
+                case MsgEnemyRoster.CODE:
                     if (NetSession.IsHost || !MatchState.InRound) break;
                     OnEnemyRoster(((MsgEnemyRoster)m).List);
                     break;
-                case 23:
+                case MsgEnemyFire.CODE:
                     if (NetSession.IsHost) break;
                     OnEnemyShots(((MsgEnemyFire)m).Shots);
                     break;
-                case 24:
+                case MsgEnemyHit.CODE:
                 {
                     if (!NetSession.IsHost) break;
                     var h = (MsgEnemyHit)m;
@@ -842,7 +842,7 @@ namespace GungeonRounds.Net
                 }
 
                 // ---- fighter vs fighter ----
-                case 39:
+                case MsgPvpHit.CODE:
                 {
                     var h = (MsgPvpHit)m;
                     if (NetSession.IsHost)
@@ -866,21 +866,21 @@ namespace GungeonRounds.Net
                     }
                     break;
                 }
-                case 43:
+                case MsgStatus.CODE:
                 {
                     var s = (MsgStatus)m; if (!FromOwner(peer, s.Slot)) break;
                     Relay(peer, m, raw);
                     Status.OnRemote(MatchState.BySlot(s.Slot), s.Burn, s.Chill, s.Shock, s.Toxin, s.Flags);
                     break;
                 }
-                case 44:
+                case MsgAim.CODE:
                 {
                     var s = (MsgAim)m; if (!FromOwner(peer, s.Slot)) break;
                     Relay(peer, m, raw);
                     MatchState.BySlot(s.Slot).NetTarget = s.Target;
                     break;
                 }
-                case 25:
+                case MsgEnemyDead.CODE:
                 {
                     var d = (MsgEnemyDead)m;
                     if (!NetSession.IsHost)
