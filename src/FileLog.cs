@@ -23,7 +23,7 @@ namespace GungeonRounds
             // FileMode.Create empties the file on every launch. AutoFlush puts each line on disk
             // at once, so it survives a hang or crash.
             _w = new StreamWriter(new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
-            _w.WriteLine("Enter the Rounds" + " " + "0.6.31" + " log " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            _w.WriteLine("Enter the Rounds" + " " + Plugin.Version + " log " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         }
 
         public void LogEvent(object sender, LogEventArgs e)

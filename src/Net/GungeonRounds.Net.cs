@@ -363,7 +363,7 @@ namespace GungeonRounds.Net
                 if (!_t.IsHost && p == 0)
                 {
                     Status = "Connected. Saying hello...";
-                    Send(new MsgHello { Name = LocalName(), Face = LocalFace(), Look = FaceBook.CurrentLook, Version = "0.6.31" });
+                    Send(new MsgHello { Name = LocalName(), Face = LocalFace(), Look = FaceBook.CurrentLook, Version = Plugin.Version });
                 }
             }
 
@@ -460,7 +460,7 @@ namespace GungeonRounds.Net
                         // The limit of eight includes the host.
                         if (Humans.Count >= 8) { Send(new MsgBye { Reason = "That game is full." }, peer); break; }
                         // A version mismatch is only logged. The player is still let in.
-                        if (h.Version != "0.6.31") Plugin.Log.LogWarning("[net] " + h.Name + " runs " + h.Version);
+                        if (h.Version != Plugin.Version) Plugin.Log.LogWarning("[net] " + h.Name + " runs " + h.Version);
                         // A repeated hello from the same peer replaces that player's entry instead
                         // of adding a second one.
                         Humans.RemoveAll(x => x.Peer == peer);

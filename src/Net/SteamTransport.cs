@@ -83,7 +83,7 @@ namespace GungeonRounds.Net
             }
             Lobby = new CSteamID(r.m_ulSteamIDLobby);
             // Clients compare this value on entry, but a mismatch only logs a warning.
-            SteamMatchmaking.SetLobbyData(Lobby, "gr_version", "0.6.31");
+            SteamMatchmaking.SetLobbyData(Lobby, "gr_version", Plugin.Version);
             SteamMatchmaking.SetLobbyData(Lobby, "gr_name", SteamFriends.GetPersonaName());
             Address = r.m_ulSteamIDLobby.ToString();
             Ready = true;
@@ -100,7 +100,7 @@ namespace GungeonRounds.Net
             _hostId = SteamMatchmaking.GetLobbyOwner(Lobby);
             string v = SteamMatchmaking.GetLobbyData(Lobby, "gr_version");
             // A missing or empty version gives no warning, and a mismatch still joins.
-            if (!string.IsNullOrEmpty(v) && v != "0.6.31")
+            if (!string.IsNullOrEmpty(v) && v != Plugin.Version)
                 Plugin.Log.LogWarning("[net] host runs " + v + ", we run 0.6.31");
             // The host is registered as peer 0 and reported as joined on the next Poll.
             _steamByPeer[0] = _hostId;
