@@ -171,7 +171,7 @@ namespace GungeonRounds.Net
                 if (read == 0) continue;
                 // Packets over 32 KiB are discarded. Only the first five are logged, but the
                 // counter keeps counting.
-                if (read > 32768u)
+                if (read > PacketReader.MaxPacket)
                 {
                     if (DroppedOversize++ < 5)
                         Plugin.Log.LogWarning(string.Format("[net] dropped a {0}-byte packet from {1}", read, from.m_SteamID));
