@@ -218,7 +218,7 @@ namespace GungeonRounds.Combat
             int n = ++s.ShotN;
             // The heading comes from velocity while the shot is moving, otherwise from the
             // transform's rotation.
-            float ang = p.specRigidbody && p.specRigidbody.Velocity.sqrMagnitude > 0.01f ? ((Vector2)p.specRigidbody.Velocity).ToAngle() : p.transform.eulerAngles.z;
+            float ang = p.specRigidbody && p.specRigidbody.Velocity.sqrMagnitude > 0.01f ? p.specRigidbody.Velocity.ToAngle() : p.transform.eulerAngles.z;
             Vector2 from = ((Component)p).transform.position;
             float dmg = p.baseData.damage / Mathf.Max(0.01f, b.DamageMult); // pre-multiplier damage, so echoes don't compound
 

@@ -74,7 +74,7 @@ namespace GungeonRounds.Combat
             dmg *= Relics2.OutMult(a, v, null, tag);
             Vector2 dir = p.specRigidbody.Velocity.sqrMagnitude > 0.01f
                 ? p.specRigidbody.Velocity.normalized
-                : (BodyCenter(v) - (Vector2)p.specRigidbody.UnitCenter).normalized;
+                : (BodyCenter(v) - p.specRigidbody.UnitCenter).normalized;
             float push = Mathf.Clamp(p.baseData.force, 7f, 14f);
             bool crit = tag != null && tag.Crit;
             byte flags = (byte)((tag != null && tag.Glue ? 16 : 0) | (tag != null && tag.Bola ? 32 : 0));
@@ -321,7 +321,7 @@ namespace GungeonRounds.Combat
             if (!g.IsReloading || f.QuickReloadTried) return;
             if (Progress(f, g) >= 0.51f)
             {
-                if ((float)UnityEngine.Random.value < chance) Attempt(f, g, true);
+                if (UnityEngine.Random.value < chance) Attempt(f, g, true);
                 else f.QuickReloadTried = true; // the window passes: no more rolls this reload (cost of the miss)
             }
         }
