@@ -32,15 +32,15 @@ namespace GungeonRounds.Combat
         public static void QueueBurst(Fighter f, Projectile like, int n, float stockDamage)
         {
             Hang.At = "PartFx.QueueBurst";
-            // Despite the existing note, per is the number of time rows. Shot i goes to row i %
-            // per and column i / per, so every shot still spawns. Example n=8: rows 0 and 1 each
+            // Despite the existing note, rows is the number of time rows. Shot i goes to row i %
+            // rows and column i / rows, so every shot still spawns. Example n=8: rows 0 and 1 each
             // get two shots and rows 2–5 get one.
-            int per = Mathf.Min(n, 6); // rows of ≤6, each row later in time — total hitbox-shot count stays n
+            int rows = Mathf.Min(n, 6); // rows of ≤6, each row later in time — total hitbox-shot count stays n
             for (int i = 0; i < n; i++)
             {
-                int row = i % per, col = i / per;
+                int row = i % rows, col = i / rows;
                 // Shots in this row. For n=8, row 0 gives (8+5-0)/6 = 2 and row 2 gives 11/6 = 1.
-                int cols = (n + per - 1 - row) / per;
+                int cols = (n + rows - 1 - row) / rows;
                 // A row is centred on the aim with 6° spacing, narrowed once cols > 10 so the row
                 // stays within about 60°. For two columns the offsets are -3° and +3°.
                 float fan = cols <= 1 ? 0f : (col - (cols - 1) / 2f) * Mathf.Min(6f, 60f / cols); // wide-angle cap
@@ -216,7 +216,7 @@ namespace GungeonRounds.Combat
         private static void Sentry(Fighter f, Gun g)
         {
             Vector2 at = ((BraveBehaviour)f.Pc).specRigidbody.UnitCenter;
-            Vector2 dir = Vector2.zero;
+            Vector2 target = Vector2.zero;
             bool found = false;
             // Distances are compared squared, so 81 means a 9u search radius.
             float best = 9f * 9f;
@@ -226,16 +226,15 @@ namespace GungeonRounds.Combat
                 {
                     if (o == f || !o.CanFight) continue;
                     Vector2 d = PvpHits.BodyCenter(o) - at;
-                    // Despite its name, dir holds the target's position. The firing angle is taken
-                    // from the offset muzzle point o2 below.
-                    if (d.sqrMagnitude < best) { best = d.sqrMagnitude; dir = PvpHits.BodyCenter(o); found = true; }
+                    // The firing angle is taken from the offset muzzle point o2 below.
+                    if (d.sqrMagnitude < best) { best = d.sqrMagnitude; target = PvpHits.BodyCenter(o); found = true; }
                 }
             foreach (AIActor e in StaticReferenceManager.AllEnemies)
             {
                 if (!e || !e.healthHaver || !e.healthHaver.IsAlive || e.IsHarmlessEnemy) continue;
                 Vector2 d = e.CenterPosition - at;
                 float dd = d.sqrMagnitude;
-                if (dd < best) { best = dd; dir = e.CenterPosition; found = true; }
+                if (dd < best) { best = dd; target = e.CenterPosition; found = true; }
             }
             if (!found) return;
             // an echo of the gun's first projectile: half damage, at least 14u/s
@@ -247,7 +246,7 @@ namespace GungeonRounds.Combat
             Vector2 o2 = at + new Vector2(side * 0.45f, 0.35f);
             // For example, base 10 × damage stat 1.2 × 0.5 gives 6.
             float dmg = like.baseData.damage * f.Pc.stats.GetStatValue(PlayerStats.StatType.Damage) * 0.5f;
-            BulletFx.Echo(f, null, o2, (dir - o2).ToAngle(), dmg, Mathf.Max(14f, like.baseData.speed), 18f, like.baseData.force, 0.75f, null);
+            BulletFx.Echo(f, null, o2, (target - o2).ToAngle(), dmg, Mathf.Max(14f, like.baseData.speed), 18f, like.baseData.force, 0.75f, null);
             Particles.Burst(o2, new Color(1f, 0.8f, 0.4f), 3, 2f, 0.15f, 0.07f, Particles.Shape.Ring, default, 360f, 0f, 2f, true, -1.5f);
         }
 
