@@ -1011,11 +1011,11 @@ namespace GungeonRounds.Combat
             // outward: a length of 8 gives ceil(13.3) = 14 segments, so 15 points over 0.7 s. It
             // runs on every machine for visuals; the shared once set means a target is hit at most
             // once per crack.
-            int persist = Mathf.Max(1, Mathf.CeilToInt(total / 0.6f));
+            int segments = Mathf.Max(1, Mathf.CeilToInt(total / 0.6f));
             Sfx.KillBlast(f.HasBody ? f.Pc.gameObject : null);
-            for (int i = 0; i <= persist; i++)
+            for (int i = 0; i <= segments; i++)
             {
-                Vector2 p = Vector2.Lerp(from, end, (float)i / persist);
+                Vector2 p = Vector2.Lerp(from, end, (float)i / segments);
                 Do(0.05f * i, () =>
                 {
                     Particles.Burst(p, new Color(0.6f, 0.45f, 0.3f), 6, 4f, 0.4f, 0.14f, Particles.Shape.Block, Vector2.up, 70f, 6f);
