@@ -214,12 +214,12 @@ namespace GungeonRounds.Combat
                     if (ok(c)) { Place(f, c.ToCenterVector2()); return; }
                 }
             }
-            IntVector2 best = from.ToIntVector2(), bestCell = best;
+            IntVector2 origin = from.ToIntVector2(), bestCell = origin;
             float bd = float.MaxValue;
             for (int dx = -6; dx <= 6; dx++)
                 for (int dy = -6; dy <= 6; dy++)
                 {
-                    IntVector2 c = new IntVector2(best.x + dx, best.y + dy);
+                    IntVector2 c = new IntVector2(origin.x + dx, origin.y + dy);
                     float dist = dx * dx + dy * dy;
                     // A strict comparison, so on equal distances the first cell scanned wins.
                     if (dist < bd && ok(c)) { bd = dist; bestCell = c; }
