@@ -213,7 +213,7 @@ namespace GungeonRounds.Combat
             int deaths = Mathf.Max(1, f.DeathsThisRound);
             // The weight on distance from the killer grows with deaths: 2, 3.5, 5, then 6 from the
             // 4th death on.
-            float budget = Mathf.Min(6f, 2f + 1.5f * (deaths - 1));
+            float killerWeight = Mathf.Min(6f, 2f + 1.5f * (deaths - 1));
             float jitter = deaths >= 2 ? 0.07f : 0.15f;
             // Fighter distance is in path tiles. Enemy distance is straight-line.
             float minFall = 12f, minFighter = 10f, minEnemy = 5f;
@@ -250,7 +250,7 @@ namespace GungeonRounds.Combat
                     float diedPath = fromDied == null ? 0f
                         : (fromDied[i] == Unreached ? 40f : Mathf.Min(fromDied[i], 40f));
                     // a long walk from the killer counts most.
-                    float score = budget * killerPath + avg + 0.5f * diedPath + Mathf.Min(nearest, 30f) * 0.5f;
+                    float score = killerWeight * killerPath + avg + 0.5f * diedPath + Mathf.Min(nearest, 30f) * 0.5f;
                     _cands.Add(new Cand { I = i, Score = score, Nearest = nearest, Killer = killerPath });
                 }
                 if (_cands.Count > 0) break;
