@@ -99,10 +99,10 @@ namespace GungeonRounds.Combat
                 // At 20 dps this is 20 * 1.6 * 3 + 40 = 136 per second.
                 b.EnemyRate = dps * Mathf.Max(1f, 1.6f) * 3f + 40f;
                 float st = build.Burn + build.Chill + build.Shock + build.Toxin;
-                bool toxic = a.HasRelic("winters_breath") || a.HasRelic("storm_cloud");
+                bool statusRelic = a.HasRelic("winters_breath") || a.HasRelic("storm_cloud");
                 // With no status stats and neither relic, the status rate is 0, so every status
                 // amount is scaled to nothing.
-                b.StatusRate = (st > 0f || toxic) ? (60f + 2f * dps / 10f * Mathf.Max(1f, build.StatusPower) * st) : 0f;
+                b.StatusRate = (st > 0f || statusRelic) ? (60f + 2f * dps / 10f * Mathf.Max(1f, build.StatusPower) * st) : 0f;
             }
             // The refill gap is capped at 10 s, so a long idle period can't bank more than the
             // pool cap.
