@@ -562,11 +562,11 @@ namespace GungeonRounds.Combat
                 // a recent nearby blast already covers this hit
                 for (int i = RecentBlasts.Count - 1; i >= 0; i--)
                 {
-                    var bflag = RecentBlasts[i];
-                    if (Time.time - bflag.Time > 0.75f) break;
+                    var blast = RecentBlasts[i];
+                    if (Time.time - blast.Time > 0.75f) break;
                     // Scans newest first and stops at the first blast older than 0.75 s. A blast
                     // of radius 2 covers fighters within 3.5 units.
-                    if (Vector2.Distance(bflag.Pos, f.Center) < bflag.Radius + 1.5f) return;
+                    if (Vector2.Distance(blast.Pos, f.Center) < blast.Radius + 1.5f) return;
                 }
                 if (Time.time < f.HazardUntil) return;   // one contact tick per 0.6 s
                 f.HazardUntil = Time.time + 0.6f;
