@@ -119,9 +119,9 @@ namespace GungeonRounds.Combat
 
                 // ---- enemy or boss taking damage ----
                 var att = MatchState.BySlot(attacker);
-                var holder = p != null ? p.GetComponent<BeamTag>() : null;
-                if (holder != null && __instance.aiActor != null && att != null && PvpHits.ProcDepth == 0)
-                    holder.OnEnemyTick(__instance.aiActor, att.IsMine);
+                var beamTag = p != null ? p.GetComponent<BeamTag>() : null;
+                if (beamTag != null && __instance.aiActor != null && att != null && PvpHits.ProcDepth == 0)
+                    beamTag.OnEnemyTick(__instance.aiActor, att.IsMine);
                 // Another peer's projectile: only a visual on this side, no damage.
                 if (p != null && att != null && !att.IsMine)
                     return false;
@@ -131,20 +131,20 @@ namespace GungeonRounds.Combat
                 // A fighter's projectiles deal +60% to non-boss enemies.
                 if (p != null && att != null && !isBossy && PvpHits.ProcDepth == 0)
                     damage *= 1.6f;
-                var gm = p != null && PvpHits.ProcDepth == 0 ? p.GetComponent<BulletTag>() : null;
-                if (gm != null && att != null && victim != null)
+                var tag = p != null && PvpHits.ProcDepth == 0 ? p.GetComponent<BulletTag>() : null;
+                if (tag != null && att != null && victim != null)
                 {
                     // Zero max health counts as full health (1).
                     float hpPct = __instance.GetMaxHealth() > 0 ? __instance.GetCurrentHealth() / __instance.GetMaxHealth() : 1f;
-                    damage *= gm.HitMult(hpPct, Status.EnemyHasStatus(victim));
+                    damage *= tag.HitMult(hpPct, Status.EnemyHasStatus(victim));
                     // Stun runs only on the authority peer and never on bosses. A failing stun
                     // call is ignored.
-                    if (gm.Stun && NetSession.IsAuthority && victim.behaviorSpeculator && !isBossy) try { victim.behaviorSpeculator.Stun(0.6f * gm.B.StunPower, true); } catch { }
+                    if (tag.Stun && NetSession.IsAuthority && victim.behaviorSpeculator && !isBossy) try { victim.behaviorSpeculator.Stun(0.6f * tag.B.StunPower, true); } catch { }
                 }
-                else if (holder != null && att != null && victim != null && PvpHits.ProcDepth == 0)
+                else if (beamTag != null && att != null && victim != null && PvpHits.ProcDepth == 0)
                 {
                     float hpPct = __instance.GetMaxHealth() > 0 ? __instance.GetCurrentHealth() / __instance.GetMaxHealth() : 1f;
-                    damage *= holder.HitMult(hpPct, Status.EnemyHasStatus(victim), victim.CenterPosition, victim);
+                    damage *= beamTag.HitMult(hpPct, Status.EnemyHasStatus(victim), victim.CenterPosition, victim);
                 }
 
                 // outgoing power of the attacker against this enemy
@@ -152,7 +152,7 @@ namespace GungeonRounds.Combat
                 {
                     // Allies return before OutMult and before the last hitter is recorded.
                     if (Relics2.IsAlly(victim)) return false;   // a fighter's ally takes no damage
-                    damage *= Relics2.OutMult(att, null, victim, gm);
+                    damage *= Relics2.OutMult(att, null, victim, tag);
                 }
 
                 // A hit with no attacker leaves the previous last hitter in place.
@@ -164,7 +164,7 @@ namespace GungeonRounds.Combat
                 {
                     if (att != null && att.IsMine)
                     {
-                        if (holder != null) holder.Queue(victim, damage);
+                        if (beamTag != null) beamTag.Queue(victim, damage);
                         else Sync.SendEnemyHit(Waves.Ids[victim], attacker, damage, false);
                     }
                     // On a guest, wave enemies never take local damage. Only hits by this peer's
