@@ -524,11 +524,11 @@ namespace GungeonRounds.Combat {
                     Particles.Frame(p + BraveMathCollege.DegreesToVector(ang, 0.45f + 0.08f * Mathf.Sin(now * 20f + k)), c, 0.16f);
                 }
                 if (a.F.HasBody) {
-                    Vector2 mid = a.F.Center, d = p - mid;
+                    Vector2 from = a.F.Center, d = p - from;
                     Vector2 perp = new Vector2(-d.y, d.x).normalized;
                     for (int k = 1; k < 10; k++) {
                         float fr = k / 10f;
-                        Particles.Frame(mid + d * fr + perp * UnityEngine.Random.Range(-0.15f, 0.15f), Color.Lerp(c, Color.white, 0.3f), 0.08f);
+                        Particles.Frame(from + d * fr + perp * UnityEngine.Random.Range(-0.15f, 0.15f), Color.Lerp(c, Color.white, 0.3f), 0.08f);
                     }
                 }
                 i++;
