@@ -380,7 +380,7 @@ namespace GungeonRounds.Shop
             Multi(b.StunPower > 2.5f ? "Concussion power (rivals: x2.5 at most)" : "Concussion power",
                 a.StunPower, b.StunPower, true, false, "0.00", rows, moodOf);
             if (beam)
-                Secs("Vortex at the beam's end", a.SingEvery * 0.3f, b.SingEvery * 0.3f, c.SingularityEvery > 0, rows);
+                Secs("Vortex at the beam's end", a.SingEvery * BeamTag.VortexPerN, b.SingEvery * BeamTag.VortexPerN, c.SingularityEvery > 0, rows);
             else
                 Ticks("Singularity", a.SingEvery, b.SingEvery, c.SingularityEvery > 0, 1, rows, moodOf);
             Multi(beam ? "Vortex pull & implosion" : "Singularity pull & damage", a.SingPower, b.SingPower, true, false, "0.00", rows, moodOf);
@@ -401,7 +401,7 @@ namespace GungeonRounds.Shop
                 // The bonus exists but cannot apply, so the row is marked as a loss and sorts to
                 // the top.
                 if (b.First <= 1.001f) Note("1st bullet of clip", noPoint, -1, rows);
-                else Multi(beam ? ("Ignition (first " + 0.5f.ToString("0.#") + "s of a beam)") : "1st bullet of clip", a.First, b.First, true, true, "0.0", rows, moodOf);
+                else Multi(beam ? ("Ignition (first " + BeamTag.IgnitionS.ToString("0.#") + "s of a beam)") : "1st bullet of clip", a.First, b.First, true, true, "0.0", rows, moodOf);
             }
             if (c.LastShot > 0f)
             {
@@ -412,7 +412,7 @@ namespace GungeonRounds.Shop
             {
                 // Swap stays at 1 only for a non-beam gun that never reloads.
                 if (b.Swap <= 1.001f) Note("Shots after reload", "no effect: you never reload", -1, rows);
-                else Multi(beam ? ("Vented beam (rest " + 1.5f.ToString("0.#") + "s)") : "4 shots after reload", a.Swap, b.Swap, true, true, "0.0", rows, moodOf);
+                else Multi(beam ? ("Vented beam (rest " + BeamTag.VentRestS.ToString("0.#") + "s)") : "4 shots after reload", a.Swap, b.Swap, true, true, "0.0", rows, moodOf);
             }
             if (c.Execute > 0f) Multi("vs under 30% HP", a.Execute, b.Execute, true, true, "0.0", rows, moodOf);
             if (c.PointBlank > 0f)
@@ -421,14 +421,14 @@ namespace GungeonRounds.Shop
                 Multi("Beyond 8 tiles", a.Far, b.Far, true, true, "0.0", rows, moodOf);
             }
             if (c.StatusBonus > 0f) Multi("vs Burn/Chill/...", a.Status, b.Status, true, true, "0.0", rows, moodOf);
-            Num(beam ? ("Pulse surges every " + 0.6f.ToString("0.#") + "s") : "Burst rounds", a.Burst, b.Burst, true, c.Burst != 0, "", rows, moodOf);
+            Num(beam ? ("Pulse surges every " + BeamTag.PulseEveryS.ToString("0.#") + "s") : "Burst rounds", a.Burst, b.Burst, true, c.Burst != 0, "", rows, moodOf);
             if (c.Homing > 0f) Note(beam ? "Beam bends to targets" : "Homing", Strength(a.Homing) + " → " + Strength(b.Homing), 1, rows);
             if (c.Guidance > 0f) Note(beam ? "Beam bends to targets" : "Steer to cursor", Strength(a.Guidance) + " → " + Strength(b.Guidance), 1, rows);
             if (c.Grow > 0f)
             {
                 // A beam shows 60% of the growth rate. Grow 0.5 reads 30% on a beam and 50%
                 // otherwise.
-                Num(beam ? "Focus: damage / s on one target" : "Damage gain / s in flight", a.Grow * (beam ? 0.6f : 1f) * 100f, b.Grow * (beam ? 0.6f : 1f) * 100f, true, true, "%", rows, moodOf);
+                Num(beam ? "Focus: damage / s on one target" : "Damage gain / s in flight", a.Grow * (beam ? BeamTag.FocusRate : 1f) * 100f, b.Grow * (beam ? BeamTag.FocusRate : 1f) * 100f, true, true, "%", rows, moodOf);
                 Multi(beam ? "Focus ceiling" : "Growth ceiling", a.GrowMax, b.GrowMax, true, true, "0.0", rows, moodOf);
             }
             if (c.Mirror > 0)
@@ -446,7 +446,7 @@ namespace GungeonRounds.Shop
             if (c.Boomerang > 0)
             {
                 // As with orbit, later copies only change the return multiplier.
-                if (a.BoomerangN == 0) Note(beam ? "A bead runs the beam and back" : "Bullets come back", beam ? ("every " + 1f.ToString("0.#") + "s") : "YES", 1, rows);
+                if (a.BoomerangN == 0) Note(beam ? "A bead runs the beam and back" : "Bullets come back", beam ? ("every " + BeamTag.BeadEveryS.ToString("0.#") + "s") : "YES", 1, rows);
                 Multi(beam ? "Bead damage on the way home" : "Damage on the way back", a.ReturnMult, b.ReturnMult, true, a.BoomerangN > 0, "0.00", rows, moodOf);
             }
             if (c.Phase > 0 && a.PhaseN == 0) Note(beam ? "Beam ignores Deflector Fields" : "Bullets slip past shields", "YES", 1, rows);
@@ -454,7 +454,7 @@ namespace GungeonRounds.Shop
             if (c.Accel > 0f)
             {
                 // Beam reach is 1 + 0.8 × Accel. Accel 0.5 reads x1.4.
-                if (beam) Multi("Beam reach (held " + 2f.ToString("0") + "s)", 1f + 0.8f * a.Accel, 1f + 0.8f * b.Accel, true, true, "0.0", rows, moodOf);
+                if (beam) Multi("Beam reach (held " + BeamTag.ReachTimeS.ToString("0") + "s)", 1f + BeamTag.ReachPerAccel * a.Accel, 1f + BeamTag.ReachPerAccel * b.Accel, true, true, "0.0", rows, moodOf);
                 else Num("Speed gained / s in flight", a.Accel * 100f, b.Accel * 100f, true, true, "%", rows, moodOf);
             }
             if (c.Spinup > 0f)
@@ -463,7 +463,7 @@ namespace GungeonRounds.Shop
             // copies add no row.
             if (c.NoReload > 0 && a.NoReloadN == 0) Note("Reloads", "NEVER", 1, rows);
             if (c.HpPerShot > 0f)
-                Num(beam ? ("HP every " + 0.25f.ToString("0.##") + "s firing") : "HP per shot", a.HpPerShot, b.HpPerShot, false, true, "", rows, moodOf);
+                Num(beam ? ("HP every " + BeamTag.HpCostEveryS.ToString("0.##") + "s firing") : "HP per shot", a.HpPerShot, b.HpPerShot, false, true, "", rows, moodOf);
 
             // Shields hold back a fraction — less damage taken is a gain.
             if (Mathf.Abs(a.Armor - b.Armor) > 0.005f)
