@@ -1073,7 +1073,7 @@ namespace GungeonRounds.Shop
                     var genes = GunAttachments.Genes(me, c.Part);
                     // The evolved preview is built only when the part already has between one and
                     // seven genes. With none, or eight or more, the plain card art shows.
-                    if (genes.Count > 0 && genes.Count < 8)
+                    if (genes.Count > 0 && genes.Count < GunAttachments.MaxGenes)
                     {
                         genes.Add(GunAttachments.GeneOf(c));
                         var forged = GunAttachments.Forge(c.Part, genes, style);
@@ -1251,7 +1251,7 @@ namespace GungeonRounds.Shop
                 // The cash choice reuses PickRelic with 100 + index, so TAKE IT sends i and cash
                 // sends 100 + i. Spoils offers must stay below a hundred entries.
                 if (UI.West.Button(buy, "OR $" + cash, big, UI.West.Brass, true, true))
-                    ShopLogic.Act(me, ShopAct.PickRelic, 100 + index);
+                    ShopLogic.Act(me, ShopAct.PickRelic, BossScore.CashIndex + index);
                 return;
             }
             if (!interactive)
