@@ -204,7 +204,7 @@ namespace GungeonRounds.UI
             float w = 82f * s, h = 92f * s, gap = 10f * s;
             float sx = px;
             float sy2 = sy + West.LineH(small) + 10f * s;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < FaceBook.MaxSlots; i++)
             {
                 Rect r = new Rect(sx + i * (w + gap), sy2, w, h);
                 bool has = i < FaceBook.Slots.Count;
@@ -243,10 +243,10 @@ namespace GungeonRounds.UI
                 }
             }
 
-            float ex = sx + 8 * (w + gap) + 10f * s;
+            float ex = sx + FaceBook.MaxSlots * (w + gap) + 10f * s;
             float ew = 150f * s;
             // COPY is offered only while fewer than the eight drawn slots are used.
-            bool can = FaceBook.Slots.Count < 8;
+            bool can = FaceBook.Slots.Count < FaceBook.MaxSlots;
             if (West.Button(new Rect(ex, sy2, ew, 42f * s), "COPY", small, new Color(0.5f, 0.4f, 0.3f), can)
                 && FaceBook.Add(false))
             {
