@@ -101,7 +101,7 @@ namespace GungeonRounds.Shop
             }
 
             var mods = new List<StatModifier>();
-            var hornsMove = f.HasRelic("devil_horns") ? Combat.Relics.Value("devil_horns", 1.25f) : 1f;
+            var hornsDamage = f.HasRelic("devil_horns") ? Combat.Relics.Value("devil_horns", 1.25f) : 1f;
             var seraphMove = f.HasRelic("seraph_wings") ? 1f + Combat.Relics.Value("seraph_wings", 0.15f) : 1f;
             if (f.HasRelic("mini_me"))
             {
@@ -130,7 +130,7 @@ namespace GungeonRounds.Shop
                 }
             };
 
-            set(PlayerStats.StatType.Damage, PowerCurve.Damage(f) * hornsMove);
+            set(PlayerStats.StatType.Damage, PowerCurve.Damage(f) * hornsDamage);
             set(PlayerStats.StatType.RateOfFire, PowerCurve.FireRate(f) * b.FireRateMult);
             set(PlayerStats.StatType.ReloadSpeed, PowerCurve.Reload(f));
             set(PlayerStats.StatType.AdditionalClipCapacityMultiplier, PowerCurve.Clip(f));
