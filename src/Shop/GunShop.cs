@@ -113,10 +113,10 @@ namespace GungeonRounds.Shop
             Acc blankHeal = default(Acc), blankShield = default(Acc), kill = default(Acc), kheal = default(Acc), thorns = default(Acc);
             Acc rush = default(Acc), fshield = default(Acc), accelA = default(Acc), spinA = default(Acc), waveA = default(Acc), orbitA = default(Acc);
             Acc reflA = default(Acc), teleA = default(Acc), ghostA = default(Acc), pickA = default(Acc), interA = default(Acc);
-            float mSplit = 0, mChain = 0, hitCrit = 0, mRollNova = 0, mBlankNova = 0, crit = 0;
+            float mSplit = 0, mChain = 0, burst = 0, mRollNova = 0, mBlankNova = 0, crit = 0;
             float rechd = 0, slow = 0, slowMax = 0;
             float execute = 0, firstV = 0, lateV = 0, pointBlank = 0, reload = 0, statusPow = 0;
-            float fever = 0, ever = 0, gun = 0, sing = 0;
+            float explodeRate = 0, critRate = 0, stunRate = 0, sing = 0;
             float sentryW = 0, sentryW1 = 0, shieldW = 0, shieldW1 = 0, hpPow = 0;
             float pAdd = 0, mBounceAdd = 0, mPierceAdd = 0;
             int interN = 0;
@@ -149,8 +149,8 @@ namespace GungeonRounds.Shop
                     // Every-N effects are summed as rates: two copies of an every-4 card give 2/4
                     // = 0.5 per shot. Every turns the total rate back into an interval plus a
                     // power.
-                    if (c.ExplodeEvery > 0) fever += (float)copies / c.ExplodeEvery;
-                    if (c.CritEvery > 0) ever += (float)copies / c.CritEvery;
+                    if (c.ExplodeEvery > 0) explodeRate += (float)copies / c.ExplodeEvery;
+                    if (c.CritEvery > 0) critRate += (float)copies / c.CritEvery;
                     int rr = RarityRank(c.Rarity);
                     // Strict > keeps the first card seen at the top rarity. Starting at -1 lets a
                     // common card win.
@@ -166,8 +166,8 @@ namespace GungeonRounds.Shop
                     List<CardsRow> partStack;
                     if (!b.SlotParts.TryGetValue(c.Part, out partStack)) { partStack = new List<CardsRow>(); b.SlotParts[c.Part] = partStack; }
                     partStack.Add(c);
-                    if (c.Burst > 0) { hitCrit += c.Burst * copies; b.BurstN += copies; }
-                    if (c.StunEvery > 0) gun += (float)copies / c.StunEvery;
+                    if (c.Burst > 0) { burst += c.Burst * copies; b.BurstN += copies; }
+                    if (c.StunEvery > 0) stunRate += (float)copies / c.StunEvery;
                     if (c.SingularityEvery > 0) sing += (float)copies / c.SingularityEvery;
                     execute += c.Execute * copies;
                     pointBlank += c.PointBlank * copies;
@@ -207,7 +207,7 @@ namespace GungeonRounds.Shop
             // Each slot's stack, rarest first.
             foreach (var sp in b.SlotParts) sp.Value.Sort((x, y) => RarityRank(y.Rarity).CompareTo(RarityRank(x.Rarity)));
             // The floor of 1 keeps the interval from dividing by zero or going below one shot.
-            if (f.HasRelic("echo")) ever += 1f / Mathf.Max(1f, Relics.Value2("echo", 4f));
+            if (f.HasRelic("echo")) critRate += 1f / Mathf.Max(1f, Relics.Value2("echo", 4f));
             if (f.HasRelic("third_eye")) homing.Sum += 0.5f;
             if (f.HasRelic("hive_queen"))
             {
@@ -228,7 +228,7 @@ namespace GungeonRounds.Shop
                 b.Synergies.Add(s);
                 b.DamageMult *= s.Damage; b.ExtraProjectiles += s.ExtraProjectiles; stMul *= s.StatusMult;
                 mChain += s.Chain; crit += s.CritMultAdd;
-                if (s.ExplodeEvery > 0) fever += 1f / s.ExplodeEvery;
+                if (s.ExplodeEvery > 0) explodeRate += 1f / s.ExplodeEvery;
                 if (s.ProjFrom > 0) b.ProjFrom = s.ProjFrom;
                 if (s.SoundFrom > 0) b.SoundFrom = s.SoundFrom;
                 Color tc;
@@ -291,11 +291,11 @@ namespace GungeonRounds.Shop
             b.Split = PowerCurve.Count(mSplit, 2f);
             // The chain count goes through Limit with 6, and its out value goes to ChainMult.
             b.Chain = PowerCurve.Limit(PowerCurve.Count(mChain, 2f), 6, out b.ChainMult);
-            b.Burst = PowerCurve.Count(hitCrit, 2f); b.RollNova = PowerCurve.Count(mRollNova, 8f); b.BlankNova = PowerCurve.Count(mBlankNova, 8f);
+            b.Burst = PowerCurve.Count(burst, 2f); b.RollNova = PowerCurve.Count(mRollNova, 8f); b.BlankNova = PowerCurve.Count(mBlankNova, 8f);
             float critPower;
-            b.ExplodeEvery = PowerCurve.Every(fever, 1, out b.ExplodePower);
-            b.CritEvery = PowerCurve.Every(ever, 1, out critPower);
-            b.StunEvery = PowerCurve.Every(gun, 2, out b.StunPower);
+            b.ExplodeEvery = PowerCurve.Every(explodeRate, 1, out b.ExplodePower);
+            b.CritEvery = PowerCurve.Every(critRate, 1, out critPower);
+            b.StunEvery = PowerCurve.Every(stunRate, 2, out b.StunPower);
             b.SingularityEvery = PowerCurve.Every(sing, 3, out b.SingularityPower);
             b.CritMult = (2f + PowerCurve.Curve(crit, 0.5f)) * critPower;
             b.Execute = PowerCurve.Curve(execute, 0.6f);
