@@ -342,7 +342,7 @@ namespace GungeonRounds.Shop
             {
                 _tiers = new Dictionary<string, GunTiersRow>();
                 // If two rows share an id, the last one wins.
-                foreach (var id2 in Data.Sheets.GunTiers) _tiers[id2.Id] = id2;
+                foreach (var row in Data.Sheets.GunTiers) _tiers[row.Id] = row;
             }
             GunTiersRow t;
             // A null id returns null instead of throwing.
