@@ -265,9 +265,9 @@ namespace GungeonRounds.Shop
             // First- and last-shot bonuses only apply when the gun reloads a clip of two or more,
             // or is a beam. Otherwise they stay at 1, and Compare turns that into a "no effect"
             // row.
-            bool ditch = s.Beam || (!s.NoReload && !s.OneShotClip);
-            s.First = ditch ? 1f + b.FirstShot : 1f;
-            s.Last  = ditch ? 1f + b.LastShot : 1f;
+            bool clipEndsApply = s.Beam || (!s.NoReload && !s.OneShotClip);
+            s.First = clipEndsApply ? 1f + b.FirstShot : 1f;
+            s.Last  = clipEndsApply ? 1f + b.LastShot : 1f;
             // The reload boost needs reloads at all. A one-shot clip still reloads, so it keeps
             // the bonus.
             s.Swap  = (s.Beam || (!s.NoReload)) ? 1f + b.ReloadBoost : 1f;
