@@ -228,10 +228,9 @@ namespace GungeonRounds.Shop
             Power.GunStats gs = Power.Gun(GunId(f));
             s.Beam = gs != null && gs.IsBeam;
             int perShot = gs == null ? 1 : Mathf.Max(1, gs.Bullets);
-            int raw = perShot + b.TotalExtra;
             // A beam carries one stream: its extra bullets count as a volley
             // multiplier instead.
-            int bullets = raw;
+            int bullets = perShot + b.TotalExtra;
             if (s.Beam)
             {
                 // The count shown for a beam is the number of streams. VolleyMult receives the

@@ -157,8 +157,7 @@ namespace GungeonRounds.Shop
         {
             // The base beam counts toward the eight. Extra 10 gives 7 more beams and mult 11/8 =
             // 1.375.
-            int laser = Limit(1 + Mathf.Max(0, extra), 8, out mult);
-            return laser - 1;
+            return Limit(1 + Mathf.Max(0, extra), 8, out mult) - 1;
         }
 
         // Card lifesteal plus gun and relic vamp through one soft curve, with
