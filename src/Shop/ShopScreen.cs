@@ -134,8 +134,8 @@ namespace GungeonRounds.Shop
                     Sfx.SlotStop();
                     // A negative entry in o.Guns is an empty (bought) slot and never counts as a
                     // jackpot.
-                    var tier = o.Guns[i] >= 0 ? GunShop.Row(o.Guns[i]) : null;
-                    if (tier != null && (tier.Tier == "S" || tier.Tier == "A")) { _gunJackpot[i] = Now; Sfx.Jackpot(); }
+                    var gun = o.Guns[i] >= 0 ? GunShop.Row(o.Guns[i]) : null;
+                    if (gun != null && (gun.Tier == "S" || gun.Tier == "A")) { _gunJackpot[i] = Now; Sfx.Jackpot(); }
                 }
         }
 
@@ -374,9 +374,9 @@ namespace GungeonRounds.Shop
             t = Prof.S; m = Prof.M;
             if (closed)
             {
-                bool hold = ShopClosed.Draw(scale, Now - _closedAt, MatchState.ShopTimeLeft,
+                bool reopen = ShopClosed.Draw(scale, Now - _closedAt, MatchState.ShopTimeLeft,
                     MatchState.StillShopping, local.ShopReady && MatchState.ShopTimeLeftFor(local) > 0f);
-                if (hold) ShopLogic.Act(local, ShopAct.Unready);
+                if (reopen) ShopLogic.Act(local, ShopAct.Unready);
             }
             Prof.Sub("Shop.Closed", t, m);
 
