@@ -234,19 +234,19 @@ namespace GungeonRounds.Shop
             {
                 // Multiplying by old.a lets a fade set by the caller dim the whole bulb.
                 GUI.color = new Color(col.r, col.g, col.b, 0.35f * old.a);
-                Faces_Draw(new Rect(c.x - rad * 2, c.y - rad * 2, rad * 4, rad * 4), dot);
+                DrawSprite(new Rect(c.x - rad * 2, c.y - rad * 2, rad * 4, rad * 4), dot);
             }
             GUI.color = new Color(col.r, col.g, col.b, old.a);
             // Three layers: a 35% halo four radii wide, the body, then a white pinprick offset up
             // and to the left.
-            Faces_Draw(new Rect(c.x - rad, c.y - rad, rad * 2, rad * 2), dot);
+            DrawSprite(new Rect(c.x - rad, c.y - rad, rad * 2, rad * 2), dot);
             GUI.color = new Color(1f, 1f, 1f, 0.7f * old.a);
-            Faces_Draw(new Rect(c.x - rad * 0.55f, c.y - rad * 0.6f, rad * 0.6f, rad * 0.6f), dot);
+            DrawSprite(new Rect(c.x - rad * 0.55f, c.y - rad * 0.6f, rad * 0.6f, rad * 0.6f), dot);
             GUI.color = old;
         }
 
         // Sprites are drawn through the fighters' face drawer
-        static void Faces_Draw(Rect r, Sprite sp) => Fighters.Faces.DrawSprite(r, sp);
+        static void DrawSprite(Rect r, Sprite sp) => Fighters.Faces.DrawSprite(r, sp);
 
         static Texture2D Coin() => _coin != null ? _coin : (_coin = PixelArt.Tex("slot_coin", new[]
         {
