@@ -191,11 +191,11 @@ namespace GungeonRounds.UI
             {
                 int row = i / perRow, col = i % perRow;
                 var r = new Rect(cx - rowW / 2f + col * (cell + gap), y + row * (cell + gap), cell, cell);
-                // ours is true when another player already holds colour i. It then has no button
+                // theirs is true when another player already holds colour i. It then has no button
                 // and can't be picked.
-                bool ours = net != null && net.ColorTakenByOther(i);
+                bool theirs = net != null && net.ColorTakenByOther(i);
                 bool pick = i == chosen;
-                bool hover = !ours && GUI.enabled && r.Contains(Event.current.mousePosition);
+                bool hover = !theirs && GUI.enabled && r.Contains(Event.current.mousePosition);
                 // The cells are painted only on Repaint. The buttons below must still run on every
                 // event so clicks register.
                 if (Event.current.type == EventType.Repaint)
@@ -203,8 +203,8 @@ namespace GungeonRounds.UI
                     var c = FighterManager.Palette[i];
                     Gfx.Fill(new Rect(r.x - 3 * s, r.y - 3 * s, r.width + 6 * s, r.height + 6 * s),
                              pick ? West.GoldHi : (hover ? West.Cream : new Color(0.18f, 0.1f, 0.06f)));
-                    Gfx.Fill(r, ours ? Color.Lerp(c, new Color(0.15f, 0.12f, 0.1f), 0.7f) : c);
-                    if (ours)   // someone at the table wears it: a cross-off
+                    Gfx.Fill(r, theirs ? Color.Lerp(c, new Color(0.15f, 0.12f, 0.1f), 0.7f) : c);
+                    if (theirs)   // someone at the table wears it: a cross-off
                     {
                         Gfx.Fill(new Rect(r.x, r.center.y - 2 * s, r.width, 4 * s), new Color(0.10f, 0.06f, 0.04f, 0.9f));
                         Gfx.Fill(new Rect(r.center.x - 7 * s, r.center.y - 1 * s, 14 * s, 11 * s), taken);
@@ -215,7 +215,7 @@ namespace GungeonRounds.UI
                     else if (pick)
                         Gfx.Fill(new Rect(r.center.x - 5 * s, r.center.y - 5 * s, 10 * s, 10 * s), new Color(1, 1, 1, 0.85f));
                 }
-                if (ours) continue;
+                if (theirs) continue;
                 // Clicking the colour you already wear does nothing.
                 if (GUI.Button(r, GUIContent.none, GUIStyle.none) && !pick)
                 {
