@@ -65,9 +65,9 @@ namespace GungeonRounds.UI
                 Sfx.UiMove();
             }
             // The value's column spans the gap between the two buttons.
-            float bary = bar + btn, barW = w - rowLeft - 2f * btn;
+            float valueX = bar + btn, barW = w - rowLeft - 2f * btn;
 
-            West.Body(bary + barW / 2f, y + h / 2f - West.BodyLineH(bodyPx) / 2f + bodyPx,
+            West.Body(valueX + barW / 2f, y + h / 2f - West.BodyLineH(bodyPx) / 2f + bodyPx,
                       pct == 0 ? "OFF" : pct.ToString(), bodyPx, West.GoldHi, TextAnchor.UpperCenter);
             if (West.Button(new Rect(x + w - btn, y, btn, h), "+", Mathf.Round(3f * s), edge, enabled: pct < 100))
             {
