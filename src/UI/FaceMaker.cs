@@ -104,9 +104,9 @@ namespace GungeonRounds.UI
             DragParts(ref f, faceRect, k);
             HighlightSelected(faceRect, k);
 
-            string glass = "DRAG THE " + FaceDesign.PartNames[_sel] + " TO MOVE IT";
-            float cf = West.Fit(glass, profile.width - 30f * s, small, 1f);
-            West.Ink(profile.center.x, profile.yMax - 64f * s, glass, cf, new Color(0.35f, 0.2f, 0.08f));
+            string hint = "DRAG THE " + FaceDesign.PartNames[_sel] + " TO MOVE IT";
+            float cf = West.Fit(hint, profile.width - 30f * s, small, 1f);
+            West.Ink(profile.center.x, profile.yMax - 64f * s, hint, cf, new Color(0.35f, 0.2f, 0.08f));
             West.Ink(profile.center.x, profile.yMax - 38f * s,
                 "FACE " + (FaceBook.Selected + 1) + " OF " + FaceBook.Slots.Count, Mathf.Max(1f, small - 1f), new Color(0.45f, 0.3f, 0.15f));
 
