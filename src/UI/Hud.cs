@@ -244,7 +244,7 @@ namespace GungeonRounds.UI
         /// is visible.
         public static void MoneyPopup(int delta, Wallet.Reason why)
         {
-            string why1 = why == Wallet.Reason.Interest ? "interest" : why == Wallet.Reason.Sale ? "sold"
+            string label = why == Wallet.Reason.Interest ? "interest" : why == Wallet.Reason.Sale ? "sold"
                 : why == Wallet.Reason.BossPlace ? "boss spoils" : why == Wallet.Reason.Catchup ? "catch-up"
                 : why == Wallet.Reason.Bounty ? "bounty purse" : why == Wallet.Reason.Revenge ? "REVENGE"
                 : why == Wallet.Reason.FirstShop ? "starting purse" : why == Wallet.Reason.Pickup ? "pickup"
@@ -254,7 +254,7 @@ namespace GungeonRounds.UI
                 : why == Wallet.Reason.EnemyKill ? "kill" : "";
             // The sign comes from delta and the amount from its absolute value. For example, -25
             // for Death reads "-$25  death". Reasons without a label show the amount alone.
-            _money.Add(new Line { Text = (delta > 0 ? "+$" : "-$") + Mathf.Abs(delta) + (why1.Length > 0 ? "  " + why1 : ""),
+            _money.Add(new Line { Text = (delta > 0 ? "+$" : "-$") + Mathf.Abs(delta) + (label.Length > 0 ? "  " + label : ""),
                 At = Time.realtimeSinceStartup, Color = delta > 0 ? new Color(1f, 0.9f, 0.35f) : new Color(1f, 0.4f, 0.35f) });
             if (_money.Count > 5) _money.RemoveAt(0);
         }
