@@ -350,8 +350,8 @@ namespace GungeonRounds.UI
                 if (!Split(raw, out var b, out var mark)) { left += 4f * px; continue; }
                 var G = _g[b];
                 Draw(new Rect(left, y, G.W * px, Rows * px), G.Uv);
-                if (mark != '\0' && _g.TryGetValue(mark, out var mg3))
-                    Draw(new Rect(left + Mathf.Round((G.W - mg3.W) / 2f) * px, y - 3f * px, mg3.W * px, 2f * px), MarkUv(mg3));
+                if (mark != '\0' && _g.TryGetValue(mark, out var mg))
+                    Draw(new Rect(left + Mathf.Round((G.W - mg.W) / 2f) * px, y - 3f * px, mg.W * px, 2f * px), MarkUv(mg));
                 left += (G.W + 1) * px;
             }
             GUI.color = prev;
