@@ -388,7 +388,7 @@ namespace GungeonRounds.Fx
             int top = 0;
             // Outline is the most frequent near-black. It stays unset if the sprite has none.
             foreach (var kv in dark) if (kv.Value > top) { top = kv.Value; st.Outline = kv.Key; }
-            bool golden = false, mystic = false, hellish = false;
+            bool wood = false, gold = false, neon = false;
             if (wny.Count > 0)
             {
                 uint wag = 0; int wad = 0;
@@ -412,20 +412,20 @@ namespace GungeonRounds.Fx
                 }
                 st.Accent = acw;
 
-                int gold = 0, green = 0, hellHue = 0, all = 0;
+                int woodPx = 0, goldPx = 0, neonPx = 0, all = 0;
                 foreach (var kv in wny)
                 {
                     float h0 = HueOf(kv.Key), s = Sat(kv.Key), mg = MaxC(kv.Key);
                     // all counts only non-dark pixels, so the theme thresholds below are fractions
                     // of the non-outline area.
                     all += kv.Value;
-                    if (h0 >= 15f && h0 <= 42f && s > .30f && s < .85f && mg > .25f && mg < .75f) gold += kv.Value;
-                    if (h0 >= 40f && h0 <= 58f && s > .45f && mg > .70f) green += kv.Value;
-                    if (s > .55f && mg > .90f && (h0 < 15f || h0 > 150f)) hellHue += kv.Value;
+                    if (h0 >= 15f && h0 <= 42f && s > .30f && s < .85f && mg > .25f && mg < .75f) woodPx += kv.Value;
+                    if (h0 >= 40f && h0 <= 58f && s > .45f && mg > .70f) goldPx += kv.Value;
+                    if (s > .55f && mg > .90f && (h0 < 15f || h0 > 150f)) neonPx += kv.Value;
                 }
-                golden = gold > all * 0.3f;
-                mystic = green > all * 0.35f;
-                hellish = hellHue > all * 0.12f;
+                wood = woodPx > all * 0.3f;
+                gold = goldPx > all * 0.35f;
+                neon = neonPx > all * 0.12f;
             }
 
             // the front edge: from the given point, walk forward while the body continues
@@ -461,7 +461,7 @@ namespace GungeonRounds.Fx
 
             // The order matters. PlanFor reads Theme, BulbR, Double and GunW, so it has to run
             // after all of them are set, and FindBulb needs TopAt and BotAt filled in first.
-            st.Theme = ThemeFor(names, gunClass, golden, mystic, hellish);
+            st.Theme = ThemeFor(names, gunClass, wood, gold, neon);
             FindBulb(ref st);                       // the loop, if any
             string q = (names ?? "").ToLowerInvariant();
             // Double is read only by the Frontier branch of PlanFor.
@@ -541,7 +541,7 @@ namespace GungeonRounds.Fx
             float r = (c >> 16 & 0xFF) / 255f, g = (c >> 8 & 0xFF) / 255f, b = (c & 0xFF) / 255f;
             float mx = Math.Max(r, Math.Max(g, b)), mn = Math.Min(r, Math.Min(g, b));
             float d = mx - mn;
-            // A grey pixel has hue 0. The hellish test also needs saturation above .55, so greys
+            // A grey pixel has hue 0. The neon test also needs saturation above .55, so greys
             // never count toward it.
             if (d <= 0f) return 0f;
             float h = mx == r ? (g - b) / d : mx == g ? 2f + (b - r) / d : 4f + (r - g) / d;
