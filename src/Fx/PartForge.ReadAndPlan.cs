@@ -370,50 +370,50 @@ namespace GungeonRounds.Fx
             // 0.
             var st = new Style { Seed = seed, GunW = w, GunH = h, FrontX = -1, BackX = -1 };
 
-            var wny = new Dictionary<uint, int>();
+            var buckets = new Dictionary<uint, int>();
             var dark = new Dictionary<uint, int>();   // deep near-blacks, counted separately
-            int precoded = 0;
+            int opaque = 0;
             foreach (uint raw in px)
             {
                 // Pixels with alpha below 128 are treated as empty, matching IsSolid. Counted
                 // colours are forced to be opaque.
                 if (raw >> 24 < 128) continue;
-                precoded++;
+                opaque++;
                 uint c = raw | (uint)0xFF000000;
                 // Near-blacks are counted by exact colour. Every other colour is cut to 5 bits per
                 // channel, so close shades merge into one bucket.
                 if (Luma(c) < 0.12f) { int dc0; dark.TryGetValue(c, out dc0); dark[c] = dc0 + 1; }
-                else { uint q0 = 0xFF000000 | (c & 0xF8F8F8); int qc; wny.TryGetValue(q0, out qc); wny[q0] = qc + 1; }
+                else { uint q0 = 0xFF000000 | (c & 0xF8F8F8); int qc; buckets.TryGetValue(q0, out qc); buckets[q0] = qc + 1; }
             }
             int top = 0;
             // Outline is the most frequent near-black. It stays unset if the sprite has none.
             foreach (var kv in dark) if (kv.Value > top) { top = kv.Value; st.Outline = kv.Key; }
             bool wood = false, gold = false, neon = false;
-            if (wny.Count > 0)
+            if (buckets.Count > 0)
             {
-                uint wag = 0; int wad = 0;
-                foreach (var kv in wny) if (kv.Value > wad) { wad = kv.Value; wag = kv.Key; }
-                st.Body = wag;
-                uint grey = 0; int greyd = 0;
-                foreach (var kv in wny)
-                    if (kv.Value > greyd && Luma(kv.Key) < Luma(wag) * 0.8f) { greyd = kv.Value; grey = kv.Key; }
-                st.Dark = grey != 0 ? grey : Dark(wag, 0.35f);
-                uint acw = 0; float best = 0f;
-                foreach (var kv in wny)
+                uint body = 0; int bodyN = 0;
+                foreach (var kv in buckets) if (kv.Value > bodyN) { bodyN = kv.Value; body = kv.Key; }
+                st.Body = body;
+                uint grey = 0; int greyN = 0;
+                foreach (var kv in buckets)
+                    if (kv.Value > greyN && Luma(kv.Key) < Luma(body) * 0.8f) { greyN = kv.Value; grey = kv.Key; }
+                st.Dark = grey != 0 ? grey : Dark(body, 0.35f);
+                uint accent = 0; float best = 0f;
+                foreach (var kv in buckets)
                 {
                     // An accent must cover at least 2 pixels and lie at least 60 away from the
                     // body colour in RGB distance.
-                    if (kv.Value < 2 || ColDist(kv.Key, wag) < 60f) continue;
+                    if (kv.Value < 2 || ColDist(kv.Key, body) < 60f) continue;
                     // The square root softens the weight of pixel count, so a small vivid patch
                     // can outscore a large dull one. For example, 4 pixels weigh 2 and 100 pixels
                     // weigh 10.
-                    float score2 = Sat(kv.Key) * MaxC(kv.Key) * (float)Math.Sqrt(kv.Value);
-                    if (score2 > best) { best = score2; acw = kv.Key; }
+                    float score = Sat(kv.Key) * MaxC(kv.Key) * (float)Math.Sqrt(kv.Value);
+                    if (score > best) { best = score; accent = kv.Key; }
                 }
-                st.Accent = acw;
+                st.Accent = accent;
 
                 int woodPx = 0, goldPx = 0, neonPx = 0, all = 0;
-                foreach (var kv in wny)
+                foreach (var kv in buckets)
                 {
                     float h0 = HueOf(kv.Key), s = Sat(kv.Key), mg = MaxC(kv.Key);
                     // all counts only non-dark pixels, so the theme thresholds below are fractions
