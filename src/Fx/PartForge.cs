@@ -134,7 +134,7 @@ namespace GungeonRounds.Fx
             var front = new Cv(); // nose, orb, eye, band and cracks
             // Only the parity of Frame is used, so the animation alternates two phases.
             int fl = s.Frame & 1;
-            float tail, back;
+            float ax, ay;
 
             if (stage >= 1 || flagged)
             {
@@ -206,10 +206,10 @@ namespace GungeonRounds.Fx
             frame.Outline(K);
             // Half a pixel for odd sizes, else 0. For example W = 7 gives 3.5 - 3 = 0.5, since X0
             // centred the sprite with integer division.
-            tail = s.W / 2f - s.W / 2; back = s.H / 2f - s.H / 2;
-            a.Skin = Nonempty(body.Crop(tail, back));
-            a.Frame = Nonempty(frame.Crop(tail, back));
-            a.Front = Nonempty(front.Crop(tail, back));
+            ax = s.W / 2f - s.W / 2; ay = s.H / 2f - s.H / 2;
+            a.Skin = Nonempty(body.Crop(ax, ay));
+            a.Frame = Nonempty(frame.Crop(ax, ay));
+            a.Front = Nonempty(front.Crop(ax, ay));
             return a;
         }
 
