@@ -210,8 +210,8 @@ namespace GungeonRounds.Fx
                     {
                         var rb = Bez(x0, cy + arm, x0 - len / 2f, cy + arm * (hh + 2) + (fr == 0 ? rd : -rd), x0 - len, cy + arm * (hh + 1));
                         Stroke(cv, rb, 1f, .6f, u => c2, 1);
-                        foreach (var t4 in rb)
-                            if (((int)t4.X & 1) == 0) cv.P((int)t4.X, (int)System.Math.Floor(t4.Y) + (arm >= 0 ? 1 : -1), c1, 2);
+                        foreach (var pt in rb)
+                            if (((int)pt.X & 1) == 0) cv.P((int)pt.X, (int)System.Math.Floor(pt.Y) + (arm >= 0 ? 1 : -1), c1, 2);
                     }
                     break;
                 case Theme.Void: // Streamers darkening towards their ends, each with one node.
@@ -225,8 +225,8 @@ namespace GungeonRounds.Fx
                         var rb = Bez(x0, cy + o2, x0 - len * .6f, cy + o2 + (arm % 2 == 0 ? hh : -hh) * (fr == 0 ? 1f : .6f), x0 - len, cy - o2);
                         Stroke(cv, rb, .9f, .4f, u => u < .5f ? c1 : Dark(c1, .3f), 4);
                         // The one node sits at the middle curve sample.
-                        var t5 = rb[rb.Length / 2];
-                        cv.P((int)t5.X, (int)t5.Y, bk, 4);
+                        var node = rb[rb.Length / 2];
+                        cv.P((int)node.X, (int)node.Y, bk, 4);
                     }
                     break;
                 case Theme.Heavy: // Exhaust fins spreading behind the round, then a fading smoke trail.

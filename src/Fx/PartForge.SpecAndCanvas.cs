@@ -89,12 +89,12 @@ namespace GungeonRounds.Fx {
                 for(int y=1;y<H-1;y++)for(int x=0;x<W;x++){ int idx=y*W+x; if(F[idx]!=Body || s[idx]==0)continue;
                     // Glow neighbours count as empty, so body pixels next to glow still get edge
                     // shading.
-                    bool und=(s[(y-1)*W+x]==0 || F[(y-1)*W+x]==Glow);
-                    bool ovr=(s[(y+1)*W+x]==0 || F[(y+1)*W+x]==Glow);
+                    bool openUp=(s[(y-1)*W+x]==0 || F[(y-1)*W+x]==Glow);
+                    bool openDown=(s[(y+1)*W+x]==0 || F[(y+1)*W+x]==Glow);
                     // Open only above lights the pixel, open only below darkens it, and open on
                     // both sides or neither leaves it unchanged.
-                    if(und && !ovr) C[idx]=Light(s[idx],.30f);
-                    else if(ovr && !und) C[idx]=Dark(s[idx],.32f);
+                    if(openUp && !openDown) C[idx]=Light(s[idx],.30f);
+                    else if(openDown && !openUp) C[idx]=Dark(s[idx],.32f);
                 }
                 Skin(s);
             }
