@@ -218,7 +218,7 @@ namespace GungeonRounds.Fx
                             6, Fit(cv.St.GunW, 0.75f, 7, 17));
             // A tri barrel overrides the style's double-barrel setting.
             bool dual = st.Double && !tri;                                   // 双管
-            int pout = tri ? 3 : !dual ? 1 : 2;                            // 管数
+            int tubes = tri ? 3 : !dual ? 1 : 2;                           // 管数
             // Without a front height, the tube is 3 thick. Heavy themes add 1 row, up to 7.
             int D = st.FrontH > 0 ? Clamp(st.FrontH - 2, 2, 6) : 3;
             if (st.Theme == Theme.Heavy) D = Math.Min(7, D + 1);
@@ -227,18 +227,18 @@ namespace GungeonRounds.Fx
             int gap = tri || dual ? 1 : 0;                                   // 多管间留缝
             // Tri barrel gives 3 tubes of 2 rows with 1-row gaps, so total = 3*2 + 2 = 8 and the
             // rows run -4..3.
-            int total = pout * pd + (pout - 1) * gap;
+            int total = tubes * pd + (tubes - 1) * gap;
             // Integer division truncates toward zero, so an odd thickness puts the extra row below
             // 0. Total 5 gives rows -2..2, and total 4 gives rows -2..1.
-            int droop = -total / 2;                                          // 管体上缘
-            int hills = droop + total - 1;                                   // 管体下缘
+            int top = -total / 2;                                            // 管体上缘
+            int bot = top + total - 1;                                       // 管体下缘
 
             // The wave offset repeats every 6 columns as 0, 1, 1, 0, -1, -1. Every pixel and
             // decoration on the barrel adds W(x), so they all follow the same curve.
             System.Func<int, int> W = delegate (int x) { return wave ? (int)Math.Round(Math.Sin(x * Math.PI / 3)) : 0; };
             uint[] rows = st.FrontRows;                                 // 管体循 sprite 前端色带
             for (int x = 0; x < len; x++)
-                for (int o = 0; o < pout; o++)
+                for (int o = 0; o < tubes; o++)
                     for (int d = 0; d < pd; d++)
                     {
                         uint cc = metal;
@@ -252,12 +252,12 @@ namespace GungeonRounds.Fx
                             cc = Mix(metal, rows[Math.Min(rows.Length - 1, d * rows.Length / Math.Max(1, pd))], rt);
                             cv.Mats.Add(cc);
                         }
-                        cv.P(x, droop + o * (pd + gap) + d + W(x), cc, 1);
+                        cv.P(x, top + o * (pd + gap) + d + W(x), cc, 1);
                     }
             // Each gap row sits right below its tube, at o*(pd+gap) + pd.
-            for (int o = 0; o < pout - 1; o++)              // 管间缝压暗
+            for (int o = 0; o < tubes - 1; o++)             // 管间缝压暗
                 for (int x = 0; x < len; x++)
-                    cv.P(x, droop + o * (pd + gap) + pd + W(x), Dark(metal, 0.55f), 2);
+                    cv.P(x, top + o * (pd + gap) + pd + W(x), Dark(metal, 0.55f), 2);
 
             // —— 词条造型
             for (int i = 0; i < n; i++)
@@ -269,14 +269,14 @@ namespace GungeonRounds.Fx
                 {
                     case "big_bore":                                          // 两格铜箍
                         for (int x = x0 + 1; x <= Math.Min(x1, x0 + 2); x++)
-                            for (int d = droop - 1; d <= hills + 1; d++) cv.P(x, d + W(x), Brass, 1);
+                            for (int d = top - 1; d <= bot + 1; d++) cv.P(x, d + W(x), Brass, 1);
                         break;
                     case "tri_barrel":                                        // 束管铜箍
-                        for (int d = droop - 1; d <= hills + 1; d++) cv.P(x0 + 1, d + W(x0 + 1), Brass, 1);
+                        for (int d = top - 1; d <= bot + 1; d++) cv.P(x0 + 1, d + W(x0 + 1), Brass, 1);
                         break;
                     case "boomerang_barrel":                                  // 管下木翼
                     {
-                        int wy = hills + 1 + W(x0);
+                        int wy = bot + 1 + W(x0);
                         for (int k = 0; k < 4; k++) cv.P(x0 + k, wy, WoodL, 1);
                         cv.P(x0 + 4, wy + 1, WoodL, 1);
                         cv.P(x0 + 5, wy + 2, WoodL, 1);
@@ -286,7 +286,7 @@ namespace GungeonRounds.Fx
                     case "leech_barrel":                                      // 管上血瓶
                     {
                         int mid = x0 + Math.Max(0, (x1 - x0) / 2 - 1);
-                        int ym = droop - 1 + W(mid);
+                        int ym = top - 1 + W(mid);
                         cv.P(mid + 1, ym - 2, GMD, 1);
                         cv.Box(mid, ym - 1, 3, 2, Blood, 1);
                         break;
@@ -307,8 +307,8 @@ namespace GungeonRounds.Fx
                         // The drill tip narrows over 4 columns. With total = 4, the half-heights
                         // are 1.6, 1.2, 0.8 and 0.4.
                         float half = total / 2f * (1f - (k + 1) / 5f);
-                        int ya = (int)Math.Round(droop + total / 2f - half - 0.5f);
-                        int yb = (int)Math.Round(droop + total / 2f + half - 0.5f);
+                        int ya = (int)Math.Round(top + total / 2f - half - 0.5f);
+                        int yb = (int)Math.Round(top + total / 2f + half - 0.5f);
                         // Rounding can make yb smaller than ya. This keeps at least one pixel in
                         // each drill column.
                         if (yb < ya) yb = ya;
@@ -317,33 +317,33 @@ namespace GungeonRounds.Fx
                     break;
                 case "leech_barrel":                                           // 两列血口
                     for (int k = 0; k < 2; k++)
-                        for (int d = droop - 1; d <= hills + 1; d++) cv.P(len + k, d + tw, Crimson, 1);
+                        for (int d = top - 1; d <= bot + 1; d++) cv.P(len + k, d + tw, Crimson, 1);
                     break;
                 case "big_bore":                                               // 两列亮口
                     for (int k = 0; k < 2; k++)
-                        for (int d = droop - 1; d <= hills + 1; d++) cv.P(len + k, d + tw, Light(metal, 0.25f), 1);
+                        for (int d = top - 1; d <= bot + 1; d++) cv.P(len + k, d + tw, Light(metal, 0.25f), 1);
                     break;
                 case "serpent_barrel":                                         // 蛇头
                     for (int k = 0; k < 4; k++)
                     {
                         int hr = k == 3 ? 1 : 2;
-                        for (int d = -hr; d <= hr; d++) cv.P(len + k, droop + total / 2 + d + tw, 0xFF4F8A45, 1);
+                        for (int d = -hr; d <= hr; d++) cv.P(len + k, top + total / 2 + d + tw, 0xFF4F8A45, 1);
                     }
                     break;
                 case "big_iron":                                               // 亮口 + 准星
-                    for (int d = droop - 1; d <= hills + 1; d++) cv.P(len, d + tw, Light(metal, 0.3f), 1);
-                    cv.P(len - 1, droop - 1 + W(len - 1), Iron, 1);
-                    cv.P(len - 1, droop - 2 + W(len - 1), Iron, 1);
+                    for (int d = top - 1; d <= bot + 1; d++) cv.P(len, d + tw, Light(metal, 0.3f), 1);
+                    cv.P(len - 1, top - 1 + W(len - 1), Iron, 1);
+                    cv.P(len - 1, top - 2 + W(len - 1), Iron, 1);
                     break;
                 case "mirror_chamber":                                         // 镀铬口
-                    for (int d = droop - 1; d <= hills + 1; d++) cv.P(len, d + tw, Chrome, 1);
+                    for (int d = top - 1; d <= bot + 1; d++) cv.P(len, d + tw, Chrome, 1);
                     break;
                 default:
                     // When no tip gene is present, the theme draws the tip.
-                    ThemeTip(cv, len, droop + total / 2 + tw, total / 2, metal);
+                    ThemeTip(cv, len, top + total / 2 + tw, total / 2, metal);
                     break;
             }
-            ThemeShape(cv, "barrel", new Box(0, droop, len - 1, hills));
+            ThemeShape(cv, "barrel", new Box(0, top, len - 1, bot));
             // Shapes drawn before this call are shaded. The gene decorations below come after it.
             cv.Shade();
 
@@ -359,51 +359,51 @@ namespace GungeonRounds.Fx
                     case "tri_barrel": continue;
                     case "rifled_barrel":                                     // 斜膛线
                         for (int x = x0; x <= x1; x++)
-                            for (int d = droop; d <= hills; d++)
+                            for (int d = top; d <= bot; d++)
                                 if ((((x + d) % 3) + 3) % 3 == 0)
                                     cv.Tint(x, d + W(x), Mix(metal, 0xFFFFF1B8, 0.70f), 2);
                         break;
                     case "drill_bit":                                         // 反向斜纹
                         for (int x = x0; x <= x1; x++)
-                            for (int d = droop; d <= hills; d++)
+                            for (int d = top; d <= bot; d++)
                                 if (((x - d) % 3 + 3) % 3 == 0)
                                     cv.Tint(x, d + W(x), Dark(metal, 0.45f), 2);
                         break;
                     case "frostfire_barrel":                                  // 中线紫光，上冰下火
-                        for (int x = x0; x <= x1; x++) cv.Tint(x, droop + total / 2 + W(x), Mix(metal, Purple, 0.5f), 2);
-                        for (int x = x0 + 1; x <= x1; x += 3) { cv.P(x, droop - 1 + W(x), PurpleL, 2); cv.P(x, droop - 2 + W(x), IceL, 2); }
-                        for (int x = x0 + 2; x <= x1; x += 3) { cv.P(x, hills + 1 + W(x), Fire, 2); cv.P(x, hills + 2 + W(x), FireY, 4); }
+                        for (int x = x0; x <= x1; x++) cv.Tint(x, top + total / 2 + W(x), Mix(metal, Purple, 0.5f), 2);
+                        for (int x = x0 + 1; x <= x1; x += 3) { cv.P(x, top - 1 + W(x), PurpleL, 2); cv.P(x, top - 2 + W(x), IceL, 2); }
+                        for (int x = x0 + 2; x <= x1; x += 3) { cv.P(x, bot + 1 + W(x), Fire, 2); cv.P(x, bot + 2 + W(x), FireY, 4); }
                         break;
                     case "big_iron":                                          // 中线隔格金，首列暗金
-                        for (int x = x0; x <= x1; x += 2) cv.Tint(x, droop + total / 2 + W(x), Gold, 2);
-                        for (int d = droop; d <= hills; d++) cv.Tint(x0, d + W(x0), GoldD, 2);
+                        for (int x = x0; x <= x1; x += 2) cv.Tint(x, top + total / 2 + W(x), Gold, 2);
+                        for (int d = top; d <= bot; d++) cv.Tint(x0, d + W(x0), GoldD, 2);
                         break;
                     case "mirror_chamber":                                    // 斜高光 + 底沿镜光
                         // Math.Min keeps the diagonal highlight within the barrel's thickness.
-                        for (int k = 0; k < Math.Min(3, total); k++) cv.Tint(x0 + 1 + k, droop + k + W(x0 + 1 + k), White, 2);
-                        for (int x = x0; x <= x1; x++) cv.Tint(x, hills + W(x), Mix(Chrome, 0xFFD8E8FF, 0.5f), 2);
+                        for (int k = 0; k < Math.Min(3, total); k++) cv.Tint(x0 + 1 + k, top + k + W(x0 + 1 + k), White, 2);
+                        for (int x = x0; x <= x1; x++) cv.Tint(x, bot + W(x), Mix(Chrome, 0xFFD8E8FF, 0.5f), 2);
                         break;
                     case "leech_barrel":                                      // 中线血点 + 血瓶高光
                     {
-                        for (int x = x0; x <= x1; x += 2) cv.Tint(x, droop + total / 2 + W(x), Crimson, 2);
+                        for (int x = x0; x <= x1; x += 2) cv.Tint(x, top + total / 2 + W(x), Crimson, 2);
                         int lm = x0 + Math.Max(0, (x1 - x0) / 2 - 1);
-                        int ylm = droop - 1 + W(lm); cv.P(lm, ylm - 1, White, 2); cv.P(lm + 1, ylm, Crimson, 2);
+                        int ylm = top - 1 + W(lm); cv.P(lm, ylm - 1, White, 2); cv.P(lm + 1, ylm, Crimson, 2);
                         break;
                     }
                     case "serpent_barrel":                                    // 鳞纹
                         for (int x = x0; x <= x1; x++)
-                            for (int d = droop; d <= hills; d++)
+                            for (int d = top; d <= bot; d++)
                                 if (((x + d) & 1) == 0)
                                     cv.Tint(x, d + W(x), Dark(metal, 0.30f), 2);
                         break;
                     case "boomerang_barrel":                                  // 木翼高光
-                        cv.P(x0 + 1, hills + 1 + W(x0), White, 2);
+                        cv.P(x0 + 1, bot + 1 + W(x0), White, 2);
                         break;
                     case "big_bore":                                          // 铜箍金点
-                        cv.Tint(x0 + 1, droop - 1 + W(x0 + 1), Gold, 2);
+                        cv.Tint(x0 + 1, top - 1 + W(x0 + 1), Gold, 2);
                         break;
                     default:                                                  // 词条色竖条
-                        for (int d = droop; d <= hills; d++) cv.Tint(x0 + 1, d + W(x0 + 1), ge.Accent, 2);
+                        for (int d = top; d <= bot; d++) cv.Tint(x0 + 1, d + W(x0 + 1), ge.Accent, 2);
                         break;
                 }
             }
@@ -413,23 +413,23 @@ namespace GungeonRounds.Fx
             {
                 case "drill_bit":                                          // 钻头棋格暗纹
                     for (int k = 0; k < 4; k++)
-                        for (int d = droop - 1; d <= hills + 1; d++)
+                        for (int d = top - 1; d <= bot + 1; d++)
                             if (((len + k - d) % 2 + 2) % 2 == 0)
                                 cv.Tint(len + k, d + tw, Dark(Steel, 0.35f), 2);
                     break;
                 case "leech_barrel":                                       // 口中暗红 + 白牙
-                    for (int d = droop + 1; d <= hills - 1; d++) cv.Tint(len + 1, d + tw, 0xFF3A0610, 2);
-                    cv.P(len + 1, droop + tw, White, 2);
-                    cv.P(len + 1, hills + tw, White, 2);
-                    cv.P(len + 2, droop + tw, White, 2);
-                    cv.P(len + 2, hills + tw, White, 2);
+                    for (int d = top + 1; d <= bot - 1; d++) cv.Tint(len + 1, d + tw, 0xFF3A0610, 2);
+                    cv.P(len + 1, top + tw, White, 2);
+                    cv.P(len + 1, bot + tw, White, 2);
+                    cv.P(len + 2, top + tw, White, 2);
+                    cv.P(len + 2, bot + tw, White, 2);
                     break;
                 case "big_bore":                                           // 黑膛
-                    for (int d = droop + 1; d <= hills - 1; d++) cv.Tint(len + 1, d + tw, Black, 2);
+                    for (int d = top + 1; d <= bot - 1; d++) cv.Tint(len + 1, d + tw, Black, 2);
                     break;
                 case "serpent_barrel":                                     // 蛇眼 + 信子
                 {
-                    int sy = droop + total / 2 + tw;
+                    int sy = top + total / 2 + tw;
                     cv.P(len + 2, sy - 1, Yellow, 2);
                     cv.P(len + 1, sy - 1, K, 2);
                     cv.P(len + 4, sy, Red, 2);
@@ -438,18 +438,18 @@ namespace GungeonRounds.Fx
                     break;
                 }
                 case "mirror_chamber":                                     // 口心高光
-                    cv.P(len, droop + total / 2 + tw, White, 2);
+                    cv.P(len, top + total / 2 + tw, White, 2);
                     break;
                 // A null tip means no tip gene, so the theme adds the tip detail here.
                 case null:
-                    ThemeTipDetail(cv, len, droop + total / 2 + tw, total / 2);
+                    ThemeTipDetail(cv, len, top + total / 2 + tw, total / 2);
                     break;
             }
-            ThemeDetail(cv, "barrel", new Box(0, droop, len - 1, hills));
+            ThemeDetail(cv, "barrel", new Box(0, top, len - 1, bot));
             ax = 0;                                                // 本体左沿
             // This is the geometric centre in cell-edge units. Total 5 gives -2 + 2.5 = 0.5, and
             // total 4 gives 0.
-            ay = droop + total / 2f;                               // 管体中线
+            ay = top + total / 2f;                                 // 管体中线
         }
         #endregion
 
