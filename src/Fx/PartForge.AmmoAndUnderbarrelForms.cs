@@ -71,9 +71,9 @@ namespace GungeonRounds.Fx
             cv.Shade();
             // Pendant hangs from index Count / 2, which is the upper of the two middle indices
             // when the count is even.
-            var need = els[els.Count / 2];
-            cv.P(need[0], need[1] + 2, Gold, 2);
-            Glyph(cv, need[0] - 1, need[1] + 3, k.Lead, Light(SC(k.Lead), 0.2f), Gold);
+            var mid = els[els.Count / 2];
+            cv.P(mid[0], mid[1] + 2, Gold, 2);
+            Glyph(cv, mid[0] - 1, mid[1] + 3, k.Lead, Light(SC(k.Lead), 0.2f), Gold);
         }
 
         // --- Pearls ------------------------------------------------------------------
@@ -86,11 +86,11 @@ namespace GungeonRounds.Fx
             var els = Hang(cv, -W2, 1, W2, 1, 1.6f, span, Gold, 0.4f);
             foreach (var e in els) cv.Disc(e[0] + 0.5f, e[1] + 0.5f, 1.0f, e[2] % 2 == 0 ? White : SC(k[e[2] / 2]));
             cv.Shade();
-            var need = els[els.Count / 2];
-            cv.P(need[0], need[1] + 2, Gold, 2);
-            cv.P(need[0], need[1] + 3, SC(k.Lead), 2);
-            cv.P(need[0] + 1, need[1] + 3, Light(SC(k.Lead), 0.3f), 2);
-            cv.P(need[0], need[1] + 4, Dark(SC(k.Lead), 0.2f), 2);
+            var mid = els[els.Count / 2];
+            cv.P(mid[0], mid[1] + 2, Gold, 2);
+            cv.P(mid[0], mid[1] + 3, SC(k.Lead), 2);
+            cv.P(mid[0] + 1, mid[1] + 3, Light(SC(k.Lead), 0.3f), 2);
+            cv.P(mid[0], mid[1] + 4, Dark(SC(k.Lead), 0.2f), 2);
         }
 
         // --- Nails -------------------------------------------------------------------
@@ -208,7 +208,7 @@ namespace GungeonRounds.Fx
             cv.P(0, 5, GMD); cv.P(0, 6, GMD);      // hanging post
             cv.Box(-1, 7, 3, 1, GMD);             // eyelet
             int prongs = 1 + Math.Min(n - 1, 2);
-            var ghost = new List<int[]>();         // { tipX, tipY, dir, lvl }
+            var tips = new List<int[]>();          // { tipX, tipY, dir, lvl }
             for (int lvl = 0; lvl < prongs; lvl++)
             {
                 float rr = r + 1.6f + lvl * 0.9f;
@@ -230,19 +230,19 @@ namespace GungeonRounds.Fx
                         if (root) { Ln(cv, d > 0 ? 2 : -2, 1, px, py, Steel); root = false; }
                         tx = px; ty = py;
                     }
-                    ghost.Add(new int[] { tx, ty, d, lvl });
+                    tips.Add(new int[] { tx, ty, d, lvl });
                 }
             }
             cv.Shade();
-            foreach (var gh in ghost)
+            foreach (var tip in tips)
             {
                 // Level 0 takes the newest gene, k[n - 1], and outer levels take older ones.
-                uint m = SC(k[n - 1 - gh[3]]);
+                uint m = SC(k[n - 1 - tip[3]]);
                 // The highlight moves one column back toward the centre line (-dir) and one row
                 // down when the tip is above the bulb centre.
-                int px = gh[0] - gh[2]; int py = gh[1] + (gh[1] < cy ? 1 : 0);
+                int px = tip[0] - tip[2]; int py = tip[1] + (tip[1] < cy ? 1 : 0);
                 cv.P(px, py, Light(m, 0.3f), 4);
-                cv.Tint(gh[0], gh[1], m, 2);
+                cv.Tint(tip[0], tip[1], m, 2);
             }
             Glyph(cv, -1, 1, k.Lead, Light(SC(k.Lead), 0.35f), Dark(Iron, 0.3f), 4);
         }

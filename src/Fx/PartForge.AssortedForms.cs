@@ -55,10 +55,10 @@ namespace GungeonRounds.Fx
             Cv cv=k.Cv; int n=k.N;
             cv.P(0,0,0xFF3A8A3A); cv.P(1,-1,0xFF4CA24A); cv.P(1,1,0xFF4CA24A); cv.P(1,0,0xFF3A8A3A);
             // For n=1 there are 5 petals. At most 8 petals are drawn.
-            float cx=5.5f, cy=0.5f; int sock=5+Math.Min(3,n-1);
+            float cx=5.5f, cy=0.5f; int petals=5+Math.Min(3,n-1);
             // The petals are spread evenly over 270° from -135° to +135°, with both ends included,
-            // so sock-1 is the divisor.
-            for(int i=0;i<sock;i++){ double a=-Math.PI*0.75+Math.PI*1.5*i/(sock-1);
+            // so petals-1 is the divisor.
+            for(int i=0;i<petals;i++){ double a=-Math.PI*0.75+Math.PI*1.5*i/(petals-1);
                 cv.Disc(cx+2.6f*(float)Math.Cos(a), cy+2.6f*(float)Math.Sin(a), 1.25f, Light(SC(k[i]),0.1f)); }
             cv.Shade();
             Glyph(cv,4,-1,k.Lead,GoldD,Yellow,2);
@@ -74,7 +74,7 @@ namespace GungeonRounds.Fx
             Glyph(cv,1,-1,k.Lead,White,0,2);
             for(int h=-2;h<=2;h++) cv.Tint(5,h,Black,2);
             // The stripes use G[1]..G[3] only, at x=0, x=4 and x=2 in that order.
-            for(int i=1;i<n && i<4;i++) for(int v=-3;v<=3;v++){ int h=i==1?0:(i==2?4:2); cv.Tint(h,v, Mix(0xFFB8B8AC, SC(k.G[i]), 0.5f), 2); }
+            for(int i=1;i<n && i<4;i++) for(int v=-3;v<=3;v++){ int x=i==1?0:(i==2?4:2); cv.Tint(x,v, Mix(0xFFB8B8AC, SC(k.G[i]), 0.5f), 2); }
         }
 
         private static void FCork(Kit k)

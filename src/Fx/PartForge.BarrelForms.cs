@@ -25,10 +25,10 @@ namespace GungeonRounds.Fx
 
             // each of the newest genes renders as a tilted ring around the optic; the lead gene's
             // id shapes its ring (gaps, waves, doubled or tripled bands, rifling, sparkles)
-            List<int[]> ors = new List<int[]>();
+            List<int[]> anchors = new List<int[]>();
             // Cosine and sine of a -0.14 rad tilt, applied as a rotation to every ring, anchor and
             // older-gene point. The spiral crescent does not use this tilt.
-            double a23 = Math.Cos(-.14f), s23 = Math.Sin(-.14f);
+            double ct = Math.Cos(-.14f), st = Math.Sin(-.14f);
             for (int l = 0; l < layers; l++)
             {
                 Gene g = k.G[k.N - layers + l];
@@ -53,8 +53,8 @@ namespace GungeonRounds.Fx
                         double rr = radius + (id == "tri_barrel" ? t * 1.0 : 0);
                         double off2 = off + (wide ? t * .8 : 0) + (id == "tri_barrel" ? t * .6 : 0);
                         double px = rr * Math.Cos(w), py = off2 * Math.Sin(w);
-                        int x = (int)Math.Floor(cx + px * a23 - py * s23);
-                        int y = (int)Math.Floor(cy + px * s23 + py * a23);
+                        int x = (int)Math.Floor(cx + px * ct - py * st);
+                        int y = (int)Math.Floor(cy + px * st + py * ct);
                         // Each ring claims a pixel for its first sample only, before the hidden,
                         // rifled and tri_barrel skips. A pixel dropped once stays empty for that
                         // ring even if a later sample lands there on the front face.
@@ -88,25 +88,25 @@ namespace GungeonRounds.Fx
                 double sl = Math.PI * (.22 + .56 * (layers == 1 ? .5 : (double)l / (layers - 1)));
                 // Same tilted-ellipse mapping as the ring pixels. The angle spans 0.22π to 0.78π,
                 // which is the front half, and a single layer sits at 0.5π.
-                int lx = (int)Math.Floor(cx + radius * Math.Cos(sl) * a23 - thick * Math.Sin(sl) * s23);
-                int ly = (int)Math.Floor(cy + radius * Math.Cos(sl) * s23 + thick * Math.Sin(sl) * a23);
-                ors.Add(new int[] { lx, ly, k.N - layers + l });
+                int lx = (int)Math.Floor(cx + radius * Math.Cos(sl) * ct - thick * Math.Sin(sl) * st);
+                int ly = (int)Math.Floor(cy + radius * Math.Cos(sl) * st + thick * Math.Sin(sl) * ct);
+                anchors.Add(new int[] { lx, ly, k.N - layers + l });
             }
             // older genes get glyph anchors on the outermost ring, alternating sides
-            float triR = R + 3f + 2.6f * (layers - 1);
+            float outerR = R + 3f + 2.6f * (layers - 1);
             // These must match the radius and thickness formulas of the last layer above, or the
             // older-gene anchors fall off the outer ring.
-            float triT = Math.Max(1.4f, triR * (.27f - .035f * (layers - 1)));
+            float outerT = Math.Max(1.4f, outerR * (.27f - .035f * (layers - 1)));
             for (int l = 0; l < k.N - layers && l < 4; l++)
             {
                 // Even l sits right at (0.08 + 0.18 l)π; odd l is mirrored to π minus that. Every
                 // angle keeps sin > 0, so all anchors stay on the front face: 0.08π, 0.74π, 0.44π,
                 // 0.38π.
                 double sl = Math.PI * (.08 + .18 * l) * (l % 2 == 0 ? 1 : -1) + (l % 2 == 0 ? 0 : Math.PI);
-                int x = (int)Math.Floor(cx + triR * Math.Cos(sl) * a23 - triT * Math.Sin(sl) * s23);
-                int y = (int)Math.Floor(cy + triR * Math.Cos(sl) * s23 + triT * Math.Sin(sl) * a23);
+                int x = (int)Math.Floor(cx + outerR * Math.Cos(sl) * ct - outerT * Math.Sin(sl) * st);
+                int y = (int)Math.Floor(cy + outerR * Math.Cos(sl) * st + outerT * Math.Sin(sl) * ct);
                 // The fourth entry is the gene index, counting back from the newest older gene.
-                ors.Add(new int[] { x, y, k.N - layers - 1 - l });
+                anchors.Add(new int[] { x, y, k.N - layers - 1 - l });
             }
             // a sparkled crescent spirals in from the outer ring to the opening
             if (k.N >= 3)
@@ -128,7 +128,7 @@ namespace GungeonRounds.Fx
             }
             // Glyphs are drawn last so rings and crescent never cover them. The -1 offset centres
             // the 3x3 glyph on its anchor.
-            foreach (int[] o in ors) { Gene og = k.G[o[2]]; Glyph(b, o[0] - 1, o[1] - 1, og, Light(SC(og), .35f), Dark(SC(og), .55f), 2); }
+            foreach (int[] o in anchors) { Gene og = k.G[o[2]]; Glyph(b, o[0] - 1, o[1] - 1, og, Light(SC(og), .35f), Dark(SC(og), .55f), 2); }
         }
 
         private static void FEmitter(Kit k)
@@ -159,12 +159,12 @@ namespace GungeonRounds.Fx
             string lid = k.Lead.Id;
             int by = -hh - 1, ty = hh + 1;
             if (lid == "drill_bit")
-                for (int y = 0; y < 5; y++)
+                for (int x = 0; x < 5; x++)
                 {
-                    int half = Math.Max(0, hh - y / 2);
-                    // Here x is the row offset: a wedge whose half-width shrinks every two
-                    // columns, so hh = 2 gives 2, 2, 1, 1, 0.
-                    for (int x = -half; x <= half; x++) c.P(len + y, x, Steel, 1);
+                    int half = Math.Max(0, hh - x / 2);
+                    // A wedge whose half-width shrinks every two columns, so hh = 2 gives 2, 2, 1,
+                    // 1, 0.
+                    for (int y = -half; y <= half; y++) c.P(len + x, y, Steel, 1);
                 }
             else if (lid == "big_iron" || lid == "big_bore" || lid == "mirror_chamber")
             {

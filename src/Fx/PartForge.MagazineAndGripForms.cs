@@ -17,7 +17,7 @@ namespace GungeonRounds.Fx
             // sag below them.
             Pt[] curve = Bez(x0, y0, (x0 + x1) / 2f, Math.Max(y0, y1) + sag * 2f, x1, y1);
             if (cord != 0) Stroke(cv, curve, cordR, cord, 1);
-            var slots = new List<int[]>();
+            var beads = new List<int[]>();
             // A count of zero or less returns an empty list, and only the cord is drawn.
             for (int i = 0; i < count; i++)
             {
@@ -28,9 +28,9 @@ namespace GungeonRounds.Fx
                 // the curve.
                 Pt p = curve[Math.Min(curve.Length - 1,
                     (int)Math.Round(t * (curve.Length - 1)))];
-                slots.Add(new int[] { (int)Math.Floor(p.X), (int)Math.Floor(p.Y), i });
+                beads.Add(new int[] { (int)Math.Floor(p.X), (int)Math.Floor(p.Y), i });
             }
-            return slots;
+            return beads;
         }
 
         // Amplifier box hanging below the mount: pale face with the lead glyph,
@@ -38,29 +38,29 @@ namespace GungeonRounds.Fx
         private static void FAmp(Kit k)
         {
             Cv cv = k.Cv; int n = k.N;
-            int r = 9 + 2 * Math.Min(n - 1, 2);   // width 9/11/13
+            int w = 9 + 2 * Math.Min(n - 1, 2);   // width 9/11/13
             int h = n >= 3 ? 6 : 5;
             // Top frame row, 3-row face, h-1 grille rows, bottom frame row: 9 rows, or 10 once n
             // reaches 3.
-            int W = 3 + h + 1;
+            int boxH = 3 + h + 1;
             // Most of the box sits left of the mount column: width 9 spans x -6..2. y0 = 6 leaves
             // rows 2..5 for the cord.
-            int x0 = -r + 3, y0 = 6;
+            int x0 = -w + 3, y0 = 6;
 
             uint Pale = 0xFFE0D2A8; uint Ember = 0xFF2A2228;
-            cv.Box(x0, y0, r, W, Ember, 1);
-            // r is odd, so the 3-pixel hook is centred: r 9 covers x0+3..x0+5 around the middle
+            cv.Box(x0, y0, w, boxH, Ember, 1);
+            // w is odd, so the 3-pixel hook is centred: w 9 covers x0+3..x0+5 around the middle
             // column x0+4.
-            cv.Box(x0 + r / 2 - 1, y0 - 1, 3, 1, Black, 1);
+            cv.Box(x0 + w / 2 - 1, y0 - 1, 3, 1, Black, 1);
 
             cv.Shade();
-            cv.Box(x0 + 1, y0 + 1, r - 2, 3, Pale, 2);
+            cv.Box(x0 + 1, y0 + 1, w - 2, 3, Pale, 2);
             Glyph(cv, x0 + 1, y0 + 1, k.Lead, Dark(SC(k.Lead), 0.15f), Pale, 2);
 
             // gem ticks on the face
-            int ticks = Math.Min(n, (r - 5) / 2);
-            // Ticks start right of the glyph at a 2-pixel pitch, so (r-5)/2 fit: 2, 3 or 4 for
-            // widths 9, 11, 13, the last reaching x0+r-2. They take the newest genes, oldest of
+            int ticks = Math.Min(n, (w - 5) / 2);
+            // Ticks start right of the glyph at a 2-pixel pitch, so (w-5)/2 fit: 2, 3 or 4 for
+            // widths 9, 11, 13, the last reaching x0+w-2. They take the newest genes, oldest of
             // them leftmost.
             for (int j = 0; j < ticks; j++)
             {
@@ -70,16 +70,16 @@ namespace GungeonRounds.Fx
             }
 
             // checkered grille
-            int top = y0 + 4, bottom = y0 + W - 2;
+            int top = y0 + 4, bottom = y0 + boxH - 2;
             for (int y = top; y <= bottom; y++)
-                for (int x = x0 + 1; x <= x0 + r - 2; x++)
+                for (int x = x0 + 1; x <= x0 + w - 2; x++)
                     cv.P(x, y, ((x + y) & 1) == 0 ? 0xFF4A3C34 : 0xFF3A2E28, 2);
 
             int across = Math.Min(n, 4);
             // Knobs shrink as more share the grille: one knob has radius 2.4, while four have 1.5
             // at a 2.75-pixel pitch when the width is 13.
             float inset = across == 1 ? 2.4f : across == 2 ? 2 : 1.5f;
-            float sp = (r - 2f) / across;
+            float sp = (w - 2f) / across;
             // Vertical centre of the grille rows in edge coordinates: top 10 and bottom 13 give
             // 12.
             float cy = (top + bottom + 1) / 2f;
@@ -93,9 +93,9 @@ namespace GungeonRounds.Fx
             }
 
             // corner screws and feet
-            cv.P(x0, y0, Steel, 2); cv.P(x0 + r - 1, y0, Steel, 2);
-            cv.P(x0, y0 + W - 1, Steel, 2); cv.P(x0 + r - 1, y0 + W - 1, Steel, 2);
-            cv.P(x0 + 1, y0 + W, Black, 2); cv.P(x0 + r - 2, y0 + W, Black, 2);
+            cv.P(x0, y0, Steel, 2); cv.P(x0 + w - 1, y0, Steel, 2);
+            cv.P(x0, y0 + boxH - 1, Steel, 2); cv.P(x0 + w - 1, y0 + boxH - 1, Steel, 2);
+            cv.P(x0 + 1, y0 + boxH, Black, 2); cv.P(x0 + w - 2, y0 + boxH, Black, 2);
 
             // cord from the mount down to the box
             cv.P(0, 0, Steel, 2); cv.P(0, 1, Steel, 2);

@@ -263,21 +263,21 @@ namespace GungeonRounds.Fx
             // Crown furniture, seed-stable: every build picks its ring's style,
             // so two one-gene optics no longer clone each other.
             int style=(int)(Hash(k.St.Seed,3,11)%3u);
-            float hw=x0+w/2f, hh=y0+h/2f;
+            float cx=x0+w/2f, cy=y0+h/2f;
             switch(style)
             {
                 case 0: // notched ring: dark marks at the four axes
-                    Ring(cv,hw,hh,w/2f+1.5f,h/2f+1.5f,0f,(x,y,a)=>Math.Abs(Math.Cos(a))<0.3||Math.Abs(Math.Sin(a))<0.3?Dark(lens,0.15f):(uint)0,4);
+                    Ring(cv,cx,cy,w/2f+1.5f,h/2f+1.5f,0f,(x,y,a)=>Math.Abs(Math.Cos(a))<0.3||Math.Abs(Math.Sin(a))<0.3?Dark(lens,0.15f):(uint)0,4);
                     break;
                 case 1: // chevrons framing up
                     int span=w/2+2;
-                    for(int k3=0;k3<=span;k3+=2){cv.P((int)hw+k3-span,(int)hh-k3,Dark(lens,0.2f),4);cv.P((int)hw+span-k3,(int)hh-k3,Dark(lens,0.2f),4);}
+                    for(int k3=0;k3<=span;k3+=2){cv.P((int)cx+k3-span,(int)cy-k3,Dark(lens,0.2f),4);cv.P((int)cx+span-k3,(int)cy-k3,Dark(lens,0.2f),4);}
                     break;
                 default: // one tiny crown tick per gene, centered above the body
                     for(int i=0;i<Math.Min(n,3);i++)
                     {
                         int yy=y0-2-2*i; uint c=Light(SC(k.G[i]),0.2f);
-                        cv.P((int)hw,yy,c,4);cv.P((int)hw-1,yy+1,c,4);cv.P((int)hw+1,yy+1,c,4);
+                        cv.P((int)cx,yy,c,4);cv.P((int)cx-1,yy+1,c,4);cv.P((int)cx+1,yy+1,c,4);
                     }
                     break;
             }
@@ -388,8 +388,8 @@ namespace GungeonRounds.Fx
                 cv.P(x,py,c); cv.P(px2,py-1,c);
             }
             cv.Shade();
-            for(int y=0;y<3;y++)for(int x=0;x<2;x++)
-                if(GlyphAt(k.Lead,y,x)) cv.Tint(-1+y,-7+x,Dark(bone,0.45f),2);
+            for(int x=0;x<3;x++)for(int y=0;y<2;y++)
+                if(GlyphAt(k.Lead,x,y)) cv.Tint(-1+x,-7+y,Dark(bone,0.45f),2);
             uint sock=SC(k.Lead);
             cv.Tint(-2,-4,Black,2); cv.Tint(-1,-4,Black,2); cv.Tint(1,-4,Black,2);cv.Tint(2,-4,Black,2);
             cv.P(-2,-4,sock,4);cv.P(2,-4,sock,4);
@@ -440,23 +440,23 @@ namespace GungeonRounds.Fx
         private static void FCrown(Kit k)
         {
             var cv=k.Cv; int n=k.N;
-            int blocks=5+2*Math.Min(n-1,3), top=-blocks/2;
-            cv.Box(top+1,-4,blocks-2,2,Crimson);
-            cv.Box(top,-2,blocks,2,Gold);
-            // blocks is always odd (5 to 11), so spikes every other column from top land on both
+            int blocks=5+2*Math.Min(n-1,3), left=-blocks/2;
+            cv.Box(left+1,-4,blocks-2,2,Crimson);
+            cv.Box(left,-2,blocks,2,Gold);
+            // blocks is always odd (5 to 11), so spikes every other column from left land on both
             // ends: 3 to 6 spikes. Heights alternate 3 and 2, and spike pips/2 is raised to 4.
             int pips=(blocks+1)/2;
             var jew=new System.Collections.Generic.List<int[]>();
             for(int i=0;i<pips;i++)
             {
-                int x=top+i*2, h=(i%2==0?3:2);
+                int x=left+i*2, h=(i%2==0?3:2);
                 if(i==pips/2)h=4;
                 for(int y=-2-h;y<-2;y++)cv.P(x,y,Gold);
                 jew.Add(new int[]{x,-3-h,i});
             }
             cv.Shade();
             foreach(var j in jew) cv.P(j[0],j[1],SC(k[j[2]]),2);
-            cv.Tint(top+blocks/2,-2,SC(k.Lead),2);cv.Tint(top+blocks/2,-1,Dark(SC(k.Lead),0.3f),2);
+            cv.Tint(left+blocks/2,-2,SC(k.Lead),2);cv.Tint(left+blocks/2,-1,Dark(SC(k.Lead),0.3f),2);
         }
 
         // ------------------------------------------------------------------ the magazine

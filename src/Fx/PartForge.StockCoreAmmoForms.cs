@@ -15,13 +15,13 @@ namespace GungeonRounds.Fx
             // shorter.
             int n = k.N, arm = 5 + 2 * Math.Min(n - 1, 4); uint body = k.Body;
             uint edge = k.St.Accent != 0 ? k.St.Accent : 0xFFF4F0E8;
-            int back = k.Back, ivert, cvert;
+            int back = k.Back, top, bot;
             // Without a span at back, the wings root four rows either side of the centre.
-            if (!k.Span(back, out ivert, out cvert)) { ivert = -4; cvert = 4; }
+            if (!k.Span(back, out top, out bot)) { top = -4; bot = 4; }
             var collars = new List<int[]>();
             for (int sd = 0; sd < 2; sd++)
             {
-                int dy = sd == 0 ? -1 : 1, vert = sd == 0 ? ivert : cvert, amax = sd == 0 ? arm : arm - 1;
+                int dy = sd == 0 ? -1 : 1, vert = sd == 0 ? top : bot, amax = sd == 0 ? arm : arm - 1;
                 // Steps -2 and -1 draw two columns ahead of back at full rib height, because
                 // Math.Max clamps them to step 0.
                 for (int step = -2; step <= amax; step++)
@@ -53,14 +53,14 @@ namespace GungeonRounds.Fx
             {
                 for (int sd = 0; sd < 2; sd++)
                 {
-                    int dy = sd == 0 ? -1 : 1, vert = sd == 0 ? ivert : cvert, amax = sd == 0 ? arm : arm - 1;
+                    int dy = sd == 0 ? -1 : 1, vert = sd == 0 ? top : bot, amax = sd == 0 ? arm : arm - 1;
                     // One column past each wing tip, at the height that tip's rib reached.
                     int fx = back - amax - 1, fy = vert + dy * (int)Math.Round(amax * 0.55f);
                     g.P(fx, fy, Light(SC(k.New), 0.3f), 4);
                     g.P(fx - 1, fy + dy, FireY, 4); g.P(fx - 1, fy, SC(k.New), 4); g.P(fx - 2, fy + dy, Fire, 4);
                 }
             }
-            Glyph(g, back - 3, (ivert + cvert) / 2 - 1 + (cvert - ivert < 6 ? 0 : 0), k.Lead, SC(k.Lead), Chrome, 2);
+            Glyph(g, back - 3, (top + bot) / 2 - 1 + (bot - top < 6 ? 0 : 0), k.Lead, SC(k.Lead), Chrome, 2);
         }
         private static void FComet(Kit k)
         {
@@ -194,9 +194,9 @@ namespace GungeonRounds.Fx
                 tips.Add(new[] { end - 3, s * 3 + (s > 0 ? 1 : 0), (int)c });
             }
             g.Shade();
-            for (int ey = -len; ey <= 1; ey++)               // frost-tip the shard
-                for (int ex = -3; ex <= 0; ex++)
-                    if (g.On(ey, ex) && !g.On(ey, ex - 1)) g.Tint(ey, ex, IceL, 2);
+            for (int x = -len; x <= 1; x++)                  // frost-tip the shard
+                for (int y = -3; y <= 0; y++)
+                    if (g.On(x, y) && !g.On(x, y - 1)) g.Tint(x, y, IceL, 2);
             foreach (var tip in tips)
                 g.P(tip[0], tip[1], Light((uint)tip[2], 0.5f), 4);
         }
@@ -458,7 +458,7 @@ namespace GungeonRounds.Fx
             {
                 uint c = Dark(SC(k.G[i]), 0.1f);
                 // Two marks per gene, on diagonals stepping one row down and one column inward.
-                int x = -1 + i; g.Tint(-3 + i, x, c); g.Tint(3 - i, x, c);
+                int y = -1 + i; g.Tint(-3 + i, y, c); g.Tint(3 - i, y, c);
             }
             for (int cy = 0; cy < 3; cy++) for (int cx = 0; cx < 3; cx++)  // the gene, carved in
                     if (GlyphAt(k.Lead, cx, cy)) g.P(-1 + cx, -2 + cy, Light(SC(k.Lead), 0.4f), 4);
@@ -516,15 +516,15 @@ namespace GungeonRounds.Fx
             var g = k.Cv;
             int n = k.N;
             // a strap slung between two points of the back
-            int ax = 1, bxx = Math.Max(6, (int)(k.Front * 0.62f)), tz, mid;
-            if (!k.Span(ax, out tz, out mid)) tz = 0;                      // no span: level with the gun
-            // This call overwrites mid. With no span here, the strap ends level with the near end.
-            if (!k.Span(bxx, out int az, out mid)) az = tz;
-            int hi = Math.Min(tz, az);
+            int ax = 1, bx = Math.Max(6, (int)(k.Front * 0.62f)), ay, bot;
+            if (!k.Span(ax, out ay, out bot)) ay = 0;                      // no span: level with the gun
+            // This call overwrites bot. With no span here, the strap ends level with the near end.
+            if (!k.Span(bx, out int by, out bot)) by = ay;
+            int hi = Math.Min(ay, by);
             int sags = 5 + Math.Min(n, 4);
             // sags is 6 to 9 for one to four genes, so the middle control point lies 12 to 18 rows
             // toward negative y from the higher end.
-            var pen = Bez(ax, tz, (ax + bxx) / 2f, hi - sags * 2f, bxx, az);
+            var pen = Bez(ax, ay, (ax + bx) / 2f, hi - sags * 2f, bx, by);
             Stroke(g, pen, 0.9f, 0xFF2A2226, 1);
             g.Shade();                           // steel bands along the strap
             for (int i = 0; i < pen.Length; i += 2)
