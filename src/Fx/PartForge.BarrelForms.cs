@@ -226,7 +226,7 @@ namespace GungeonRounds.Fx
             // 3 px per cocoon plus a top row: 4 cocoons make 13 rows, starting at -6.
             int slotH = segs * 3 + 1;                 // each cocoon is 2px tall with a 1px seam
             int by = -(slotH / 2);
-            uint body = Mix(k.Body, (uint)0xFF4A5A3A, .45f);
+            uint body = Mix(k.Body, 0xFF4A5A3A, .45f);
             c.Box(-5, by, len + 5, slotH, body, 1);
             c.P(len - 3, by - 1, Iron, 1); c.P(len - 3, by - 2, Iron, 1); c.P(len - 4, by - 2, Iron, 1); // applicator handle
             for (int i = 0; i < segs; i++)
@@ -238,7 +238,7 @@ namespace GungeonRounds.Fx
             }
             c.Shade();
             for (int y = by; y < by + slotH; y++)   // film stock frames
-                for (int x = -5; x <= -4; x++) c.Tint(x, y, (x + y & 2) == 0 ? (uint)0xFFFFE24A : (uint)0xFF1E1A22, 2);
+                for (int x = -5; x <= -4; x++) c.Tint(x, y, (x + y & 2) == 0 ? 0xFFFFE24A : 0xFF1E1A22, 2);
             for (int i = 0; i < segs; i++) c.Tint(len - 1, by + 1 + i * 3, Black, 2);   // seams
             // glyphs riding on the back
             { int nh = Math.Min(n, Math.Max(1, (len + 1) / 4)); for (int t = 0; t < nh; t++) Glyph(c, -3 + 4 * t, by + (slotH - 3) / 2, k.G[n - nh + t], SC(k.G[n - nh + t]), Dark(body, .45f), 2); }
@@ -260,7 +260,7 @@ namespace GungeonRounds.Fx
             c.Shade();
             // Only empty cells below the housing are filled, after shading so vents stay unshaded.
             // -1 % 4 is -1 in C#, so x = -1 gets the red tone.
-            for (int x = -1; x < len; x++) if (c.Get(x, 1) == 0) c.P(x, 1, x % 4 == 0 ? (uint)0xFFC9A24A : (uint)0xFF7A1A1A, 2); // vent slots
+            for (int x = -1; x < len; x++) if (c.Get(x, 1) == 0) c.P(x, 1, x % 4 == 0 ? 0xFFC9A24A : 0xFF7A1A1A, 2); // vent slots
             // Row -5 sits above the rams, whose tops are at -3.
             Glyph(c, len / 2 - 1, -5, k.Lead, SC(k.Lead), 0, 2);  // glyph jutting from the housing
             uint ember = Light(SC(k.New), .25f);
@@ -331,16 +331,16 @@ namespace GungeonRounds.Fx
                 int side = i % 2 != 0 ? 1 : -1;
                 int vx = (int)u.X, vy = (int)u.Y + side;
                 Ln(c, vx, vy, vx + 2, vy + side * 3, WoodD, 1);
-                c.P(vx - 1, vy + side * 2, (uint)0xFF4CA24A, 1); c.P(vx - 2, vy + side * 2, (uint)0xFF3A8A3A, 1); // bud at each vine
+                c.P(vx - 1, vy + side * 2, 0xFF4CA24A, 1); c.P(vx - 2, vy + side * 2, 0xFF3A8A3A, 1); // bud at each vine
                 // Gene index, counting from the oldest of the last six.
                 dots.Add(new int[] { vx + 2, vy + side * 4, n - Math.Min(n, 6) + i });
             }
-            c.P(len, -3, (uint)0xFF4CA24A, 1); c.P(len + 1, -3, (uint)0xFF6AC85A, 1); c.P(len, -1, (uint)0xFF3A8A3A, 1); // tip bud
+            c.P(len, -3, 0xFF4CA24A, 1); c.P(len + 1, -3, 0xFF6AC85A, 1); c.P(len, -1, 0xFF3A8A3A, 1); // tip bud
             c.Shade();
             foreach (var d in dots) Glyph(c, d[0] - 1, d[1] - 1, k.G[d[2]], Light(SC(k.G[d[2]]), .15f), 0, 1);
             if (hive)  // a honey tank slung under the tip and a bee above it
             {
-                c.P(len - 1, -1, Gold, 2); c.P(len - 1, 0, Gold, 2); c.P(len - 1, 1, (uint)0xFFFFE070, 4);
+                c.P(len - 1, -1, Gold, 2); c.P(len - 1, 0, Gold, 2); c.P(len - 1, 1, 0xFFFFE070, 4);
                 c.P(len + 2, -6, Yellow, 2); c.P(len + 3, -6, Black, 2); c.P(len + 2, -7, White, 4);
             }
         }
@@ -350,7 +350,7 @@ namespace GungeonRounds.Fx
         {
             Cv c = k.Cv; int n = k.N;
             int len = Clamp(8 + 3 * (n - 1), 8, Fit(k.St.GunW, .85f, 9, 19));
-            uint skin = Mix(k.Body, (uint)0xFFB0607A, .45f), hi = Light(skin, .4f);
+            uint skin = Mix(k.Body, 0xFFB0607A, .45f), hi = Light(skin, .4f);
             // The second curve starts where the first ends, at (0.8 len, -1), so the tip curls
             // upward.
             Pt[] sp = Bez(-1, 0, len * .45f, 3.5f, len * .8f, -1), sp2 = Bez(len * .8f, -1, len + 2, -3.5f, len * .7f, -5);
@@ -393,7 +393,7 @@ namespace GungeonRounds.Fx
             c.P(s0, -3, b, 1); c.P(s0 - 1, -4, b, 1);
             c.Shade();
             for (int x = 0; x < len; x++)           // seam on every link
-                c.P(x * 4 + 3, 0, (uint)0xFF8A4A4A, 2);
+                c.P(x * 4 + 3, 0, 0xFF8A4A4A, 2);
             for (int t = 0; t < len; t++)           // a glyph on each vertebra (3 columns), cycling
             {
                 Gene g = k[t];
@@ -463,26 +463,26 @@ namespace GungeonRounds.Fx
             // Starting at -1 puts the first flange at x = -1 and the first segment at 0.
             int segs = Math.Min(n, 4); int len = -1;
             var caps = new List<int[]>();
-            uint[] pl = { (uint)0xFF9A9A90, (uint)0xFFA8602E, Copper, (uint)0xFF6A7A5A, (uint)0xFF8A8AA0 };
+            uint[] pl = { 0xFF9A9A90, 0xFFA8602E, Copper, 0xFF6A7A5A, 0xFF8A8AA0 };
             for (int i = 0; i < segs; i++)
             {
                 Gene g = k.G[n - segs + i];
                 int hh = Hash(i, 3, g.Id.Length) % 3 == 0 ? 1 : 2, gl = 4;
                 uint pc = Mix(pl[(g.Id.Length + i) % pl.Length], SC(g), .3f);
-                for (int y = -2; y <= 2; y++) c.P(len, y, (uint)0xFF8A8A84, 1);        // flange
+                for (int y = -2; y <= 2; y++) c.P(len, y, 0xFF8A8A84, 1);              // flange
                 for (int x = 1; x <= gl; x++) for (int y = -hh; y <= hh; y++) c.P(len + x, y, pc, 1);
                 caps.Add(new[] { len + 1, hh, n - segs + i });
                 // Each segment advances 5 px: one flange column plus 4 body columns.
                 len += gl + 1;
             }
             // The flare widens 1 px per side each column: 5, 7, then 9 rows.
-            for (int x = 0; x < 3; x++) for (int y = -2 - x; y <= 2 + x; y++) c.P(len + x, y, x == 2 ? Light(Steel, .2f) : (uint)0xFFA9B4C2, 1); // flared tip
+            for (int x = 0; x < 3; x++) for (int y = -2 - x; y <= 2 + x; y++) c.P(len + x, y, x == 2 ? Light(Steel, .2f) : 0xFFA9B4C2, 1); // flared tip
             c.Shade();
             foreach (int[] cap in caps)
             {
                 Gene g = k.G[cap[2]];
                 if (cap[1] >= 1) Glyph(c, cap[0], -1, g, Black, Light(SC(g), .5f), 2);  // collar roundels
-                c.Tint(cap[0] - 1, -2, (uint)0xFFB8B8AC, 2); c.Tint(cap[0] - 1, 2, (uint)0xFFB8B8AC, 2);
+                c.Tint(cap[0] - 1, -2, 0xFFB8B8AC, 2); c.Tint(cap[0] - 1, 2, 0xFFB8B8AC, 2);
             }
             // Lies on the flare's last column.
             for (int y = -3; y <= 3; y++) c.Tint(len + 2, y, Dark(Steel, .4f), 2);  // muzzle cup shadow
@@ -495,7 +495,7 @@ namespace GungeonRounds.Fx
                 for (int x = 0; x < 4; x++) for (int y = -2; y <= 2; y++) c.P(x0 + x, y, x == 0 ? White : Light(SC(g), .15f), 1); }
             int tip = segs * 4;
             // The last tip column is shorter (rows -1..1), rounding the end.
-            for (int x = 0; x < 3; x++) for (int y = x == 2 ? -1 : -2; y <= (x == 2 ? 1 : 2); y++) c.P(tip + x, y, (uint)0xFFFF7A1A, 1);
+            for (int x = 0; x < 3; x++) for (int y = x == 2 ? -1 : -2; y <= (x == 2 ? 1 : 2); y++) c.P(tip + x, y, 0xFFFF7A1A, 1);
             c.Shade();
             for (int i = 0; i < segs; i++) { Gene g = k.G[n - segs + i]; Glyph(c, i * 4 + 1, -1, g, White, 0, 2); }
         }

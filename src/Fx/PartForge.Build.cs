@@ -147,7 +147,7 @@ namespace GungeonRounds.Fx {
             }
             // Dark drop-shadow - defines edges on busy tiles. Unified.
             // The style's own outline, else a fixed dark ink.
-            cv.Outline(st.Outline != 0 ? (uint)st.Outline : 0xFF141018u);
+            cv.Outline(st.Outline != 0 ? st.Outline : 0xFF141018u);
             Forged f = cv.Crop(ax, ay);
             // The key comes from the same slot, genes and style that drew the sprite.
             f.Key = KeyOf(slot, genes, st);

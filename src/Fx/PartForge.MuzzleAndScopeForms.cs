@@ -53,7 +53,7 @@ namespace GungeonRounds.Fx
                         cv.P(reach+1,hm-1,Steel);cv.P(reach+2,hm,Steel);cv.P(reach+1,hm+1,Steel);
                         break;
                     case "serpent_barrel":
-                        for(int c=0;c<3;c++)cv.P(reach+c, hm + ((c%2)==0?0:-1), (uint)0xFF4F8A45);
+                        for(int c=0;c<3;c++)cv.P(reach+c, hm + ((c%2)==0?0:-1), 0xFF4F8A45);
                         cv.P(reach+3,hm+1,Red);
                         break;
                     case "boomerang_barrel":
@@ -154,7 +154,7 @@ namespace GungeonRounds.Fx
             // Half-heights 1 to 4 make columns 3, 5, 7 and 9 tall, and the tallest column (x = 3)
             // is the chrome rim.
             for(int x=0;x<4;x++)
-                for(int y=-half[x];y<=half[x];y++)cv.P(x,y,x==3?Chrome:(uint)0xFF2A2428);
+                for(int y=-half[x];y<=half[x];y++)cv.P(x,y,x==3?Chrome:0xFF2A2428);
             cv.Shade();
             for(int y=-2;y<=2;y++)cv.Tint(2,y,Dark(SC(k.Lead),0.2f),2);
             cv.Tint(1,0,SC(k.Lead),2);
@@ -199,7 +199,7 @@ namespace GungeonRounds.Fx
             cv.Shade();
             cv.Box(-2,-8,5,4,0xFF183A28,2);
             Glyph(cv,-1,-8,k.Lead,Light(SC(k.Lead),0.35f),0u,4);
-            for(int i=-2;i<=2;i++)cv.P(i,-5,i==0?Light(SC(k.New),0.4f):(uint)0xFF2A5A3A, i==0?(byte)4:(byte)2);
+            for(int i=-2;i<=2;i++)cv.P(i,-5,i==0?Light(SC(k.New),0.4f):0xFF2A5A3A, i==0?(byte)4:(byte)2);
             for(int k2=0;k2<n&&k2<5;k2++) cv.P(-2+k2,-10,SC(k.G[n-Math.Min(n,5)+k2]),2);
         }
         // The eyeball: three lid tints on its back arc plus one sigil per extra gene.

@@ -379,7 +379,7 @@ namespace GungeonRounds.Fx
                 // colours are forced to be opaque.
                 if (raw >> 24 < 128) continue;
                 opaque++;
-                uint c = raw | (uint)0xFF000000;
+                uint c = raw | 0xFF000000;
                 // Near-blacks are counted by exact colour. Every other colour is cut to 5 bits per
                 // channel, so close shades merge into one bucket.
                 if (Luma(c) < 0.12f) { int dc0; dark.TryGetValue(c, out dc0); dark[c] = dc0 + 1; }
@@ -493,7 +493,7 @@ namespace GungeonRounds.Fx
                 var cols = new List<uint>();
                 for (int y = a; y <= b; y++)
                 {
-                    uint c2 = px[y * w + x] | (uint)0xFF000000;
+                    uint c2 = px[y * w + x] | 0xFF000000;
                     // Only the two end rows may be dropped as outline. A dark pixel inside the run
                     // is kept.
                     if ((y == a || y == b) && Luma(c2) < 0.12f) continue;   // skip a dark outline at either end
