@@ -370,36 +370,36 @@ namespace GungeonRounds.Fx {
                     gx = fx + 1 + (int)Math.Round(Math.Max(0, barrelLen - 1)); gy = cy; break;
                 case Anchor.FrontTop:
                     gx = gx = Col(st, fx - 2);
-                    { int c2 = gx; gy = (int)TopNear(st, c2, 1); }
+                    gy = (int)TopNear(st, gx, 1);
                     break;
                 case Anchor.TopMid:
                     gx = gx = Col(st, left + span * .5f);
-                    { int c2 = gx; gy = (int)TopNear(st, c2, 1); }
+                    gy = (int)TopNear(st, gx, 1);
                     break;
                 case Anchor.TopBack:
                     gx = gx = Col(st, left + span * .26f);
-                    { int c2 = gx; gy = (int)TopNear(st, c2, 1); }
+                    gy = (int)TopNear(st, gx, 1);
                     break;
                 case Anchor.FloatAbove:
                     gx = gx = Col(st, left + span * .5f);
-                    { int c2 = gx; gy = (int)TopNear(st, c2, 4) - 3; }
+                    gy = (int)TopNear(st, gx, 4) - 3;
                     break;
                 case Anchor.UnderFront:
                     gx = gx = Col(st, left + span * .78f);
-                    { int c2 = gx; gy = (int)BotNear(st, c2, 1); }
+                    gy = (int)BotNear(st, gx, 1);
                     break;
                 case Anchor.UnderMid:
                     gx = gx = Col(st, left + span * .5f);
-                    { int c2 = gx; gy = (int)BotNear(st, c2, 1); }
+                    gy = (int)BotNear(st, gx, 1);
                     break;
                 case Anchor.UnderBack:
                     gx = gx = Col(st, left + span * .28f);
-                    { int c2 = gx; gy = (int)BotNear(st, c2, 1); }
+                    gy = (int)BotNear(st, gx, 1);
                     break;
                 case Anchor.BodyUnder:
                     // The Music theme pulls this point back, to .24 of the span instead of .45.
                     gx = gx = Col(st, left + span * (st.Theme == PartForge.Theme.Music ? .24f : .45f));
-                    { int c2 = gx; gy = (int)BotNear(st, c2, 0); }
+                    gy = (int)BotNear(st, gx, 0);
                     break;
                 case Anchor.Back:
                     gx = st.BackX >= 0 ? st.BackX : left; gy = cy; break;
@@ -424,7 +424,7 @@ namespace GungeonRounds.Fx {
                 case Anchor.BulbUnder:
                     if (body) { gx = (int)Math.Floor(st.BulbX); gy = st.BotAt[Clamp(gx, 0, w - 1)]; }
                     else { gx = gx = Col(st, left + span * .78f);
-                           { int c2 = gx; gy = (int)BotNear(st, c2, 1); } }
+                           gy = (int)BotNear(st, gx, 1); }
                     break;
                 case Anchor.BelowParallel:
                     gx = Math.Max(0, fx - 1);

@@ -349,7 +349,7 @@ namespace GungeonRounds.Fx
             // The bound keeps 1 + 2i within span, the last index of top.
             for (int i = 0; i < n && i < (span + 1) / 2; i++)     // a gene per tuck
                 g.Tint(-1 - 2 * i, top[1 + 2 * i] + 1, SC(k.G[i]));
-            int g3 = -span / 2 - 1; Glyph(g, g3, top[span / 2] + 3, k.Lead, Gold, 0, 2);
+            Glyph(g, -span / 2 - 1, top[span / 2] + 3, k.Lead, Gold, 0, 2);
             g.P(1, -1, Gold, 2); g.P(1, 0, GoldD, 2);       // the clasp, behind the collar
         }
         private static void FPlanks(Kit k)

@@ -140,7 +140,7 @@ namespace GungeonRounds.Fx
             var s = cv.St; uint trim = TrimOf(s);
             // An Accent of 0 counts as unset and falls back to the fixed colour. A set accent is
             // lightened by 0.3, but the fallback is used as is.
-            uint a = s.Accent != 0 ? Light(s.Accent, 0.3f) : 0xFF5FF0FFU; uint acc = a;   // accent-only stamps
+            uint acc = s.Accent != 0 ? Light(s.Accent, 0.3f) : 0xFF5FF0FFU;   // accent-only stamps
             if (slot == null) return;
             // This uses the same length-then-name dispatch as ThemeShape. "barrel" and "muzzle"
             // both have 6 characters, so the full name decides between them.
