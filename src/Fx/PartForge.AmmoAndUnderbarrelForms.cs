@@ -165,7 +165,7 @@ namespace GungeonRounds.Fx
             L = Clamp(L, 4, 26);
             uint sleeve = 0xFF3A2418u;
             uint M = k.Body;
-            uint accColor = k.St.Accent != 0 ? k.St.Accent : 0xFFF4F0E8u;
+            uint accColor = k.St.Accent != 0 ? k.St.Accent : White;
             for (int x = -L - 2; x <= 0; x++) for (int y = 2; y <= 3; y++) cv.P(x, y, sleeve);
             // n2 = 5..8 muzzle columns at x = 1..n2. Each column's top goes from row 1 to 3 and
             // its bottom from 4 to 7; the last column is cut to two rows as a rim.
@@ -447,7 +447,7 @@ namespace GungeonRounds.Fx
             int n = k.N;
             uint sleeve = 0xFF3A2418u, band = 0xFFC8C0B0u, rim = 0xFFF0E8D0u;
             uint body = k.Body;
-            uint accColor = k.St.Accent != 0 ? k.St.Accent : 0xFFF4F0E8u;
+            uint accColor = k.St.Accent != 0 ? k.St.Accent : White;
             string id = k.Lead.Id;
             // The body colour is switched before any pixel is drawn, so every later use of body is
             // Chrome.
@@ -575,8 +575,8 @@ namespace GungeonRounds.Fx
                 for (int s = len - 4; s < len; s++)
                 {
                     cv.Tint(L + s, 0, 0xFF3A0610u, 2);
-                    cv.Tint(L + s, -1, (s & 1) == 0 ? 0xFFF4F0E8u : 0xFF3A0610u, 2);
-                    cv.Tint(L + s, 1, (s & 1) == 1 ? 0xFFF4F0E8u : 0xFF3A0610u, 2);
+                    cv.Tint(L + s, -1, (s & 1) == 0 ? White : 0xFF3A0610u, 2);
+                    cv.Tint(L + s, 1, (s & 1) == 1 ? White : 0xFF3A0610u, 2);
                 }
             }
             if (id == "frostfire_barrel")

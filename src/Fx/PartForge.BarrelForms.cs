@@ -238,7 +238,7 @@ namespace GungeonRounds.Fx
             }
             c.Shade();
             for (int y = by; y < by + slotH; y++)   // film stock frames
-                for (int x = -5; x <= -4; x++) c.Tint(x, y, (x + y & 2) == 0 ? 0xFFFFE24A : 0xFF1E1A22, 2);
+                for (int x = -5; x <= -4; x++) c.Tint(x, y, (x + y & 2) == 0 ? Yellow : Black, 2);
             for (int i = 0; i < segs; i++) c.Tint(len - 1, by + 1 + i * 3, Black, 2);   // seams
             // glyphs riding on the back
             { int nh = Math.Min(n, Math.Max(1, (len + 1) / 4)); for (int t = 0; t < nh; t++) Glyph(c, -3 + 4 * t, by + (slotH - 3) / 2, k.G[n - nh + t], SC(k.G[n - nh + t]), Dark(body, .45f), 2); }
@@ -260,7 +260,7 @@ namespace GungeonRounds.Fx
             c.Shade();
             // Only empty cells below the housing are filled, after shading so vents stay unshaded.
             // -1 % 4 is -1 in C#, so x = -1 gets the red tone.
-            for (int x = -1; x < len; x++) if (c.Get(x, 1) == 0) c.P(x, 1, x % 4 == 0 ? 0xFFC9A24A : 0xFF7A1A1A, 2); // vent slots
+            for (int x = -1; x < len; x++) if (c.Get(x, 1) == 0) c.P(x, 1, x % 4 == 0 ? Brass : 0xFF7A1A1A, 2); // vent slots
             // Row -5 sits above the rams, whose tops are at -3.
             Glyph(c, len / 2 - 1, -5, k.Lead, SC(k.Lead), 0, 2);  // glyph jutting from the housing
             uint ember = Light(SC(k.New), .25f);
@@ -476,7 +476,7 @@ namespace GungeonRounds.Fx
                 len += gl + 1;
             }
             // The flare widens 1 px per side each column: 5, 7, then 9 rows.
-            for (int x = 0; x < 3; x++) for (int y = -2 - x; y <= 2 + x; y++) c.P(len + x, y, x == 2 ? Light(Steel, .2f) : 0xFFA9B4C2, 1); // flared tip
+            for (int x = 0; x < 3; x++) for (int y = -2 - x; y <= 2 + x; y++) c.P(len + x, y, x == 2 ? Light(Steel, .2f) : Steel, 1); // flared tip
             c.Shade();
             foreach (int[] cap in caps)
             {

@@ -147,7 +147,7 @@ namespace GungeonRounds.Fx {
             }
             // Dark drop-shadow - defines edges on busy tiles. Unified.
             // The style's own outline, else a fixed dark ink.
-            cv.Outline(st.Outline != 0 ? st.Outline : 0xFF141018u);
+            cv.Outline(st.Outline != 0 ? st.Outline : K);
             Forged f = cv.Crop(ax, ay);
             // The key comes from the same slot, genes and style that drew the sprite.
             f.Key = KeyOf(slot, genes, st);
@@ -226,7 +226,7 @@ namespace GungeonRounds.Fx {
             // so the same id always gets the same glyph.
             for (int i = 0; i < id.Length; i++) h = h * 31 + id[i];
             // An accent of 0 counts as unset and gets the fixed fallback colour.
-            return new SigT { C = g.Accent != 0 ? g.Accent : 0xFFC9A24A,
+            return new SigT { C = g.Accent != 0 ? g.Accent : Brass,
                               G = SpareGlyphs[(h & 0x7fffffff) % SpareGlyphs.Length] };
         }
         internal static uint SC(Gene g) { return SigOf(g).C; }

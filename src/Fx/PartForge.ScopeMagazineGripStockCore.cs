@@ -259,7 +259,7 @@ namespace GungeonRounds.Fx
                         // the grip's last row rather than the module's end, so the stitching
                         // covers the lower half wherever the module sits. Example: h 8 starts at
                         // row 3 unless the module begins lower.
-                        for (int y = Math.Max(rs, h / 2 - 1); y < h; y++) for (int x = 0; x < 3; x++) cv.Tint(x + off(y), y, (x + y) % 3 == 0 ? 0xFFD9B27A : Leather, 2);
+                        for (int y = Math.Max(rs, h / 2 - 1); y < h; y++) for (int x = 0; x < 3; x++) cv.Tint(x + off(y), y, (x + y) % 3 == 0 ? Tan : Leather, 2);
                         break;
                     case "thorn_grip": // bone tips on the nubs
                         for (int y = 1; y < h; y += 2) cv.P(-2 + off(y), y, Bone, 2);

@@ -77,7 +77,7 @@ namespace GungeonRounds.Fx
                             if (p > mid) { C[j] = ((x2 + y2 * 3) % 5 == 0) ? WoodD : Mix(c, Wood, 0.65f); }
                             // This runs after the wood step, so every sixth line's brass band
                             // overrides it.
-                            if (k % 6 == 0 && len >= 3) { C[j] = p == a0 ? Light(Brass, 0.3f) : 0xFFC9A24A; }
+                            if (k % 6 == 0 && len >= 3) { C[j] = p == a0 ? Light(Brass, 0.3f) : Brass; }
                             break;
                         case Theme.Military:
                             if (around && !horiz && (k & 1) == 0) { C[j] = Dark(c, 0.5f); }
@@ -93,7 +93,7 @@ namespace GungeonRounds.Fx
                             if (k % 4 == 0 && p > a0 && p < a1) { C[j] = Dark(Brass, 0.1f); }
                             break;
                         case Theme.Arcane:
-                            if (h % 9 == 0 && !around && !beyond) { C[j] = Light(St.Accent != 0 ? St.Accent : 0xFF9A5CFF, 0.4f); }
+                            if (h % 9 == 0 && !around && !beyond) { C[j] = Light(St.Accent != 0 ? St.Accent : Purple, 0.4f); }
                             if (around && (k & 1) == 0) { C[j] = Gold; }
                             break;
                         case Theme.Organic:
@@ -110,7 +110,7 @@ namespace GungeonRounds.Fx
                             if (h % 13 == 0 && !around) { C[j] = 0xFF8A7A60; }
                             break;
                         case Theme.Fire:
-                            if (beyond) { C[j] = ((h & 1) == 0) ? 0xFFFF8A1F : 0xFFB83A1A; }
+                            if (beyond) { C[j] = ((h & 1) == 0) ? Fire : 0xFFB83A1A; }
                             break;
                         case Theme.Ice:
                             if (around) { C[j] = IceL; }
@@ -125,12 +125,12 @@ namespace GungeonRounds.Fx
                             if ((((k + p) / 2) & 1) == 0) { C[j] = Mix(c, trim, 0.6f); }
                             break;
                         case Theme.Royal:
-                            if (around | beyond) { C[j] = around ? 0xFFFFE08A : 0xFFA87A1E; }
+                            if (around | beyond) { C[j] = around ? 0xFFFFE08A : GoldD; }
                             break;
                         case Theme.Heavy:
                             // A five-line band on the centre line. ((k+p)&3) < 2 alternates pairs
                             // of stripe colours diagonally.
-                            if (Math.Abs(k - (horiz ? Y0 + Y1 : X0 + X1) / 2) <= 2) { C[j] = ((k + p) & 3) < 2 ? 0xFFFFE24A : 0xFF1E1A22; }
+                            if (Math.Abs(k - (horiz ? Y0 + Y1 : X0 + X1) / 2) <= 2) { C[j] = ((k + p) & 3) < 2 ? Yellow : Black; }
                             else if (around && k % 3 == 0) { C[j] = Light(c, 0.45f); }
                             break;
                         case Theme.Void:

@@ -14,7 +14,7 @@ namespace GungeonRounds.Fx
             // arm runs from 5 with one gene to 13 with five or more. The lower wing stops one step
             // shorter.
             int n = k.N, arm = 5 + 2 * Math.Min(n - 1, 4); uint body = k.Body;
-            uint edge = k.St.Accent != 0 ? k.St.Accent : 0xFFF4F0E8;
+            uint edge = k.St.Accent != 0 ? k.St.Accent : White;
             int back = k.Back, top, bot;
             // Without a span at back, the wings root four rows either side of the centre.
             if (!k.Span(back, out top, out bot)) { top = -4; bot = 4; }

@@ -109,7 +109,7 @@ namespace GungeonRounds.Fx {
                 // and tipY + 2 are its body.
                 Gene k = g[i % n]; int bx = i * 3, tipY = tips[i];
                 bool slug = false;
-                uint metal = cv.St.Theme == Theme.Music ? 0xFFE0D8C0u : cv.St.Theme == Theme.Frontier ? 0xFF6B3F22u : cv.Mat(GMD);
+                uint metal = cv.St.Theme == Theme.Music ? 0xFFE0D8C0u : cv.St.Theme == Theme.Frontier ? Leather : cv.Mat(GMD);
                 for (int q = 0; q < 3; q++) cv.P(bx + q, tipY, metal, 1);
                 uint bdy = k.Id == "det_cord" ? Red : (k.Id == "phase_rounds" ? Mix(Brass, PurpleL, 0.5f) : CasingOf(cv.St, Brass));
                 for (int q = 0; q < (slug ? 3 : 2); q++) { cv.P(bx + q, tipY + 1, bdy, 1); cv.P(bx + q, tipY + 2, bdy, 1); }
@@ -146,7 +146,7 @@ namespace GungeonRounds.Fx {
             for (int i = 0; i < N; i++) {
                 int bx = i * 3, tipY = tips[i] + 1;
                 switch (cv.St.Theme) {
-                    case Theme.SciFi: case Theme.Void: cv.P(bx, tipY, cv.St.Accent != 0 ? Light(cv.St.Accent, 0.3f) : 0xFF5FF0FFu, 2); break;
+                    case Theme.SciFi: case Theme.Void: cv.P(bx, tipY, cv.St.Accent != 0 ? Light(cv.St.Accent, 0.3f) : Cyan, 2); break;
                     case Theme.Fire: cv.P(bx + 1, tips[i] + 5, FireY, 4); break;
                     case Theme.Ice: cv.P(bx, tips[i] + 5, IceL, 2); break;
                     case Theme.Toy: cv.P(bx + 1, tipY, White, 2); break;
@@ -295,7 +295,7 @@ namespace GungeonRounds.Fx {
             Style st = cv.St;
             switch (st.Theme) {
                 case Theme.Music: for (int j = 0; j < 4; j += 2) { cv.P(L + j, cy - hh - 2, Bone, 2); cv.P(L + j, cy + hh + 2, Bone, 2); } for (int j = 0; j < 4; j++) cv.Tint(L + j, cy, 0xFFF0E8D0u, 2); break;
-                case Theme.SciFi: { uint nc = st.Accent != 0 ? Light(st.Accent, 0.3f) : 0xFF5FF0FFu; cv.P(L + 3, cy - hh - 1, nc, 4); cv.P(L + 3, cy + hh + 1, nc, 4); cv.P(L + 1, cy, nc, 4); cv.P(L + 2, cy, Light(nc, 0.4f), 4); break; }
+                case Theme.SciFi: { uint nc = st.Accent != 0 ? Light(st.Accent, 0.3f) : Cyan; cv.P(L + 3, cy - hh - 1, nc, 4); cv.P(L + 3, cy + hh + 1, nc, 4); cv.P(L + 1, cy, nc, 4); cv.P(L + 2, cy, Light(nc, 0.4f), 4); break; }
                 case Theme.Ice: cv.Tint(L, cy - 1, IceL, 2); cv.Tint(L + 1, cy, White, 2); break;
                 case Theme.Fire: cv.P(L + 2, cy, FireY, 4); cv.P(L + 2, cy - 1, Fire, 4); cv.P(L + 3, cy, Fire, 4); break;
                 case Theme.Bone: cv.Tint(L + 1, cy, Black, 2); cv.Tint(L + 2, cy, Black, 2); cv.Tint(L + 2, cy + Math.Max(1, hh), 0xFF8A7A60u, 2); break;

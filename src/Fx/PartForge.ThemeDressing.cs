@@ -29,7 +29,7 @@ namespace GungeonRounds.Fx
                                 // two rows up. The dots sit above the copied row, so neither step
                                 // overwrites the other.
                                 case Theme.Music: for (int i = b.X0; i <= b.X1; i++) cv.P(i, b.Y0 - 1, cv.Get(i, b.Y0)); for (int i = b.X0 + 1; i <= b.X1 - 1; i += 2) cv.P(i, b.Y0 - 2, Light(Bone, 0.1f)); break;
-                                case Theme.Arcane: cv.Disc(b.Cx + 0.5f, b.Y0 - 2.2f, 1.9f, s.Accent != 0 ? Light(s.Accent, 0.2f) : 0xFF9A5CFFU); break;
+                                case Theme.Arcane: cv.Disc(b.Cx + 0.5f, b.Y0 - 2.2f, 1.9f, s.Accent != 0 ? Light(s.Accent, 0.2f) : Purple); break;
                                 // The crown is five wide and starts at Cx - 2, so it is centred on
                                 // Cx and fills rows Y0 - 3 and Y0 - 2.
                                 case Theme.Royal: cv.Stamp(b.Cx - 2, b.Y0 - 3, new[] { "g.g.g", "ggggg" }, "g", new[] { Gold }); break;
@@ -78,7 +78,7 @@ namespace GungeonRounds.Fx
                                 // The grip leans one pixel left for every three rows, so x shifts
                                 // by Y1 / 3 (integer division). For Y1 = 9 the plate starts at X0
                                 // - 4.
-                                case Theme.Frontier: case Theme.Royal: cv.Box(b.X0 - 1 - b.Y1 / 3, b.Y1 + 1, 3, 1, s.Theme == Theme.Royal ? 0xFFF2C94CU : 0xFFC9A24AU); break;
+                                case Theme.Frontier: case Theme.Royal: cv.Box(b.X0 - 1 - b.Y1 / 3, b.Y1 + 1, 3, 1, s.Theme == Theme.Royal ? Gold : Brass); break;
                                 // This uses the same slant on the back edge: y = 7 puts the pixel
                                 // at X1 + 1 - 2.
                                 case Theme.Bone: for (int y = b.Y0 + 1; y <= b.Y1; y += 2) cv.P(b.X1 + 1 - y / 3, y, Bone); break;
@@ -114,7 +114,7 @@ namespace GungeonRounds.Fx
                         case Theme.Frontier: if (!s.Double) break; cv.Box(b.X0, b.Y1 + 1, 1, 2, Red); cv.Box(b.X0 + 2, b.Y1 + 1, 1, 2, Red); break;
                         case Theme.Music: cv.Stamp(b.X0 - 1, b.Y1 + 1, new[] { "ppppp", ".ppp.", "..p.." }, "p", new[] { s.Accent != 0 ? s.Accent : Red }); break;
                         case Theme.Organic: cv.Disc(b.Cx + 0.5f, b.Y1 - 0.5f, 2.6f, Mix(cv.Get(b.Cx, b.Cy), Pink, 0.35f)); break;
-                        case Theme.Arcane: cv.Disc(b.Cx + 0.5f, b.Y1 + 1.5f, 2.4f, Mix(0xFFB8C8E8U, s.Accent != 0 ? s.Accent : 0xFF9A5CFFU, 0.4f)); break;
+                        case Theme.Arcane: cv.Disc(b.Cx + 0.5f, b.Y1 + 1.5f, 2.4f, Mix(0xFFB8C8E8U, s.Accent != 0 ? s.Accent : Purple, 0.4f)); break;
                         case Theme.Bone: for (int y = b.Y0 + 1; y <= b.Y1; y += 2) cv.P(b.X0 - 1, y, Bone); break;
                         case Theme.Heavy: for (int y = b.Y0 + 1; y <= b.Y1; y++) cv.P(b.X1 + 1, y, cv.Get(b.X1, y)); break;
                         case Theme.Toy: cv.Disc(b.Cx + 0.5f, b.Y1 + 1.5f, 2f, Light(trim, .15f)); break;
@@ -140,7 +140,7 @@ namespace GungeonRounds.Fx
             var s = cv.St; uint trim = TrimOf(s);
             // An Accent of 0 counts as unset and falls back to the fixed colour. A set accent is
             // lightened by 0.3, but the fallback is used as is.
-            uint acc = s.Accent != 0 ? Light(s.Accent, 0.3f) : 0xFF5FF0FFU;   // accent-only stamps
+            uint acc = s.Accent != 0 ? Light(s.Accent, 0.3f) : Cyan;   // accent-only stamps
             if (slot == null) return;
             // This uses the same length-then-name dispatch as ThemeShape. "barrel" and "muzzle"
             // both have 6 characters, so the full name decides between them.
@@ -291,11 +291,11 @@ namespace GungeonRounds.Fx
                 case Theme.Frontier: return st.Double ? Red : normal;
                 // An Accent of 0 counts as unset and falls back to a fixed colour before mixing.
                 // The Arcane case below does the same with its own fallback.
-                case Theme.SciFi: return Mix(GMD, st.Accent != 0 ? st.Accent : 0xFF5FF0FFU, .35f);
+                case Theme.SciFi: return Mix(GMD, st.Accent != 0 ? st.Accent : Cyan, .35f);
                 case Theme.Bone: return Bone;
                 case Theme.Organic: return Mix(WoodL, Green, .35f);
                 case Theme.Toy: return 0xFF3A8AE8U;
-                case Theme.Arcane: return Mix(0xFFB8C8E8U, st.Accent != 0 ? st.Accent : 0xFF9A5CFFU, .4f);
+                case Theme.Arcane: return Mix(0xFFB8C8E8U, st.Accent != 0 ? st.Accent : Purple, .4f);
                 case Theme.Royal: return Gold;
                 case Theme.Void: return 0xFF3A2A4AU;
                 case Theme.Junk: return 0xFF9A9A90U;
