@@ -101,7 +101,7 @@ namespace GungeonRounds.Net
             string v = SteamMatchmaking.GetLobbyData(Lobby, "gr_version");
             // A missing or empty version gives no warning, and a mismatch still joins.
             if (!string.IsNullOrEmpty(v) && v != Plugin.Version)
-                Plugin.Log.LogWarning("[net] host runs " + v + ", we run 0.6.31");
+                Plugin.Log.LogWarning("[net] host runs " + v + ", we run " + Plugin.Version);
             // The host is registered as peer 0 and reported as joined on the next Poll.
             _steamByPeer[0] = _hostId;
             _peerBySteam[_hostId.m_SteamID] = 0;

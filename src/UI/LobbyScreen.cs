@@ -289,7 +289,7 @@ namespace GungeonRounds.UI
                 West.Body(snack.center.x, snack.center.y - West.BodyLineH(edge) / 2f + edge, status, edge,
                           West.Cream, TextAnchor.UpperCenter);
             }
-            West.Body(sw - 20 * s, sh - 34 * s, "v0.6.31", edge, new Color(0.95f, 0.85f, 0.6f, 0.6f),
+            West.Body(sw - 20 * s, sh - 34 * s, "v" + Plugin.Version, edge, new Color(0.95f, 0.85f, 0.6f, 0.6f),
                       TextAnchor.UpperRight);
         }
 
