@@ -575,12 +575,12 @@ namespace GungeonRounds.Shop
                 if (stepOffer)
                 {
                     // A category step: relic, gun or card.
-                    string noun = offered == "@relic" ? "RELIC"
-                        : offered == "@gun" ? "GUN"
-                        : offered == "@card" ? "CARD" : "RELIC";
-                    string flavor = offered == "@relic" ? "one of three relics you don't have yet"
-                        : offered == "@gun" ? "one of three guns for your belt"
-                        : offered == "@card" ? "one of three gun parts, free"
+                    string noun = offered == BossScore.PickRelic ? "RELIC"
+                        : offered == BossScore.PickGun ? "GUN"
+                        : offered == BossScore.PickCard ? "CARD" : "RELIC";
+                    string flavor = offered == BossScore.PickRelic ? "one of three relics you don't have yet"
+                        : offered == BossScore.PickGun ? "one of three guns for your belt"
+                        : offered == BossScore.PickCard ? "one of three gun parts, free"
                         : "you have every relic";
                     // A null entry draws as a greyed RELIC board ("you have every relic") with no
                     // CHOOSE button.
