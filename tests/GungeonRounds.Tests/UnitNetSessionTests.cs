@@ -40,6 +40,16 @@ namespace GungeonRounds.Tests
             return m;
         }
 
+        /// <summary>The messages in one sent packet: a bare message, or each entry of a bundle.</summary>
+        static List<INetMsg> Read(byte[] d)
+        {
+            if (d[0] != NetSession.BundleCode) return new List<INetMsg> { Decode(d, 0, d.Length) };
+            var all = new List<INetMsg>();
+            for (int pos = 1; pos < d.Length; pos += 2 + (d[pos] | d[pos + 1] << 8))
+                all.Add(Decode(d, pos + 2, d[pos] | d[pos + 1] << 8));
+            return all;
+        }
+
         [Fact]
         public void UnitAutoTestDoesNotRunWithoutItsTrigger()
         {
@@ -103,14 +113,7 @@ namespace GungeonRounds.Tests
                 Assert.Single(host.Sent);
                 byte[] answer = host.Sent[0].Value;
                 Assert.Equal(NetSession.BundleCode, answer[0]);
-                var pongs = new List<float>();
-                for (int pos = 1; pos < answer.Length;)
-                {
-                    int len = answer[pos] | answer[pos + 1] << 8;
-                    pongs.Add(((MsgPong)Decode(answer, pos + 2, len)).T);
-                    pos += 2 + len;
-                }
-                Assert.Equal(new[] { 1f, 2f }, pongs.ToArray());
+                Assert.Equal(new[] { 1f, 2f }, Read(answer).Select(m => ((MsgPong)m).T).ToArray());
 
                 // A bundle whose entry runs past its end is dropped as bad, and nothing is answered.
                 host.Sent.Clear();
@@ -143,15 +146,8 @@ namespace GungeonRounds.Tests
                 me.Dead = true;
                 Status.Tick(0f);
                 s.Flush();
-                var statuses = new List<MsgStatus>();
-                foreach (var kv in host.Sent)
-                {
-                    byte[] d = kv.Value;
-                    if (d[0] != NetSession.BundleCode) { statuses.Add(Decode(d, 0, d.Length) as MsgStatus); continue; }
-                    for (int pos = 1; pos < d.Length; pos += 2 + (d[pos] | d[pos + 1] << 8))
-                        statuses.Add(Decode(d, pos + 2, d[pos] | d[pos + 1] << 8) as MsgStatus);
-                }
-                Assert.Equal(0, statuses.Last(m => m != null && m.Slot == me.Slot).Burn);
+                var statuses = host.Sent.SelectMany(kv => Read(kv.Value)).OfType<MsgStatus>();
+                Assert.Equal(0, statuses.Last(m => m.Slot == me.Slot).Burn);
             }
             finally { me.Dead = false; Use(null); s.Leave(); Game.ToTitle(); }
         }
