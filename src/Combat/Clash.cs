@@ -127,9 +127,9 @@ namespace GungeonRounds.Combat
 
             if (_rays.Count > 0)
             {
-                if (_b.Count > 0) BulletsVsBeams(clear2);
                 BeamsVsBeams(clear2);
                 BeamsIntoKnot();
+                if (_b.Count > 0) BulletsVsBeams(clear2);
                 HoldRays();
             }
         }

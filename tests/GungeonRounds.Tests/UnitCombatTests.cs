@@ -2,12 +2,15 @@ using System.Linq;
 using GungeonRounds.Arena;
 using GungeonRounds.Combat;
 using GungeonRounds.Data;
+using GungeonRounds.Fighters;
+using GungeonRounds.Fx;
+using GungeonRounds.Match;
 using UnityEngine;
 using Xunit;
 
 namespace GungeonRounds.Tests
 {
-    // The rules of the relics that a round rests on.
+    // The rules of the relics and clashes that a round rests on.
     [Collection("Game")]
     public class UnitCombatTests
     {
@@ -23,6 +26,52 @@ namespace GungeonRounds.Tests
                 Relics2.OnMonsterDied(Waves.SpawnHostGuid(guid, me.Center.ToIntVector2()), me);
             Game.Frames(60);
             Assert.Equal(3, Waves.Live.Values.Count(a => a && Relics2.IsAlly(a)));
+            Game.ToTitle();
+        }
+    
+        static GameObject Beam(Fighter f, Vector2 from, Vector2 dir)
+        {
+            var go = new GameObject("test beam");
+            var p = go.AddComponent<Projectile>();
+            p.ManualControl = true;
+            p.baseData.damage = 0f;
+            p.baseData.range = 12f;
+            p.Owner = f.Pc;
+            var bb = go.AddComponent<BasicBeamController>();
+            bb.Owner = f.Pc;
+            bb.Origin = from;
+            bb.Direction = dir;
+            return go;
+        }
+
+        /// <summary>Two opposing beams meet head-on and stop at the crossing: a bullet past it is out of reach of the cut beam.</summary>
+        [Fact]
+        public void UnitBeamCutShortByAnotherSparesABulletBeyondTheCut()
+        {
+            UnitSolo.Round();
+            Assert.True(Game.Until(() => Clash.Live, 600));
+            var me = UnitSolo.Me; var bot = UnitSolo.Bot;
+            var at = me.Center + new Vector2(0f, 14f);
+            var mine = Beam(me, at + Vector2.left * 6f, Vector2.right);
+            var theirs = Beam(bot, at + Vector2.right * 6f, Vector2.left);
+            var go = new GameObject("test bullet");
+            try
+            {
+                Game.Frames(12);
+                Assert.InRange(mine.GetComponent<BeamTag>().ClampLen, 5f, 7f);
+                go.transform.position = at + Vector2.right * 3f;
+                var p = go.AddComponent<Projectile>();
+                p.ManualControl = true;
+                p.baseData.damage = 5f;
+                p.Direction = Vector2.left;
+                p.Owner = bot.Pc;
+                BulletFx.OnShot(bot, p);
+                int burns = Clash.BeamBurns;
+                Game.Frames(2);
+                Assert.True(p, "burnt in the cut stretch");
+                Assert.Equal(burns, Clash.BeamBurns);
+            }
+            finally { Object.DestroyImmediate(mine); Object.DestroyImmediate(theirs); Object.DestroyImmediate(go); }
             Game.ToTitle();
         }
     }
