@@ -96,18 +96,9 @@ namespace GungeonRounds.Tests
             if (cards) { me.Cards["frostfire_barrel"] = 1; me.Cards["cryo_coil"] = 1; }
             GunBuild.Invalidate(me);
             Particles.Clear();
-            var go = new GameObject("test beam");
+            var go = UnitSolo.Beam(me, me.Center, Vector2.up, 8f);
             try
             {
-                var p = go.AddComponent<Projectile>();
-                p.ManualControl = true;
-                p.baseData.damage = 0f;
-                p.baseData.range = 8f;
-                p.Owner = me.Pc;
-                var bb = go.AddComponent<BasicBeamController>();
-                bb.Owner = me.Pc;
-                bb.Origin = me.Center;
-                bb.Direction = Vector2.up;
                 Game.Frames(8);
 
                 var tag = go.GetComponent<BeamTag>();

@@ -2,9 +2,7 @@ using System.Linq;
 using GungeonRounds.Arena;
 using GungeonRounds.Combat;
 using GungeonRounds.Data;
-using GungeonRounds.Fighters;
 using GungeonRounds.Fx;
-using GungeonRounds.Match;
 using UnityEngine;
 using Xunit;
 
@@ -29,21 +27,6 @@ namespace GungeonRounds.Tests
             Game.ToTitle();
         }
     
-        static GameObject Beam(Fighter f, Vector2 from, Vector2 dir)
-        {
-            var go = new GameObject("test beam");
-            var p = go.AddComponent<Projectile>();
-            p.ManualControl = true;
-            p.baseData.damage = 0f;
-            p.baseData.range = 12f;
-            p.Owner = f.Pc;
-            var bb = go.AddComponent<BasicBeamController>();
-            bb.Owner = f.Pc;
-            bb.Origin = from;
-            bb.Direction = dir;
-            return go;
-        }
-
         /// <summary>Two opposing beams meet head-on and stop at the crossing: a bullet past it is out of reach of the cut beam.</summary>
         [Fact]
         public void UnitBeamCutShortByAnotherSparesABulletBeyondTheCut()
@@ -52,8 +35,8 @@ namespace GungeonRounds.Tests
             Assert.True(Game.Until(() => Clash.Live, 600));
             var me = UnitSolo.Me; var bot = UnitSolo.Bot;
             var at = me.Center + new Vector2(0f, 14f);
-            var mine = Beam(me, at + Vector2.left * 6f, Vector2.right);
-            var theirs = Beam(bot, at + Vector2.right * 6f, Vector2.left);
+            var mine = UnitSolo.Beam(me, at + Vector2.left * 6f, Vector2.right, 12f);
+            var theirs = UnitSolo.Beam(bot, at + Vector2.right * 6f, Vector2.left, 12f);
             var go = new GameObject("test bullet");
             try
             {

@@ -1,5 +1,6 @@
 using GungeonRounds.Fighters;
 using GungeonRounds.Match;
+using UnityEngine;
 using Xunit;
 
 namespace GungeonRounds.Tests
@@ -22,6 +23,22 @@ namespace GungeonRounds.Tests
             MatchDirector.Instance.ApplyRoundEnd(-1);
             MatchDirector.Instance.ApplyShopOpen();
             Assert.Equal(Phase.Shop, MatchState.Phase);
+        }
+
+        /// <summary>A harmless beam of the fighter's, from a point along a direction, that grows to the range.</summary>
+        public static GameObject Beam(Fighter f, Vector2 from, Vector2 dir, float range)
+        {
+            var go = new GameObject("test beam");
+            var p = go.AddComponent<Projectile>();
+            p.ManualControl = true;
+            p.baseData.damage = 0f;
+            p.baseData.range = range;
+            p.Owner = f.Pc;
+            var bb = go.AddComponent<BasicBeamController>();
+            bb.Owner = f.Pc;
+            bb.Origin = from;
+            bb.Direction = dir;
+            return go;
         }
 
         public static Fighter Me => MatchState.Local;
